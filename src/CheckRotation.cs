@@ -1,0 +1,20 @@
+using System.Collections;
+using UnityEngine;
+
+public class CheckRotation : KQEvent
+{
+    [SerializeField] private Entity target = null;
+    [SerializeField] private float expectedRotation = 0f;
+
+    protected override IEnumerator KQEventHandler(KQEventsParams args)
+    {
+        Transform targetTransform = target.transform;
+        // Angles are compared as rounded whole degrees, e.g. 89.6 and 90.4 both match 90.
+        int targetY = Mathf.RoundToInt(expectedRotation);
+        // Waits until the target faces the expected yaw and stands on this event's tile; never
+        // ends otherwise.
+        while (targetY != Mathf.RoundToInt(targetTransform.rotation.eulerAngles.y) ||
+               target.TileBelow != args.eventTile)
+            yield return null;
+    }
+}

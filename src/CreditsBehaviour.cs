@@ -1,0 +1,106 @@
+using System.Collections;
+using UnityEngine;
+
+/// <summary>
+/// Credits overlay driven by CBF events. It starts inactive and shows itself on roll-in, then
+/// deactivates itself once the roll and fades are done.
+/// </summary>
+public class CreditsBehaviour : MonoBehaviour {
+    private Animator creditsAnimator;
+    private CanvasGroup canvasGroup;
+
+    [SerializeField]
+    private float fadeInTime = .5f;
+    [SerializeField]
+    private float fadeOutTime = .5f;
+    [SerializeField]
+    private float dismissionDelay = 2f;
+
+    /// <summary>
+    /// Registers CBF events in gui scene.
+    /// </summary>
+    private void Awake() {
+        CBF.Events.Register("Logic.CreditsRollIn", OnCreditsRollIn);
+        CBF.Events.Register("Logic.CreditsSkipped", OnCreditsSkipped);
+        creditsAnimator = GetComponentInChildren<Animator>();
+        canvasGroup = GetComponent<CanvasGroup>();
+        // Disables the UI at the beginning.
+        gameObject.SetActive(false);
+    }
+
+    /// <summary>
+    /// Shows the credits text rolling (and fading) in.
+    /// </summary>
+    private void OnCreditsRollIn(params object[] parameters) {
+        gameObject.SetActive(true);
+        // Optional event parameters override the serialized defaults. They must be boxed floats,
+        // because an int argument fails the unboxing cast.
+        float fadeTime = parameters.Length > 0 ? (float)parameters[0] : fadeInTime;
+        float dismissTime = parameters.Length > 1 ? (float)parameters[1] : dismissionDelay;
+        // The coroutine runs on CBF.Gui, not on this object, so it keeps running until the code
+        // that deactivates this object.
+        CBF.Gui.StartCoroutine(WaitAndFade(1, fadeTime, dismissTime));
+    }
+
+    /// <summary>
+    /// Starts fading out, until the alpha reaches zero and this component is deactivated.
+    /// </summary>
+    private void OnCreditsSkipped(params object[] parameters) {
+        if (gameObject.activeSelf) {
+            // Skipping only matters while the credits are visible. This runs a second WaitAndFade
+            // alongside any one already running.
+            CBF.Gui.StartCoroutine(WaitAndFade(0, fadeOutTime, 0));
+        }
+    }
+
+    /// <summary>
+    /// The alpha argument is only the fade target. Alpha is forced to 1 after the fade, so a target
+    /// of 0 still ends fully opaque before the fixed fade-out.
+    /// </summary>
+    private IEnumerator WaitAndFade(float alpha, float time, float dismissionDelay) {
+        // The credits start to roll in here. So the animator must set the trigger.
+        creditsAnimator.SetTrigger("rollIn");
+        // Also, the credits screen's voice event must be played.
+        CBF.Events.Fire("Gui.VoiceMenu", CBFEventPriority.IMMEDIATE, "CreditsScreen");
+
+        // Performs very quick fade in.
+        if (time != 0) {
+            float initialAlpha = canvasGroup.alpha;
+            // The step is unscaled delta divided by time, so the fade takes about `time` seconds
+            // even while timeScale is 0. For example, time 0.5 at 60 fps gives about 30 frames.
+            for (float db = 0f; db < 1f; db += Time.unscaledDeltaTime / time) {
+                canvasGroup.alpha = Mathf.Lerp(initialAlpha, alpha, db);
+                yield return null;
+            }
+        }
+        // This snaps to full opacity, because the loop exits with the last lerp step slightly
+        // below the target.
+        canvasGroup.alpha = 1;
+        // Waits for 2 seconds.
+        for (float db = 0f; db < 2f; db += Time.unscaledDeltaTime) {
+            yield return null;
+        }
+
+        // Waits for the animation in the animator to be over.
+        while (creditsAnimator.GetCurrentAnimatorStateInfo(0).normalizedTime < 1 || creditsAnimator.IsInTransition(0)) {
+            yield return null;
+        }
+
+        CBF.Events.Fire("Gui.CreditsOver", CBFEventPriority.IMMEDIATE);
+
+        // Performs fade out.
+        for (float db = 0f; db < 1; db += Time.unscaledDeltaTime * 0.5f) {
+            canvasGroup.alpha = Mathf.Lerp(1, 0, db);
+            yield return null;
+        }
+
+        // Waits for fading-out of credits to be over.
+        for (float db = 0f; db < dismissionDelay; db += Time.unscaledDeltaTime) {
+            yield return null;
+        }
+
+        // Credits screen finished. Thus disables this gameobject.
+        CBF.Events.Fire("Gui.CreditsDismissed", CBFEventPriority.IMMEDIATE);
+        gameObject.SetActive(false);
+    }
+}

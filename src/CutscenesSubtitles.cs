@@ -1,0 +1,99 @@
+using System.Collections;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Shows timed subtitles for a cutscene and fires Gui.CutsceneDismissed after the last one has
+/// ended.
+/// </summary>
+public class CutscenesSubtitles : MonoBehaviour {
+    [SerializeField]
+    private Text subsText;
+
+    private Subtitle[] subs;
+    private int currentSubIndex;
+    private string currentEventId;
+    private float elapsedTime;
+
+    /// <summary>
+    /// Checks whether the environmental subtitles method is currently running.
+    /// </summary>
+    public bool AreSubsShown { get; private set; }
+
+    /// <summary>
+    /// Enables environmental subtitles upon the onset of a new cutscene.
+    /// </summary>
+    private void Awake() {
+        AreSubsShown = false;
+        CBF.Events.Register("Logic.CutsceneStarted", OnDialogStarted);
+        // Disables the UI at the beginning.
+        gameObject.SetActive(false);
+    }
+
+    /// <summary>
+    /// When a cutscene is started, initializes the subtitles for its event id.
+    /// </summary>
+    private void OnDialogStarted(params object[] parameters) {
+        // Enables the UI on cutscene start.
+        gameObject.SetActive(true);
+        // The first parameter must be the cutscene event id as a string, or the cast throws.
+        currentEventId = (string)parameters[0];
+        // If there is a cutscene already ongoing, kill it.
+        if (AreSubsShown) {
+            // A new cutscene replaces the one in progress. Clearing the text prevents a stale line
+            // from the old cutscene.
+            StopAllCoroutines();
+            subsText.text = string.Empty;
+        }
+        elapsedTime = 0;
+        currentSubIndex = 0;
+        subs = CBF.Localization.GetSubtitles(currentEventId);
+        StartCoroutine(EnvironmentalSubber(subs, subsText));
+    }
+
+    /// <summary>
+    /// Renders the given subtitles to the input text field according to their start and end times.
+    /// </summary>
+    private IEnumerator EnvironmentalSubber(Subtitle[] subs, Text subText) {
+        AreSubsShown = true;
+
+        WaitForEndOfFrame wEOF = new WaitForEndOfFrame();
+        elapsedTime = 0f;
+        bool subOcurring = false;
+        currentSubIndex = 0;
+        // The index walks forward as each subtitle ends. It can also step back if time falls below
+        // the previous end, and this does not happen with a growing elapsedTime. An empty array
+        // skips straight to dismissal.
+        while (currentSubIndex < subs.Length) {
+            // The bounds are strict. A subtitle appears only once elapsedTime is strictly between
+            // its start and end, and deltaTime accumulates from the first frame.
+            if (!subOcurring && elapsedTime > subs[currentSubIndex].StartTime && elapsedTime < subs[currentSubIndex].EndTime) {
+                // Blast off.
+                subOcurring = true;
+                subText.text = subs[currentSubIndex].Text;
+            }
+            else if (elapsedTime >= subs[currentSubIndex].EndTime) {
+                // Tame text.
+                subText.text = string.Empty;
+                subOcurring = false;
+                currentSubIndex++;
+            }
+            else if (currentSubIndex >= 1 && elapsedTime < subs[currentSubIndex - 1].EndTime) {
+                // Tame text.
+                subText.text = string.Empty;
+                subOcurring = false;
+                currentSubIndex--;
+            }
+            // Wait for the end of the frame to resume the routine (i.e. assume we are on Update context).
+            yield return wEOF;
+            // Resume elapsing time.
+            elapsedTime += Time.deltaTime;
+        }
+        AreSubsShown = false;
+        // One more frame passes before the dismissal event, so the cleared text is rendered first.
+        yield return wEOF;
+        CBF.Events.Fire("Gui.CutsceneDismissed", CBFEventPriority.BEFOREDIALOGS, currentEventId);
+        // Cutscene finished. So disables this gameobject.
+        gameObject.SetActive(false);
+    }
+}

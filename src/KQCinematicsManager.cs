@@ -1,0 +1,234 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public sealed class KQCinematicsManager : MonoBehaviour
+{
+    private Sprite originalBackground;
+    private AudioListener cutsceneListener;
+    private Image backgroundImage;
+    private CanvasGroup cutsceneContainer;
+    [SerializeField]
+    private float vignetteFadeInTime = 2f;
+    [SerializeField]
+    private float originalBackgroundDelay = 2f;
+
+    public IEnumerator CutSceneStarter(string cinematicsName, float altBGTime, float t1, float t2, float t3, float endCutSceneTime, Sprite alternativeBackground, bool alternativeBackgroundAtEnd, float originalMasterVolume)
+    {
+        var localVolume = 0f;
+        var musicVolume = 0f;
+        var timeCounter = 0f;
+        // Width over height, e.g. 1920x1080 gives about 1.78; only a screen wider than the
+        // fitter's ratio resizes the layout below.
+        float num4 = (float)Screen.width / Screen.height;
+        AspectRatioFitter component = null;
+        var firstVignette = CBF.Gui["Cinematics"].GetComponent<Image>("FirstVignette");
+        var secondVignette = CBF.Gui["Cinematics"].GetComponent<Image>("SecondVignette");
+        var thirdVignette = CBF.Gui["Cinematics"].GetComponent<Image>("ThirdVignette");
+        cutsceneContainer = CBF.Gui["Cinematics"].GetComponent<CanvasGroup>("Cinematics");
+        backgroundImage = CBF.Gui["Cinematics"].GetComponent<Image>("CutscenesBackground");
+        originalBackground = !originalBackground ? backgroundImage.sprite : originalBackground;
+        component = cutsceneContainer.GetComponentInChildren<AspectRatioFitter>();
+        if (num4 > component.aspectRatio)
+        {
+            cutsceneContainer.GetComponent<CanvasScaler>().referenceResolution = new Vector2(Screen.width, Screen.height);
+            component.GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Screen.width);
+            component.aspectRatio = Mathf.Max(component.aspectRatio, num4);
+        }
+        CBF.KQGame.SetCinematicsActive();
+        Debug.Log("Start Cinematic " + cinematicsName);
+        IsPlaying = true;
+        cutsceneListener = !cutsceneListener ? cutsceneContainer.gameObject.AddComponent<AudioListener>() : cutsceneListener;
+        backgroundImage.sprite = alternativeBackground && !alternativeBackgroundAtEnd ? alternativeBackground : originalBackground;
+        cutsceneContainer.alpha = 0f;
+        firstVignette.sprite = Resources.Load<Sprite>("Images/Sprites/Cutscenes/" + cinematicsName + "_1");
+        secondVignette.sprite = Resources.Load<Sprite>("Images/Sprites/Cutscenes/" + cinematicsName + "_2");
+        thirdVignette.sprite = Resources.Load<Sprite>("Images/Sprites/Cutscenes/" + cinematicsName + "_3");
+        firstVignette.color = new Color32(220, 180, 105, 0);
+        secondVignette.color = new Color32(220, 180, 105, 0);
+        thirdVignette.color = new Color32(220, 180, 105, 0);
+        CBF.Audio.Pause("BackgroundMusic");
+        // The screen fades in over one second, but the master volume reaches its target after a
+        // quarter second because the lerp factor is multiplied by 4 and clamped at 1.
+        for (var num10 = 0f; num10 < 1f; num10 += Time.deltaTime)
+        {
+            localVolume = Mathf.Lerp(-80f, originalMasterVolume, num10 * 4f);
+            cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num10);
+            CBF.Audio.Mixer.SetFloat("MasterVolume", localVolume);
+            // timeCounter runs from the start of this fade, so t1, t2, t3, altBGTime and
+            // endCutSceneTime are all measured from the first frame of the cutscene, not from when
+            // narration starts.
+            timeCounter += Time.deltaTime;
+            yield return null;
+        }
+        CBF.Audio.Mixer.SetFloat("MasterVolume", originalMasterVolume);
+        cutsceneContainer.alpha = 1f;
+        // This pause is not added to timeCounter, so it shifts every later cue 0.7 seconds past
+        // its nominal time.
+        for (var num11 = 0f; num11 < 0.7f; num11 += Time.deltaTime)
+        {
+            yield return null;
+        }
+        CBF.Events.Fire("Logic.CutsceneStarted", CBFEventPriority.IMMEDIATE, cinematicsName);
+        CBF.Audio.PlayLocalized2D(cinematicsName, false, 0f, "CinematicsSource", CBF.Audio.MasterGroup);
+        if (alternativeBackground && !alternativeBackgroundAtEnd)
+        {
+            // The fade-out starts half a second before altBGTime; if altBGTime is already behind
+            // timeCounter, this loop is skipped and the fade starts at once.
+            while (timeCounter < altBGTime - 0.5f)
+            {
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+            for (var num13 = 0f; num13 <= 1f; num13 += Time.deltaTime)
+            {
+                cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, num13);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+            cutsceneContainer.alpha = 0f;
+            backgroundImage.sprite = originalBackground;
+            // This delay also leaves timeCounter unchanged, so the later cues slip by
+            // originalBackgroundDelay as well.
+            for (var num14 = 0f; num14 <= originalBackgroundDelay; num14 += Time.deltaTime)
+            {
+                yield return null;
+            }
+            CBF.Audio.Play2D(CBF.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
+            // The current mixer value is read as the fade target before the fade overwrites it,
+            // and it is restored once the fade ends.
+            CBF.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
+            for (var num15 = 0f; num15 < 1f; num15 += Time.deltaTime)
+            {
+                localVolume = Mathf.Lerp(-80f, musicVolume, num15);
+                CBF.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
+                cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num15);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+            CBF.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
+            cutsceneContainer.alpha = 1f;
+        }
+        else
+        {
+            CBF.Audio.Play2D(CBF.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
+            CBF.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
+            for (var num16 = 0f; num16 < 1f; num16 += Time.deltaTime)
+            {
+                localVolume = Mathf.Lerp(-80f, musicVolume, num16);
+                CBF.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+            CBF.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
+        }
+        // Each wait only ever moves forward; if an earlier fade already passed t1, the panel shows
+        // at once, so t1, t2 and t3 should rise in order.
+        while (timeCounter < t1)
+        {
+            timeCounter += Time.deltaTime;
+            yield return null;
+        }
+        // A panel whose sprite did not load is skipped, and no fade time is spent on it.
+        if (firstVignette.sprite)
+        {
+            var white = new Color(firstVignette.color.r, firstVignette.color.g, firstVignette.color.b, 0f);
+            var color2 = new Color(white.r, white.g, white.b, 1f);
+            // The step is divided by vignetteFadeInTime, so with the default 2 the panel takes two
+            // seconds to become fully opaque.
+            for (var localColor = 0f; localColor < 1f; localColor += Time.deltaTime / vignetteFadeInTime)
+            {
+                firstVignette.color = Color.Lerp(white, color2, localColor);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+        }
+        while (timeCounter < t2)
+        {
+            timeCounter += Time.deltaTime;
+            yield return null;
+        }
+        if (secondVignette.sprite)
+        {
+            var color4 = new Color(secondVignette.color.r, secondVignette.color.g, secondVignette.color.b, 0f);
+            var color5 = new Color(color4.r, color4.g, color4.b, 1f);
+            for (var num2 = 0f; num2 < 1f; num2 += Time.deltaTime / vignetteFadeInTime)
+            {
+                secondVignette.color = Color.Lerp(color4, color5, num2);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+        }
+        while (timeCounter < t3)
+        {
+            timeCounter += Time.deltaTime;
+            yield return null;
+        }
+        if (thirdVignette.sprite)
+        {
+            var color6 = new Color(thirdVignette.color.r, thirdVignette.color.g, thirdVignette.color.b, 0f);
+            var color7 = new Color(color6.r, color6.g, color6.b, 1f);
+            for (var num3 = 0f; num3 < 1f; num3 += Time.deltaTime / vignetteFadeInTime)
+            {
+                thirdVignette.color = Color.Lerp(color6, color7, num3);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+        }
+        // Only the third panel's color is captured, and all three panels fade from it, so the fade
+        // assumes they share the same tint.
+        if (alternativeBackground && alternativeBackgroundAtEnd)
+        {
+            var color8 = thirdVignette.color;
+            var color9 = new Color(color8.r, color8.g, color8.b, 0f);
+            while (timeCounter < altBGTime - 0.5f)
+            {
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+            // Multiplying by 2 makes this fade take half a second, which matches the 0.5 second
+            // lead before altBGTime.
+            for (var fadeOut = 0f; fadeOut <= 1f; fadeOut += Time.deltaTime * 2f)
+            {
+                cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, fadeOut);
+                firstVignette.color = Color.Lerp(color8, color9, fadeOut);
+                secondVignette.color = Color.Lerp(color8, color9, fadeOut);
+                thirdVignette.color = Color.Lerp(color8, color9, fadeOut);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+            backgroundImage.sprite = alternativeBackground;
+            for (var num5 = 0f; num5 <= 1f; num5 += Time.deltaTime * 2f)
+            {
+                cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num5);
+                timeCounter += Time.deltaTime;
+                yield return null;
+            }
+        }
+        while (timeCounter < endCutSceneTime)
+        {
+            timeCounter += Time.deltaTime;
+            yield return null;
+        }
+        // Multiplying by 0.5 stretches the final fade of volume and screen to two seconds.
+        for (var num6 = 0f; num6 < 1f; num6 += Time.deltaTime * 0.5f)
+        {
+            // The master volume is left near -80 here, and nothing below restores it to
+            // originalMasterVolume.
+            localVolume = Mathf.Lerp(originalMasterVolume, -80f, num6);
+            CBF.Audio.Mixer.SetFloat("MasterVolume", localVolume);
+            cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, num6);
+            timeCounter += Time.deltaTime;
+            yield return null;
+        }
+        CBF.Audio.StopLocalized(cinematicsName, false);
+        CBF.Audio.Stop("CutsceneMusic", false);
+        // IsPlaying turns false before CutsceneEnded is fired, so listeners see the scene as
+        // finished.
+        IsPlaying = false;
+        CBF.Events.Fire("Logic.CutsceneEnded", CBFEventPriority.IMMEDIATE, cinematicsName);
+    }
+
+    public bool IsPlaying { get; private set; }
+}

@@ -1,0 +1,126 @@
+using System.Collections;
+using UnityEngine;
+
+namespace UnityStandardAssets.ImageEffects {
+
+    [AddComponentMenu("Image Effects/Color Adjustments/Sepia Tone")]
+    public class SepiaTone : ImageEffectBase {
+
+        public float EffectAmount {
+            get {
+                return effectAmount;
+            }
+            set {
+                effectAmount = value;
+            }
+        }
+
+        [SerializeField]
+        private float effectAmount;
+
+        private int effectAmountId;
+        private float originalAmount;
+
+        private bool isConcentrating;
+        private bool isPause;
+        private bool isInCombat;
+        private Coroutine sepiaCoroutine;
+
+        /// <summary>
+        /// originalAmount is captured before any event can change effectAmount. It is the value
+        /// restored when pause, concentration and combat all end.
+        /// </summary>
+        private void Awake() {
+            effectAmountId = Shader.PropertyToID("_EffectAmount");
+            originalAmount = effectAmount;
+            CBF.Events.Register("Logic.Concentrate", OnConcentrate);
+            CBF.Events.Register("Logic.GamePause", OnPause);
+            CBF.Events.Register("Logic.CombatStarted", OnCombatStarted);
+            CBF.Events.Register("Logic.CombatEnded", OnCombatEnded);
+        }
+
+        /// <summary>
+        /// Unregisters the same handlers so the event system keeps no references to a destroyed
+        /// component.
+        /// </summary>
+        private void OnDestroy() {
+            CBF.Events.UnRegister("Logic.Concentrate", OnConcentrate);
+            CBF.Events.UnRegister("Logic.GamePause", OnPause);
+            CBF.Events.UnRegister("Logic.CombatStarted", OnCombatStarted);
+            CBF.Events.UnRegister("Logic.CombatEnded", OnCombatEnded);
+        }
+
+        private void OnRenderImage(RenderTexture source, RenderTexture destination) {
+            material.SetFloat(effectAmountId, effectAmount);
+            Graphics.Blit(source, destination, material);
+        }
+
+        /// <summary>
+        /// Pause or concentration drives the effect to full. Unlike OnPause, clearing both here
+        /// returns to originalAmount even during combat.
+        /// </summary>
+        private void OnConcentrate(object[] parameters) {
+            isConcentrating = (bool)parameters[0];
+            float start = effectAmount, end;
+            if (isPause || isConcentrating) {
+                end = 1.0f;
+            } else if (!isPause && !isConcentrating) {
+                end = originalAmount;
+            } else {
+                return;
+            }
+            // Only one fade runs at a time; a new one starts from the current value, so there is
+            // no jump.
+            if (sepiaCoroutine != null) {
+                StopCoroutine(sepiaCoroutine);
+            }
+            sepiaCoroutine = StartCoroutine(AmountChanger(start, end));
+        }
+
+        private void OnPause(object[] parameters) {
+            isPause = (bool)parameters[0];
+            float start = effectAmount, end;
+            if (isPause || isConcentrating) {
+                end = 1.0f;
+            } else if (!isPause && !isConcentrating) {
+                // During combat the resting value is 0, matching OnCombatStarted.
+                end = isInCombat ? 0f : originalAmount;
+            } else {
+                return;
+            }
+            if (sepiaCoroutine != null) {
+                StopCoroutine(sepiaCoroutine);
+            }
+            // StartCoroutine fails on an inactive object, so the value is left as it is in that
+            // case.
+            if (gameObject.activeInHierarchy) {
+                sepiaCoroutine = StartCoroutine(AmountChanger(start, end));
+            }
+        }
+
+        /// <summary>
+        /// Sets the value at once with no fade, and a running fade can overwrite it.
+        /// </summary>
+        private void OnCombatStarted(object[] parameteres) {
+            isInCombat = true;
+            effectAmount = 0.0f;
+        }
+
+        private void OnCombatEnded(object[] parameteres) {
+            isInCombat = false;
+            effectAmount = originalAmount;
+        }
+
+        private IEnumerator AmountChanger(float start, float end) {
+            // Uses unscaled time so the fade still runs while the game is paused with timeScale 0.
+            // It lasts about one second, and the last line snaps to the exact end value.
+            for (float dt = 0.0f; dt < 1.0f; dt += Time.unscaledDeltaTime) {
+                effectAmount = Mathf.Lerp(start, end, dt);
+                yield return null;
+            }
+            effectAmount = end;
+        }
+
+    }
+
+}
