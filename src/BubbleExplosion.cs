@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections;
-using CBF;
+using static DRADERO;
 
 public class BubbleExplosion : KQEvent
 {

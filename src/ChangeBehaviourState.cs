@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
-using CBF;
-using CBF.Managers;
+using static DRADERO;
 
 public class ChangeBehaviourState :  KQEvent
 {

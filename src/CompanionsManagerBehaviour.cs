@@ -30,14 +30,14 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
         // This fixed id ties the saved state to this panel.
         StateId = new Id128(2, 2, 2, 2);
         //Register events
-        CBF.Events.Register("Logic.ShowCompanionManager", OnShowCompanionManager);
-        CBF.Events.Register("Logic.GameSceneLoaded", OnShowCompanionManager);
-        CBF.Events.Register("Logic.HideCompanionManager", OnHideCompanionManager);
-        CBF.Events.Register("Logic.FastLoading", OnHideCompanionManager);
-        CBF.Events.Register("Logic.GameOver", OnHideCompanionManager);
-        CBF.Events.Register("Logic.GamePause", OnGamePause);
-        CBF.Events.Register("Logic.AddCompanion", OnAddCompanion);
-        CBF.Events.Register("Logic.RemoveCompanion", OnRemoveCompanion);
+        DRADERO.Events.Register("Logic.ShowCompanionManager", OnShowCompanionManager);
+        DRADERO.Events.Register("Logic.GameSceneLoaded", OnShowCompanionManager);
+        DRADERO.Events.Register("Logic.HideCompanionManager", OnHideCompanionManager);
+        DRADERO.Events.Register("Logic.FastLoading", OnHideCompanionManager);
+        DRADERO.Events.Register("Logic.GameOver", OnHideCompanionManager);
+        DRADERO.Events.Register("Logic.GamePause", OnGamePause);
+        DRADERO.Events.Register("Logic.AddCompanion", OnAddCompanion);
+        DRADERO.Events.Register("Logic.RemoveCompanion", OnRemoveCompanion);
         
         // Hidden until an event shows it; the events stay registered while it is inactive.
         gameObject.SetActive(false);
@@ -80,7 +80,7 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
             // Extra names beyond the ninth slot are dropped without notice.
             for (int i = 0; i < companionNames.Length && companionList.Count < positions.Length; i++)
             {
-                Companion companion = Instantiate(Resources.Load("Prefabs/GUI/Companions/Companion"), gameObject.transform)
+                Companion companion = Instantiate(Resources.Load<GameObject>("Prefabs/GUI/Companions/Companion"), gameObject.transform)
                     .GetComponent<Companion>();
                 companion.transform.localPosition = positions[companionList.Count];
                 companion.Init(companionNames[i]);

@@ -20,8 +20,8 @@ public class CreditsBehaviour : MonoBehaviour {
     /// Registers CBF events in gui scene.
     /// </summary>
     private void Awake() {
-        CBF.Events.Register("Logic.CreditsRollIn", OnCreditsRollIn);
-        CBF.Events.Register("Logic.CreditsSkipped", OnCreditsSkipped);
+        DRADERO.Events.Register("Logic.CreditsRollIn", OnCreditsRollIn);
+        DRADERO.Events.Register("Logic.CreditsSkipped", OnCreditsSkipped);
         creditsAnimator = GetComponentInChildren<Animator>();
         canvasGroup = GetComponent<CanvasGroup>();
         // Disables the UI at the beginning.
@@ -37,9 +37,9 @@ public class CreditsBehaviour : MonoBehaviour {
         // because an int argument fails the unboxing cast.
         float fadeTime = parameters.Length > 0 ? (float)parameters[0] : fadeInTime;
         float dismissTime = parameters.Length > 1 ? (float)parameters[1] : dismissionDelay;
-        // The coroutine runs on CBF.Gui, not on this object, so it keeps running until the code
+        // The coroutine runs on DRADERO.Gui, not on this object, so it keeps running until the code
         // that deactivates this object.
-        CBF.Gui.StartCoroutine(WaitAndFade(1, fadeTime, dismissTime));
+        DRADERO.Gui.StartCoroutine(WaitAndFade(1, fadeTime, dismissTime));
     }
 
     /// <summary>
@@ -49,7 +49,7 @@ public class CreditsBehaviour : MonoBehaviour {
         if (gameObject.activeSelf) {
             // Skipping only matters while the credits are visible. This runs a second WaitAndFade
             // alongside any one already running.
-            CBF.Gui.StartCoroutine(WaitAndFade(0, fadeOutTime, 0));
+            DRADERO.Gui.StartCoroutine(WaitAndFade(0, fadeOutTime, 0));
         }
     }
 
@@ -61,7 +61,7 @@ public class CreditsBehaviour : MonoBehaviour {
         // The credits start to roll in here. So the animator must set the trigger.
         creditsAnimator.SetTrigger("rollIn");
         // Also, the credits screen's voice event must be played.
-        CBF.Events.Fire("Gui.VoiceMenu", CBFEventPriority.IMMEDIATE, "CreditsScreen");
+        DRADERO.Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE, "CreditsScreen");
 
         // Performs very quick fade in.
         if (time != 0) {
@@ -86,7 +86,7 @@ public class CreditsBehaviour : MonoBehaviour {
             yield return null;
         }
 
-        CBF.Events.Fire("Gui.CreditsOver", CBFEventPriority.IMMEDIATE);
+        DRADERO.Events.Fire("Gui.CreditsOver", DRADEROEventPriority.IMMEDIATE);
 
         // Performs fade out.
         for (float db = 0f; db < 1; db += Time.unscaledDeltaTime * 0.5f) {
@@ -100,7 +100,7 @@ public class CreditsBehaviour : MonoBehaviour {
         }
 
         // Credits screen finished. Thus disables this gameobject.
-        CBF.Events.Fire("Gui.CreditsDismissed", CBFEventPriority.IMMEDIATE);
+        DRADERO.Events.Fire("Gui.CreditsDismissed", DRADEROEventPriority.IMMEDIATE);
         gameObject.SetActive(false);
     }
 }

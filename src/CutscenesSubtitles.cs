@@ -25,7 +25,7 @@ public class CutscenesSubtitles : MonoBehaviour {
     /// </summary>
     private void Awake() {
         AreSubsShown = false;
-        CBF.Events.Register("Logic.CutsceneStarted", OnDialogStarted);
+        DRADERO.Events.Register("Logic.CutsceneStarted", OnDialogStarted);
         // Disables the UI at the beginning.
         gameObject.SetActive(false);
     }
@@ -47,7 +47,7 @@ public class CutscenesSubtitles : MonoBehaviour {
         }
         elapsedTime = 0;
         currentSubIndex = 0;
-        subs = CBF.Localization.GetSubtitles(currentEventId);
+        subs = DRADERO.Localization.GetSubtitles(currentEventId);
         StartCoroutine(EnvironmentalSubber(subs, subsText));
     }
 
@@ -92,7 +92,7 @@ public class CutscenesSubtitles : MonoBehaviour {
         AreSubsShown = false;
         // One more frame passes before the dismissal event, so the cleared text is rendered first.
         yield return wEOF;
-        CBF.Events.Fire("Gui.CutsceneDismissed", CBFEventPriority.BEFOREDIALOGS, currentEventId);
+        DRADERO.Events.Fire("Gui.CutsceneDismissed", DRADEROEventPriority.BEFOREDIALOGS, currentEventId);
         // Cutscene finished. So disables this gameobject.
         gameObject.SetActive(false);
     }

@@ -5,8 +5,8 @@ public class DisabledGraphicBehaviour : MonoBehaviour {
     /// Registers CBF events in gui scene.
     /// </summary>
     private void Awake() {
-        CBF.Events.Register("Gui.DisableGraphic", OnScreenDisabled);
-        CBF.Events.Register("Logic.GameSceneLoaded", OnGameSceneLoaded);
+        DRADERO.Events.Register("Gui.DisableGraphic", OnScreenDisabled);
+        DRADERO.Events.Register("Logic.GameSceneLoaded", OnGameSceneLoaded);
         // Disables the UI at the beginning.
         gameObject.SetActive(false);
     }
@@ -16,13 +16,13 @@ public class DisabledGraphicBehaviour : MonoBehaviour {
     /// were enabled before. This assumes IsGraphicDisabled has not yet flipped when this runs.
     /// </summary>
     private void OnScreenDisabled(params object[] parameters) {
-        CBF.Events.Fire("Gui.VoiceMenu", CBFEventPriority.IMMEDIATE,
-            (!CBF.KQGame.IsGraphicDisabled) ? "DisabledGraphicPopup" : "EnabledGraphicPopup");
-        gameObject.SetActive(!CBF.KQGame.IsGraphicDisabled);
+        DRADERO.Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE,
+            (!DRADERO.KQGame.IsGraphicDisabled) ? "DisabledGraphicPopup" : "EnabledGraphicPopup");
+        gameObject.SetActive(!DRADERO.KQGame.IsGraphicDisabled);
     }
 
     private void OnGameSceneLoaded(params object[] parameters) {
         // This restores the overlay to match the stored setting after a scene load.
-        gameObject.SetActive(CBF.KQGame.IsGraphicDisabled);
+        gameObject.SetActive(DRADERO.KQGame.IsGraphicDisabled);
     }
 }

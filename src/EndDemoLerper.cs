@@ -1,4 +1,3 @@
-using CBFEvents;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -43,7 +43,7 @@ public sealed class EventsManager : MonoBehaviour
             System.Delegate[] invocationList = pair.Value != null ? pair.Value.GetInvocationList() : EMPTY_INVOCATION_LIST;
 
             DRADEROEvent newEvent = null;
-            for (int i = invocationList.Length - 1; i >= 0; i--)
+            for (int i = 0; i < invocationList.Length; i++)
             {
                 System.Delegate del = invocationList[i];
 
@@ -90,6 +90,11 @@ public sealed class EventsManager : MonoBehaviour
     public void Fire(string eventName)
     {
         Fire(eventName, DRADEROEventPriority.LOW);
+    }
+
+    public void Fire(string eventName, params object[] eventArgs)
+    {
+        Fire(eventName, DRADEROEventPriority.LOW, eventArgs);
     }
 
     public void Fire(string eventName, DRADEROEventPriority priority, params object[] eventArgs)

@@ -10,15 +10,15 @@ public class FastLoadingBehaviour : MonoBehaviour {
     /// Registers CBF events in gui scene.
     /// </summary>
     private void Awake() {
-        CBF.Events.Register("Logic.FastLoading", OnFastLoading);
-        CBF.Events.Register("Logic.GameSceneLoaded", OnSceneLoaded);
+        DRADERO.Events.Register("Logic.FastLoading", OnFastLoading);
+        DRADERO.Events.Register("Logic.GameSceneLoaded", OnSceneLoaded);
         // Disables the UI at the beginning.
         gameObject.SetActive(false);
     }
 
     private void OnFastLoading(params object[] parameters) {
         // Announced by voice before the notice becomes visible.
-        CBF.Events.Fire("Gui.VoiceMenu", CBFEventPriority.IMMEDIATE, "Loading");
+        DRADERO.Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE, "Loading");
         gameObject.SetActive(true);
     }
 

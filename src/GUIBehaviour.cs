@@ -30,7 +30,7 @@ public class GUIBehaviour : MonoBehaviour {
     // Update is called once per frame
     private void Update() {
         // Menu navigation is handled only in the main menu or while paused.
-        if (!isMainMenu && !CBF.KQGame.IsPaused) return;
+        if (!isMainMenu && !DRADERO.KQGame.IsPaused) return;
 
         // If mobile, runs touch control.
         if (Application.isMobilePlatform)
@@ -41,7 +41,7 @@ public class GUIBehaviour : MonoBehaviour {
     }
 
     private void InteractMobile() {
-        InputManager input = CBF.Input;
+        InputManager input = DRADERO.Input;
 
         // The first swipe direction is latched until release, so the finger drifting back does not
         // change the result.
@@ -62,9 +62,9 @@ public class GUIBehaviour : MonoBehaviour {
 
         if (input.IsTouchUp(0)) {
             if (directionId >= 0)
-                CBF.Events.Fire("Logic.GuiNavigation", CBFEventPriority.IMMEDIATE, directionId);
+                DRADERO.Events.Fire("Logic.GuiNavigation", DRADEROEventPriority.IMMEDIATE, directionId);
             else
-                CBF.Events.Fire("Logic.GuiNavigation", CBFEventPriority.IMMEDIATE, 3);
+                DRADERO.Events.Fire("Logic.GuiNavigation", DRADEROEventPriority.IMMEDIATE, 3);
 
             directionId = -1;
         }
@@ -77,16 +77,16 @@ public class GUIBehaviour : MonoBehaviour {
     private void InteractPC() {
         // Navigating logic
         if (Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow)) {
-            CBF.Events.Fire("Logic.GuiNavigation", CBFEventPriority.IMMEDIATE, 0);
+            DRADERO.Events.Fire("Logic.GuiNavigation", DRADEROEventPriority.IMMEDIATE, 0);
         }
         else if (Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.Backspace)) {
-            CBF.Events.Fire("Logic.GuiNavigation", CBFEventPriority.IMMEDIATE, 1);
+            DRADERO.Events.Fire("Logic.GuiNavigation", DRADEROEventPriority.IMMEDIATE, 1);
         }
         else if (Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.DownArrow)) {
-            CBF.Events.Fire("Logic.GuiNavigation", CBFEventPriority.IMMEDIATE, 2);
+            DRADERO.Events.Fire("Logic.GuiNavigation", DRADEROEventPriority.IMMEDIATE, 2);
         }
         else if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow) || Input.GetKeyDown(KeyCode.Return)) {
-            CBF.Events.Fire("Logic.GuiNavigation", CBFEventPriority.IMMEDIATE, 3);
+            DRADERO.Events.Fire("Logic.GuiNavigation", DRADEROEventPriority.IMMEDIATE, 3);
         }
     }
 }

@@ -18,8 +18,8 @@ public class GameOverBehaviour : MonoBehaviour {
     /// Registers CBF events in gui scene.
     /// </summary>
     private void Awake() {
-        CBF.Events.Register("Logic.GameOver", OnGameOver);
-        CBF.Events.Register("Logic.EndGameOver", OnEndGameOver);
+        DRADERO.Events.Register("Logic.GameOver", OnGameOver);
+        DRADERO.Events.Register("Logic.EndGameOver", OnEndGameOver);
         // Disables the UI at the beginning.
         gameObject.SetActive(false);
     }

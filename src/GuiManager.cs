@@ -25,7 +25,7 @@ public sealed class GuiManager : MonoBehaviour
     private void OnSceneLoaded(Scene scene, LoadSceneMode loadSceneMode)
     {
         // Add UiRoots in scene.
-        Canvas[] canvases = CBF.Resources.GetAllComponentsOfType<Canvas>();
+        Canvas[] canvases = DRADERO.Resources.GetAllComponentsOfType<Canvas>();
         GameObject canvasObj = null;
         UiRoot uiRoot = null;
 
@@ -54,7 +54,7 @@ public sealed class GuiManager : MonoBehaviour
             MainUiRoot = uiRoot;
 
 
-        FadingPlane = CBF.Gui["Cinematics"] != null ? CBF.Gui["Cinematics"].GetComponent<CanvasGroup>("Cinematics") : null;
+        FadingPlane = DRADERO.Gui["Cinematics"] != null ? DRADERO.Gui["Cinematics"].GetComponent<CanvasGroup>("Cinematics") : null;
     }
 
 

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.Audio;
+using Gartelin.BullRoarer.Runtime;
 
 /// <summary>
 /// Hotspot that loops its clip and particles while the player is inside its trigger, or while
@@ -24,7 +25,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
 
     protected virtual void Start()
     {
-        playerTrs = CBF.KQGame.Player.transform;
+        playerTrs = DRADERO.KQGame.Player.transform;
 
         // The parent's own AudioSource is routed to the bypass group, so only src goes through the
         // swapped mixer groups.
@@ -39,7 +40,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
         // hotspot that can still be heard.
         maxDistance = Mathf.Max(maxDistance, src.maxDistance);
 
-        CBF.Events.Register("Logic.Concentrate", OnConcentrate);
+        DRADERO.Events.Register("Logic.Concentrate", OnConcentrate);
     }
 
     protected virtual void Update()
@@ -71,7 +72,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
             // Falls back to a child source when src is unassigned; the ?? operator bypasses
             // Unity's destroyed-object null check.
             src = src ?? GetComponentInChildren<AudioSource>();
-            src.outputAudioMixerGroup = CBF.Audio.SfxGroup3D;
+            src.outputAudioMixerGroup = DRADERO.Audio.SfxGroup3D;
             isHotSpotTriggered = true;
             SetStatus(true);
         }
@@ -82,7 +83,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
         var fi = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
         if (fi)
         {
-            src.outputAudioMixerGroup = CBF.Audio.Concentration;
+            src.outputAudioMixerGroup = DRADERO.Audio.Concentration;
             isHotSpotTriggered = false;
             SetStatus(false);
         }
@@ -97,7 +98,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
         // Both concentrating and not-triggered give the Concentration group; only a triggered,
         // non-concentrating hotspot goes to SfxGroup3D.
         src.outputAudioMixerGroup =
-            isConcentrationEnabled ? CBF.Audio.Concentration : isHotSpotTriggered ? CBF.Audio.SfxGroup3D : CBF.Audio.Concentration;
+            isConcentrationEnabled ? DRADERO.Audio.Concentration : isHotSpotTriggered ? DRADERO.Audio.SfxGroup3D : DRADERO.Audio.Concentration;
 
         if (isConcentrationEnabled)
         {
@@ -172,7 +173,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
 
     private void OnDestroy()
     {
-        CBF.Events.UnRegister("Logic.Concentrate", OnConcentrate);
+        DRADERO.Events.UnRegister("Logic.Concentrate", OnConcentrate);
     }
 
     /// <summary>

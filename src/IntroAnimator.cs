@@ -1,4 +1,4 @@
-using CBF;
+using static DRADERO;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -208,7 +208,7 @@ public sealed class IntroAnimator : MonoBehaviour
         // early; e.g. a 6 s clip gives at most 10 s.
         for (float t = 0; t <= startupMessageDuration + 4; t += Time.deltaTime)
         {
-            if (UnityEngine.Input.anyKey || CBF.Input.AnyTouch) break;
+            if (UnityEngine.Input.anyKey || DRADERO.Input.AnyTouch) break;
             // Mathf.Sin goes negative for part of each cycle, so the lerp factor is clamped to 0
             // and the colour holds white there; one full pulse lasts about 4.2 s (2π / 1.5).
             headphones.color = Color.Lerp(Color.white, color, Mathf.Sin(t * 1.5f));

@@ -6,7 +6,7 @@ using UnityEngine.Audio;
 /// <summary>
 /// Main audio controller. In charge of 2D sounds, usually those who belong to the GUI, speeches
 /// and background music.
-/// It uses the CBF.Audio manager to do the real reproduction of the sounds.
+/// It uses the DRADERO.Audio manager to do the real reproduction of the sounds.
 /// </summary>
 public sealed class KQAudioManager : StatefulMonoBehaviour
 {
@@ -105,7 +105,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     /// </summary>
     void Awake()
     {
-        AudioMixer auMixer = CBF.Audio.Mixer;
+        AudioMixer auMixer = DRADERO.Audio.Mixer;
 
         // The slot order here (Master, 2D, 3D, 2DSpeech, 3DSpeech, 2DSfx, 3DSfx, 2DMusic, 3DMusic,
         // Concentration, Environment, Bypass) is what ResetVolumes and MixerVolsChanger rely on by
@@ -129,54 +129,54 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         auMixer.GetFloat("BypassVolume", out initialVolumes[11]);
 
         // Scene events registrations
-        CBF.Events.Register("Logic.GameSceneLoaded", new EventsManager.CBFEvent(this.OnGameSceneLoaded));
+        DRADERO.Events.Register("Logic.GameSceneLoaded", new EventsManager.DRADEROEvent(this.OnGameSceneLoaded));
 
         // DialogsZone events
-        CBF.Events.Register("Logic.Concentrate", new EventsManager.CBFEvent(this.OnConcentrate));
-        CBF.Events.Register("Logic.DialogPoppedIn", new EventsManager.CBFEvent(this.OnDialoguePoppedIn));
-        CBF.Events.Register("Logic.DialogStarted", new EventsManager.CBFEvent(this.OnDialogueStarted));
-        CBF.Events.Register("Gui.DialogueDismissed", new EventsManager.CBFEvent(this.OnDialogueDismissed));
+        DRADERO.Events.Register("Logic.Concentrate", new EventsManager.DRADEROEvent(this.OnConcentrate));
+        DRADERO.Events.Register("Logic.DialogPoppedIn", new EventsManager.DRADEROEvent(this.OnDialoguePoppedIn));
+        DRADERO.Events.Register("Logic.DialogStarted", new EventsManager.DRADEROEvent(this.OnDialogueStarted));
+        DRADERO.Events.Register("Gui.DialogueDismissed", new EventsManager.DRADEROEvent(this.OnDialogueDismissed));
 
         // Pause Events
-        CBF.Events.Register("Logic.GamePause", new EventsManager.CBFEvent(this.OnGamePause));
-        CBF.Events.Register("Logic.GameOver", new EventsManager.CBFEvent(this.OnGameOver));
-        CBF.Events.Register("Logic.EndGameOver", new EventsManager.CBFEvent(this.OnGameOverEnd));
+        DRADERO.Events.Register("Logic.GamePause", new EventsManager.DRADEROEvent(this.OnGamePause));
+        DRADERO.Events.Register("Logic.GameOver", new EventsManager.DRADEROEvent(this.OnGameOver));
+        DRADERO.Events.Register("Logic.EndGameOver", new EventsManager.DRADEROEvent(this.OnGameOverEnd));
 
         // Credits Events
-        CBF.Events.Register("Logic.CreditsRollIn", new EventsManager.CBFEvent(this.OnCreditsRollIn));
-        CBF.Events.Register("Gui.CreditsOver", new EventsManager.CBFEvent(this.OnCreditsOver));
-        CBF.Events.Register("Gui.CreditsDismissed", new EventsManager.CBFEvent(this.OnCreditsDismissed));
+        DRADERO.Events.Register("Logic.CreditsRollIn", new EventsManager.DRADEROEvent(this.OnCreditsRollIn));
+        DRADERO.Events.Register("Gui.CreditsOver", new EventsManager.DRADEROEvent(this.OnCreditsOver));
+        DRADERO.Events.Register("Gui.CreditsDismissed", new EventsManager.DRADEROEvent(this.OnCreditsDismissed));
 
         // Save Events
-        CBF.Events.Register("Logic.SaveGame", new EventsManager.CBFEvent(this.OnSaveGame));
+        DRADERO.Events.Register("Logic.SaveGame", new EventsManager.DRADEROEvent(this.OnSaveGame));
         
         // Menu Events
-        CBF.Events.Register("Gui.MenuSelect", new EventsManager.CBFEvent(this.OnMenuSelect));
-        CBF.Events.Register("Gui.MenuUnSelect", new EventsManager.CBFEvent(this.OnMenuUnSelect));
-        CBF.Events.Register("Gui.MenuMoved", new EventsManager.CBFEvent(this.OnMenuMoved));
+        DRADERO.Events.Register("Gui.MenuSelect", new EventsManager.DRADEROEvent(this.OnMenuSelect));
+        DRADERO.Events.Register("Gui.MenuUnSelect", new EventsManager.DRADEROEvent(this.OnMenuUnSelect));
+        DRADERO.Events.Register("Gui.MenuMoved", new EventsManager.DRADEROEvent(this.OnMenuMoved));
 
         // Voice menu Events
-        CBF.Events.Register("Gui.VoiceMenu", new EventsManager.CBFEvent(this.OnVoiceMenu));
+        DRADERO.Events.Register("Gui.VoiceMenu", new EventsManager.DRADEROEvent(this.OnVoiceMenu));
 
-        CBF.Events.Register("Logic.PreparingCombat", new EventsManager.CBFEvent(this.OnCombatPrepared));
-        CBF.Events.Register("Logic.CombatStarted", new EventsManager.CBFEvent(this.OnCombatStarted));
+        DRADERO.Events.Register("Logic.PreparingCombat", new EventsManager.DRADEROEvent(this.OnCombatPrepared));
+        DRADERO.Events.Register("Logic.CombatStarted", new EventsManager.DRADEROEvent(this.OnCombatStarted));
     }
     
     private void OnCombatPrepared(object[] parameters)
     {
-        CBF.Audio.Play2D(combatStartedClip, false, 0.0f, "2DGeneric", CBF.Audio.MasterGroup);
+        DRADERO.Audio.Play2D(combatStartedClip, false, 0.0f, "2DGeneric", DRADERO.Audio.MasterGroup);
     }
 
     private void OnCombatStarted(object[] parameters)
     {
         // Background music is only paused, so it can be resumed at the same position after combat.
-        CBF.Audio.Pause("BackgroundMusic");
-        CBF.Audio.Play2D(CBF.KQAudio.CombatMusic, true, 0.0f, "CombatMusic");
+        DRADERO.Audio.Pause("BackgroundMusic");
+        DRADERO.Audio.Play2D(DRADERO.KQAudio.CombatMusic, true, 0.0f, "CombatMusic");
         // 0 dB means no attenuation. These levels are not reset until ResetVolumes runs on the
         // next scene load or game-over end.
-        CBF.Audio.Mixer.SetFloat("3DMusicVolume", 0f);
-        CBF.Audio.Mixer.SetFloat("2DSfxVolume", 0f);
-        CBF.Audio.Mixer.SetFloat("2DMusicVolume", 0f);
+        DRADERO.Audio.Mixer.SetFloat("3DMusicVolume", 0f);
+        DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", 0f);
+        DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", 0f);
     }
 
     private void OnVoiceMenu(object[] parameters)
@@ -189,27 +189,27 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         // Play2D-style argument.
         if (parameters.Length == 2)
             maxTime = (float)parameters[1];
-        CBF.Audio.PlayLocalized2D(title, false, maxTime, "UISource", null);
+        DRADERO.Audio.PlayLocalized2D(title, false, maxTime, "UISource", null);
     }
 
     private void OnMenuSelect(object[] parameters)
     {
-        CBF.Audio.Play2D(menuSelectClip, false, 0.0f, "2DGeneric", CBF.Audio.MasterGroup);
+        DRADERO.Audio.Play2D(menuSelectClip, false, 0.0f, "2DGeneric", DRADERO.Audio.MasterGroup);
     }
 
     private void OnMenuUnSelect(object[] parameters)
     {
-        CBF.Audio.Play2D(menuUnSelectClip, false, 0.0f, "2DGeneric", CBF.Audio.MasterGroup);
+        DRADERO.Audio.Play2D(menuUnSelectClip, false, 0.0f, "2DGeneric", DRADERO.Audio.MasterGroup);
     }
 
     private void OnMenuMoved(object[] parameters)
     {
-        CBF.Audio.Play2D(menuMovedClip, false, 0.0f, "2DGeneric", CBF.Audio.MasterGroup);
+        DRADERO.Audio.Play2D(menuMovedClip, false, 0.0f, "2DGeneric", DRADERO.Audio.MasterGroup);
     }
 
     private void OnSaveGame(object[] parameters)
     {
-        CBF.Audio.PlayLocalized2D("GameSaved", false, 0.5f, "2DGeneric", CBF.Audio.MasterGroup);
+        DRADERO.Audio.PlayLocalized2D("GameSaved", false, 0.5f, "2DGeneric", DRADERO.Audio.MasterGroup);
     }
 
     private void OnGameSceneLoaded(object[] parameters)
@@ -221,8 +221,8 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         this.ResetVolumes();
 
         // Now stop any previous audio
-        CBF.Audio.StopAll(true);
-        CBF.Audio.StopAllLocalized(true);
+        DRADERO.Audio.StopAll(true);
+        DRADERO.Audio.StopAllLocalized(true);
 
         // When a saved state was loaded, OnLoadState has already restarted the saved music, so it
         // is only replaced here for a fresh start or for the main menu.
@@ -234,7 +234,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
             if (clipIndex >= 0)
             {
                 // Change the clip
-                CBF.Audio.Play2D(backgroundMusic[clipIndex], true, 0.1f, "BackgroundMusic");
+                DRADERO.Audio.Play2D(backgroundMusic[clipIndex], true, 0.1f, "BackgroundMusic");
             }
         }
     }
@@ -330,7 +330,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     private void OnCreditsRollIn(object[] parameters)
     {
         // Change the clip
-        CBF.Audio.Play2D(creditsMusic, false, 0.0f, "BackgroundMusic");
+        DRADERO.Audio.Play2D(creditsMusic, false, 0.0f, "BackgroundMusic");
     }
 
     private void OnCreditsOver(object[] parameters)
@@ -342,11 +342,11 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     private void OnCreditsDismissed(object[] parameters)
     {
         // Stop previous background music
-        CBF.Audio.Stop("BackgroundMusic", false);
+        DRADERO.Audio.Stop("BackgroundMusic", false);
 
         // Restart audio
         int clipIndex = backgroundMusic.Length - 1;        
-        CBF.Audio.Play2D(backgroundMusic[clipIndex], true, 0.1f, "BackgroundMusic");
+        DRADERO.Audio.Play2D(backgroundMusic[clipIndex], true, 0.1f, "BackgroundMusic");
 
         // MasterVolume and the others go back to their Awake values after the credits fade-out.
         this.ResetVolumes();
@@ -355,13 +355,13 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     private void OnGameOver(object[] parameters)
     {
         // Combat music is stopped, not paused, so it restarts from the beginning next combat.
-        CBF.Audio.Stop("CombatMusic", false);
+        DRADERO.Audio.Stop("CombatMusic", false);
 
         // Change the clip
-        CBF.Audio.Play2D(gameOverMusic, false, 0.0f, "BackgroundMusic");
+        DRADERO.Audio.Play2D(gameOverMusic, false, 0.0f, "BackgroundMusic");
 
         // Play the voice
-        CBF.Audio.PlayLocalized2D("GameOver", false, 0.2f, "UISource");
+        DRADERO.Audio.PlayLocalized2D("GameOver", false, 0.2f, "UISource");
     }
 
     private void OnGameOverEnd(object[] parameters)
@@ -369,7 +369,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         this.ResetVolumes();
 
         // Play the voice
-        CBF.Audio.PlayLocalized2D("Loading", false, 0.0f, "UISource");
+        DRADERO.Audio.PlayLocalized2D("Loading", false, 0.0f, "UISource");
     }
 
     private void OnConcentrate(object[] parameters)
@@ -387,7 +387,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
 
     private void OnDialoguePoppedIn(object[] parameters)
     {
-        CBF.Audio.Play2D(startDialogueClip, false, 0.0f, "dialogueStarted");
+        DRADERO.Audio.Play2D(startDialogueClip, false, 0.0f, "dialogueStarted");
         isDialogueShowing = true;
     }
 
@@ -404,7 +404,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         Vector3 actualPlayerDirection = (Vector3)parameters[4];
 
         // Setup spatialization of this sound. We use a DialogueSpatializer for that
-        LocalizedAudio audio = CBF.Audio.PlayLocalized2D((string)parameters[0], false, 0.0f, "DialogueSource");
+        LocalizedAudio audio = DRADERO.Audio.PlayLocalized2D((string)parameters[0], false, 0.0f, "DialogueSource");
         // The returned audio object may already carry a spatializer from an earlier use, so it is
         // reused instead of adding a second one.
         DialogueSpatializer spatializer = audio.gameObject.GetComponent<DialogueSpatializer>();
@@ -424,22 +424,22 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         // isPause is already updated before this early return. The next fade started by
         // OnConcentrate therefore still honours the pause even though no pause audio was changed
         // here.
-        if (CBF.KQCinematics.IsPlaying)
+        if (DRADERO.KQCinematics.IsPlaying)
         {
             //Cutscene music has priority
             return;
         }
 
-        CBF.Audio.Play2D(pauseMenuClip, false, 0.0f, "pauseMenuDing", CBF.Audio.MasterGroup);
+        DRADERO.Audio.Play2D(pauseMenuClip, false, 0.0f, "pauseMenuDing", DRADERO.Audio.MasterGroup);
 
         if (isPause)
         {
             // Dialogue speech is paused rather than stopped, so it resumes mid-sentence when the
             // pause ends.
-            CBF.Audio.PauseLocalized("DialogueSource");
-            CBF.Audio.Play2D(pauseMusic, true, 0.0f, "pauseMusicBG");
+            DRADERO.Audio.PauseLocalized("DialogueSource");
+            DRADERO.Audio.Play2D(pauseMusic, true, 0.0f, "pauseMusicBG");
 
-            if (CBF.KQCombat.IsFighting)
+            if (DRADERO.KQCombat.IsFighting)
             {
                 // BackgroundMusic es el sonido global de ciertas músicas durante la ejecución.
                 // CombatMusic sonido global de la música en combate.
@@ -449,9 +449,9 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
                 // RightHandAudioSrc es el sonido asignado a los brazaletes derechos del héroe.
                 // FootAudioSrc es el sonido asignado a las pisadas de la entidad.
                 // combatSfx es el sonido global de actualizacón del combo.
-                CBF.Audio.Pause("combatSfx");
-                CBF.Audio.Pause("CombatMusic");
-                PlayerEntity player = CBF.KQCombat.CombatPlayer;
+                DRADERO.Audio.Pause("combatSfx");
+                DRADERO.Audio.Pause("CombatMusic");
+                PlayerEntity player = DRADERO.KQCombat.CombatPlayer;
                 player.VoiceAudioSrc.Pause();
                 player.FrontHandsAudioSrc.Pause();
                 player.LeftHandAudioSrc.Pause();
@@ -459,9 +459,9 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
                 player.FeetAudioSrc.Pause();
                 // Each enemy has no hand sources paused other than FrontHands. This matches the
                 // unpause loop below, which must stay symmetric.
-                for (int i = 0; i < CBF.KQCombat.Enemies.Count; i++)
+                for (int i = 0; i < DRADERO.KQCombat.Enemies.Count; i++)
                 {
-                    NPCEntity enemy = CBF.KQCombat.Enemies[i];
+                    NPCEntity enemy = DRADERO.KQCombat.Enemies[i];
                     enemy.VoiceAudioSrc.Pause();
                     enemy.FrontHandsAudioSrc.Pause();
                     enemy.FeetAudioSrc.Pause();
@@ -469,29 +469,29 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
             }
             else
             {
-                CBF.Audio.Pause("BackgroundMusic");
+                DRADERO.Audio.Pause("BackgroundMusic");
             }
         }
         else
         {
             // Any voice prompt played on UISource during the pause is cut when play resumes.
-            CBF.Audio.StopLocalized("UISource", false);
-            CBF.Audio.Stop("pauseMusicBG", false);
-            CBF.Audio.UnPauseLocalized("DialogueSource");
+            DRADERO.Audio.StopLocalized("UISource", false);
+            DRADERO.Audio.Stop("pauseMusicBG", false);
+            DRADERO.Audio.UnPauseLocalized("DialogueSource");
 
-            if (CBF.KQCombat.IsFighting)
+            if (DRADERO.KQCombat.IsFighting)
             {
-                CBF.Audio.UnPause("combatSfx");
-                CBF.Audio.UnPause("CombatMusic");
-                PlayerEntity player = CBF.KQCombat.CombatPlayer;
+                DRADERO.Audio.UnPause("combatSfx");
+                DRADERO.Audio.UnPause("CombatMusic");
+                PlayerEntity player = DRADERO.KQCombat.CombatPlayer;
                 player.VoiceAudioSrc.UnPause();
                 player.FrontHandsAudioSrc.UnPause();
                 player.LeftHandAudioSrc.UnPause();
                 player.RightHandAudioSrc.UnPause();
                 player.FeetAudioSrc.UnPause();
-                for (int i = 0; i < CBF.KQCombat.Enemies.Count; i++)
+                for (int i = 0; i < DRADERO.KQCombat.Enemies.Count; i++)
                 {
-                    NPCEntity enemy = CBF.KQCombat.Enemies[i];
+                    NPCEntity enemy = DRADERO.KQCombat.Enemies[i];
                     enemy.VoiceAudioSrc.UnPause();
                     enemy.FrontHandsAudioSrc.UnPause();
                     enemy.FeetAudioSrc.UnPause();
@@ -499,7 +499,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
             }
             else
             {
-                CBF.Audio.UnPause("BackgroundMusic");
+                DRADERO.Audio.UnPause("BackgroundMusic");
             }
         }
 
@@ -516,7 +516,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     /// </summary>
     private IEnumerator MixerVolsChanger(bool isConcentrating, bool isPause, bool isDialogueShowing, float seconds)
     {
-        AudioMixer auMixer = CBF.Audio.Mixer;
+        AudioMixer auMixer = DRADERO.Audio.Mixer;
 
         float initialConcVol, initialEnvVol, initial3DMusVol, initial3DSpVol, initial2DMusVol, initial3DVol;
 
@@ -620,7 +620,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
 
     private IEnumerator MixerValueChanger(string valueName, float newVolume, float time)
     {
-        AudioMixer auMixer = CBF.Audio.Mixer;
+        AudioMixer auMixer = DRADERO.Audio.Mixer;
 
         float initial;
 
@@ -647,7 +647,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     /// </summary>
     private void ResetVolumes()
     {
-        AudioMixer auMixer = CBF.Audio.Mixer;
+        AudioMixer auMixer = DRADERO.Audio.Mixer;
 
         auMixer.SetFloat("MasterVolume", initialVolumes[0]);
         auMixer.SetFloat("2DVolume", initialVolumes[1]);
@@ -669,14 +669,14 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     /// <returns>The state to save.</returns>
     public override object OnSaveState()
     {
-        AudioMixer auMixer = CBF.Audio.Mixer;
+        AudioMixer auMixer = DRADERO.Audio.Mixer;
 
         // Save the current background music and the volumes        
         object[] state = new object[2];
         
         // This requires an existing "BackgroundMusic" source with a clip assigned. Only the clip's
         // name is saved.
-        state[0] = CBF.Audio.GetAudioSource("BackgroundMusic").clip.name;
+        state[0] = DRADERO.Audio.GetAudioSource("BackgroundMusic").clip.name;
         state[1] = new float[12];
 
         // This save order differs from the initialVolumes order in Awake. OnLoadState reads the
@@ -715,7 +715,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         isPause = false;
         isDialogueShowing = false;
 
-        AudioMixer auMixer = CBF.Audio.Mixer;
+        AudioMixer auMixer = DRADERO.Audio.Mixer;
 
         // Apply volume levels
         auMixer.SetFloat("2DVolume", volumes[0]);
@@ -736,7 +736,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
         {
             // If the clip is found it always loops, even when the saved music was a one-shot such
             // as the credits or game-over clip.
-            CBF.Audio.Play2D(clip, true, 0.0f, "BackgroundMusic");
+            DRADERO.Audio.Play2D(clip, true, 0.0f, "BackgroundMusic");
         }
         else
         {

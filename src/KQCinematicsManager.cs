@@ -23,11 +23,11 @@ public sealed class KQCinematicsManager : MonoBehaviour
         // fitter's ratio resizes the layout below.
         float num4 = (float)Screen.width / Screen.height;
         AspectRatioFitter component = null;
-        var firstVignette = CBF.Gui["Cinematics"].GetComponent<Image>("FirstVignette");
-        var secondVignette = CBF.Gui["Cinematics"].GetComponent<Image>("SecondVignette");
-        var thirdVignette = CBF.Gui["Cinematics"].GetComponent<Image>("ThirdVignette");
-        cutsceneContainer = CBF.Gui["Cinematics"].GetComponent<CanvasGroup>("Cinematics");
-        backgroundImage = CBF.Gui["Cinematics"].GetComponent<Image>("CutscenesBackground");
+        var firstVignette = DRADERO.Gui["Cinematics"].GetComponent<Image>("FirstVignette");
+        var secondVignette = DRADERO.Gui["Cinematics"].GetComponent<Image>("SecondVignette");
+        var thirdVignette = DRADERO.Gui["Cinematics"].GetComponent<Image>("ThirdVignette");
+        cutsceneContainer = DRADERO.Gui["Cinematics"].GetComponent<CanvasGroup>("Cinematics");
+        backgroundImage = DRADERO.Gui["Cinematics"].GetComponent<Image>("CutscenesBackground");
         originalBackground = !originalBackground ? backgroundImage.sprite : originalBackground;
         component = cutsceneContainer.GetComponentInChildren<AspectRatioFitter>();
         if (num4 > component.aspectRatio)
@@ -36,7 +36,7 @@ public sealed class KQCinematicsManager : MonoBehaviour
             component.GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Screen.width);
             component.aspectRatio = Mathf.Max(component.aspectRatio, num4);
         }
-        CBF.KQGame.SetCinematicsActive();
+        DRADERO.KQGame.SetCinematicsActive();
         Debug.Log("Start Cinematic " + cinematicsName);
         IsPlaying = true;
         cutsceneListener = !cutsceneListener ? cutsceneContainer.gameObject.AddComponent<AudioListener>() : cutsceneListener;
@@ -48,21 +48,21 @@ public sealed class KQCinematicsManager : MonoBehaviour
         firstVignette.color = new Color32(220, 180, 105, 0);
         secondVignette.color = new Color32(220, 180, 105, 0);
         thirdVignette.color = new Color32(220, 180, 105, 0);
-        CBF.Audio.Pause("BackgroundMusic");
+        DRADERO.Audio.Pause("BackgroundMusic");
         // The screen fades in over one second, but the master volume reaches its target after a
         // quarter second because the lerp factor is multiplied by 4 and clamped at 1.
         for (var num10 = 0f; num10 < 1f; num10 += Time.deltaTime)
         {
             localVolume = Mathf.Lerp(-80f, originalMasterVolume, num10 * 4f);
             cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num10);
-            CBF.Audio.Mixer.SetFloat("MasterVolume", localVolume);
+            DRADERO.Audio.Mixer.SetFloat("MasterVolume", localVolume);
             // timeCounter runs from the start of this fade, so t1, t2, t3, altBGTime and
             // endCutSceneTime are all measured from the first frame of the cutscene, not from when
             // narration starts.
             timeCounter += Time.deltaTime;
             yield return null;
         }
-        CBF.Audio.Mixer.SetFloat("MasterVolume", originalMasterVolume);
+        DRADERO.Audio.Mixer.SetFloat("MasterVolume", originalMasterVolume);
         cutsceneContainer.alpha = 1f;
         // This pause is not added to timeCounter, so it shifts every later cue 0.7 seconds past
         // its nominal time.
@@ -70,8 +70,8 @@ public sealed class KQCinematicsManager : MonoBehaviour
         {
             yield return null;
         }
-        CBF.Events.Fire("Logic.CutsceneStarted", CBFEventPriority.IMMEDIATE, cinematicsName);
-        CBF.Audio.PlayLocalized2D(cinematicsName, false, 0f, "CinematicsSource", CBF.Audio.MasterGroup);
+        DRADERO.Events.Fire("Logic.CutsceneStarted", DRADEROEventPriority.IMMEDIATE, cinematicsName);
+        DRADERO.Audio.PlayLocalized2D(cinematicsName, false, 0f, "CinematicsSource", DRADERO.Audio.MasterGroup);
         if (alternativeBackground && !alternativeBackgroundAtEnd)
         {
             // The fade-out starts half a second before altBGTime; if altBGTime is already behind
@@ -95,33 +95,33 @@ public sealed class KQCinematicsManager : MonoBehaviour
             {
                 yield return null;
             }
-            CBF.Audio.Play2D(CBF.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
+            DRADERO.Audio.Play2D(DRADERO.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
             // The current mixer value is read as the fade target before the fade overwrites it,
             // and it is restored once the fade ends.
-            CBF.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
+            DRADERO.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
             for (var num15 = 0f; num15 < 1f; num15 += Time.deltaTime)
             {
                 localVolume = Mathf.Lerp(-80f, musicVolume, num15);
-                CBF.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
+                DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
                 cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num15);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
-            CBF.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
+            DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
             cutsceneContainer.alpha = 1f;
         }
         else
         {
-            CBF.Audio.Play2D(CBF.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
-            CBF.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
+            DRADERO.Audio.Play2D(DRADERO.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
+            DRADERO.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
             for (var num16 = 0f; num16 < 1f; num16 += Time.deltaTime)
             {
                 localVolume = Mathf.Lerp(-80f, musicVolume, num16);
-                CBF.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
+                DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
-            CBF.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
+            DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
         }
         // Each wait only ever moves forward; if an earlier fade already passed t1, the panel shows
         // at once, so t1, t2 and t3 should rise in order.
@@ -217,17 +217,17 @@ public sealed class KQCinematicsManager : MonoBehaviour
             // The master volume is left near -80 here, and nothing below restores it to
             // originalMasterVolume.
             localVolume = Mathf.Lerp(originalMasterVolume, -80f, num6);
-            CBF.Audio.Mixer.SetFloat("MasterVolume", localVolume);
+            DRADERO.Audio.Mixer.SetFloat("MasterVolume", localVolume);
             cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, num6);
             timeCounter += Time.deltaTime;
             yield return null;
         }
-        CBF.Audio.StopLocalized(cinematicsName, false);
-        CBF.Audio.Stop("CutsceneMusic", false);
+        DRADERO.Audio.StopLocalized(cinematicsName, false);
+        DRADERO.Audio.Stop("CutsceneMusic", false);
         // IsPlaying turns false before CutsceneEnded is fired, so listeners see the scene as
         // finished.
         IsPlaying = false;
-        CBF.Events.Fire("Logic.CutsceneEnded", CBFEventPriority.IMMEDIATE, cinematicsName);
+        DRADERO.Events.Fire("Logic.CutsceneEnded", DRADEROEventPriority.IMMEDIATE, cinematicsName);
     }
 
     public bool IsPlaying { get; private set; }

@@ -88,21 +88,21 @@ public sealed class KQCombatManager : MonoBehaviour
 
 		// Only scenes that have a combat container get arena setup; other scenes just have their
 		// coroutines stopped.
-		if (CBF.KQGame.CombatContainer)
+		if (DRADERO.KQGame.CombatContainer)
 		{
 			IsFighting = false;
 
-			ExplorationPlayer = CBF.KQGame.Player;
+			ExplorationPlayer = DRADERO.KQGame.Player;
 
 			#region Setup targets
 
-			PlayerContainer = CBF.KQGame.CombatContainer.transform.Find("Player");
-			EnemiesContainer = CBF.KQGame.CombatContainer.transform.Find("Enemies");
-			SpellsContainer = CBF.KQGame.CombatContainer.transform.Find("Spells");
+			PlayerContainer = DRADERO.KQGame.CombatContainer.transform.Find("Player");
+			EnemiesContainer = DRADERO.KQGame.CombatContainer.transform.Find("Enemies");
+			SpellsContainer = DRADERO.KQGame.CombatContainer.transform.Find("Spells");
 			// The default Bullroarer room is cached here so StartCombat can swap it for an
 			// alternative room and back.
-			bullroarerRoom = CBF.KQGame.CombatContainer.transform.Find("Scene/Bullroarer").gameObject;
-			arenaContainer = CBF.KQGame.CombatContainer.transform.Find("Scene/Scenario").GetComponent<SpriteRenderer>();
+			bullroarerRoom = DRADERO.KQGame.CombatContainer.transform.Find("Scene/Bullroarer").gameObject;
+			arenaContainer = DRADERO.KQGame.CombatContainer.transform.Find("Scene/Scenario").GetComponent<SpriteRenderer>();
 
 			#region Save default elements
 
@@ -128,7 +128,7 @@ public sealed class KQCombatManager : MonoBehaviour
 
 			#endregion
 
-			CBF.KQGame.SetExplorationActive();
+			DRADERO.KQGame.SetExplorationActive();
 		}
 	}
 
@@ -162,7 +162,7 @@ public sealed class KQCombatManager : MonoBehaviour
 
 		ExplorationEnemy = explorationEnemy;
 
-		CBF.KQGame.SetCombatActive();
+		DRADERO.KQGame.SetCombatActive();
 
 		CombatPlayer = Instantiate(ExplorationPlayer.gameObject, playerPosition, Quaternion.identity, PlayerContainer).GetComponent<PlayerEntity>();
 		CombatPlayer.name = "Player";
@@ -231,8 +231,8 @@ public sealed class KQCombatManager : MonoBehaviour
 			Enemies[i].LookAt(CombatPlayer.transform);
 		}
 
-		int saveIndex = CBF.KQGame.CurrentSaveStateIndex;
-		CBF.Events.Fire("Logic.CombatStarted");
+		int saveIndex = DRADERO.KQGame.CurrentSaveStateIndex;
+		DRADERO.Events.Fire("Logic.CombatStarted");
 
 		CombatPlayer.LightOnMove.ChangeSpotSize(0.5f, 0f, 1f);
 
@@ -259,7 +259,7 @@ public sealed class KQCombatManager : MonoBehaviour
 
 		// The tutorial runs only when it is requested, not yet completed in the inventory, and not
 		// skipped by the test flag. Otherwise the normal loop runs.
-		if (isTutorialFight && !ExplorationPlayer.Inventory.ContainsKey("TutorialCompleted") && !CBF.KQTest.ForceSkipTutorial)
+		if (isTutorialFight && !ExplorationPlayer.Inventory.ContainsKey("TutorialCompleted") && !DRADERO.KQTest.ForceSkipTutorial)
 		{
 			combatCoroutine = StartCoroutine(TutorialCombatProcessor(effectiveAttackPauseMin, effectiveAttackPauseMax));
 			return combatCoroutine;
@@ -279,7 +279,7 @@ public sealed class KQCombatManager : MonoBehaviour
 			ExplorationPlayer.Inventory["TutorialCompleted"] = true;
 		}
 
-		CBF.KQGame.SetExplorationActive();
+		DRADERO.KQGame.SetExplorationActive();
 
 		if (CombatPlayer)
 			Destroy(CombatPlayer.gameObject);
@@ -305,7 +305,7 @@ public sealed class KQCombatManager : MonoBehaviour
 		ExplorationPlayer.CurrentState = EntityState.Idle;
 		IsFighting = false;
 
-		CBF.Events.Fire("Logic.CombatEnded");
+		DRADERO.Events.Fire("Logic.CombatEnded");
 	}
 	#endregion
 
@@ -407,15 +407,15 @@ public sealed class KQCombatManager : MonoBehaviour
 		while (timer < 1f)
 		{
 			// All three groups fade from 0 dB to -80 dB over about one second.
-			CBF.Audio.Mixer.SetFloat("3DMusicVolume", Mathf.Lerp(0f, -80f, timer));
-			CBF.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(0f, -80f, timer));
-			CBF.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(0f, -80f, timer));
+			DRADERO.Audio.Mixer.SetFloat("3DMusicVolume", Mathf.Lerp(0f, -80f, timer));
+			DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(0f, -80f, timer));
+			DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(0f, -80f, timer));
 
 			timer += Time.deltaTime;
 			yield return null;
 		}
 
-		CBF.Audio.Stop("CombatMusic");
+		DRADERO.Audio.Stop("CombatMusic");
 
 		EndCombat();
 	}
@@ -800,7 +800,7 @@ public sealed class KQCombatManager : MonoBehaviour
 		// The dialogue id gets a platform suffix, e.g. "TutorialCombat_0_PC".
 		combatTutorialId += Application.isMobilePlatform ? "_Mobile" : "_PC";
 
-		CBF.Events.Fire("Logic.DialogPoppedIn");
+		DRADERO.Events.Fire("Logic.DialogPoppedIn");
 
 		float timer = 0f;
 
@@ -812,32 +812,32 @@ public sealed class KQCombatManager : MonoBehaviour
 
 		// Current levels are read so the dip is relative: each group drops 20 dB over about half a
 		// second and returns after dismissal.
-		CBF.Audio.Mixer.GetFloat("3DVolume", out float volume3D);
-		CBF.Audio.Mixer.GetFloat("2DMusicVolume", out float volume2DMusic);
-		CBF.Audio.Mixer.GetFloat("2DSfxVolume", out float volume2DSfx);
+		DRADERO.Audio.Mixer.GetFloat("3DVolume", out float volume3D);
+		DRADERO.Audio.Mixer.GetFloat("2DMusicVolume", out float volume2DMusic);
+		DRADERO.Audio.Mixer.GetFloat("2DSfxVolume", out float volume2DSfx);
 
 		timer = 0f;
 		while (timer < 1f)
 		{
-			CBF.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(volume3D, volume3D - 20f, timer));
-			CBF.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(volume2DMusic, volume2DMusic - 20f, timer));
-			CBF.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(volume2DSfx, volume2DSfx - 20f, timer));
+			DRADERO.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(volume3D, volume3D - 20f, timer));
+			DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(volume2DMusic, volume2DMusic - 20f, timer));
+			DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(volume2DSfx, volume2DSfx - 20f, timer));
 
 			timer += Time.deltaTime * 2f;
 
 			yield return null;
 		}
 
-		CBF.Events.Fire("Logic.DialogStarted", combatTutorialId, 0, false, lookAtPos, lookAtPos);
+		DRADERO.Events.Fire("Logic.DialogStarted", combatTutorialId, 0, false, lookAtPos, lookAtPos);
 
 		yield return new WaitForCBFEvent("Gui.DialogueDismissed");
 
 		timer = 0f;
 		while (timer < 1f)
 		{
-			CBF.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(volume3D - 20f, volume3D, timer));
-			CBF.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(volume2DMusic - 20f, volume2DMusic, timer));
-			CBF.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(volume2DSfx - 20f, volume2DSfx, timer));
+			DRADERO.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(volume3D - 20f, volume3D, timer));
+			DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(volume2DMusic - 20f, volume2DMusic, timer));
+			DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(volume2DSfx - 20f, volume2DSfx, timer));
 
 			timer += Time.deltaTime * 2f;
 
@@ -845,9 +845,9 @@ public sealed class KQCombatManager : MonoBehaviour
 		}
 
 		// The exact saved levels are set afterwards, because the lerp stops short of timer = 1.
-		CBF.Audio.Mixer.SetFloat("3DVolume", volume3D);
-		CBF.Audio.Mixer.SetFloat("2DMusicVolume", volume2DMusic);
-		CBF.Audio.Mixer.SetFloat("2DSfxVolume", volume2DSfx);
+		DRADERO.Audio.Mixer.SetFloat("3DVolume", volume3D);
+		DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", volume2DMusic);
+		DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", volume2DSfx);
 	}
 	#endregion
 

@@ -1,8 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using CBF;
-using Josie.Utils;
+using static DRADERO;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

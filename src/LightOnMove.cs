@@ -146,7 +146,7 @@ public class LightOnMove : MonoBehaviour
         }
     }
 
-    public IEnumerator WaitForChangeSpotSize(float time, float delay, float finalSize)
+    public IEnumerator WaitForChangeSpotSize(float time, float delay = 0f, float finalSize = 0f)
     {
         changeByCoroutine = true;
         if (time == 0)

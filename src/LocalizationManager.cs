@@ -148,7 +148,7 @@ public sealed class LocalizationManager : MonoBehaviour
 
     private void ReloadLocalizedText()
     {
-        LocalizedText[] localizedTexts = CBF.Resources.GetAllComponentsOfType<LocalizedText>();
+        LocalizedText[] localizedTexts = DRADERO.Resources.GetAllComponentsOfType<LocalizedText>();
         for (int i = 0; i < localizedTexts.Length; i++)
             localizedTexts[i].ReloadText();
     }
@@ -175,7 +175,7 @@ public sealed class LocalizationManager : MonoBehaviour
             speechClips.Clear();
 
 
-        LocalizedAudio[] localAudios = CBF.Resources.GetAllComponentsOfType<LocalizedAudio>();
+        LocalizedAudio[] localAudios = DRADERO.Resources.GetAllComponentsOfType<LocalizedAudio>();
 
         for (int i = 0; i < localAudios.Length; i++)
             localAudios[i].ReloadAudio(false);

@@ -35,7 +35,7 @@ public sealed class LocalizedAudio : MonoBehaviour {
     private bool isInitialized;
 
     private void Awake() {
-        locMan = CBF.Localization;
+        locMan = DRADERO.Localization;
         // Adds its own AudioSource at runtime and destroys it again in OnDestroy.
         Source = gameObject.AddComponent<AudioSource>();
         Source.playOnAwake = false;

@@ -52,7 +52,7 @@ public sealed class LocalizedText : MonoBehaviour {
     private bool isInitialized;
 
     private void Awake() {
-        locMan = CBF.Localization;
+        locMan = DRADERO.Localization;
     }
 
     private void Start() {

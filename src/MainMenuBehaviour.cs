@@ -1,5 +1,5 @@
 using System.Collections;
-using CBF;
+using static DRADERO;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -81,8 +81,8 @@ public class MainMenuBehaviour : MonoBehaviour
 		case 0:
 			mainCL.MoveOut();
 			
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Normal, KQGame.CurrentSaveStateIndex);
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Loading");
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Normal, KQGame.CurrentSaveStateIndex);
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Loading");
 			break;
 			//
 			// New game
@@ -92,7 +92,7 @@ public class MainMenuBehaviour : MonoBehaviour
 			newGameCL.MoveIn(true, 1.0f);
 			newGameCL.SetListPosition(0);
 			
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot1");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot1");
 			break;
 			//
 			// Load game
@@ -102,7 +102,7 @@ public class MainMenuBehaviour : MonoBehaviour
 			loadGameCL.MoveIn(true, 1.0f);
 			loadGameCL.SetListPosition(0);
 			
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot1");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot1");
 			break;
 			//
 			// Keybindings
@@ -126,14 +126,14 @@ public class MainMenuBehaviour : MonoBehaviour
         case 5:
             // The list stays where it is, so the next move announcement reads the new
             // KQGame.IsGraphicDisabled state.
-            Events.Fire("Gui.DisableGraphic", CBFEventPriority.Normal);
+            Events.Fire("Gui.DisableGraphic", DRADEROEventPriority.Normal);
             break;
 			//
 			// Credits
 			//
         case 6:
                 mainCL.gameObject.SetActive(false);
-                Events.Fire("Logic.CreditsRollIn", CBFEventPriority.Normal, 1.0f, 0.0f);
+                Events.Fire("Logic.CreditsRollIn", DRADEROEventPriority.Normal, 1.0f, 0.0f);
             break;
 			//
 			// Quit
@@ -151,7 +151,7 @@ public class MainMenuBehaviour : MonoBehaviour
 		}
 		
 		// Fired for every choice, including invalid ones, after the menu work is done.
-		Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, cl, go, index);
+		Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, cl, go, index);
 	}
 	
 	public void NewGameSelect(CircularList cl, GameObject go, int index)
@@ -166,18 +166,18 @@ public class MainMenuBehaviour : MonoBehaviour
 			newGameSlot = 0;
 			// The false argument asks for a plain new game. Confirming the overwrite dialog
 			// refires this with true for the same slot.
-			Events.Fire("Gui.NewGame", CBFEventPriority.Normal, newGameSlot, false);
+			Events.Fire("Gui.NewGame", DRADEROEventPriority.Normal, newGameSlot, false);
             break;
 		case 1:
 			newGameSlot = 1;
-			Events.Fire("Gui.NewGame", CBFEventPriority.Normal, newGameSlot, false);
+			Events.Fire("Gui.NewGame", DRADEROEventPriority.Normal, newGameSlot, false);
 			break;
 		case 2:
 			newGameSlot = 2;
-			Events.Fire("Gui.NewGame", CBFEventPriority.Normal, newGameSlot, false);
+			Events.Fire("Gui.NewGame", DRADEROEventPriority.Normal, newGameSlot, false);
 			break;
         case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "NewGame");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "NewGame");
 			mainCL.MoveIn(false);
 			break;
 		default:
@@ -185,7 +185,7 @@ public class MainMenuBehaviour : MonoBehaviour
 			break;
 		}
 		
-		Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, cl, go, index);
+		Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, cl, go, index);
 	}
 	
 	public void LoadGameSelect(CircularList cl, GameObject go, int index)
@@ -195,16 +195,16 @@ public class MainMenuBehaviour : MonoBehaviour
 		switch (index)
 		{
 		case 0:
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Normal, 0);
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Normal, 0);
 			break;
 		case 1:
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Normal, 1);
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Normal, 1);
 			break;
 		case 2:
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Normal, 2);
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Normal, 2);
 			break;
 		case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "LoadGame");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "LoadGame");
 			mainCL.MoveIn(false);
 			break;
 		default:
@@ -212,12 +212,12 @@ public class MainMenuBehaviour : MonoBehaviour
 			break;
 		}
 		
-		Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, cl, go, index);
+		Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, cl, go, index);
 	}
 	
 	public void MainMenuMove(CircularList cl, GameObject go, int index)
 	{
-		Events.Fire("Gui.MenuMoved", CBFEventPriority.Normal);
+		Events.Fire("Gui.MenuMoved", DRADEROEventPriority.Normal);
 		
 		// Same shift as in MainMenuSelect, so the spoken label matches the visible item when
 		// Continue is hidden.
@@ -226,30 +226,30 @@ public class MainMenuBehaviour : MonoBehaviour
 		switch (index)
 		{
 		case 0:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Continue");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Continue");
 			break;
 		case 1:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "NewGame");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "NewGame");
 			break;
 		case 2:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "LoadGame");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "LoadGame");
 			break;
 		case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Keybindings");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Keybindings");
 			break;
             case 4:
-                Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "HowToPlayMenu");
+                Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "HowToPlayMenu");
                 break;
             case 5:
             // The label names the action the toggle would take next, which is the opposite of the
             // current state.
-            Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, KQGame.IsGraphicDisabled ? "EnableGraphic" : "DisableGraphic");
+            Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, KQGame.IsGraphicDisabled ? "EnableGraphic" : "DisableGraphic");
             break;
 		case 6:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Credits");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Credits");
 			break;
 		case 7:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Quit");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Quit");
 			break;
 		default:
 			Debug.LogWarning("Invalid menu choice: " + cl + " " + go + " " + index);
@@ -259,21 +259,21 @@ public class MainMenuBehaviour : MonoBehaviour
 	
 	public void NewGameMove(CircularList cl, GameObject go, int index)
 	{
-		Events.Fire("Gui.MenuMoved", CBFEventPriority.Normal);
+		Events.Fire("Gui.MenuMoved", DRADEROEventPriority.Normal);
 		
 		switch (index)
 		{
 		case 0:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot1");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot1");
 			break;
 		case 1:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot2");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot2");
 			break;
 		case 2:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot3");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot3");
 			break;
 		case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Back");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Back");
 			break;
 		default:
 			Debug.LogWarning("Invalid menu choice: " + cl + " " + go + " " + index);
@@ -283,21 +283,21 @@ public class MainMenuBehaviour : MonoBehaviour
 	
 	public void LoadGameMove(CircularList cl, GameObject go, int index)
 	{
-		Events.Fire("Gui.MenuMoved", CBFEventPriority.Normal);
+		Events.Fire("Gui.MenuMoved", DRADEROEventPriority.Normal);
 		
 		switch (index)
 		{
 		case 0:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot1");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot1");
 			break;
 		case 1:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot2");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot2");
 			break;
 		case 2:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot3");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot3");
 			break;
 		case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Back");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Back");
 			break;
 		default:
 			Debug.LogWarning("Invalid menu choice: " + cl + " " + go + " " + index);
@@ -322,7 +322,7 @@ public class MainMenuBehaviour : MonoBehaviour
 		// Read before the wait, so the closing announcement matches the save state when the menu
 		// opened.
 		var hasSave = KQGame.CurrentSaveStateIndex >= 0;
-		Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "EFLSMainMenu");
+		Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE, "EFLSMainMenu");
         // Assumes the intro clip is now on the "UISource" source. For a 3 s clip the first item is
         // voiced about 4 s after the wait ends.
         var time = Audio.GetLocalizedSource("UISource").Source.clip.length + 1.0f;
@@ -344,7 +344,7 @@ public class MainMenuBehaviour : MonoBehaviour
 			yield return null;
 		}
 		
-		Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, hasSave ? "Continue" : "NewGame");
+		Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, hasSave ? "Continue" : "NewGame");
 	}
 	
 	private void OnGuiNavigation(object[] parameters)
@@ -377,8 +377,8 @@ public class MainMenuBehaviour : MonoBehaviour
 					
 					popupBehaviour.ShowKeyBindings(false);
 					
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Keybindings");
-					Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Keybindings");
+					Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
 				}
                 else if (popupBehaviour.IsHowToPlayActive)
                     {
@@ -386,8 +386,8 @@ public class MainMenuBehaviour : MonoBehaviour
 
                         popupBehaviour.ShowHowToPlay(false);
 
-                        Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "HowToPlayMenu");
-                        Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+                        Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "HowToPlayMenu");
+                        Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
                     }
                 else if (popupBehaviour.IsQuitActive)
                     {
@@ -395,8 +395,8 @@ public class MainMenuBehaviour : MonoBehaviour
 
                         popupBehaviour.ShowQuitDialog(false);
 
-                        Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Quit");
-                        Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+                        Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Quit");
+                        Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
                 }
 				else if (popupBehaviour.IsOverwriteActive)
 				{
@@ -406,8 +406,8 @@ public class MainMenuBehaviour : MonoBehaviour
 					
 					// Announces the slot that was chosen before the dialog opened. Any value above
 					// 1 reads as slot 3.
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, newGameCL.SelectedSlot == 0 ? "Slot1" : (newGameCL.SelectedSlot == 1 ? "Slot2" : "Slot3"));
-					Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, newGameCL.SelectedSlot == 0 ? "Slot1" : (newGameCL.SelectedSlot == 1 ? "Slot2" : "Slot3"));
+					Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
 				}
 				else if (popupBehaviour.IsEmptySlotActive)
 				{
@@ -415,8 +415,8 @@ public class MainMenuBehaviour : MonoBehaviour
 					
 					popupBehaviour.ShowEmptySlotDialog(false);
 					
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, loadGameCL.SelectedSlot == 0 ? "Slot1" : (loadGameCL.SelectedSlot == 1 ? "Slot2" : "Slot3"));
-					Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, loadGameCL.SelectedSlot == 0 ? "Slot1" : (loadGameCL.SelectedSlot == 1 ? "Slot2" : "Slot3"));
+					Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
 				}
 				else if (newGameCL.gameObject.activeInHierarchy)
 				{
@@ -424,8 +424,8 @@ public class MainMenuBehaviour : MonoBehaviour
 					// The unselect and voice events therefore always fire.
 					if (!newGameCL.IsMoving)
 					{
-						Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
-						Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "NewGame");
+						Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
+						Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "NewGame");
 					}
 					
 					newGameCL.MoveOut(true);
@@ -435,8 +435,8 @@ public class MainMenuBehaviour : MonoBehaviour
 				{
 					if (!loadGameCL.IsMoving)
 					{
-						Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
-						Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "LoadGame");
+						Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
+						Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "LoadGame");
 					}
 					
 					loadGameCL.MoveOut(true);
@@ -454,18 +454,18 @@ public class MainMenuBehaviour : MonoBehaviour
 				if (popupBehaviour.IsQuitActive)
 				{
 					Debug.Log("GG Quitto");
-					Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, null, null, null);
+					Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, null, null, null);
 					Application.Quit();
 				}
 				else if (popupBehaviour.IsOverwriteActive)
 				{
 					popupBehaviour.ShowOverwriteDialog(false);
 					
-					Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, null, null, null);
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Loading");
+					Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, null, null, null);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Loading");
 					// The true argument is the overwrite confirmation for the slot kept in
 					// newGameSlot.
-					Events.Fire("Gui.NewGame", CBFEventPriority.Normal, newGameSlot, true);
+					Events.Fire("Gui.NewGame", DRADEROEventPriority.Normal, newGameSlot, true);
 				}
 				else
 				{
@@ -487,7 +487,7 @@ public class MainMenuBehaviour : MonoBehaviour
         // selection is past them.
         if (mainCL.SelectedSlot > 1)
         {
-            Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Credits");
+            Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Credits");
         }
     }
 }

@@ -1,4 +1,3 @@
-using CBFEvents;
 using UnityEngine;
 
 [RequireComponent(typeof(PlayerEntity))]
@@ -66,7 +65,7 @@ public class MobilePlayerController : MonoBehaviour {
         // -1 means no attack is pending; 0, 1 and 2 are the left, up and right attacks passed to
         // StartAttack.
         attackDirection = -1; // No attack.
-        gamMan = CBF.KQGame;
+        gamMan = DRADERO.KQGame;
         // After a pause ends, input is ignored for 0.7 seconds so the touch that unpaused does not
         // also act in the game.
         maxUnpauseTimer = 0.7f;
@@ -80,13 +79,13 @@ public class MobilePlayerController : MonoBehaviour {
             !gamMan.IsGameOver && (
             gamMan.IsCredits ||
             gamMan.IsLoading ||
-            CBF.GameState.IsLoadingState ||
+            DRADERO.GameState.IsLoadingState ||
             (unPauseTimer -= Time.deltaTime) > 0)
             ) {
             return;
         }
 
-        InputManager im = CBF.Input;
+        InputManager im = DRADERO.Input;
 
         float frstTouchTime     = im.GetTouchStartTime(0);
         float scndTouchTime     = im.GetTouchStartTime(1);
@@ -103,7 +102,7 @@ public class MobilePlayerController : MonoBehaviour {
             unPauseTimer = maxUnpauseTimer;
             // Unpause with button now if it's in GameOver.
             if (gamMan.IsGameOver && !gamMan.IsLoading && im.AnyTouch)
-                CBF.Events.Fire("Logic.EndGameOver");
+                DRADERO.Events.Fire("Logic.EndGameOver");
 
         } else if (player.IsInCombat) {
             // A drag past the attack dead zone sets the attack direction; the attack itself starts
@@ -120,7 +119,7 @@ public class MobilePlayerController : MonoBehaviour {
                 if (player.CurrentState == EntityState.CombatDefense || player.CurrentState == EntityState.CombatPreparingDefense) {
                     player.StopParry();
                 } else if (attackDirection != -1) {
-                    player.StartAttack(CBF.KQCombat.EnemySlots, attackDirection);
+                    player.StartAttack(DRADERO.KQCombat.EnemySlots, attackDirection);
                     attackDirection = -1;
                 }
             }
@@ -133,7 +132,7 @@ public class MobilePlayerController : MonoBehaviour {
                     firstTouchTime = frstTouchTime;
                 } else {
                     if (frstTouchTime - firstTouchTime > Mathf.Epsilon) {
-                        CBF.Events.Fire("Logic.GamePause", CBFEventPriority.Normal, !gamMan.IsPaused);
+                        DRADERO.Events.Fire("Logic.GamePause", DRADEROEventPriority.Normal, !gamMan.IsPaused);
                         firstTouchTime = 0;
                     } else if (frstTouchTime - firstTouchTime <= Mathf.Epsilon && Time.time - firstTouchTime > interactionTapRange) {
                         firstTouchTime = 0;
@@ -191,11 +190,11 @@ public class MobilePlayerController : MonoBehaviour {
                 firstTouchTime = frstTouchTime;
             } else {
                 if (frstTouchTime - firstTouchTime > Mathf.Epsilon) {
-                    CBF.Events.Fire("Logic.GamePause", CBFEventPriority.Normal, !gamMan.IsPaused);
+                    DRADERO.Events.Fire("Logic.GamePause", DRADEROEventPriority.Normal, !gamMan.IsPaused);
                     firstTouchTime = 0;
                 } else if (frstTouchTime - firstTouchTime <= Mathf.Epsilon && Time.time - firstTouchTime > interactionTapRange) {
                     if (player.CurrentState == EntityState.Dialogue) {
-                        CBF.Events.Fire("Logic.DialogSkipped", CBFEventPriority.High);
+                        DRADERO.Events.Fire("Logic.DialogSkipped", DRADEROEventPriority.High);
                     } else {
                         // forward is axis-aligned, so the rounded x/z offsets are each -1, 0 or 1
                         // and index NearTiles around the centre [1, 1].

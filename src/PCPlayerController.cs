@@ -1,4 +1,3 @@
-using CBFEvents;
 using UnityEngine;
 
 [RequireComponent(typeof(PlayerEntity))]
@@ -16,7 +15,7 @@ public class PCPlayerController : MonoBehaviour {
         enabled = !Application.isMobilePlatform;
         player = GetComponent<PlayerEntity>();
         plTrans = player.transform;
-        gamMan = CBF.KQGame;
+        gamMan = DRADERO.KQGame;
         maxUnpauseTimer = 0.7f;
         unPauseTimer = maxUnpauseTimer;
     }
@@ -25,7 +24,7 @@ public class PCPlayerController : MonoBehaviour {
         if (
             gamMan.IsCredits ||
             gamMan.IsLoading ||
-            CBF.GameState.IsLoadingState
+            DRADERO.GameState.IsLoadingState
             ) {
             return;
         }
@@ -33,7 +32,7 @@ public class PCPlayerController : MonoBehaviour {
         // Escape is checked before the unpause delay so the pause can toggle at any time, except
         // during game over.
         if (Input.GetKeyDown(KeyCode.Escape) && !gamMan.IsGameOver) {
-            CBF.Events.Fire("Logic.GamePause", CBFEventPriority.Normal, !gamMan.IsPaused);
+            DRADERO.Events.Fire("Logic.GamePause", DRADEROEventPriority.Normal, !gamMan.IsPaused);
         }
 
         if (
@@ -46,14 +45,14 @@ public class PCPlayerController : MonoBehaviour {
             unPauseTimer = maxUnpauseTimer;
             // Unpause with button now if it's in GameOver.
             if (gamMan.IsGameOver && !gamMan.IsLoading && Input.anyKeyDown)
-                CBF.Events.Fire("Logic.EndGameOver");
+                DRADERO.Events.Fire("Logic.EndGameOver");
 
         } else if (player.IsInCombat) {
             // Only one action fires per frame; the else-if order gives priority to up, left,
             // right, then parry.
-            if (Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow)) player.   StartAttack(CBF.KQCombat.EnemySlots, 1);
-            else if (Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) player.StartAttack(CBF.KQCombat.EnemySlots, 0);
-            else if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) player.StartAttack(CBF.KQCombat.EnemySlots, 2);
+            if (Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow)) player.   StartAttack(DRADERO.KQCombat.EnemySlots, 1);
+            else if (Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) player.StartAttack(DRADERO.KQCombat.EnemySlots, 0);
+            else if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) player.StartAttack(DRADERO.KQCombat.EnemySlots, 2);
             else if (Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.DownArrow)) player.StartParry();
             else if (!Input.GetKey(KeyCode.S) && !Input.GetKey(KeyCode.DownArrow)) player.StopParry();
 
@@ -77,7 +76,7 @@ public class PCPlayerController : MonoBehaviour {
 
         } else if (Input.GetKeyDown(KeyCode.Space)) {
             if (player.CurrentState == EntityState.Dialogue) {
-                CBF.Events.Fire("Logic.DialogSkipped", CBFEventPriority.High);
+                DRADERO.Events.Fire("Logic.DialogSkipped", DRADEROEventPriority.High);
             } else {
                 int xIncrement = Mathf.RoundToInt(plTrans.forward.x);
                 int zIncrement = Mathf.RoundToInt(plTrans.forward.z);

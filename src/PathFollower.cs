@@ -1,6 +1,6 @@
 using System.Collections;
 using UnityEngine;
-using CBF;
+using static DRADERO;
 
 /// <summary>
 /// Event that rotates an Entity so it faces its next waypoint tile and then makes

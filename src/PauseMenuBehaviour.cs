@@ -1,5 +1,5 @@
 using System.Collections;
-using CBF;
+using static DRADERO;
 using UnityEngine;
 
 /// <summary>
@@ -59,7 +59,7 @@ public class PauseMenuBehaviour : MonoBehaviour
 				
 				mainCL.MoveIn(false, 0.0f);
 				
-				Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Resume", 0.6f);
+				Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Resume", 0.6f);
 				
 				fadeAndDeactivate = StartCoroutine(FaderAndDeactivater(1.0f, 0.0f, 0.3f));
 			}
@@ -119,14 +119,14 @@ public class PauseMenuBehaviour : MonoBehaviour
 			
 			// Immediate priority, so the unpause takes effect before the select event below is
 			// sent.
-			Events.Fire("Logic.GamePause", CBFEventPriority.Immediate, false);
+			Events.Fire("Logic.GamePause", DRADEROEventPriority.Immediate, false);
 	
 			break;
 			//
 			// Load
 			//
 		case 1:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot1");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot1");
 			mainCL.MoveOut(false);
 			loadGameCL.ResetToInitialState();
 			// Reset first, so the load list always opens on Slot1, which matches the line voiced
@@ -151,7 +151,7 @@ public class PauseMenuBehaviour : MonoBehaviour
             // Graphics
             //
             case 4:
-            Events.Fire("Gui.DisableGraphic", CBFEventPriority.Normal);
+            Events.Fire("Gui.DisableGraphic", DRADEROEventPriority.Normal);
             break;
             //
             // Quit
@@ -168,7 +168,7 @@ public class PauseMenuBehaviour : MonoBehaviour
             break;
 		}
 		
-		Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, cl, go, index);
+		Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, cl, go, index);
 	}
 	
 	public void LoadGameSelect(CircularList cl, GameObject go, int index)
@@ -179,16 +179,16 @@ public class PauseMenuBehaviour : MonoBehaviour
 		{
 		case 0:
 			// Loads use Immediate priority here, while the start menu uses Normal.
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Immediate, 0);
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 0);
 			break;
 		case 1:
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Immediate, 1);
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 1);
 			break;
 		case 2:
-			Events.Fire("Gui.LoadGame", CBFEventPriority.Immediate, 2);
+			Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 2);
 			break;
 		case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "LoadGame");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "LoadGame");
 			loadGameCL.MoveOut(true);
 			mainCL.MoveIn(false);
 			break;
@@ -197,7 +197,7 @@ public class PauseMenuBehaviour : MonoBehaviour
 			break;
 		}
 		
-		Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, cl, go, index);
+		Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, cl, go, index);
 	}
 	
 	private void OnGuiNavigation(object[] parameters)
@@ -220,8 +220,8 @@ public class PauseMenuBehaviour : MonoBehaviour
 					
 					popupBehaviour.ShowKeyBindings(false);
 					
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Keybindings");
-					Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Keybindings");
+					Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
 				}
                 else if (popupBehaviour.IsHowToPlayActive)
                 {
@@ -229,8 +229,8 @@ public class PauseMenuBehaviour : MonoBehaviour
 
                     popupBehaviour.ShowHowToPlay(false);
 
-                    Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "HowToPlayMenu");
-                    Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+                    Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "HowToPlayMenu");
+                    Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
                 }
 				else if (popupBehaviour.IsQuitToMainMenuActive)
 				{
@@ -238,8 +238,8 @@ public class PauseMenuBehaviour : MonoBehaviour
 					
 					popupBehaviour.ShowQuitToMainMenuDialog(false);
 					
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "QuitToMainMenu");
-					Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "QuitToMainMenu");
+					Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
 				}
 				else if (popupBehaviour.IsEmptySlotActive)
 				{
@@ -247,15 +247,15 @@ public class PauseMenuBehaviour : MonoBehaviour
 					
 					popupBehaviour.ShowEmptySlotDialog(false);
 					
-					Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, loadGameCL.SelectedSlot == 0 ? "Slot1" : (loadGameCL.SelectedSlot == 1 ? "Slot2" : "Slot3"));
-					Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
+					Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, loadGameCL.SelectedSlot == 0 ? "Slot1" : (loadGameCL.SelectedSlot == 1 ? "Slot2" : "Slot3"));
+					Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
 				}
 				else if (loadGameCL.gameObject.activeInHierarchy)
 				{
 					if (!loadGameCL.IsMoving)
 					{
-						Events.Fire("Gui.MenuUnSelect", CBFEventPriority.Normal);
-						Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "LoadGame");
+						Events.Fire("Gui.MenuUnSelect", DRADEROEventPriority.Normal);
+						Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "LoadGame");
 					}
 					
 					loadGameCL.MoveOut(true);
@@ -270,7 +270,7 @@ public class PauseMenuBehaviour : MonoBehaviour
 				if (popupBehaviour.IsQuitToMainMenuActive)
 				{
 					// Fired before the scene change, while the selection feedback can still play.
-					Events.Fire("Gui.MenuSelect", CBFEventPriority.Normal, null, null, null);
+					Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, null, null, null);
 					popupBehaviour.ShowQuitToMainMenuDialog(false);
 					
 					UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
@@ -290,21 +290,21 @@ public class PauseMenuBehaviour : MonoBehaviour
 	
 	public void LoadGameMove(CircularList cl, GameObject go, int index)
 	{
-		Events.Fire("Gui.MenuMoved", CBFEventPriority.Normal);
+		Events.Fire("Gui.MenuMoved", DRADEROEventPriority.Normal);
 		
 		switch (index)
 		{
 		case 0:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot1");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot1");
 			break;
 		case 1:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot2");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot2");
 			break;
 		case 2:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Slot3");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Slot3");
 			break;
 		case 3:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Back");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Back");
 			break;
 		default:
 			Debug.LogWarning("Invalid menu choice: " + cl + " " + go + " " + index);
@@ -314,27 +314,27 @@ public class PauseMenuBehaviour : MonoBehaviour
 	
 	public void MainMenuMove(CircularList cl, GameObject go, int index)
 	{
-		Events.Fire("Gui.MenuMoved", CBFEventPriority.Normal);
+		Events.Fire("Gui.MenuMoved", DRADEROEventPriority.Normal);
 		
 		switch (index)
 		{
 		case 0:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Resume");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Resume");
 			break;
 		case 1:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "LoadGame");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "LoadGame");
 			break;
 		case 2:
-			Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "Keybindings");
+			Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "Keybindings");
 			break;
         case 3:
-            Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "HowToPlayMenu");
+            Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "HowToPlayMenu");
 			break;
             case 4:
-            Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, KQGame.IsGraphicDisabled ? "EnableGraphic" : "DisableGraphic");
+            Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, KQGame.IsGraphicDisabled ? "EnableGraphic" : "DisableGraphic");
             break;
             case 5:
-            Events.Fire("Gui.VoiceMenu", CBFEventPriority.Normal, "QuitToMainMenu");
+            Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.Normal, "QuitToMainMenu");
             break;
 		default:
 			Debug.LogWarning("Invalid menu choice: " + cl + " " + go + " " + index);

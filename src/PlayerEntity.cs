@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections;
-using CBF;
+using static DRADERO;
 
 /// <summary>
 /// Classe che specifica un giocatore. 
@@ -241,7 +241,7 @@ public sealed class PlayerEntity : Entity {
 	protected override ParryResult TryParry (Entity target)
 	{
 		Debug.Log(Time.time + ": " + name + " tries to parry: " + (CurrentState == EntityState.CombatDefense) +"\n");
-		return CurrentState == EntityState.CombatDefense ? ParryResult.Success : ParryResult.Failure;
+		return CurrentState == EntityState.CombatDefense ? ParryResult.Parried : ParryResult.Failed;
 	}
 
 	protected override bool TryUnbalance (Entity target)
@@ -299,7 +299,7 @@ public sealed class PlayerEntity : Entity {
 		int neighbourZ2 = Mathf.RoundToInt (t.right.z) + 1;
 		int x = Mathf.RoundToInt (direction.x);
 		int z = Mathf.RoundToInt (direction.z);
-		Tile targetGridItem = teleport ? CBF.KQGame.GetTile (x, z) : NearTiles [1 + x, 1 + z];
+		Tile targetGridItem = teleport ? DRADERO.KQGame.GetTile (x, z) : NearTiles [1 + x, 1 + z];
 		if (!teleport && targetGridItem.IsWalkable) {
 			Tile n = targetGridItem.NearTiles[neighbourX1, neighbourZ1];
 			// Large objects take priority over walls for the hand brushing sound, but only when

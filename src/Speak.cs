@@ -1,6 +1,6 @@
 using System.Collections;
 using UnityEngine;
-using CBF;
+using static DRADERO;
 
 /// <summary>
 /// Event that makes an Object speak a random sound.

@@ -56,7 +56,7 @@ public class StartCinematics : KQEvent
         // throws here.
         PlayerEntity player = (PlayerEntity)args.entity;
         
-        AudioMixer mixer = CBF.Audio.Mixer;
+        AudioMixer mixer = DRADERO.Audio.Mixer;
 
         float initialMasterVolume = 0f;
         float currentMasterVolume = 0f;
@@ -102,7 +102,7 @@ public class StartCinematics : KQEvent
         {
             // Waits until the cutscene coroutine finishes; the original master volume is passed
             // along so the cutscene can use its own audio level.
-            yield return CBF.KQCinematics.StartCoroutine(CBF.KQCinematics.CutSceneStarter(cutsceneName, alternativeBGTime, vignette1Time, vignette2Time,
+            yield return DRADERO.KQCinematics.StartCoroutine(DRADERO.KQCinematics.CutSceneStarter(cutsceneName, alternativeBGTime, vignette1Time, vignette2Time,
                 vignette3Time, endCutSceneTime, alternativeBackground, alternativeBackgroundAtEnd, initialMasterVolume));
         }
 
@@ -110,10 +110,10 @@ public class StartCinematics : KQEvent
         if (!instantEnd)
         {
             // Restore exploration parameters.
-            CBF.KQGame.SetExplorationActive();
+            DRADERO.KQGame.SetExplorationActive();
 
             // Restore music.
-            CBF.Audio.UnPause("BackgroundMusic");
+            DRADERO.Audio.UnPause("BackgroundMusic");
             
             // Restore spotlight.
             player.LightOnMove.ChangeSpotSize(0f, 0f, 0f);

@@ -50,8 +50,8 @@ public class StartCombat : KQEvent
     {
         // Unlike the other events, the player comes from the game rather than the event arguments,
         // so any entity can trigger a combat.
-        PlayerEntity player = CBF.KQGame.Player;
-        AudioMixer mixer = CBF.Audio.Mixer;
+        PlayerEntity player = DRADERO.KQGame.Player;
+        AudioMixer mixer = DRADERO.Audio.Mixer;
 
         float initial3DMusicVolume = 0f;
         float initial2DSfxVolume = 0f;
@@ -69,7 +69,7 @@ public class StartCombat : KQEvent
         player.IsFrozen = true;
 
         // Prepare events.
-        CBF.Events.Fire("Logic.PreparingCombat");
+        DRADERO.Events.Fire("Logic.PreparingCombat");
 
         // Wait a second for preparations to be performed.
         for (float t = 0f; t < 1f; t += Time.deltaTime)
@@ -112,27 +112,27 @@ public class StartCombat : KQEvent
         if (backgroundSfx)
         {
             // Looped and tagged "combatSfx" so the stop call after combat can find it by name.
-            CBF.Audio.Play2D(backgroundSfx, true, 0f, "combatSfx", CBF.Audio.SfxGroup2D).volume = backgroundSfxVolume;
+            DRADERO.Audio.Play2D(backgroundSfx, true, 0f, "combatSfx", DRADERO.Audio.SfxGroup2D).volume = backgroundSfxVolume;
         }
 
         // Start the combat. Coroutine.
-        yield return CBF.KQCombat.StartCombat(enemy, enemySurvivesAfter, alternativeArena, alternativeBullroarerRoom, isTutorialFight);
+        yield return DRADERO.KQCombat.StartCombat(enemy, enemySurvivesAfter, alternativeArena, alternativeBullroarerRoom, isTutorialFight);
 
         // Stop background sound, if specified.
         if (backgroundSfx)
         {
             // Only stopped when one was started, matching the play check above.
-            CBF.Audio.Stop("combatSfx", false);
+            DRADERO.Audio.Stop("combatSfx", false);
         }
 
         // Return to exploration.
         if (!instantEnd)
         {
             // Restore exploration parameters.
-            CBF.KQGame.SetExplorationActive();
+            DRADERO.KQGame.SetExplorationActive();
 
             // Restore music.
-            CBF.Audio.UnPause("BackgroundMusic");
+            DRADERO.Audio.UnPause("BackgroundMusic");
             
             // Restore spotlight.
             player.LightOnMove.ChangeSpotSize(0f, 0f, 0f);

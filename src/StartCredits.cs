@@ -20,19 +20,19 @@ public class StartCredits : KQEvent
 
         // Begin credits.
         // Enable game camera.
-        CBF.KQGame.SetCreditsActive();
+        DRADERO.KQGame.SetCreditsActive();
 
         // Enable canvas camera.
-        CBF.KQGame.GUIContainer.GetComponentInChildren<AudioListener>(true).enabled = true;
+        DRADERO.KQGame.GUIContainer.GetComponentInChildren<AudioListener>(true).enabled = true;
 
         // Credits roll-in.
-        CBF.Events.Fire("Logic.CreditsRollIn", 1f);
+        DRADERO.Events.Fire("Logic.CreditsRollIn", 1f);
 
         // Wait for CBF Event “Gui.CreditsDismissed”, which is fired by the GUI when the credits have finished.
         yield return new WaitForCBFEvent("Gui.CreditsDismissed");
 
         // Return to menu.
-        CBF.KQGame.GUIContainer.GetComponentInChildren<AudioListener>(true).enabled = false;
+        DRADERO.KQGame.GUIContainer.GetComponentInChildren<AudioListener>(true).enabled = false;
 
         // Loaded only after the GUI reports dismissal, which ends this scene and the coroutine.
         SceneManager.LoadScene("MainMenu");

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using EntityState = Entity.EntityState;
 
 
 /// <summary>
@@ -55,16 +54,16 @@ public class StartDialogue : KQEvent
 
         // The skip listener is registered only for skippable dialogues or when the test setting
         // skips dialogue.
-        if (isSkippable || CBF.KQTest.IsTestSkipDialogue)
+        if (isSkippable || DRADERO.KQTest.IsTestSkipDialogue)
         {
-            CBF.Events.Register("Gui.DialogueSkipped", OnDialogueSkipped);
+            DRADERO.Events.Register("Gui.DialogueSkipped", OnDialogueSkipped);
         }
     }
 
     private void OnDialogueSkipped(object[] parameters)
     {
         // Skipping seeks the current dialogue clip to the time carried by the event.
-        LocalizedAudio localized = CBF.Audio.GetLocalizedSource("DialogueSource");
+        LocalizedAudio localized = DRADERO.Audio.GetLocalizedSource("DialogueSource");
 
         // The event's first parameter must be a boxed float or the cast throws.
         float time = (float)parameters[0];
@@ -118,24 +117,24 @@ public class StartDialogue : KQEvent
         Debug.Log(eventDialogueId);
 
         // Wait for dramatic effect.
-        CBF.Events.Fire("Logic.DialogPoppedIn");
+        DRADERO.Events.Fire("Logic.DialogPoppedIn");
         // Volumes are read only after this pause, so any change made during it is kept as the
         // baseline.
         yield return new WaitForSeconds(1f);
 
         // Tune down other noises for conversation.
-        CBF.Audio.Mixer.GetFloat("3DVolume", out prev3DVolume);
-        CBF.Audio.Mixer.GetFloat("2DMusicVolume", out prevMusicVolume);
-        CBF.Audio.Mixer.GetFloat("2DSfxVolume", out prevSfxVolume);
+        DRADERO.Audio.Mixer.GetFloat("3DVolume", out prev3DVolume);
+        DRADERO.Audio.Mixer.GetFloat("2DMusicVolume", out prevMusicVolume);
+        DRADERO.Audio.Mixer.GetFloat("2DSfxVolume", out prevSfxVolume);
        
         // Soft fade
         for (float f = 0; f < 1f; f += Time.deltaTime * 2f)
         {
             // The step is twice the frame time, so each fade takes about half a second and lowers
             // each group by 20 dB.
-            CBF.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(prev3DVolume, prev3DVolume - 20, f));
-            CBF.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(prevMusicVolume, prevMusicVolume - 20, f));
-            CBF.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(prevSfxVolume, prevSfxVolume - 20, f));
+            DRADERO.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(prev3DVolume, prev3DVolume - 20, f));
+            DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(prevMusicVolume, prevMusicVolume - 20, f));
+            DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(prevSfxVolume, prevSfxVolume - 20, f));
             
             yield return null;
         }
@@ -143,9 +142,9 @@ public class StartDialogue : KQEvent
 
         Vector3 playerOriginalDirection = Vector3.zero;
 
-        if (CBF.KQGame.Player)
+        if (DRADERO.KQGame.Player)
         {
-            playerOriginalDirection = CBF.KQGame.Player.transform.forward;
+            playerOriginalDirection = DRADERO.KQGame.Player.transform.forward;
         }
         else
         {
@@ -178,31 +177,31 @@ public class StartDialogue : KQEvent
         }
 
         // Start conversation.
-        CBF.Events.Fire("Logic.DialogStarted", CBFEventPriority.AboveNormal, new object[] { eventDialogueId, 0, isSkippable, desiredDirection, playerOriginalDirection});
+        DRADERO.Events.Fire("Logic.DialogStarted", DRADEROEventPriority.AboveNormal, new object[] { eventDialogueId, 0, isSkippable, desiredDirection, playerOriginalDirection});
 
         // Wait for CBF Event “Gui.DialogueDismissed”, which is fired by the GUI when the player has finished this dialog event.
         // The GUI corresponds to the “dialogue” Gui Definition.
         yield return new WaitForCBFEvent("Gui.DialogueDismissed");
 
         // Stop the dialogue audio.
-        CBF.Audio.StopLocalized(eventDialogueId, true);
+        DRADERO.Audio.StopLocalized(eventDialogueId, true);
         
         // Change music volume back to normal.
         // Soft fade
         for (float f = 0; f < 1f; f += Time.deltaTime * 2f)
         {
             // Mirrors the fade-down, raising each group by 20 dB in about half a second.
-            CBF.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(prev3DVolume - 20, prev3DVolume, f));
-            CBF.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(prevMusicVolume - 20, prevMusicVolume, f));
-            CBF.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(prevSfxVolume - 20, prevSfxVolume, f));
+            DRADERO.Audio.Mixer.SetFloat("3DVolume", Mathf.Lerp(prev3DVolume - 20, prev3DVolume, f));
+            DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", Mathf.Lerp(prevMusicVolume - 20, prevMusicVolume, f));
+            DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", Mathf.Lerp(prevSfxVolume - 20, prevSfxVolume, f));
             
             yield return null;
         }
 
         // Sets the exact saved levels, since the loop stops just short of t equal to 1.
-        CBF.Audio.Mixer.SetFloat("3DVolume", prev3DVolume);
-        CBF.Audio.Mixer.SetFloat("2DMusicVolume", prevMusicVolume);
-        CBF.Audio.Mixer.SetFloat("2DSfxVolume", prevSfxVolume);
+        DRADERO.Audio.Mixer.SetFloat("3DVolume", prev3DVolume);
+        DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", prevMusicVolume);
+        DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", prevSfxVolume);
         
         // Both sides return to Idle, even a target that was never frozen above.
         entity.IsFrozen = false;

@@ -1,5 +1,5 @@
 using System;
-using DRADERO;
+using static DRADERO;
 using UnityEngine;
 
 /// <summary>

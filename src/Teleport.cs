@@ -44,7 +44,7 @@ public class Teleport : KQEvent
         // Saved so the entity goes back to its earlier frozen state after the jump.
         bool wasFrozen = entity.IsFrozen;
 		
-		CBF.Audio.Play2D(teleportSound, false, 0f, "teleportSfx", CBF.Audio.SfxGroup2D);
+		DRADERO.Audio.Play2D(teleportSound, false, 0f, "teleportSfx", DRADERO.Audio.SfxGroup2D);
 		
         // Set newDir via orientation
         switch (orientation)

@@ -85,17 +85,17 @@ public class Tile : MonoBehaviour {
         int x = Mathf.RoundToInt(p.x);
         int z = Mathf.RoundToInt(p.z);
 
-        NearTiles[0, 0] = CBF.KQGame.GetTile(x - 1, z - 1);
-        NearTiles[0, 1] = CBF.KQGame.GetTile(x - 1, z);
-        NearTiles[0, 2] = CBF.KQGame.GetTile(x - 1, z + 1);
+        NearTiles[0, 0] = DRADERO.KQGame.GetTile(x - 1, z - 1);
+        NearTiles[0, 1] = DRADERO.KQGame.GetTile(x - 1, z);
+        NearTiles[0, 2] = DRADERO.KQGame.GetTile(x - 1, z + 1);
 
-        NearTiles[1, 0] = CBF.KQGame.GetTile(x,     z - 1);
-        NearTiles[1, 1] = CBF.KQGame.GetTile(x,     z);
-        NearTiles[1, 2] = CBF.KQGame.GetTile(x,     z + 1);
+        NearTiles[1, 0] = DRADERO.KQGame.GetTile(x,     z - 1);
+        NearTiles[1, 1] = DRADERO.KQGame.GetTile(x,     z);
+        NearTiles[1, 2] = DRADERO.KQGame.GetTile(x,     z + 1);
 
-        NearTiles[2, 0] = CBF.KQGame.GetTile(x + 1, z - 1);
-        NearTiles[2, 1] = CBF.KQGame.GetTile(x + 1, z);
-        NearTiles[2, 2] = CBF.KQGame.GetTile(x + 1, z + 1);
+        NearTiles[2, 0] = DRADERO.KQGame.GetTile(x + 1, z - 1);
+        NearTiles[2, 1] = DRADERO.KQGame.GetTile(x + 1, z);
+        NearTiles[2, 2] = DRADERO.KQGame.GetTile(x + 1, z + 1);
     }
 
     /// <summary>

@@ -124,7 +124,7 @@ public class Wall : MonoBehaviour {
         Vector3 p = transform.position;
         int x = Mathf.RoundToInt(p.x);
         int z = Mathf.RoundToInt(p.z);
-        Tile t = CBF.KQGame.GetTile(x, z);
+        Tile t = DRADERO.KQGame.GetTile(x, z);
         // A tile holds one wall; registering overwrites any wall already stored there.
         t.Wall = this;
     }
@@ -151,7 +151,7 @@ public class Wall : MonoBehaviour {
             Vector3 p = transform.position;
             int x = Mathf.RoundToInt(p.x);
             int z = Mathf.RoundToInt(p.z);
-            return CBF.KQGame.GetTile(x, z).NearTiles;
+            return DRADERO.KQGame.GetTile(x, z).NearTiles;
         }
     }
 

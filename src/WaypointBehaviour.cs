@@ -128,11 +128,11 @@ public sealed class WaypointBehaviour : HotSpotBehaviour
                     invisibleBarrier.gameObject.SetActive(isCompleted);
                 }
 
-                CBF.Audio.Play2D(waypointCrossedClip, false, 0f, "WaypointCrossedSource", CBF.Audio.SfxGroup2D);
+                DRADERO.Audio.Play2D(waypointCrossedClip, false, 0f, "WaypointCrossedSource", DRADERO.Audio.SfxGroup2D);
             }
             else
             {
-                src.outputAudioMixerGroup = CBF.Audio.SfxGroup3D;
+                src.outputAudioMixerGroup = DRADERO.Audio.SfxGroup3D;
                 isHotSpotTriggered = true;
                 this.SetStatus(!IsCompleted);
             }
@@ -152,7 +152,7 @@ public sealed class WaypointBehaviour : HotSpotBehaviour
             }
             else if(isHotSpotTriggered)
             {
-                src.outputAudioMixerGroup = CBF.Audio.Concentration;
+                src.outputAudioMixerGroup = DRADERO.Audio.Concentration;
                 isHotSpotTriggered = false;
                 this.SetStatus(false);
             }
@@ -165,7 +165,7 @@ public sealed class WaypointBehaviour : HotSpotBehaviour
         isConcentrationEnabled = (bool)parameters[0] && gameObject.activeInHierarchy;
         concentrationDistance = Vector3.Distance(playerTrs.position, transform.position);
         src.outputAudioMixerGroup =
-            isConcentrationEnabled ? CBF.Audio.Concentration : isHotSpotTriggered ? CBF.Audio.SfxGroup3D : CBF.Audio.Concentration;
+            isConcentrationEnabled ? DRADERO.Audio.Concentration : isHotSpotTriggered ? DRADERO.Audio.SfxGroup3D : DRADERO.Audio.Concentration;
 
         if (isConcentrationEnabled)
         {

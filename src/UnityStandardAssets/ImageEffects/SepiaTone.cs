@@ -33,10 +33,10 @@ namespace UnityStandardAssets.ImageEffects {
         private void Awake() {
             effectAmountId = Shader.PropertyToID("_EffectAmount");
             originalAmount = effectAmount;
-            CBF.Events.Register("Logic.Concentrate", OnConcentrate);
-            CBF.Events.Register("Logic.GamePause", OnPause);
-            CBF.Events.Register("Logic.CombatStarted", OnCombatStarted);
-            CBF.Events.Register("Logic.CombatEnded", OnCombatEnded);
+            DRADERO.Events.Register("Logic.Concentrate", OnConcentrate);
+            DRADERO.Events.Register("Logic.GamePause", OnPause);
+            DRADERO.Events.Register("Logic.CombatStarted", OnCombatStarted);
+            DRADERO.Events.Register("Logic.CombatEnded", OnCombatEnded);
         }
 
         /// <summary>
@@ -44,10 +44,10 @@ namespace UnityStandardAssets.ImageEffects {
         /// component.
         /// </summary>
         private void OnDestroy() {
-            CBF.Events.UnRegister("Logic.Concentrate", OnConcentrate);
-            CBF.Events.UnRegister("Logic.GamePause", OnPause);
-            CBF.Events.UnRegister("Logic.CombatStarted", OnCombatStarted);
-            CBF.Events.UnRegister("Logic.CombatEnded", OnCombatEnded);
+            DRADERO.Events.UnRegister("Logic.Concentrate", OnConcentrate);
+            DRADERO.Events.UnRegister("Logic.GamePause", OnPause);
+            DRADERO.Events.UnRegister("Logic.CombatStarted", OnCombatStarted);
+            DRADERO.Events.UnRegister("Logic.CombatEnded", OnCombatEnded);
         }
 
         private void OnRenderImage(RenderTexture source, RenderTexture destination) {

@@ -569,8 +569,9 @@ namespace Gartelin.BullRoarer.Runtime
             isListenerSameRoom = listener.CurrentProbe != null && currentProbes.Contains(listener.CurrentProbe);
 
             // A clear line from the source to the listener means no occlusion is computed. The
-            // gains stay at 1, and isListenerLoS keeps its previous value.
+            // gains stay at 1, and the listener is in line of sight.
             bool sourceInListenerProbe = Physics.Linecast(sourcePos, listenerTrs.position, mask) == false;
+            isListenerLoS = sourceInListenerProbe;
 
             if (sourceInListenerProbe == false)
             {
@@ -821,13 +822,14 @@ namespace Gartelin.BullRoarer.Runtime
                 finalSpeedOfSound += BullRoarerSettings.Instance.DefaultSpeedOfSound * weight;
                 // Outside any probe, the leftover weight repeats the neighbour-weighted average,
                 // which is the sum so far divided by totWeight. If there are no neighbours,
-                // totWeight is 0 here and these terms become NaN.
-                finalRt60LowFreq += finalRt60LowFreq / totWeight * weight;
-                finalMeanRt60 += finalMeanRt60 / totWeight * weight;
-                finalRt60HighFreq += finalRt60HighFreq / totWeight * weight;
-                finalAverageDistance += finalAverageDistance / totWeight * weight;
-                finalLowFreqAbsorption += finalLowFreqAbsorption / totWeight * weight;
-                finalHighFreqAbsorption += finalHighFreqAbsorption / totWeight * weight;
+                // totWeight is 0 here and these terms add nothing.
+                float neighboursShare = totWeight > 0f ? weight / totWeight : 0f;
+                finalRt60LowFreq += finalRt60LowFreq * neighboursShare;
+                finalMeanRt60 += finalMeanRt60 * neighboursShare;
+                finalRt60HighFreq += finalRt60HighFreq * neighboursShare;
+                finalAverageDistance += finalAverageDistance * neighboursShare;
+                finalLowFreqAbsorption += finalLowFreqAbsorption * neighboursShare;
+                finalHighFreqAbsorption += finalHighFreqAbsorption * neighboursShare;
                 
                 finalClosureIndex += 0.5f * (localClosureIndex + listener.LocalClosureIndex) * weight;
                 finalResonanceIndex += 0.5f * (LocalResonanceIndex + listener.LocalResonanceIndex) * weight;
@@ -891,7 +893,7 @@ namespace Gartelin.BullRoarer.Runtime
                 srcReverbFilter.roomHF = Mathf.Lerp(tgtRoomHfLevel, srcReverbFilter.roomHF, weight);
                 srcReverbFilter.roomLF = Mathf.Lerp(tgtRoomLfLevel, srcReverbFilter.roomLF, weight);
                 srcReverbFilter.decayTime = Mathf.Lerp(finalMeanRt60 * finalClosureIndex, srcReverbFilter.decayTime, weight);
-                srcReverbFilter.decayHFRatio = Mathf.Lerp(finalRt60HighFreq / finalRt60LowFreq, srcReverbFilter.decayHFRatio, weight);
+                srcReverbFilter.decayHFRatio = Mathf.Lerp(finalRt60LowFreq > 0f ? finalRt60HighFreq / finalRt60LowFreq : srcReverbFilter.decayHFRatio, srcReverbFilter.decayHFRatio, weight);
                 srcReverbFilter.reverbLevel = Mathf.Lerp(tgtRevLevel, srcReverbFilter.reverbLevel, weight);
                 srcReverbFilter.reverbDelay = Mathf.Lerp(finalAverageDistance * 2f / finalSpeedOfSound, srcReverbFilter.reverbDelay, weight);
                 srcReverbFilter.diffusion = Mathf.Lerp(100f * finalJitter * finalClosureIndex, srcReverbFilter.diffusion, weight);

@@ -1,0 +1,7 @@
+public enum CollectMode
+{
+    ForbiddenToCollect,
+    CollectableByEveryone,
+    CollectableByPlayer,
+    CollectableByNPC
+}

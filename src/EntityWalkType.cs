@@ -1,0 +1,7 @@
+public enum EntityWalkType
+{
+    Normal,
+    Humanoid,
+    Stealth,
+    Horse
+}

@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+using UnityEngine;
+
+/// <summary>
+/// Save-file surrogate for Vector4, which is not serializable by itself.
+/// </summary>
+public sealed class Vector4Serializer : ISerializationSurrogate
+{
+    public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+    {
+        Vector4 v = (Vector4)obj;
+        info.AddValue("x", v.x);
+        info.AddValue("y", v.y);
+        info.AddValue("z", v.z);
+        info.AddValue("w", v.w);
+    }
+
+    public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+    {
+        return new Vector4(info.GetSingle("x"), info.GetSingle("y"), info.GetSingle("z"), info.GetSingle("w"));
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for UnityEngine.AnimationCurve and Keyframe: a curve of keys evaluated by cubic Hermite interpolation, held flat past its ends.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+
+        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
+        }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        private Keyframe[] keyframes;
+
+        public AnimationCurve() : this(new Keyframe[0]) { }
+
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+
+        public Keyframe[] keys
+        {
+            get => (Keyframe[])keyframes.Clone();
+            set
+            {
+                keyframes = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
+                Array.Sort(keyframes, (p, q) => p.time.CompareTo(q.time));
+            }
+        }
+
+        public float Evaluate(float time)
+        {
+            Keyframe[] k = keyframes;
+            if (k.Length == 0) return 0f;
+            if (time <= k[0].time) return k[0].value;
+            if (time >= k[k.Length - 1].time) return k[k.Length - 1].value;
+            int i = 1;
+            while (k[i].time < time) i++;
+            Keyframe a = k[i - 1], b = k[i];
+            float dt = b.time - a.time;
+            if (dt <= 0f) return b.value;
+            // An infinite tangent holds the earlier value (a stepped key).
+            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
+            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
+            return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * dt * a.outTangent
+                 + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * dt * b.inTangent;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.UI.Image: a UI graphic showing a sprite, with a fill amount.
+namespace UnityEngine.UI
+{
+    public class Image : Graphic
+    {
+        private Sprite m_Sprite;
+        private float m_FillAmount = 1f;
+
+        public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; } }
+        public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); } }
+    }
+}
