@@ -112,6 +112,7 @@ public static class Scenes
 
         BuildCinematicsGui(root.transform);
         Obj("EventSystem", root.transform, typeof(EventSystem), typeof(StandaloneInputModule));
+        SaveSlots(root);
     }
 
     private static GameObject BuildPersistentGui(Transform root)
@@ -248,6 +249,7 @@ public static class Scenes
         }
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
+        BuildSaveContent(exploration.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -277,5 +279,54 @@ public static class Scenes
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
         return player;
+    }
+
+    // ---- Saving and loading ----
+
+    public const string OPEN_CRATE = "Prefabs/OpenCrate";
+
+    /// <summary>What a new game starts and where the slots' dialogs are.</summary>
+    private static void SaveSlots(GameObject root)
+    {
+        root.GetComponent<KQGameManager>().Set("firstLevel", LEVEL)
+            .Set("popupBehaviour", root.GetComponentInChildren<PopupBehaviour>(true));
+    }
+
+    /// <summary>
+    /// The level's saved objects: a key on (1, 0) that the player picks up, a walkable crate on (3, 0),
+    /// and on tile (2, 1) events that make the crate unwalkable, swap it for an open crate made at
+    /// run time (with the key), change the music, and half a second later save (each time).
+    /// </summary>
+    private static void BuildSaveContent(Transform exploration)
+    {
+        exploration.Find("Player").GetComponent<PlayerEntity>().StateId = new Id128(5, 0, 0, 1);
+        SmallObject key = Obj("Key", exploration, typeof(SmallObject)).At(1, 0, 0).GetComponent<SmallObject>()
+            .Set("collectMode", CollectMode.CollectableByPlayer).Set("removeOnPickup", true);
+        key.StateId = new Id128(5, 0, 0, 2);
+        LargeObject crate = Crate("Crate", exploration).At(3, 0, 0).GetComponent<LargeObject>();
+        crate.StateId = new Id128(5, 0, 0, 3);
+        Engine.RegisterPrefab(OPEN_CRATE, () => Crate("OpenCrate", null).GetComponent<LargeObject>().Set("prefabPath", OPEN_CRATE).gameObject);
+
+        GameObject tile = exploration.Find("Tiles/Tile_2_1").gameObject;
+        SaveEvent<ChangeWalkability>(tile, 4).Set("obstacle", crate.gameObject).Set("setWalkable", false);
+        SaveEvent<ChangeObject>(tile, 5).Set("requiredInventoryObject", "Key").Set("targetObject", crate.gameObject)
+            .Set("newObject", Resources.Load<GameObject>(OPEN_CRATE));
+        SaveEvent<ChangeBackgroundMusic>(tile, 6).Set("clip", Clip("Audio/Music/Cutscene")).Set("audioClipId", "BackgroundMusic");
+        SaveEvent<SaveGameState>(tile, 7).Set("isReusable", true).Set("delay", 0.5f);
+    }
+
+    private static GameObject Crate(string name, Transform parent)
+    {
+        GameObject crate = Obj(name, parent, typeof(LargeObject));
+        crate.GetComponent<LargeObject>().Set("isWalkable", true);
+        Obj("Sprite", crate.transform, typeof(SpriteRenderer));
+        return crate;
+    }
+
+    private static T SaveEvent<T>(GameObject go, int id) where T : KQEvent
+    {
+        T ev = go.AddComponent<T>().Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
+        ev.StateId = new Id128(5, 0, 0, id);
+        return ev;
     }
 }

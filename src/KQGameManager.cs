@@ -1,5 +1,7 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -14,10 +16,19 @@ public sealed class KQGameManager : MonoBehaviour
     public const string EXPLORATION_CONTAINER = "Exploration";
     public const string COMBAT_CONTAINER = "Combat";
     public const string EXPLORATION_MISC_CONTAINER = "Misc";
+    private const int SAVE_SLOTS = 3;
 
     [SerializeField]
     [Tooltip("The persistent GUI root, holding the credits' AudioListener.")]
     private GameObject guiContainer;
+
+    [SerializeField]
+    [Tooltip("The scene a new game starts with.")]
+    private string firstLevel;
+
+    [SerializeField]
+    [Tooltip("The persistent GUI's popups, holding the overwrite and empty-slot dialogs.")]
+    private PopupBehaviour popupBehaviour;
 
     private readonly Dictionary<(int x, int z), Tile> tiles = new Dictionary<(int x, int z), Tile>();
     private GameObject explorationContainer;
@@ -29,6 +40,11 @@ public sealed class KQGameManager : MonoBehaviour
         SceneManager.sceneLoaded += OnSceneLoaded;
         DRADERO.Events.Register("Logic.GamePause", OnGamePause);
         DRADERO.Events.Register("Logic.GameOver", OnGameOver);
+        DRADERO.Events.Register("Gui.NewGame", OnNewGame);
+        DRADERO.Events.Register("Gui.LoadGame", OnLoadGame);
+        DRADERO.Events.Register("Logic.SaveGame", OnSaveGame);
+        DRADERO.Events.Register("Logic.EndGameOver", OnEndGameOver);
+        CurrentSaveStateIndex = LastSavedSlot();
     }
 
     private void Start()
@@ -69,7 +85,9 @@ public sealed class KQGameManager : MonoBehaviour
         isPaused = false;
         IsCredits = false;
         isExploring = explorationContainer;
-        DRADERO.Events.Fire("Logic.GameSceneLoaded", DRADEROEventPriority.Normal, scene.name);
+        // Delivered at once: the audio's reset for the new scene must come before a loaded state's
+        // OnLoadState, which runs at the next fixed update and restarts the saved music.
+        DRADERO.Events.Fire("Logic.GameSceneLoaded", DRADEROEventPriority.IMMEDIATE, scene.name);
     }
 
     public Coroutine StartKQEvent(IEnumerator handler)
@@ -126,6 +144,107 @@ public sealed class KQGameManager : MonoBehaviour
         IsGraphicDisabled = !IsGraphicDisabled;
     }
 
+    /// <summary>
+    /// parameters: the slot, and true when the player has confirmed overwriting a used slot.
+    /// </summary>
+    private void OnNewGame(object[] parameters)
+    {
+        int slot = (int)parameters[0];
+        if (!(bool)parameters[1] && DRADERO.GameState.IsGameStateExisting(SlotFile(slot)))
+        {
+            popupBehaviour.ShowOverwriteDialog(true);
+            return;
+        }
+        CurrentSaveStateIndex = slot;
+        SceneManager.LoadScene(firstLevel);
+    }
+
+    private void OnLoadGame(object[] parameters)
+    {
+        int slot = (int)parameters[0];
+        GameStateMeta gsm = SlotMeta(slot);
+        if (gsm == null)
+        {
+            popupBehaviour.ShowEmptySlotDialog(true);
+            return;
+        }
+        CurrentSaveStateIndex = slot;
+        LoadState(gsm);
+    }
+
+    private void OnSaveGame(object[] parameters)
+    {
+        string fileName = SlotFile(CurrentSaveStateIndex);
+        DRADERO.GameState.SaveState(fileName, fileName, (KeyValuePair<string, object>[])parameters[0]);
+    }
+
+    /// <summary>
+    /// Reloads the slot's last save; a player who died before saving starts the first level again.
+    /// </summary>
+    private void OnEndGameOver(object[] parameters)
+    {
+        GameStateMeta gsm = SlotMeta(CurrentSaveStateIndex);
+        if (gsm != null)
+        {
+            LoadState(gsm);
+            return;
+        }
+        IsGameOver = false;
+        SceneManager.LoadScene(firstLevel);
+    }
+
+    private void LoadState(GameStateMeta gsm)
+    {
+        IsLoading = true;
+        DRADERO.Events.Fire("Logic.FastLoading");
+        // LoadState stops every behaviour's coroutines, so the wait and the pause menu's fade-out
+        // start after it.
+        DRADERO.GameState.LoadState(gsm);
+        if (isPaused) DRADERO.Events.Fire("Logic.GamePause", DRADEROEventPriority.IMMEDIATE, false);
+        StartCoroutine(WaitForLoadedState());
+    }
+
+    private IEnumerator WaitForLoadedState()
+    {
+        while (DRADERO.GameState.IsLoadingState)
+            yield return null;
+        IsLoading = false;
+        IsGameOver = false;
+    }
+
+    private static string SlotFile(int slot)
+    {
+        return "Slot" + slot;
+    }
+
+    /// <summary>
+    /// Null for an empty slot, or for one saved with an older layout.
+    /// </summary>
+    private static GameStateMeta SlotMeta(int slot)
+    {
+        return DRADERO.GameState.IsGameStateExisting(SlotFile(slot)) ? DRADERO.GameState.LoadStateMeta(SlotFile(slot)) : null;
+    }
+
+    /// <summary>
+    /// The slot whose save was written last, -1 when no slot holds a save that can be loaded.
+    /// </summary>
+    private static int LastSavedSlot()
+    {
+        int last = -1;
+        DateTime lastTime = DateTime.MinValue;
+        for (int slot = 0; slot < SAVE_SLOTS; slot++)
+        {
+            if (SlotMeta(slot) == null) continue;
+            DateTime time = File.GetLastWriteTimeUtc(Path.Combine(Application.persistentDataPath, SlotFile(slot) + ".csf"));
+            if (time > lastTime)
+            {
+                last = slot;
+                lastTime = time;
+            }
+        }
+        return last;
+    }
+
     public int MaxX { get; private set; }
     public int MaxZ { get; private set; }
     public PlayerEntity Player { get; private set; }
@@ -144,7 +263,7 @@ public sealed class KQGameManager : MonoBehaviour
     public int CurrentSaveStateIndex { get; private set; } = -1;
 
     /// <summary>
-    /// True while a level is being explored: the only time the game may be saved.
+    /// True while a level is being explored, out of the pause menu: the only time the game may be saved.
     /// </summary>
-    public bool KQOK { get { return isExploring && Player && !IsLoading; } }
+    public bool KQOK { get { return isExploring && Player && !IsLoading && !IsPaused; } }
 }

@@ -10,13 +10,16 @@ using Xunit;
 /// </summary>
 public static class GameHost
 {
-    /// <summary>Loads the first scene (the framework root and the splash) with a new save folder.</summary>
-    public static void Boot(RuntimePlatform platform = RuntimePlatform.LinuxPlayer)
+    /// <summary>
+    /// Loads the first scene (the framework root and the splash) with a new save folder, or with the
+    /// given one, as a restart of the program finds it.
+    /// </summary>
+    public static void Boot(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, string dataPath = null)
     {
         Engine.Reset();
         Engine.FrameStep = 1f / 60f;
         Application.platform = platform;
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+        Application.persistentDataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
         Scenes.Register();
         SceneManager.LoadScene(0);
         Engine.Step();
