@@ -139,6 +139,7 @@ public static class Scenes
         PopupBehaviour popups = BuildPopups(gui.transform);
         BuildMainMenuGui(gui.transform, popups);
         BuildPauseMenuGui(gui.transform, popups);
+        BuildSubtitlesGui(subtitles);
         return gui;
     }
 
@@ -218,7 +219,6 @@ public static class Scenes
         Ui("FirstVignette", frame.transform, typeof(Image));
         Ui("SecondVignette", frame.transform, typeof(Image));
         Ui("ThirdVignette", frame.transform, typeof(Image));
-        cinematics.SetActive(false);
     }
 
     // ---- MainMenu: the menu itself is part of the persistent GUI ----
@@ -248,6 +248,7 @@ public static class Scenes
         }
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
+        BuildStoryteller(exploration.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -277,5 +278,50 @@ public static class Scenes
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
         return player;
+    }
+
+    // ---- Dialogues and cutscenes ----
+
+    /// <summary>The subtitles of dialogues and cutscenes on the persistent GUI.</summary>
+    private static void BuildSubtitlesGui(GameObject subtitles)
+    {
+        subtitles.AddComponent<CutscenesSubtitles>().Set("subsText", subtitles.transform.Find("Subtitles").GetComponent<Text>());
+    }
+
+    /// <summary>An NPC with the children an entity looks up.</summary>
+    private static NPCEntity StoryNpc(string name, Transform parent)
+    {
+        GameObject npc = Obj(name, parent, typeof(AudioSource));
+        Obj("Feet", npc.transform, typeof(AudioSource));
+        Obj("FrontHands", npc.transform, typeof(AudioSource));
+        Obj("SpriteQuad", npc.transform, typeof(SpriteRenderer));
+        Glow(npc.transform);
+        return npc.AddComponent<NPCEntity>().Set("senseSoundIds", new string[0]).Set("maxSpeechInQueue", 2);
+    }
+
+    /// <summary>
+    /// East of the player's start, on (2, 1), the Storyteller: talking to it starts a skippable dialogue and,
+    /// a second after it, the cutscene of its tale. West, on (0, 1), its Apprentice hums a clip in turn, says
+    /// a line at random and gives the tutorial.
+    /// </summary>
+    private static void BuildStoryteller(Transform exploration)
+    {
+        const KQEvent.KQEventCallbackModes interacts = KQEvent.KQEventCallbackModes.OnEntityInteracts;
+        NPCEntity storyteller = StoryNpc("Storyteller", exploration);
+        storyteller.gameObject.At(2, 0, 1);
+        var tale = storyteller.gameObject.AddComponent<StartCinematics>().Set("cutsceneName", "Tale").Set("delay", 1f)
+            .Set("isReusable", true).Set("vignette1Time", 2f).Set("vignette2Time", 4f).Set("vignette3Time", 6f).Set("endCutSceneTime", 8f);
+        storyteller.gameObject.AddComponent<StartDialogue>().Set("eventDialogueId", "Storyteller").Set("isSkippable", true)
+            .Set("expectedPlayerDirection", StartDialogue.DialogueDirection.East).Set("callbackModes", interacts)
+            .Set("isReusable", true).Set("successChainedEvents", new KQEvent[] { tale });
+
+        NPCEntity apprentice = StoryNpc("Apprentice", exploration);
+        apprentice.gameObject.At(0, 0, 1);
+        apprentice.gameObject.AddComponent<Speak>().Set("speakMode", 1 /* Sequential */).Set("callbackModes", interacts).Set("isReusable", true)
+            .Set("speechClips", new[] { Clip("Audio/Sfx/Hum_1"), Clip("Audio/Sfx/Hum_2") });
+        apprentice.gameObject.AddComponent<LocalizedSpeak>().Set("alternateEntity", apprentice).Set("callbackModes", interacts)
+            .Set("isReusable", true).Set("speechIds", new[] { "Apprentice_1", "Apprentice_2" });
+        apprentice.gameObject.AddComponent<ShowTutorial>().Set("eventDialogueId", "Tutorial").Set("callbackModes", interacts)
+            .Set("isReusable", true);
     }
 }

@@ -14,6 +14,8 @@ public class CutscenesSubtitles : MonoBehaviour {
     private int currentSubIndex;
     private string currentEventId;
     private float elapsedTime;
+    private bool isDialogue;
+    private bool isSkippable;
 
     /// <summary>
     /// Checks whether the environmental subtitles method is currently running.
@@ -26,6 +28,9 @@ public class CutscenesSubtitles : MonoBehaviour {
     private void Awake() {
         AreSubsShown = false;
         DRADERO.Events.Register("Logic.CutsceneStarted", OnDialogStarted);
+        // Dialogues show their subtitles the same way, timed by their speech.
+        DRADERO.Events.Register("Logic.DialogStarted", OnDialogStarted);
+        DRADERO.Events.Register("Logic.DialogSkipped", OnDialogSkipped);
         // Disables the UI at the beginning.
         gameObject.SetActive(false);
     }
@@ -38,6 +43,9 @@ public class CutscenesSubtitles : MonoBehaviour {
         gameObject.SetActive(true);
         // The first parameter must be the cutscene event id as a string, or the cast throws.
         currentEventId = (string)parameters[0];
+        // A dialogue comes with (id, 0, isSkippable, expectedDir, actualDir), a cutscene with its id only.
+        isDialogue = parameters.Length > 1;
+        isSkippable = isDialogue && ((bool)parameters[2] || DRADERO.KQTest.IsTestSkipDialogue);
         // If there is a cutscene already ongoing, kill it.
         if (AreSubsShown) {
             // A new cutscene replaces the one in progress. Clearing the text prevents a stale line
@@ -49,6 +57,30 @@ public class CutscenesSubtitles : MonoBehaviour {
         currentSubIndex = 0;
         subs = DRADERO.Localization.GetSubtitles(currentEventId);
         StartCoroutine(EnvironmentalSubber(subs, subsText));
+    }
+
+    /// <summary>
+    /// Skipping a skippable dialogue seeks its speech to the start of the next line.
+    /// </summary>
+    private void OnDialogSkipped(params object[] parameters) {
+        if (!AreSubsShown || !isSkippable)
+            return;
+        for (int i = 0; i < subs.Length; i++) {
+            if (subs[i].StartTime > elapsedTime) {
+                DRADERO.Events.Fire("Gui.DialogueSkipped", DRADEROEventPriority.High, subs[i].StartTime);
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The dialogue's speech while it plays or is paused; null for a cutscene or once the speech has ended.
+    /// </summary>
+    private AudioSource Speech {
+        get {
+            LocalizedAudio speech = isDialogue ? DRADERO.Audio.GetLocalizedSource("DialogueSource") : null;
+            return speech && (speech.Source.isPlaying || DRADERO.KQGame.IsPaused) ? speech.Source : null;
+        }
     }
 
     /// <summary>
@@ -86,13 +118,17 @@ public class CutscenesSubtitles : MonoBehaviour {
             }
             // Wait for the end of the frame to resume the routine (i.e. assume we are on Update context).
             yield return wEOF;
-            // Resume elapsing time.
-            elapsedTime += Time.deltaTime;
+            // Resume elapsing time, the speech's own while a dialogue's plays.
+            AudioSource speech = Speech;
+            elapsedTime = speech ? speech.time : elapsedTime + Time.deltaTime;
         }
         AreSubsShown = false;
         // One more frame passes before the dismissal event, so the cleared text is rendered first.
         yield return wEOF;
-        DRADERO.Events.Fire("Gui.CutsceneDismissed", DRADEROEventPriority.BEFOREDIALOGS, currentEventId);
+        // A dialogue is dismissed once its speech has ended.
+        while (Speech)
+            yield return wEOF;
+        DRADERO.Events.Fire(isDialogue ? "Gui.DialogueDismissed" : "Gui.CutsceneDismissed", DRADEROEventPriority.BEFOREDIALOGS, currentEventId);
         // Cutscene finished. So disables this gameobject.
         gameObject.SetActive(false);
     }

@@ -184,7 +184,7 @@ public class StartDialogue : KQEvent
         yield return new WaitForCBFEvent("Gui.DialogueDismissed");
 
         // Stop the dialogue audio.
-        DRADERO.Audio.StopLocalized(eventDialogueId, true);
+        DRADERO.Audio.StopLocalized("DialogueSource", true);
         
         // Change music volume back to normal.
         // Soft fade
