@@ -31,6 +31,7 @@ public static class Scenes
         Engine.RegisterScene("Splash", BuildSplash);
         Engine.RegisterScene("MainMenu", BuildMainMenu);
         Engine.RegisterScene(LEVEL, BuildLevel);
+        RegisterEventRooms();
     }
 
     // ---- Splash: the framework root, its persistent GUI and the intro ----
@@ -277,5 +278,266 @@ public static class Scenes
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
         return player;
+    }
+
+    // ---- Rooms showing each event kind, the NPC scripts and the level ambience ----
+
+    private const KQEvent.KQEventCallbackModes ENTERS = KQEvent.KQEventCallbackModes.OnEntityEnters,
+        LEAVES = KQEvent.KQEventCallbackModes.OnEntityLeaves, INTERACTS = KQEvent.KQEventCallbackModes.OnEntityInteracts;
+
+    private static void RegisterEventRooms()
+    {
+        Engine.RegisterPrefab("Prefabs/GUI/Companions/Companion", BuildCompanion);
+        Engine.RegisterScene("DemoLevel", BuildDemoLevel);
+        Engine.RegisterScene("DoorsRoom", BuildDoorsRoom);
+        Engine.RegisterScene("ChecksRoom", BuildChecksRoom);
+        Engine.RegisterScene("NpcsRoom", BuildNpcsRoom);
+        Engine.RegisterScene("HazardsRoom", BuildHazardsRoom);
+        Engine.RegisterScene("AmbienceRoom", BuildAmbienceRoom);
+    }
+
+    /// <summary>The portrait the companions panel shows for each companion.</summary>
+    private static GameObject BuildCompanion()
+    {
+        GameObject companion = Ui("Companion", null, typeof(Companion));
+        companion.GetComponent<Companion>().Set("companionPortrait", Ui("Portrait", companion.transform, typeof(Image)).GetComponent<Image>());
+        return companion;
+    }
+
+    /// <summary>
+    /// A room of w x d tiles from (0, 0), walled all round by walls on tiles of their own, with the player on (px, pz)
+    /// facing +z; returns the exploration root.
+    /// </summary>
+    private static Transform Room(int w, int d, int px, int pz)
+    {
+        Transform room = Obj(KQGameManager.EXPLORATION_CONTAINER, null).transform;
+        Obj(KQGameManager.EXPLORATION_MISC_CONTAINER, room);
+        Transform tiles = Obj("Tiles", room).transform, borders = Obj("Borders", room).transform;
+        for (int x = -1; x <= w; x++)
+        {
+            for (int z = -1; z <= d; z++)
+            {
+                Obj("Tile_" + x + "_" + z, tiles, typeof(Tile)).At(x, 0, z);
+                if (x < 0 || z < 0 || x == w || z == d) Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z);
+            }
+        }
+        BuildPlayer(room).At(px, 0, pz).GetComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
+        return room;
+    }
+
+    private static GameObject TileAt(Transform room, int x, int z)
+    {
+        return room.Find("Tiles/Tile_" + x + "_" + z).gameObject;
+    }
+
+    private static T Event<T>(GameObject on, KQEvent.KQEventCallbackModes modes) where T : KQEvent
+    {
+        return on.AddComponent<T>().Set("callbackModes", modes);
+    }
+
+    private static LargeObject Large(string name, Transform room, int x, int z, params Type[] components)
+    {
+        return Obj(name, room, components).At(x, 0, z).AddComponent<LargeObject>();
+    }
+
+    private static NPCEntity Npc(string name, Transform room, int x, int z)
+    {
+        GameObject npc = Obj(name, room, typeof(AudioSource)).At(x, 0, z);
+        Obj("Feet", npc.transform, typeof(AudioSource));
+        Obj("FrontHands", npc.transform, typeof(AudioSource));
+        Obj("SpriteQuad", npc.transform, typeof(SpriteRenderer));
+        return npc.AddComponent<NPCEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
+    }
+
+    private static Sprite Picture(string name)
+    {
+        return Resources.Load<Sprite>("Images/Sprites/Entities/" + name);
+    }
+
+    /// <summary>
+    /// "DemoLevel", 3x3, the player on (1, 1). Entering the tile ahead changes the music, puts out the lamp and lights
+    /// the lantern, stills the fountain, removes the rock, repaints the banner, brings the wolf and the owl along and
+    /// makes the player stealthy; leaving it sends the wolf away and ends the stealth. The tile behind leaves the
+    /// player only turning right; the left one freezes the player for a second; the right one teleports the player to
+    /// (0, 2) facing east.
+    /// </summary>
+    private static void BuildDemoLevel()
+    {
+        Transform room = Room(3, 3, 1, 1);
+        GameObject lamp = Obj("Lamp", room), lantern = Obj("Lantern", room).Inactive();
+        var fountain = Obj("Fountain", room, typeof(AudioSource)).GetComponent<AudioSource>();
+        fountain.clip = Clip("Audio/Sfx/Level/Hum");
+        fountain.loop = true;
+        GameObject rock = Obj("Rock", room, typeof(SpriteRenderer));
+        var banner = Obj("Banner", room, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+        banner.sprite = Picture("Wolf");
+
+        GameObject ahead = TileAt(room, 1, 2);
+        Event<ChangeBackgroundMusic>(ahead, ENTERS).Set("clip", Clip("Audio/Music/Cutscene")).Set("audioClipId", "BackgroundMusic").Set("lerpTime", 0.3f);
+        Event<ChangeObjectsState>(ahead, ENTERS).SetArray("objectsState", new object[] { lamp, false }, new object[] { lantern, true });
+        Event<ChangeBehaviourState>(ahead, ENTERS).SetArray("objectsState", new object[] { fountain, false });
+        Event<RemoveObject>(ahead, ENTERS).Set("target", rock).Set("soundEffect", Clip("Audio/Sfx/Level/Bubble")).Set("fadeOutTime", 0.5f);
+        Event<ChangeSprite>(ahead, ENTERS).Set("target", banner).Set("newSprite", Picture("Owl"));
+        Event<AddRemoveCompanions>(ahead, ENTERS).Set("avatarIds", new[] { "Wolf", "Owl" }).Set("add", true);
+        Event<AddRemoveCompanions>(ahead, LEAVES).Set("avatarIds", new[] { "Wolf" });
+        Event<HumanoidStealth>(ahead, ENTERS).Set("toggleStealth", true);
+        Event<HumanoidStealth>(ahead, LEAVES);
+
+        PlayerEntity player = room.Find("Player").GetComponent<PlayerEntity>();
+        Event<SetAvailableEntityInteractions>(TileAt(room, 1, 0), ENTERS).Set("target", player).Set("canRotateRight", true);
+        Event<FreezeUnfreeze>(TileAt(room, 0, 1), ENTERS).Set("isFrozen", true).Set("revertDelay", 1f);
+        Event<Teleport>(TileAt(room, 2, 1), ENTERS).Set("destination", TileAt(room, 0, 2).GetComponent<Tile>())
+            .Set("orientation", Enum.Parse(typeof(Teleport).GetNestedType("Orientation", System.Reflection.BindingFlags.NonPublic), "East"))
+            .Set("teleportSound", Clip("Audio/Sfx/Level/Teleport"));
+    }
+
+    /// <summary>
+    /// "DoorsRoom", 3x3, the player on (1, 0). Ahead a gate the player crosses to (1, 2); to the left a door that
+    /// swings open; to the right a wall that turns walkable, each when the player interacts with it.
+    /// </summary>
+    private static void BuildDoorsRoom()
+    {
+        Transform room = Room(3, 3, 1, 0);
+        LargeObject gate = Large("Gate", room, 1, 1);
+        Obj("Leaf", gate.transform, typeof(SpriteRenderer));
+        Event<CrossArea>(gate.gameObject, INTERACTS).Set("doorRotationSpeed", 180f).Set("doorSx", gate)
+            .Set("openDoorSound", Clip("Audio/Sfx/Level/Door")).Set("closeDoorSound", Clip("Audio/Sfx/Level/Door"));
+
+        LargeObject door = Large("Door", room, 0, 0, typeof(AudioSource));
+        door.GetComponent<AudioSource>().playOnAwake = false;
+        door.GetComponent<AudioSource>().clip = Clip("Audio/Sfx/Level/Door");
+        Event<OpenCloseDoor>(door.gameObject, INTERACTS).Set("obstacle", door.gameObject).Set("setWalkable", true)
+            .Set("anglesPerSecond", 180f).Set("rotationPivot", new Vector3(-0.5f, 0f, 0.5f));
+
+        GameObject wall = Obj("Wall", room, typeof(Wall)).At(2, 0, 0);
+        Event<ChangeWalkability>(wall, INTERACTS).Set("obstacle", wall).Set("setWalkable", true);
+    }
+
+    /// <summary>
+    /// "ChecksRoom", 3x3, the player on (1, 1). Entering the tile ahead checks that the lamp is lit (and, again, that
+    /// it is out) and waits for the player to face east there. To the left a chest that opens with the key lying
+    /// behind the player; the tile to the right leads to Level00.
+    /// </summary>
+    private static void BuildChecksRoom()
+    {
+        Transform room = Room(3, 3, 1, 1);
+        GameObject lamp = Obj("Lamp", room);
+        GameObject ahead = TileAt(room, 1, 2);
+        Event<CheckObjectState>(ahead, ENTERS).Set("checkedObject", lamp).Set("mustBeActive", true);
+        Event<CheckObjectState>(ahead, ENTERS).Set("checkedObject", lamp);
+        Event<CheckRotation>(ahead, ENTERS).Set("target", room.Find("Player").GetComponent<PlayerEntity>()).Set("expectedRotation", 90f);
+
+        LargeObject chest = Large("Chest", room, 0, 1);
+        GameObject openChest = Obj("OpenChest", room, typeof(LargeObject)).Inactive();
+        Event<ChangeObject>(chest.gameObject, INTERACTS).Set("autoNotifyEnd", false).Set("isReusable", true)
+            .Set("requiredInventoryObject", "Key").Set("removeObjectAfterUse", true).Set("targetObject", chest.gameObject).Set("newObject", openChest);
+        Obj("Key", room).At(1, 0, 0).AddComponent<SmallObject>().Set("collectMode", CollectMode.CollectableByPlayer).Set("removeOnPickup", true);
+
+        Event<ChangeScene>(TileAt(room, 2, 1), ENTERS).Set("sceneToLoad", LEVEL);
+    }
+
+    /// <summary>
+    /// "NpcsRoom", 4x4, the player on (1, 0). The walker goes from (3, 0) to (3, 3) and on to (2, 3); the idler on
+    /// (0, 3) murmurs and hums; entering (1, 1) sends the follower from (2, 1) to (2, 2); the tile to the left mounts
+    /// the player on a horse and the one on (2, 0) dismounts.
+    /// </summary>
+    private static void BuildNpcsRoom()
+    {
+        Transform room = Room(4, 4, 1, 0);
+        Obj("Arrow", room.Find("Player"), typeof(SpriteRenderer));
+        NPCEntity walker = Npc("Walker", room, 3, 0);
+        walker.gameObject.AddComponent<PathWalker>().Set("waypointTiles", new[] { TileAt(room, 3, 3).GetComponent<Tile>(), TileAt(room, 2, 3).GetComponent<Tile>() });
+        NPCEntity idler = Npc("Idler", room, 0, 3);
+        foreach (NPCEntity npc in new[] { walker, idler })
+        {
+            Obj("Voice", npc.transform, typeof(AudioSource)).AddComponent<MultiClipReproducer>()
+                .Set("clips", new[] { Clip("Audio/Sfx/Level/Murmur"), Clip("Audio/Sfx/Level/Hum") }).Set("minDelay", 0.3f).Set("maxDelay", 0.3f);
+        }
+        NPCEntity follower = Npc("Follower", room, 2, 1);
+        Event<PathFollower>(TileAt(room, 1, 1), ENTERS).Set("follower", follower).Set("waypointTiles", new[] { TileAt(room, 2, 2).GetComponent<Tile>() });
+        Event<Mount>(TileAt(room, 0, 0), ENTERS).Set("mountSprite", Picture("Horse")).Set("hasToMount", true);
+        Event<Mount>(TileAt(room, 2, 0), ENTERS);
+    }
+
+    /// <summary>
+    /// "HazardsRoom", 4x4, the player on (1, 0). Entering the tile ahead lights a one-second fuse that blows up
+    /// whoever stays within 1.5 (the barrel then gives way to a crater); the bubble on the tile to the left bursts
+    /// and kills; entering (2, 0) starts the flute tune, played by touching the stone on (3, 0) then the one on (2, 1).
+    /// </summary>
+    private static void BuildHazardsRoom()
+    {
+        Transform room = Room(4, 4, 1, 0);
+        GameObject barrel = Obj("Barrel", room), crater = Obj("Crater", room).Inactive();
+        GameObject fuse = TileAt(room, 1, 1);
+        fuse.AddComponent<AudioSource>().playOnAwake = false;
+        Event<TimedExplosion>(fuse, ENTERS).Set("autoNotifyEnd", false).Set("objectsToActivate", new[] { crater }).Set("objectsToDeactivate", new[] { barrel })
+            .Set("explosionRadius", 1.5f).Set("fuseTime", 1f).Set("fuseSound", Clip("Audio/Sfx/Level/Fuse")).Set("explosionSound", Clip("Audio/Sfx/Level/Explosion"));
+        GameObject bubble = TileAt(room, 0, 0);
+        bubble.AddComponent<AudioSource>().playOnAwake = false;
+        Event<BubbleExplosion>(bubble, ENTERS).Set("bubbleExplosion", Clip("Audio/Sfx/Level/Bubble"));
+        Event<FluteMinigame>(TileAt(room, 2, 0), ENTERS).Set("objectsIndexCombination", new[] { 1, 0 })
+            .Set("interactableObjects", new[] { Large("StoneA", room, 2, 1), Large("StoneB", room, 3, 0) });
+    }
+
+    /// <summary>
+    /// "AmbienceRoom", 3x6, the player on (1, 0) with a listener that triggers hotspots. The brazier's hotspot beside
+    /// (1, 1) and the well's beside (1, 5) are heard within 3; the passage at z = 2.5 parts their rooms, and entering
+    /// (1, 2) puts out the brazier. A bubble simmers on (2, 0) and another on (2, 5); the windmill rises, turns and swells over and over; the
+    /// camera stays top-down and the marker leaves the level when it wakes.
+    /// </summary>
+    private static void BuildAmbienceRoom()
+    {
+        Transform room = Room(3, 6, 1, 0);
+        GameObject camera = room.Find("Player/Camera").gameObject;
+        camera.AddComponent<FollowingCamera>().Set("lockRotation", true);
+        var ears = camera.AddComponent<SphereCollider>();
+        ears.isTrigger = true;
+        ears.radius = 0.4f;
+        camera.AddComponent<BullRoarerListenerFilter>();
+
+        HotSpotBehaviour brazier = HotSpot<HotSpotBehaviour>("Brazier", room, new Vector3(0, 0, 1), new Vector3(2, 30, 1));
+        HotSpotBehaviour well = HotSpot<HotSpotBehaviour>("Well", room, new Vector3(0, 0, 5), new Vector3(2, 30, 1));
+        WaypointBehaviour passage = HotSpot<WaypointBehaviour>("Passage", room, new Vector3(1, 0, 2.5f), new Vector3(3, 30, 3));
+        var line = passage.gameObject.AddComponent<BoxCollider>();
+        line.isTrigger = true;
+        line.size = new Vector3(3, 30, 0.1f);
+        passage.Set("waypointCollider", line).Set("waypointCrossedClip", Clip("Audio/Sfx/Level/Crossed"))
+            .Set("hotSpotsBehindWaypoint", new System.Collections.Generic.List<HotSpotBehaviour> { brazier })
+            .Set("hotSpotsInFrontOfWaypoint", new System.Collections.Generic.List<HotSpotBehaviour> { well });
+        Large("Barrier", passage.transform, 0, 0).transform.localPosition = new Vector3(0, 0, -0.5f);
+        Event<ChangeObjectsState>(TileAt(room, 1, 2), ENTERS).SetArray("objectsState", new object[] { brazier.gameObject, false });
+
+        foreach (var (name, x, z) in new[] { ("Bubble", 2, 0), ("FarBubble", 2, 5) })
+        {
+            GameObject bubble = Obj(name, room, typeof(AudioSource)).At(x, 0, z);
+            bubble.GetComponent<AudioSource>().playOnAwake = false;
+            bubble.AddComponent<SwampBubble>().Set("explodedSprite", Picture("Owl")).Set("bubbleSounds", new[] { Clip("Audio/Sfx/Level/Bubble") })
+                .Set("src", bubble.GetComponent<AudioSource>())
+                .Set("spriteRenderer", Obj("Sprite", bubble.transform, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>());
+        }
+        Obj("Windmill", room).At(3, 0, 3).AddComponent<SimpleAnimator>().Set("startOnAwake", true).Set("restartOnAnimationsOver", true)
+            .Set("animations", new System.Collections.Generic.List<SimpleAnimation>
+            {
+                new SimpleAnimation().Set("amount", new Vector3(0, 2, 0)).Set("duration", 1f),
+                new SimpleAnimation().Set("type", SimpleAnimation.AnimationType.Rotate).Set("amount", new Vector3(0, 90, 0)).Set("duration", 1f),
+                new SimpleAnimation().Set("type", SimpleAnimation.AnimationType.Scale).Set("amount", new Vector3(3, 3, 3)).Set("duration", 0.5f)
+            });
+        Obj("Marker", room, typeof(RemoveOnAwake));
+    }
+
+    /// <summary>A hotspot in its own object under the room: a trigger of the given size and a looping fire sound heard within 3.</summary>
+    private static T HotSpot<T>(string name, Transform room, Vector3 at, Vector3 size) where T : HotSpotBehaviour
+    {
+        Transform parent = Obj(name, room).transform;
+        parent.localPosition = at;
+        GameObject spot = Obj("HotSpot", parent, typeof(BoxCollider));
+        spot.GetComponent<BoxCollider>().isTrigger = true;
+        spot.GetComponent<BoxCollider>().size = size;
+        GameObject sound = Obj("Sound", spot.transform, typeof(AudioSource), typeof(SpatialAudioSource));
+        var src = sound.GetComponent<AudioSource>();
+        src.clip = Clip("Audio/Sfx/Level/Fire");
+        src.playOnAwake = false;
+        src.maxDistance = 3f;
+        return spot.AddComponent<T>().Set("src", src).Set("spatialSrc", sound.GetComponent<SpatialAudioSource>()).Set("particles", spot.GetComponent<ParticleSystem>());
     }
 }

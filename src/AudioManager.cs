@@ -357,6 +357,7 @@ public sealed class AudioManager : MonoBehaviour
             source.volume = Mathf.Lerp(startValue, endValue, i);
             yield return null;
         }
+        source.volume = endValue;
     }
 }
 #pragma warning restore CS0618

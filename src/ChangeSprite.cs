@@ -29,5 +29,6 @@ public class ChangeSprite : KQEvent
             yield return null;
             f += Time.deltaTime * 2f;
         }
+        target.color = originalColor;
     }
 }
