@@ -349,43 +349,47 @@ public class EventKindsTests
 
     // ---- HazardsRoom ----
 
+    /// <summary>The blast plays on the event's tile and kills the player; game over follows.</summary>
+    private static void AssertBlast(PlayerEntity player, string tile, string clip)
+    {
+        AudioSource source = In("Tiles/" + tile).GetComponent<AudioSource>();
+        Assert.Equal(clip, source.clip.name);
+        Assert.True(source.isPlaying);
+        Assert.Equal(EntityState.Dead, player.CurrentState);
+        GameHost.RunUntil(() => DRADERO.KQGame.IsGameOver, 3f, "game over");
+    }
+
     [Fact]
     public void TimedExplosionKillsWhoStaysAndSparesWhoRunsAway()
     {
         PlayerEntity player = Room("HazardsRoom");
         GameHost.Press(0.3f, KeyCode.W);
-        AudioSource fuse = In("Tiles/Tile_1_1").GetComponent<AudioSource>();
-        Assert.Equal("Fuse", fuse.clip.name);
-        Assert.True(fuse.isPlaying && fuse.loop);
+        var explosion = In("Tiles/Tile_1_1").GetComponent<TimedExplosion>();
+        Assert.Equal("Fuse", explosion.GetComponent<AudioSource>().clip.name);
+        Assert.True(explosion.GetComponent<AudioSource>().loop);
         Engine.Run(1f);
-        Assert.Equal(EntityState.Dead, player.CurrentState);
-        Assert.Equal("Explosion", fuse.clip.name);
         Assert.True(In("Crater").activeSelf);
         Assert.False(In("Barrel").activeSelf);
-        Engine.Run(0.6f);
-        Assert.False(fuse.GetComponent<TimedExplosion>().IsSuccessful);
-        GameHost.RunUntil(() => DRADERO.KQGame.IsGameOver, 3f, "game over");
+        AssertBlast(player, "Tile_1_1", "Explosion");
+        Assert.True(explosion.IsEnded);
+        Assert.False(explosion.IsSuccessful);
 
         player = Room("HazardsRoom");
         GameHost.Press(0.3f, KeyCode.W);
         GameHost.Press(0.3f, KeyCode.W);
         GameHost.Press(0.4f, KeyCode.W);
-        var explosion = In("Tiles/Tile_1_1").GetComponent<TimedExplosion>();
+        explosion = In("Tiles/Tile_1_1").GetComponent<TimedExplosion>();
         Assert.True(explosion.IsEnded && explosion.IsSuccessful);
         Assert.True(In("Crater").activeSelf);
         Assert.Equal(EntityState.Idle, player.CurrentState);
     }
 
     [Fact]
-    public void BubbleExplosionKillsThePlayerSilently()
+    public void BubbleExplosionBurstsAndKillsThePlayer()
     {
         PlayerEntity player = Room("HazardsRoom");
         GameHost.Press(0.3f, KeyCode.Q);
-        AudioSource bubble = In("Tiles/Tile_0_0").GetComponent<AudioSource>();
-        Assert.Equal("Bubble", bubble.clip.name);
-        Assert.True(bubble.isPlaying);
-        Assert.Equal(EntityState.Dead, player.CurrentState);
-        GameHost.RunUntil(() => DRADERO.KQGame.IsGameOver, 3f, "game over");
+        AssertBlast(player, "Tile_0_0", "Bubble");
     }
 
     [Fact]
