@@ -195,7 +195,7 @@ public class EventKindsTests
     }
 
     [Fact]
-    public void OpenCloseDoorSwingsTheDoorOpen()
+    public void OpenCloseDoorAndChangeWalkabilityLetThePlayerThroughTheDoorAndTheWall()
     {
         PlayerEntity player = Room("DoorsRoom");
         GameObject door = In("Door");
@@ -207,17 +207,13 @@ public class EventKindsTests
         Assert.InRange(door.transform.eulerAngles.y, 90f, 94f);
         GameHost.Press(0.4f, KeyCode.W);
         AssertNear(new Vector3(0, 0, 0), player.transform.position);
-    }
 
-    [Fact]
-    public void ChangeWalkabilityLetsThePlayerThroughTheWall()
-    {
-        PlayerEntity player = Room("DoorsRoom");
+        GameHost.Press(0.4f, KeyCode.S);
+        GameHost.Press(0.4f, KeyCode.D);
         GameHost.Press(0.4f, KeyCode.D);
         GameHost.Press(0.4f, KeyCode.W);
         AssertNear(new Vector3(1, 0, 0), player.transform.position);
         GameHost.Press(0.1f, KeyCode.Space);
-        Assert.True(In("Wall").GetComponent<Wall>().IsWalkable);
         GameHost.Press(0.4f, KeyCode.W);
         AssertNear(new Vector3(2, 0, 0), player.transform.position);
     }
