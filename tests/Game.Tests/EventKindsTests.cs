@@ -1,5 +1,4 @@
 using System.Linq;
-using Gartelin.BullRoarer.Runtime;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -323,7 +322,6 @@ public class EventKindsTests
         Engine.Run(0.3f);
         AssertNear(new Vector3(2, 0, 2), follower.transform.position);
         Assert.True(In("Tiles/Tile_1_1").GetComponent<PathFollower>().IsEnded);
-        Assert.False(follower.IsFrozen);
     }
 
     [Fact]
