@@ -12,7 +12,7 @@ public class DialogueTests
     /// <summary>The level, once the controls answer, with the player turned to the Storyteller (90) or the Apprentice (-90).</summary>
     private static PlayerEntity Facing(float turn)
     {
-        PlayerEntity player = GameHost.Level();
+        PlayerEntity player = GameHost.Level("StoryRoom");
         Engine.Run(1f);
         player.Rotate(turn, true);
         return player;
@@ -146,7 +146,7 @@ public class DialogueTests
     public void OnMobileTheTutorialPlaysItsMobileDialogue()
     {
         GameHost.Boot(RuntimePlatform.Android);
-        SceneManager.LoadScene(Scenes.LEVEL);
+        SceneManager.LoadScene("StoryRoom");
         Engine.Step();
         Engine.Step();
         var fired = GameHost.Listen("Logic.DialogStarted");

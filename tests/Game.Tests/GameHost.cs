@@ -26,10 +26,10 @@ public static class GameHost
     }
 
     /// <summary>Boots and goes straight to the level, as a scene load from the menu does.</summary>
-    public static PlayerEntity Level()
+    public static PlayerEntity Level(string scene = Scenes.LEVEL)
     {
         Boot();
-        SceneManager.LoadScene(Scenes.LEVEL);
+        SceneManager.LoadScene(scene);
         Engine.Step();
         Engine.Step();
         return DRADERO.KQGame.Player;
