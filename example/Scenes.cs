@@ -113,6 +113,7 @@ public static class Scenes
         BuildCinematicsGui(root.transform);
         Obj("EventSystem", root.transform, typeof(EventSystem), typeof(StandaloneInputModule));
         SaveSlots(root);
+        root.GetComponent<InputManager>().Set("maxTouches", 2);
     }
 
     private static GameObject BuildPersistentGui(Transform root)
@@ -250,6 +251,7 @@ public static class Scenes
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
         BuildSaveContent(exploration.transform);
+        BuildExplorationProps(exploration.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -328,5 +330,75 @@ public static class Scenes
         T ev = go.AddComponent<T>().Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
         ev.StateId = new Id128(5, 0, 0, id);
         return ev;
+    }
+
+    // ---- Level00: what the player walks on, bumps into, picks up and hears ----
+
+    /// <summary>
+    /// The player's pace and sounds (and its touch controls), footsteps on every tile, the wall's
+    /// hit sound, a chest (0, 1) that blocks and opens once the coin is gone, a rug (2, 1) with its
+    /// own steps, a coin (1, 2) to pick up, a stone (0, 2) that can't be and a villager (2, 2).
+    /// </summary>
+    private static void BuildExplorationProps(Transform exploration)
+    {
+        Transform player = exploration.Find("Player");
+        player.GetComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f).Set("maxSpeechInQueue", 3)
+            .Set("inspirationSound", Clip("Audio/Sfx/Inspiration")).Set("expirationSound", Clip("Audio/Sfx/Expiration"))
+            .Set("concentrationCoolDown", 1f).Set("compassCoolDown", 1f);
+        player.gameObject.AddComponent<MobilePlayerController>()
+            .Set("upStartAngle", -45f).Set("upEndAngle", 45f).Set("downStartAngle", 135f).Set("downEndAngle", -135f)
+            .Set("leftStartAngle", -135f).Set("leftEndAngle", -45f).Set("rightStartAngle", 45f).Set("rightEndAngle", 135f)
+            .Set("movementDeadZone", 0.5f).Set("attackDeadZone", 0.5f).Set("compassTapRange", 0.3f).Set("interactionTapRange", 0.3f)
+            .Set("parryTapRange", 0.3f).Set("concentrationTimeRange", 0.5f).Set("parryTimeRange", 0.5f);
+        foreach (Tile tile in exploration.Find("Tiles").GetComponentsInChildren<Tile>())
+        {
+            tile.Set("rotoWalkSounds", Steps("Audio/Sfx/Footstep"));
+        }
+        exploration.Find("Wall").GetComponent<Wall>().Set("hitSound", Clip("Audio/Sfx/WallHit"));
+
+        NPCEntity villager = Obj("Villager", exploration, typeof(AudioSource)).At(2, 0, 2).AddComponent<NPCEntity>()
+            .Set("maxSpeechInQueue", 3).Set("senseSoundIds", new[] { "Sense_Villager" });
+
+        GameObject coin = Obj("Coin", exploration, typeof(AudioSource)).At(1, 0, 2);
+        coin.AddComponent<SmallObject>().Set("collectMode", CollectMode.CollectableByPlayer).Set("removeOnPickup", true)
+            .Set("pickUpSound", Clip("Audio/Sfx/PickUp"));
+        Speech(coin, "Coin_PickedUp", KQEvent.KQEventCallbackModes.OnEntityPicksUp);
+        Obj("Stone", exploration).At(0, 0, 2).AddComponent<SmallObject>().Set("senseSoundIds", new[] { "Sense_Stone" });
+
+        GameObject chest = Obj("Chest", exploration, typeof(AudioSource)).At(0, 0, 1);
+        chest.AddComponent<LargeObject>().Set("hitSound", Clip("Audio/Sfx/ChestHit"));
+        GameObject hotSpot = Obj("HotSpot", chest.transform, typeof(ParticleSystem), typeof(AudioSource), typeof(SpatialAudioSource));
+        hotSpot.GetComponent<AudioSource>().clip = Clip("Audio/Sfx/ChestHum");
+        hotSpot.AddComponent<HotSpotBehaviour>().Set("src", hotSpot.GetComponent<AudioSource>())
+            .Set("spatialSrc", hotSpot.GetComponent<SpatialAudioSource>()).Set("particles", hotSpot.GetComponent<ParticleSystem>());
+        var opens = Speech(chest, "Chest_Opens", 0).Set("isReusable", true);
+        var locked = Speech(chest, "Chest_Locked", 0).Set("isReusable", true);
+        chest.AddComponent<CheckObjectState>().Set("checkedObject", coin).Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityInteracts)
+            .Set("isReusable", true).Set("successChainedEvents", new KQEvent[] { opens }).Set("failureChainedEvents", new KQEvent[] { locked });
+
+        GameObject rug = Obj("Rug", exploration).At(2, 0, 1);
+        rug.AddComponent<LargeObject>().Set("isWalkable", true).Set("rotoWalkSounds", Steps("Audio/Sfx/RugStep"));
+        Obj("Sprite", rug.transform, typeof(SpriteRenderer));
+        Speech(rug, "Rug_Enters", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isReusable", true).Set("coolDown", 5f)
+            .Set("isPlayerOnly", true).Set("triggerEntities", new Entity[] { villager });
+        Speech(rug, "Rug_Guarded", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("triggerEntities", new Entity[] { villager });
+        Speech(rug, "Rug_Leaves", KQEvent.KQEventCallbackModes.OnEntityLeaves).Set("delay", 1f);
+
+        Speech(exploration.Find("Tiles/Tile_1_1").gameObject, "Start_Left", KQEvent.KQEventCallbackModes.OnEntityLeaves);
+        Speech(exploration.Find("Tiles/Tile_3_1").gameObject, "Corner_Seen", KQEvent.KQEventCallbackModes.OnEntitySameAxesVisible)
+            .Set("axisMaxTileDistance", 1);
+        Speech(exploration.Find("Wall").gameObject, "Wall_Near", KQEvent.KQEventCallbackModes.OnEntityOnNearTiles)
+            .Set("requiredPreviousEvents", new KQEvent[] { coin.GetComponent<LocalizedSpeak>() });
+    }
+
+    private static WalkSound[] Steps(string clip)
+    {
+        return new[] { new WalkSound(EntityWalkType.Normal, new[] { Clip(clip) }) };
+    }
+
+    /// <summary>An event that makes whoever triggers it say the line.</summary>
+    private static LocalizedSpeak Speech(GameObject owner, string speechId, KQEvent.KQEventCallbackModes modes)
+    {
+        return owner.AddComponent<LocalizedSpeak>().Set("speechIds", new[] { speechId }).Set("callbackModes", modes);
     }
 }

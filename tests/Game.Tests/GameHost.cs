@@ -26,9 +26,9 @@ public static class GameHost
     }
 
     /// <summary>Boots and goes straight to the level, as a scene load from the menu does.</summary>
-    public static PlayerEntity Level()
+    public static PlayerEntity Level(RuntimePlatform platform = RuntimePlatform.LinuxPlayer)
     {
-        Boot();
+        Boot(platform);
         SceneManager.LoadScene(Scenes.LEVEL);
         Engine.Step();
         Engine.Step();
