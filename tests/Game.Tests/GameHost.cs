@@ -26,9 +26,9 @@ public static class GameHost
     }
 
     /// <summary>Boots and goes straight to the level, as a scene load from the menu does.</summary>
-    public static PlayerEntity Level(string scene = Scenes.LEVEL)
+    public static PlayerEntity Level(string scene = Scenes.LEVEL, RuntimePlatform platform = RuntimePlatform.LinuxPlayer)
     {
-        Boot();
+        Boot(platform);
         SceneManager.LoadScene(scene);
         Engine.Step();
         Engine.Step();
