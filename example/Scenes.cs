@@ -31,6 +31,7 @@ public static class Scenes
         Engine.RegisterScene("Splash", BuildSplash);
         Engine.RegisterScene("MainMenu", BuildMainMenu);
         Engine.RegisterScene(LEVEL, BuildLevel);
+        RegisterSpells();
     }
 
     // ---- Splash: the framework root, its persistent GUI and the intro ----
@@ -112,6 +113,7 @@ public static class Scenes
 
         BuildCinematicsGui(root.transform);
         Obj("EventSystem", root.transform, typeof(EventSystem), typeof(StandaloneInputModule));
+        BuildCombatTutorial(root);
     }
 
     private static GameObject BuildPersistentGui(Transform root)
@@ -248,6 +250,7 @@ public static class Scenes
         }
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
+        BuildCombat(exploration.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -277,5 +280,86 @@ public static class Scenes
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
         return player;
+    }
+
+    // ---- Combat ----
+
+    private static void RegisterSpells()
+    {
+        Engine.RegisterPrefab("Prefabs/Spells/WaveOfPain", () => Spell<WaveOfPain>(3f).Set("damagePoints", 1).gameObject);
+        Engine.RegisterPrefab("Prefabs/Spells/PrisalixKV2", () => Spell<PrisalixKV2>(5f).Set("damagePoints", 2).gameObject);
+        Engine.RegisterPrefab("Prefabs/Spells/WhirlwindStaff", () => Spell<WhirlwindStaff>(4f).gameObject);
+    }
+
+    private static T Spell<T>(float cooldownTime) where T : Spell
+    {
+        return Obj(typeof(T).Name, null, typeof(AudioSource)).AddComponent<T>().Set("castTime", 0.5f)
+            .Set("cooldownTime", cooldownTime).Set("spellReadyClip", CombatClip("SpellReady"));
+    }
+
+    private static void BuildCombatTutorial(GameObject root)
+    {
+        root.GetComponent<KQCombatManager>().Set("tutorialPredonLaugh", CombatClip("PredonLaugh"))
+            .Set("tutorialPredonBreath", CombatClip("PredonBreath"));
+    }
+
+    /// <summary>
+    /// The combat area the combat manager looks up, the player's fighting values and spells, and the
+    /// foe "Brute" on (1, 2), ahead of the player, whose StartCombat event starts a fight when the
+    /// player interacts with it.
+    /// </summary>
+    private static void BuildCombat(Transform exploration)
+    {
+        GameObject combat = Obj(KQGameManager.COMBAT_CONTAINER, null).At(20, 0, 0);
+        Obj("Player", combat.transform);
+        Obj("Enemies", combat.transform);
+        Obj("Spells", combat.transform);
+        GameObject scene = Obj("Scene", combat.transform);
+        Obj("Bullroarer", scene.transform);
+        Obj("Scenario", scene.transform, typeof(SpriteRenderer));
+        GameObject tiles = Obj("Tiles", scene.transform);
+        Obj("PlayerSpawn", tiles.transform).At(1, 0, 0);
+        for (int i = 0; i < 3; i++) Obj("EnemySpawn" + i, tiles.transform).At(i, 0, 2);
+
+        Transform player = exploration.Find("Player");
+        player.Find("Camera").gameObject.AddComponent<SwingingColor>();
+        Fighter(player.GetComponent<PlayerEntity>(), 3, 0.5f).Set("parryTime", 0.2f).Set("parryExitTime", 0.2f)
+            .Set("parryStartSound", CombatClip("ParryStart")).Set("parryExitSound", CombatClip("ParryExit"))
+            .Set("counterMoveSound", CombatClip("CounterMove")).Set("spellList", new System.Collections.Generic.List<Spell>
+            {
+                SpellPrefab("WaveOfPain"), SpellPrefab("PrisalixKV2"), SpellPrefab("WhirlwindStaff")
+            });
+
+        GameObject brute = Obj("Brute", exploration, typeof(AudioSource)).At(1, 0, 2);
+        Obj("Feet", brute.transform, typeof(AudioSource));
+        Obj("FrontHands", brute.transform, typeof(AudioSource));
+        Obj("SpriteQuad", brute.transform, typeof(SpriteRenderer));
+        Glow(brute.transform);
+        NPCEntity entity = Fighter(brute.AddComponent<NPCEntity>(), 3, 1f).Set("unbalancedTime", 2f).Set("minAttackPauseTime", 1f)
+            .Set("maxAttackPauseTime", 2f).Set("parryChance", 0.3f).Set("parryIncrement", 0.1f).Set("unbalanceIncrement", 0.1f)
+            .Set("countermoveTime", 0.4f).Set("moveTime", 0.5f).Set("combatMoveSound", CombatClip("Move"));
+        brute.AddComponent<StartCombat>().Set("enemy", entity).Set("isPlayerOnly", true)
+            .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityInteracts);
+    }
+
+    private static T Fighter<T>(T entity, int healthPoints, float attackTime) where T : Entity
+    {
+        entity.Set("entityName", entity.name).Set("healthPoints", healthPoints).Set("damagePoints", 1).Set("attackTime", attackTime)
+            .Set("unbalancedTime", 1f).Set("maxSpeechInQueue", 2).Set("combatBreathSounds", new[] { CombatClip("Breath") });
+        foreach (string sound in new[] { "death", "charge", "hit", "miss", "damaged", "parry", "unbalanced" })
+        {
+            entity.Set(sound + "Sound", CombatClip(char.ToUpperInvariant(sound[0]) + sound.Substring(1)));
+        }
+        return entity.Set("castNotReady", CombatClip("CastNotReady"));
+    }
+
+    private static Spell SpellPrefab(string name)
+    {
+        return Resources.Load<GameObject>("Prefabs/Spells/" + name).GetComponent<Spell>();
+    }
+
+    private static AudioClip CombatClip(string name)
+    {
+        return Clip("Audio/Sfx/Combat/" + name);
     }
 }

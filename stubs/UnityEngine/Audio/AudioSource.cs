@@ -106,8 +106,10 @@ namespace UnityEngine
             }
         }
 
+        // Without a clip there is nothing to play, so the source stays stopped.
         private void StartAt(double dspStart)
         {
+            if (clipRef == null) return;
             Voice v = voice;
             if (v.state != State.Stopped) v.position = 0;
             v.state = State.Scheduled;
