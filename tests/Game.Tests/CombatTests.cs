@@ -233,4 +233,48 @@ public class CombatTests
         Engine.Step();
         Assert.NotNull(GameObject.Find("Exploration/Brute"));
     }
+
+    [Fact]
+    public void TheTutorialFightUnlocksTheMovesStepByStepBetweenItsDialogues()
+    {
+        GameHost.Level("Level01");
+        GameObject.Find("Exploration/Brute").GetComponent<StartCombat>().Set("isTutorialFight", true);
+        var dialogues = GameHost.Listen("Logic.DialogStarted");
+        Engine.Run(1f);
+        Random.InitState(1);
+        GameHost.Press(0f, KeyCode.Space);
+        GameHost.RunUntil(() => Combat.IsFighting, 3f, "the fight");
+        PlayerEntity player = Combat.CombatPlayer;
+        NPCEntity brute = Combat.EnemySlots[1];
+        Assert.False(player.CanParry || player.CanAttackForward || player.CanCounterAttack);
+        Assert.Equal(0, brute.DamagePoints);
+
+        GameHost.RunUntil(() => player.CanParry, 20f, "the parry lesson");
+        Assert.Equal(3, dialogues.Count);
+        Hold(KeyCode.S, () => !player.CanParry, 10f);
+        Assert.Equal(3, player.HealthPoints);
+
+        GameHost.RunUntil(() => player.CanAttackForward, 10f, "the attack lesson");
+        GameHost.Press(0f, KeyCode.W);
+        GameHost.RunUntil(() => brute.HealthPoints < 3, 1f, "a hit");
+
+        GameHost.RunUntil(() => player.CanAttackLeft && Combat.EnemySlots[0] == brute, 10f, "the parry demonstration");
+        GameHost.Press(0f, KeyCode.A);
+        GameHost.RunUntil(() => !player.CanAttackLeft, 2f, "a parried attack");
+        Assert.Equal(2, brute.HealthPoints);
+
+        GameHost.RunUntil(() => player.CanAttackLeft, 10f, "the counter-move demonstration");
+        GameHost.Press(0f, KeyCode.A);
+        GameHost.RunUntil(() => player.CurrentState == EntityState.CombatUnbalanced, 1f, "the player unbalanced");
+
+        GameHost.RunUntil(() => player.CanCounterAttack && brute.CurrentState == EntityState.CombatPreparingAttack, 20f, "the counter-move lesson");
+        float lands = Lands(brute);
+        GameHost.RunUntil(() => Time.time > lands - 0.1f, 4f, "the end of the charge");
+        GameHost.Press(0f, KeyCode.A);
+        Assert.Equal(EntityState.CombatUnbalanced, brute.CurrentState);
+
+        GameHost.RunUntil(() => player.CanParry, 10f, "the end of the tutorial");
+        Assert.Equal(Enumerable.Range(0, 10).Select(i => "TutorialCombat_" + i + "_PC"), dialogues.Select(d => (string)d.args[0]));
+        Assert.Equal(1, brute.DamagePoints);
+    }
 }
