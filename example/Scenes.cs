@@ -248,6 +248,7 @@ public static class Scenes
         }
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
+        BuildAcoustics(exploration.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -277,5 +278,44 @@ public static class Scenes
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
         return player;
+    }
+
+    /// <summary>
+    /// The level's acoustics: a wooden partition with a doorway at z = 0 splits the room into a west
+    /// and an east room, each with its probe; the floor and the wall carry audio materials. Walls and
+    /// probes rise to 12.5 m, over the camera 10 m above the player, which holds the listener filter.
+    /// A fan humming in the east room has a hotspot whose source goes through the propagation filters.
+    /// </summary>
+    private static void BuildAcoustics(Transform exploration)
+    {
+        GameObject acoustics = Obj("Acoustics", exploration);
+        Solid(Obj("Floor", acoustics.transform).At(1.5f, -0.75f, 1f), new Vector3(4f, 0.5f, 3f), SolidMaterial.Stone);
+        Solid(Obj("Partition", acoustics.transform).At(1.5f, 6f, 1.5f), new Vector3(0.2f, 13f, 2f), SolidMaterial.ThickWood);
+        Solid(exploration.Find("Wall").gameObject, new Vector3(1f, 13f, 1f), SolidMaterial.BrickWallPainted).center = new Vector3(0f, 6f, 0f);
+        Obj("WestProbe", acoustics.transform, typeof(BoxCollider), typeof(Probe)).At(0.5f, 6f, 1f).GetComponent<BoxCollider>().size = new Vector3(2f, 13f, 3f);
+        Obj("EastProbe", acoustics.transform, typeof(BoxCollider), typeof(Probe)).At(2.5f, 6f, 1f).GetComponent<BoxCollider>().size = new Vector3(2f, 13f, 3f);
+
+        GameObject camera = exploration.Find("Player/Camera").gameObject;
+        camera.AddComponent<SphereCollider>().radius = 0.25f;
+        camera.AddComponent<Rigidbody>();
+        camera.AddComponent<BullRoarerListenerFilter>();
+
+        // The filters in the order the source filter leaves them when added in the editor; the
+        // interaural delay comes last, on both the direct sound and its reflections.
+        GameObject hotSpot = Obj("HotSpot", Obj("Fan", acoustics.transform).At(3f, 0f, 1f).transform, typeof(ParticleSystem), typeof(AudioSource),
+            typeof(BullRoarerSourceFilter), typeof(AudioReverbFilter), typeof(BullRoarerSourceLateFilter), typeof(SpatialAudioSource));
+        var src = hotSpot.GetComponent<AudioSource>();
+        src.clip = Clip("Audio/Sfx/Fan");
+        src.loop = true;
+        hotSpot.AddComponent<HotSpotBehaviour>().Set("src", src).Set("spatialSrc", hotSpot.GetComponent<SpatialAudioSource>())
+            .Set("particles", hotSpot.GetComponent<ParticleSystem>());
+    }
+
+    private static BoxCollider Solid(GameObject go, Vector3 size, SolidMaterial material)
+    {
+        var box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        go.AddComponent<AudioMaterial>().SolidMaterialProperties = SolidMaterialProperties.SOLID_MATERIALS[(int)material];
+        return box;
     }
 }
