@@ -248,6 +248,7 @@ public static class Scenes
         }
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
+        BuildEffectsLevel();
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -276,6 +277,26 @@ public static class Scenes
         camera.AddComponent<LightOnMove>().Set("player", entity).Set("stationarySize", 0.3f).Set("movingSize", 0.5f)
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
+        BuildCameraEffects(camera);
         return player;
+    }
+
+    /// <summary>The player camera's image effects besides the light cone: a slight sepia and the (disabled) swinging colour.</summary>
+    private static void BuildCameraEffects(GameObject camera)
+    {
+        camera.GetComponent<UnityStandardAssets.ImageEffects.LightCone>().shader = Shader.Find("Hidden/LightCone");
+        camera.AddComponent<UnityStandardAssets.ImageEffects.SepiaTone>().Set("effectAmount", 0.3f).shader = Shader.Find("Hidden/SepiaTone");
+        var swinging = camera.AddComponent<SwingingColor>().Set("hue", 1f).Set("saturation", 1f);
+        swinging.shader = Shader.Find("Hidden/SwingingColor");
+        swinging.enabled = false;
+    }
+
+    /// <summary>The player's pace (a tile in a quarter second) and tile (2, 1), whose entering turns the view psychedelic over two seconds.</summary>
+    private static void BuildEffectsLevel()
+    {
+        GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Player").GetComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
+        GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Tiles/Tile_2_1").AddComponent<SetPsychedelicCameraEffect>()
+            .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true)
+            .Set("newSwingValue", 0.5f).Set("newHue", 0.2f).Set("newSaturation", 2f).Set("lerpTime", 2f);
     }
 }

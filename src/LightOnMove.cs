@@ -133,6 +133,7 @@ public class LightOnMove : MonoBehaviour
         if (time == 0)
         {
             SpotLight.ConeSize = finalSize;
+            this.time = 0;
         } else
         {
 
