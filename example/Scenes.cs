@@ -112,6 +112,7 @@ public static class Scenes
 
         BuildCinematicsGui(root.transform);
         Obj("EventSystem", root.transform, typeof(EventSystem), typeof(StandaloneInputModule));
+        root.GetComponent<InputManager>().Set("maxTouches", 2);
     }
 
     private static GameObject BuildPersistentGui(Transform root)

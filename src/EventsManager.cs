@@ -53,7 +53,7 @@ public sealed class EventsManager : MonoBehaviour
                 }
             }
 
-            dictCopy.Add(pair.Key, newEvent);
+            if (newEvent != null) dictCopy.Add(pair.Key, newEvent);
         }
 
         eventsDict = dictCopy;

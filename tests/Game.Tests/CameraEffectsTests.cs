@@ -17,8 +17,7 @@ public class CameraEffectsTests
         Assert.Equal(0.3f, Value<SepiaTone>(player, "_EffectAmount"));
 
         GameHost.Press(0.5f, KeyCode.Escape);
-        float midway = Value<SepiaTone>(player, "_EffectAmount");
-        Assert.InRange(midway, 0.4f, 0.9f);
+        Assert.InRange(Value<SepiaTone>(player, "_EffectAmount"), 0.4f, 0.9f);
         Engine.Run(0.6f);
         Assert.Equal(1f, Value<SepiaTone>(player, "_EffectAmount"));
 
