@@ -119,7 +119,6 @@ public static class Scenes
         SaveSlots(root);
         root.GetComponent<InputManager>().Set("maxTouches", 2);
         BuildCombatTutorial(root);
-        root.GetComponent<InputManager>().Set("maxTouches", 2);
     }
 
     private static GameObject BuildPersistentGui(Transform root)
@@ -283,7 +282,7 @@ public static class Scenes
         Glow(player.transform);
         GameObject camera = Obj("Camera", player.transform, typeof(Camera), typeof(AudioListener)).At(0, 10, 0);
         camera.tag = "MainCamera";
-        var entity = player.AddComponent<PlayerEntity>();
+        var entity = player.AddComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
         camera.AddComponent<UnityStandardAssets.ImageEffects.LightCone>();
         camera.AddComponent<LightOnMove>().Set("player", entity).Set("stationarySize", 0.3f).Set("movingSize", 0.5f)
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
@@ -427,7 +426,7 @@ public static class Scenes
                 if (x < 0 || z < 0 || x == w || z == d) Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z);
             }
         }
-        BuildPlayer(room).At(px, 0, pz).GetComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
+        BuildPlayer(room).At(px, 0, pz);
         return room;
     }
 
@@ -657,7 +656,7 @@ public static class Scenes
     private static void BuildExplorationProps(Transform exploration)
     {
         Transform player = exploration.Find("Player");
-        player.GetComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f).Set("maxSpeechInQueue", 3)
+        player.GetComponent<PlayerEntity>().Set("maxSpeechInQueue", 3)
             .Set("inspirationSound", Clip("Audio/Sfx/Inspiration")).Set("expirationSound", Clip("Audio/Sfx/Expiration"))
             .Set("concentrationCoolDown", 1f).Set("compassCoolDown", 1f);
         player.gameObject.AddComponent<MobilePlayerController>()
@@ -757,7 +756,6 @@ public static class Scenes
         for (int i = 0; i < 3; i++) Obj("EnemySpawn" + i, tiles.transform).At(i, 0, 2);
 
         Transform player = exploration.Find("Player");
-        player.Find("Camera").gameObject.AddComponent<SwingingColor>();
         Fighter(player.GetComponent<PlayerEntity>(), 3, 0.5f).Set("parryTime", 0.2f).Set("parryExitTime", 0.2f)
             .Set("parryStartSound", CombatClip("ParryStart")).Set("parryExitSound", CombatClip("ParryExit"))
             .Set("counterMoveSound", CombatClip("CounterMove")).Set("spellList", new System.Collections.Generic.List<Spell>
@@ -850,7 +848,6 @@ public static class Scenes
     /// <summary>The player's pace (a tile in a quarter second) and tile (2, 1), whose entering turns the view psychedelic over two seconds.</summary>
     private static void BuildEffectsLevel()
     {
-        GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Player").GetComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
         GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Tiles/Tile_2_1").AddComponent<SetPsychedelicCameraEffect>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true)
             .Set("newSwingValue", 0.5f).Set("newHue", 0.2f).Set("newSaturation", 2f).Set("lerpTime", 2f);

@@ -14,7 +14,7 @@ public class DialogueTests
     {
         PlayerEntity player = GameHost.Level("StoryRoom");
         Engine.Run(1f);
-        player.Rotate(turn, true);
+        GameHost.Press(0.5f, turn > 0f ? KeyCode.D : KeyCode.A);
         return player;
     }
 

@@ -212,10 +212,7 @@ public class SaveLoadTests
         DRADERO.Events.Fire("Gui.NewGame", DRADEROEventPriority.Normal, slot, false);
         // The controls wait 0.7 s after the level loads.
         Engine.Run(1f);
-        PlayerEntity player = DRADERO.KQGame.Player;
-        player.WalkSpeed = 4f;
-        player.RotationSpeed = 360f;
-        return player;
+        return DRADERO.KQGame.Player;
     }
 
     /// <summary>From (1, 1), turns right and steps onto the save point (2, 1); waits for the saver's thread.</summary>
