@@ -31,6 +31,7 @@ public static class Scenes
         Engine.RegisterScene("Splash", BuildSplash);
         Engine.RegisterScene("MainMenu", BuildMainMenu);
         Engine.RegisterScene(LEVEL, BuildLevel);
+        Engine.RegisterScene("EndDemo", BuildEndDemo);
     }
 
     // ---- Splash: the framework root, its persistent GUI and the intro ----
@@ -134,6 +135,7 @@ public static class Scenes
         disabledGraphic.GetComponent<Image>().color = Color.black;
 
         GameObject credits = Ui("Credits", gui.transform, typeof(CanvasGroup), typeof(CreditsBehaviour));
+        credits.GetComponent<CanvasGroup>().alpha = 0f;
         Ui("CreditsRoll", credits.transform, typeof(Animator), typeof(LocalizedText)).GetComponent<LocalizedText>().Set("textId", "credits");
 
         PopupBehaviour popups = BuildPopups(gui.transform);
@@ -248,6 +250,7 @@ public static class Scenes
         }
         Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
         BuildPlayer(exploration.transform).At(1, 0, 1);
+        BuildCreditsTile(tiles.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -277,5 +280,19 @@ public static class Scenes
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
         return player;
+    }
+
+    /// <summary>Stepping on the tile (0, 1), left of the start, ends the level with the credits.</summary>
+    private static void BuildCreditsTile(Transform tiles)
+    {
+        tiles.Find("Tile_0_1").gameObject.AddComponent<StartCredits>()
+            .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
+    }
+
+    /// <summary>"EndDemo": the end-of-demo screen, fading to white until a key quits.</summary>
+    private static void BuildEndDemo()
+    {
+        GameObject canvas = Ui("EndDemo", null, typeof(Canvas), typeof(CanvasScaler));
+        Ui("Screen", canvas.transform, typeof(Image), typeof(EndDemoLerper));
     }
 }

@@ -268,7 +268,7 @@ public sealed class CircularList : MonoBehaviour
         }
     }
 
-    public void MoveOut(bool isFromDx = false, bool disableOnEnd = false, float delay = 0.0f)
+    public void MoveOut(bool isFromDx = false, bool disableOnEnd = true, float delay = 0.0f)
     {
         if (items.Count > 0 && rotLerpValue >= 1.0f && inOutLerpVal >= 1.0f)
         {

@@ -138,6 +138,7 @@ public sealed class LocalizedText : MonoBehaviour {
     }
 
     internal void ReloadText() {
+        if (!isInitialized) return;
         InitText();
         STRING_BUILDER.Length = 0;
         for (int i = 0; i < textTokens.Count; i++) {

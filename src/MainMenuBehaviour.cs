@@ -55,6 +55,7 @@ public class MainMenuBehaviour : MonoBehaviour
             // The Continue item only shows when a current save exists. A negative index means no
             // save.
             mainCL.SetItemActive(0, KQGame.CurrentSaveStateIndex >= 0);
+            mainCL.MoveIn(false);
             firstVoice = StartCoroutine(MainMenuFirstVoice());
         }
         else
