@@ -35,6 +35,7 @@ public static class Scenes
         Engine.RegisterScene("StoryRoom", () => BuildStoryteller(Room(4, 3, 1, 1)));
         Engine.RegisterScene("Level01", () => BuildCombat(Room(3, 3, 1, 1)));
         RegisterSpells();
+        Engine.RegisterScene("EndDemo", BuildEndDemo);
     }
 
     // ---- Splash: the framework root, its persistent GUI and the intro ----
@@ -141,6 +142,7 @@ public static class Scenes
         disabledGraphic.GetComponent<Image>().color = Color.black;
 
         GameObject credits = Ui("Credits", gui.transform, typeof(CanvasGroup), typeof(CreditsBehaviour));
+        credits.GetComponent<CanvasGroup>().alpha = 0f;
         Ui("CreditsRoll", credits.transform, typeof(Animator), typeof(LocalizedText)).GetComponent<LocalizedText>().Set("textId", "credits");
 
         PopupBehaviour popups = BuildPopups(gui.transform);
@@ -259,6 +261,7 @@ public static class Scenes
         BuildExplorationProps(exploration.transform);
         BuildAcoustics(exploration.transform);
         BuildEffectsLevel();
+        BuildCreditsTile(tiles.transform);
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>
@@ -851,5 +854,19 @@ public static class Scenes
         GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Tiles/Tile_2_1").AddComponent<SetPsychedelicCameraEffect>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true)
             .Set("newSwingValue", 0.5f).Set("newHue", 0.2f).Set("newSaturation", 2f).Set("lerpTime", 2f);
+    }
+
+    /// <summary>Stepping on the tile (0, 1), left of the start, ends the level with the credits.</summary>
+    private static void BuildCreditsTile(Transform tiles)
+    {
+        tiles.Find("Tile_0_1").gameObject.AddComponent<StartCredits>()
+            .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
+    }
+
+    /// <summary>"EndDemo": the end-of-demo screen, fading to white until a key quits.</summary>
+    private static void BuildEndDemo()
+    {
+        GameObject canvas = Ui("EndDemo", null, typeof(Canvas), typeof(CanvasScaler));
+        Ui("Screen", canvas.transform, typeof(Image), typeof(EndDemoLerper));
     }
 }

@@ -80,6 +80,7 @@ public class SaveLoadTests
         SceneManager.LoadScene("MainMenu");
         Engine.Step();
         Assert.True(GameHost.Framework("CBF_ForegroundGui/MainMenu/MainList/Items/continue").activeSelf);
+        Engine.Run(0.5f);
         GameHost.Press(0.5f, KeyCode.Return);
         Until(() => SceneManager.GetActiveScene().name == Scenes.LEVEL && !DRADERO.KQGame.IsLoading);
         Assert.Equal(1, fired.Single().args[0]);
