@@ -240,28 +240,18 @@ public static class Scenes
     // ---- Level00 ----
 
     /// <summary>
-    /// A 4x3 room of tiles at integer positions; a wall stands on tile (3, 2); the player starts on
-    /// (1, 1) facing +z.
+    /// A 4x3 room of tiles at integer positions, walled all round; a wall stands on tile (3, 2); the
+    /// player starts on (1, 1) facing +z.
     /// </summary>
     private static void BuildLevel()
     {
-        GameObject exploration = Obj(KQGameManager.EXPLORATION_CONTAINER, null);
-        Obj(KQGameManager.EXPLORATION_MISC_CONTAINER, exploration.transform);
-        GameObject tiles = Obj("Tiles", exploration.transform);
-        for (int x = 0; x < 4; x++)
-        {
-            for (int z = 0; z < 3; z++)
-            {
-                Obj("Tile_" + x + "_" + z, tiles.transform, typeof(Tile)).At(x, 0, z);
-            }
-        }
-        Obj("Wall", exploration.transform, typeof(Wall)).At(3, 0, 2);
-        BuildPlayer(exploration.transform).At(1, 0, 1);
-        BuildSaveContent(exploration.transform);
-        BuildExplorationProps(exploration.transform);
-        BuildAcoustics(exploration.transform);
+        Transform exploration = Room(4, 3, 1, 1);
+        Obj("Wall", exploration, typeof(Wall)).At(3, 0, 2);
+        BuildSaveContent(exploration);
+        BuildExplorationProps(exploration);
+        BuildAcoustics(exploration);
         BuildEffectsLevel();
-        BuildCreditsTile(tiles.transform);
+        BuildCreditsTile(exploration.Find("Tiles"));
     }
 
     /// <summary>The combat glow every entity that can be hurt carries.</summary>

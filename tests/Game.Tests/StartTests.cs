@@ -37,11 +37,11 @@ public class StartTests
         Engine.Step();
 
         KQGameManager game = DRADERO.KQGame;
-        Assert.Equal(3, game.MaxX);
-        Assert.Equal(2, game.MaxZ);
+        Assert.Equal(4, game.MaxX);
+        Assert.Equal(3, game.MaxZ);
         Assert.Equal("Tile_2_1", game.GetTile(2, 1).name);
-        Assert.Null(game.GetTile(4, 1));
-        Assert.Null(game.GetTile(-1, 0));
+        Assert.Null(game.GetTile(5, 1));
+        Assert.Null(game.GetTile(-2, 0));
         Assert.Equal("Player", game.Player.name);
         Assert.Same(game.Player.TileBelow, game.GetTile(1, 1));
         Assert.Same(game.GetTile(2, 1), game.GetTile(1, 1).NearTiles[2, 1]);
