@@ -10,16 +10,12 @@ namespace UnityEngine
 
         public static void Log(object message) { Sink(message?.ToString() ?? "Null"); }
         public static void Log(object message, Object context) { Log(message); }
-        public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
         public static void LogWarning(object message) { Sink("Warning: " + message); }
         public static void LogWarning(object message, Object context) { LogWarning(message); }
         public static void LogError(object message) { Sink("Error: " + message); }
         public static void LogError(object message, Object context) { LogError(message); }
         public static void LogException(Exception exception) { Sink("Exception: " + exception); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
+        /// The renderer draws no pixels, so a debug line shows nothing.
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
         private static readonly List<Component> components = new List<Component>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<(Object obj, float at)> pendingDestroy = new List<(Object, float)>();
-        private static readonly List<(MonoBehaviour owner, string method, float at, float repeat)> invokes = new List<(MonoBehaviour, string, float, float)>();
         private static readonly List<Component> awakeQueue = new List<Component>();
         private static readonly Dictionary<(Type, string, int), MethodInfo> methodCache = new Dictionary<(Type, string, int), MethodInfo>();
         private static readonly Dictionary<string, Func<GameObject>> prefabBuilders = new Dictionary<string, Func<GameObject>>();
@@ -55,7 +54,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject g in objects.Where(g => g.transform.parentRef == null).ToList()) DestroyNow(g);
-            objects.Clear(); components.Clear(); coroutines.Clear(); pendingDestroy.Clear(); invokes.Clear(); awakeQueue.Clear();
+            objects.Clear(); components.Clear(); coroutines.Clear(); pendingDestroy.Clear(); awakeQueue.Clear();
             prefabCache.Clear();
             Resources.ClearCache();
             suspendAwake = 0; buildingAsset = 0; inFrame = false; fixedAccumulator = 0f; pendingScene = null;
@@ -95,7 +94,6 @@ namespace UnityEngine
                 }
 
                 Broadcast("Update");
-                RunInvokes();
                 ResumeCoroutines(Due);
                 RunStarts();
                 Broadcast("LateUpdate");
@@ -149,12 +147,6 @@ namespace UnityEngine
         internal static IEnumerable<T> Live<T>() where T : Component
         {
             return components.OfType<T>().Where(c => !c.destroyed && c.go.activeInHierarchy && (!(c is Behaviour b) || b.enabledFlag)).ToList();
-        }
-
-        /// Every component of type T of the scenes, inactive ones included.
-        internal static IEnumerable<T> All<T>() where T : Component
-        {
-            return components.OfType<T>().Where(c => !c.destroyed && !c.go.isAsset).ToList();
         }
 
         internal static IEnumerable<GameObject> Subtree(GameObject g)
@@ -345,7 +337,7 @@ namespace UnityEngine
             c.OnEngineDestroy();
         }
 
-        // ---- coroutines and invokes ----
+        // ---- coroutines ----
 
         internal static IEnumerable<Coroutine> Coroutines() { return coroutines.Where(c => !c.done); }
 
@@ -365,7 +357,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in coroutines.Where(c => c.owner == mb)) c.Stop();
             coroutines.RemoveAll(c => c.owner == mb);
-            invokes.RemoveAll(i => i.owner == mb);
         }
 
         private static void ResumeCoroutines(Func<Coroutine, bool> ready)
@@ -415,29 +406,6 @@ namespace UnityEngine
                 return;
             }
             co.done = true;
-        }
-
-        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
-        {
-            invokes.Add((owner, method, Time.time + time, repeat));
-        }
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-        {
-            invokes.RemoveAll(i => i.owner == owner && (method == null || i.method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) { return invokes.Any(i => i.owner == owner && i.method == method); }
-
-        private static void RunInvokes()
-        {
-            foreach (var inv in invokes.Where(i => i.at <= Time.time).ToList())
-            {
-                invokes.Remove(inv);
-                if (!inv.owner || !inv.owner.go.activeInHierarchy) continue;
-                if (inv.repeat > 0f) invokes.Add((inv.owner, inv.method, inv.at + inv.repeat, inv.repeat));
-                SendTo(inv.owner, inv.method);
-            }
         }
 
         // ---- scenes ----
@@ -530,8 +498,7 @@ namespace UnityEngine
             g.transform.localScale = src.transform.localScale;
             if (src.transform is RectTransform sr && g.transform is RectTransform dr)
             {
-                dr.anchoredPosition = sr.anchoredPosition; dr.sizeDelta = sr.sizeDelta; dr.anchorMin = sr.anchorMin;
-                dr.anchorMax = sr.anchorMax; dr.pivot = sr.pivot; dr.offsetMin = sr.offsetMin; dr.offsetMax = sr.offsetMax;
+                dr.anchoredPosition = sr.anchoredPosition; dr.sizeDelta = sr.sizeDelta; dr.pivot = sr.pivot;
             }
             foreach (Component c in src.components.Where(c => !(c is Transform) && !c.destroyed))
             {

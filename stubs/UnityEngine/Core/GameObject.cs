@@ -91,9 +91,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
         public Component GetComponent(Type type) { return Live().FirstOrDefault(type.IsInstanceOfType); }
-        public Component GetComponent(string type) { return Live().FirstOrDefault(c => c.GetType().Name == type); }
         public T[] GetComponents<T>() { return Live().OfType<T>().ToArray(); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -111,14 +109,6 @@ namespace UnityEngine
                 if (c != null && !(c is Object o && !o)) return c;
             }
             return default(T);
-        }
-
-        public void SendMessage(string methodName, object value = null)
-        {
-            foreach (Component c in Live().ToList())
-            {
-                if (c is MonoBehaviour) Engine.SendTo(c, methodName, value == null ? new object[0] : new[] { value });
-            }
         }
 
         internal void SetSceneRecursive(Scene s)
@@ -146,10 +136,5 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            return Engine.LiveObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
-        }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectsWithTag(tag).FirstOrDefault(); }
     }
 }

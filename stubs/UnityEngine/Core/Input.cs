@@ -33,12 +33,10 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return held.Contains(key) && !previous.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return !held.Contains(key) && previous.Contains(key); }
         public static bool anyKey { get { return held.Count > 0; } }
         public static bool anyKeyDown { get { return held.Any(k => !previous.Contains(k)); } }
 
-        public static float GetAxis(string axisName) { return GetAxisRaw(axisName); }
-        public static float GetAxisRaw(string axisName)
+        public static float GetAxis(string axisName)
         {
             switch (axisName)
             {

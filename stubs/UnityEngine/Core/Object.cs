@@ -1,6 +1,5 @@
 // Stand-in for Unity's engine: UnityEngine.Object with Unity's null rules, destruction and instantiation.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -62,21 +61,9 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Engine.Clone(original, null, position, rotation); }
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return Engine.Clone(original, parent, position, rotation); }
 
-        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
-        public static Object FindObjectOfType(Type type) { return FindObjectsOfType(type).FirstOrDefault(); }
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
-        public static Object[] FindObjectsOfType(Type type)
+        public static T FindObjectOfType<T>() where T : Object
         {
-            var found = new List<Object>();
-            foreach (Component c in Engine.LiveComponents())
-            {
-                if (type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)) found.Add(c);
-            }
-            if (type.IsAssignableFrom(typeof(GameObject)))
-            {
-                found.AddRange(Engine.LiveObjects().Where(g => g.activeInHierarchy));
-            }
-            return found.ToArray();
+            return Engine.LiveComponents().OfType<T>().FirstOrDefault(c => !(c is Behaviour b) || b.enabled);
         }
     }
 }

@@ -16,8 +16,6 @@ namespace UnityEngine.SceneManagement
         public string name { get { return sceneName; } }
         public int buildIndex { get { return index; } }
         public bool isLoaded { get { return sceneName != null; } }
-        public bool IsValid() { return sceneName != null; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
 
         public GameObject[] GetRootGameObjects()
         {
@@ -33,17 +31,13 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal static float loadTime;
-
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
 
-        public static int sceneCountInBuildSettings { get { return Engine.scenes.Count; } }
         public static Scene GetActiveScene() { return Engine.activeScene; }
 
         public static void LoadScene(string sceneName) { Engine.LoadScene(IndexOf(sceneName), null); }
         public static void LoadScene(int sceneBuildIndex) { Engine.LoadScene(sceneBuildIndex, null); }
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(IndexOf(sceneName)); }
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex)
         {
             var op = new AsyncOperation();
@@ -60,7 +54,6 @@ namespace UnityEngine.SceneManagement
 
         internal static void RaiseLoaded(Scene s, LoadSceneMode mode)
         {
-            loadTime = Time.time;
             sceneLoaded?.Invoke(s, mode);
         }
 

@@ -10,10 +10,7 @@ namespace UnityEngine
         public static float deltaTime { get { return inFixedStep ? fixedDeltaTime : scaledDelta; } }
         public static float unscaledTime { get { return unscaled; } }
         public static float unscaledDeltaTime { get { return unscaledDelta; } }
-        public static float realtimeSinceStartup { get { return unscaled; } }
-        public static float timeSinceLevelLoad { get { return scaledTime - SceneManagement.SceneManager.loadTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return scaledTime; } }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
