@@ -519,7 +519,7 @@ namespace UnityEngine
 
         private static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsStatic || f.IsInitOnly || f.IsNotSerialized) return false;
+            if (f.IsStatic || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             return f.IsPublic || f.IsDefined(typeof(SerializeField), true);
         }
 
