@@ -19,6 +19,7 @@ public static class GameHost
         Engine.Reset();
         Engine.FrameStep = 1f / 60f;
         Application.platform = platform;
+        Application.systemLanguage = SystemLanguage.English;
         Application.persistentDataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
         Scenes.Register();
         SceneManager.LoadScene(0);

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -26,6 +28,26 @@ public class StartTests
         Assert.True(GameHost.Framework("CBF_ForegroundGui/MainMenu").activeSelf);
         Assert.Null(DRADERO.KQGame.Player);
         Assert.False(DRADERO.KQGame.KQOK);
+    }
+
+    [Fact]
+    public void ASceneNamedOnTheCommandLineRunsUnderTheFrameworkRoot()
+    {
+        GameHost.Boot();
+        TextReader stdin = Console.In;
+        Console.SetIn(new StringReader("wait 1\n"));
+        try
+        {
+            Assert.Equal(0, Program.Main(new[] { "Level01" }));
+        }
+        finally
+        {
+            Console.SetIn(stdin);
+            Engine.Report = null;
+        }
+        Assert.Equal("Level01", SceneManager.GetActiveScene().name);
+        Assert.Equal("Player", DRADERO.KQGame.Player.name);
+        Assert.True(DRADERO.KQGame.KQOK);
     }
 
     [Fact]

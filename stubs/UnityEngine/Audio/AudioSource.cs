@@ -142,6 +142,7 @@ namespace UnityEngine
             {
                 if (v.startAt >= end) { v.written = 0; return; }
                 v.state = State.Playing;
+                Engine.Report?.Invoke("SOUND " + clipRef.name + " on " + name + (loop ? ", looping" : ""));
             }
             if (v.state != State.Playing)
             {

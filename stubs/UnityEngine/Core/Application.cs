@@ -1,4 +1,6 @@
 // Stand-in for Unity's engine: Application, RuntimePlatform and SystemInfo, set by the host.
+using System;
+using System.Globalization;
 using System.IO;
 
 namespace UnityEngine
@@ -13,7 +15,7 @@ namespace UnityEngine
         public static bool isMobilePlatform { get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; } }
         public static bool isEditor { get { return platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.LinuxEditor; } }
         public static bool isPlaying { get { return true; } }
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+        public static SystemLanguage systemLanguage { get; set; } = MachineLanguage();
 
         /// A folder the host can set; by default a folder under the system's temp folder.
         public static string persistentDataPath
@@ -28,6 +30,15 @@ namespace UnityEngine
         }
 
         public static void Quit() { Engine.QuitRequested = true; }
+
+        // The machine's language (LC_ALL, LC_MESSAGES or LANG); the C locale counts as English.
+        private static SystemLanguage MachineLanguage()
+        {
+            CultureInfo culture = CultureInfo.CurrentUICulture;
+            while (!culture.Parent.Equals(CultureInfo.InvariantCulture)) culture = culture.Parent;
+            if (culture.Equals(CultureInfo.InvariantCulture)) return SystemLanguage.English;
+            return Enum.TryParse(culture.EnglishName, out SystemLanguage language) ? language : SystemLanguage.Unknown;
+        }
     }
 
     public static class SystemInfo

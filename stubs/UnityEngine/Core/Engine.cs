@@ -34,6 +34,10 @@ namespace UnityEngine
         /// True once Application.Quit has been called: the host ends its loop.
         public static bool QuitRequested { get; internal set; }
 
+        /// What a player would hear and see, a line each: the scene that loads, the sound that starts, the GUI text that
+        /// shows or changes. The host prints it; null (the default) keeps it quiet.
+        public static Action<string> Report { get; set; }
+
         /// Registers the builder of a scene: it creates the GameObjects the scene file would hold. Build index = order.
         public static void RegisterScene(string name, Action build)
         {
@@ -433,6 +437,7 @@ namespace UnityEngine
             pendingDestroy.RemoveAll(p => !p.obj);
             if (old.buildIndex >= 0) SceneManager.RaiseUnloaded(old);
             activeScene = new Scene(index, scenes[index].name);
+            Report?.Invoke("SCENE " + activeScene.name);
             loadingScene = activeScene;
             try
             {
