@@ -157,26 +157,26 @@ public class CombatTests
     {
         NPCEntity brute = Fight();
         PlayerEntity player = Combat.CombatPlayer;
-        void Cast(int spell)
+        void Cast(KeyCode key)
         {
-            player.StartCast(spell, Combat.EnemySlots);
+            GameHost.Press(0f, key);
             GameHost.RunUntil(() => player.IsReadyForCombatAction, 1f, "the cast");
         }
 
-        Cast(2);
+        Cast(KeyCode.Alpha3);
         Assert.Equal(EntityState.CombatUnbalanced, brute.CurrentState);
-        Cast(0);
+        Cast(KeyCode.Alpha1);
         Assert.Equal(2, brute.HealthPoints);
         float cast = Time.time;
-        Cast(0);
+        Cast(KeyCode.Alpha1);
         Assert.Equal("CastNotReady", player.FrontHandsAudioSrc.clip.name);
         Assert.Equal(2, brute.HealthPoints);
 
         GameHost.RunUntil(() => !player.SpellInstances[0], 4f, "the cooldown");
         Assert.True(Time.time - cast >= 2.9f);
-        Cast(0);
+        Cast(KeyCode.Alpha1);
         Assert.Equal(1, brute.HealthPoints);
-        Cast(1);
+        Cast(KeyCode.Alpha2);
         Assert.False(brute.IsAlive);
     }
 
