@@ -13,6 +13,7 @@ public class CutscenesSubtitles : MonoBehaviour {
     private Subtitle[] subs;
     private int currentSubIndex;
     private string currentEventId;
+    private string cutDialogueId;
     private float elapsedTime;
     private bool isDialogue;
     private bool isSkippable;
@@ -41,6 +42,9 @@ public class CutscenesSubtitles : MonoBehaviour {
     private void OnDialogStarted(params object[] parameters) {
         // Enables the UI on cutscene start.
         gameObject.SetActive(true);
+        // A dialogue that a cutscene cuts short is dismissed when the cutscene is.
+        if (AreSubsShown && isDialogue && parameters.Length == 1)
+            cutDialogueId = currentEventId;
         // The first parameter must be the cutscene event id as a string, or the cast throws.
         currentEventId = (string)parameters[0];
         // A dialogue comes with (id, 0, isSkippable, expectedDir, actualDir), a cutscene with its id only.
@@ -129,6 +133,9 @@ public class CutscenesSubtitles : MonoBehaviour {
         while (Speech)
             yield return wEOF;
         DRADERO.Events.Fire(isDialogue ? "Gui.DialogueDismissed" : "Gui.CutsceneDismissed", DRADEROEventPriority.BEFOREDIALOGS, currentEventId);
+        if (cutDialogueId != null)
+            DRADERO.Events.Fire("Gui.DialogueDismissed", DRADEROEventPriority.BEFOREDIALOGS, cutDialogueId);
+        cutDialogueId = null;
         // Cutscene finished. So disables this gameobject.
         gameObject.SetActive(false);
     }

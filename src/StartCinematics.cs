@@ -62,7 +62,8 @@ public class StartCinematics : KQEvent
         float currentMasterVolume = 0f;
 
         // Saved so the cutscene restores the player's earlier frozen state rather than unfreezing
-        // unconditionally.
+        // unconditionally; a player let go during the cutscene (as a dialogue it cuts short does on
+        // its end) stays free.
         bool wasPlayerFrozen = player.IsFrozen;
         float lightDownTime = player.LightOnMove.LightDownTime;
         float lightUpTime = player.LightOnMove.LightUpTime;
@@ -135,7 +136,7 @@ public class StartCinematics : KQEvent
         mixer.SetFloat("MasterVolume", 0f);
         
         // Restored only after the fade so the player can't move during the volume ramp.
-        player.IsFrozen = wasPlayerFrozen;
+        player.IsFrozen = wasPlayerFrozen && player.IsFrozen;
         
         // Switch to menu, if desired.
         if (!string.IsNullOrEmpty(sceneToLoadAfter))

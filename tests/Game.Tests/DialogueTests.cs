@@ -115,6 +115,23 @@ public class DialogueTests
     }
 
     [Fact]
+    public void ADialogueThatTheTaleCutsShortStillEndsSoThePlayerIsFreeAfterTheTale()
+    {
+        PlayerEntity player = Facing(90f);
+        var fired = GameHost.Listen("Gui.DialogueDismissed", "Logic.CutsceneEnded");
+        GameHost.Press(0f, KeyCode.Space);
+        GameHost.RunUntil(() => fired.Any() && !player.IsFrozen, 5f, "the end of the dialogue");
+        GameHost.Press(0f, KeyCode.Space);
+        GameHost.RunUntil(() => fired.Count == 3, 15f, "the end of the Tale");
+        Assert.Equal(new[] { "Gui.DialogueDismissed", "Gui.DialogueDismissed", "Logic.CutsceneEnded" }, fired.Select(f => f.name));
+
+        Engine.Run(1f);
+        foreach (string volume in new[] { "3DVolume", "2DMusicVolume", "2DSfxVolume" }) Assert.Equal(0f, Volume(volume));
+        GameHost.Press(0f, KeyCode.D);
+        Assert.Equal(EntityState.Moving, player.CurrentState);
+    }
+
+    [Fact]
     public void TheApprenticeHumsItsClipsInTurnAndSaysOneOfItsLocalisedLines()
     {
         PlayerEntity player = Facing(-90f);
