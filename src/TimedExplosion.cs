@@ -58,7 +58,7 @@ public class TimedExplosion : KQEvent
         source.loop = true;
         source.Play();
         // The fuse burns only while the entity stays inside the radius; leaving it ends the wait
-        // early, so the objects switch and the blast happens at once.
+        // early, so the objects switch at once and the fuse goes out with no blast.
         for (float fuseTime = this.fuseTime; fuseTime > 0 && Vector3.Distance(entityTransform.position, transform.position) < explosionRadius; fuseTime -= Time.deltaTime)
         {
             yield return null;
@@ -102,6 +102,7 @@ public class TimedExplosion : KQEvent
         }
         else
         {
+            source.Stop();
             NotifyEnd(true);
         }
     }

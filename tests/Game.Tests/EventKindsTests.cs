@@ -374,6 +374,7 @@ public class EventKindsTests
         GameHost.Press(0.4f, KeyCode.W);
         explosion = In("Tiles/Tile_1_1").GetComponent<TimedExplosion>();
         Assert.True(explosion.IsEnded && explosion.IsSuccessful);
+        Assert.False(explosion.GetComponent<AudioSource>().isPlaying);
         Assert.True(In("Crater").activeSelf);
         Assert.Equal(EntityState.Idle, player.CurrentState);
     }
