@@ -333,6 +333,13 @@ public static class Scenes
         return ev;
     }
 
+    /// <summary>The ids (a, 0, 0, d) the scene file holds for the object's saved components, in component order.</summary>
+    private static void StateIds(GameObject go, int a, params int[] ds)
+    {
+        StatefulMonoBehaviour[] saved = go.GetComponents<StatefulMonoBehaviour>();
+        for (int i = 0; i < saved.Length; i++) saved[i].StateId = new Id128(a, 0, 0, ds[i]);
+    }
+
     // ---- Dialogues and cutscenes ----
 
     /// <summary>The subtitles of dialogues and cutscenes on the persistent GUI.</summary>
@@ -376,6 +383,9 @@ public static class Scenes
             .Set("isReusable", true).Set("speechIds", new[] { "Apprentice_1", "Apprentice_2" });
         apprentice.gameObject.AddComponent<ShowTutorial>().Set("eventDialogueId", "Tutorial").Set("callbackModes", interacts)
             .Set("isReusable", true);
+        StateIds(exploration.Find("Player").gameObject, 7, 1);
+        StateIds(storyteller.gameObject, 7, 2, 3, 4);
+        StateIds(apprentice.gameObject, 7, 5, 6, 7, 8);
     }
 
     // ---- Rooms showing each event kind, the NPC scripts and the level ambience ----
@@ -487,6 +497,11 @@ public static class Scenes
         Event<Teleport>(TileAt(room, 2, 1), ENTERS).Set("destination", TileAt(room, 0, 2).GetComponent<Tile>())
             .Set("orientation", Enum.Parse(typeof(Teleport).GetNestedType("Orientation", System.Reflection.BindingFlags.NonPublic), "East"))
             .Set("teleportSound", Clip("Audio/Sfx/Level/Teleport"));
+        StateIds(player.gameObject, 8, 1);
+        StateIds(ahead, 8, 2, 3, 4, 5, 6, 7, 8, 9, 10);
+        StateIds(TileAt(room, 1, 0), 8, 11);
+        StateIds(TileAt(room, 0, 1), 8, 12);
+        StateIds(TileAt(room, 2, 1), 8, 13);
     }
 
     /// <summary>
@@ -509,6 +524,10 @@ public static class Scenes
 
         GameObject wall = Obj("Wall", room, typeof(Wall)).At(2, 0, 0);
         Event<ChangeWalkability>(wall, INTERACTS).Set("obstacle", wall).Set("setWalkable", true);
+        StateIds(room.Find("Player").gameObject, 9, 1);
+        StateIds(gate.gameObject, 9, 2, 3);
+        StateIds(door.gameObject, 9, 4, 5);
+        StateIds(wall, 9, 6);
     }
 
     /// <summary>
@@ -532,6 +551,12 @@ public static class Scenes
         Obj("Key", room).At(1, 0, 0).AddComponent<SmallObject>().Set("collectMode", CollectMode.CollectableByPlayer).Set("removeOnPickup", true);
 
         Event<ChangeScene>(TileAt(room, 2, 1), ENTERS).Set("sceneToLoad", LEVEL);
+        StateIds(room.Find("Player").gameObject, 10, 1);
+        StateIds(ahead, 10, 2, 3, 4);
+        StateIds(chest.gameObject, 10, 5, 6);
+        StateIds(openChest, 10, 7);
+        StateIds(room.Find("Key").gameObject, 10, 8);
+        StateIds(TileAt(room, 2, 1), 10, 9);
     }
 
     /// <summary>
@@ -555,6 +580,13 @@ public static class Scenes
         Event<PathFollower>(TileAt(room, 1, 1), ENTERS).Set("follower", follower).Set("waypointTiles", new[] { TileAt(room, 2, 2).GetComponent<Tile>() });
         Event<Mount>(TileAt(room, 0, 0), ENTERS).Set("mountSprite", Picture("Horse")).Set("hasToMount", true);
         Event<Mount>(TileAt(room, 2, 0), ENTERS);
+        StateIds(room.Find("Player").gameObject, 11, 1);
+        StateIds(walker.gameObject, 11, 2);
+        StateIds(idler.gameObject, 11, 3);
+        StateIds(follower.gameObject, 11, 4);
+        StateIds(TileAt(room, 1, 1), 11, 5);
+        StateIds(TileAt(room, 0, 0), 11, 6);
+        StateIds(TileAt(room, 2, 0), 11, 7);
     }
 
     /// <summary>
@@ -575,6 +607,12 @@ public static class Scenes
         Event<BubbleExplosion>(bubble, ENTERS).Set("bubbleExplosion", Clip("Audio/Sfx/Level/Bubble"));
         Event<FluteMinigame>(TileAt(room, 2, 0), ENTERS).Set("objectsIndexCombination", new[] { 1, 0 })
             .Set("interactableObjects", new[] { Large("StoneA", room, 2, 1), Large("StoneB", room, 3, 0) });
+        StateIds(room.Find("Player").gameObject, 12, 1);
+        StateIds(fuse, 12, 2);
+        StateIds(bubble, 12, 3);
+        StateIds(TileAt(room, 2, 0), 12, 4);
+        StateIds(room.Find("StoneA").gameObject, 12, 5);
+        StateIds(room.Find("StoneB").gameObject, 12, 6);
     }
 
     /// <summary>
@@ -621,6 +659,12 @@ public static class Scenes
                 new SimpleAnimation().Set("type", SimpleAnimation.AnimationType.Scale).Set("amount", new Vector3(3, 3, 3)).Set("duration", 0.5f)
             });
         Obj("Marker", room, typeof(RemoveOnAwake));
+        StateIds(room.Find("Player").gameObject, 13, 1);
+        StateIds(brazier.gameObject, 13, 2);
+        StateIds(well.gameObject, 13, 3);
+        StateIds(passage.gameObject, 13, 4);
+        StateIds(passage.transform.Find("Barrier").gameObject, 13, 5);
+        StateIds(TileAt(room, 1, 2), 13, 6);
     }
 
     /// <summary>A hotspot in its own object under the room: a trigger of the given size and a looping fire sound heard within 3.</summary>
@@ -696,6 +740,15 @@ public static class Scenes
             .Set("axisMaxTileDistance", 1);
         Speech(exploration.Find("Wall").gameObject, "Wall_Near", KQEvent.KQEventCallbackModes.OnEntityOnNearTiles)
             .Set("requiredPreviousEvents", new KQEvent[] { coin.GetComponent<LocalizedSpeak>() });
+        StateIds(villager.gameObject, 5, 8);
+        StateIds(coin, 5, 9, 10);
+        StateIds(exploration.Find("Stone").gameObject, 5, 11);
+        StateIds(chest, 5, 12, 13, 14, 15);
+        StateIds(hotSpot, 5, 16);
+        StateIds(rug, 5, 17, 18, 19, 20);
+        StateIds(TileAt(exploration, 1, 1), 5, 21);
+        StateIds(TileAt(exploration, 3, 1), 5, 22);
+        StateIds(exploration.Find("Wall").gameObject, 5, 23);
     }
 
     private static WalkSound[] Steps(string clip)
@@ -766,6 +819,8 @@ public static class Scenes
             .Set("countermoveTime", 0.4f).Set("moveTime", 0.5f).Set("combatMoveSound", CombatClip("Move"));
         brute.AddComponent<StartCombat>().Set("enemy", entity).Set("isPlayerOnly", true)
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityInteracts);
+        StateIds(player.gameObject, 6, 1);
+        StateIds(brute, 6, 2, 3);
     }
 
     private static T Fighter<T>(T entity, int healthPoints, float attackTime) where T : Entity
@@ -818,6 +873,7 @@ public static class Scenes
         src.loop = true;
         hotSpot.AddComponent<HotSpotBehaviour>().Set("src", src).Set("spatialSrc", hotSpot.GetComponent<SpatialAudioSource>())
             .Set("particles", hotSpot.GetComponent<ParticleSystem>());
+        StateIds(hotSpot, 5, 24);
     }
 
     private static BoxCollider Solid(GameObject go, Vector3 size, SolidMaterial material)
@@ -844,6 +900,7 @@ public static class Scenes
         GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Tiles/Tile_2_1").AddComponent<SetPsychedelicCameraEffect>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true)
             .Set("newSwingValue", 0.5f).Set("newHue", 0.2f).Set("newSaturation", 2f).Set("lerpTime", 2f);
+        GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Tiles/Tile_2_1").GetComponent<SetPsychedelicCameraEffect>().StateId = new Id128(5, 0, 0, 25);
     }
 
     /// <summary>Stepping on the tile (0, 1), left of the start, ends the level with the credits.</summary>
@@ -851,6 +908,7 @@ public static class Scenes
     {
         tiles.Find("Tile_0_1").gameObject.AddComponent<StartCredits>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
+        StateIds(tiles.Find("Tile_0_1").gameObject, 5, 26);
     }
 
     /// <summary>"EndDemo": the end-of-demo screen, fading to white until a key quits.</summary>

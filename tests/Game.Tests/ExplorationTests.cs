@@ -21,7 +21,7 @@ public class ExplorationTests
     }
 
     /// <summary>Runs the seconds and returns the lines the player said, in order.</summary>
-    private static List<string> Heard(PlayerEntity player, float seconds)
+    internal static List<string> Heard(PlayerEntity player, float seconds)
     {
         var heard = new List<string>();
         for (float t = 0f; t < seconds; t += Engine.FrameStep)

@@ -33,6 +33,8 @@ public class SaveLoadTests
     {
         NewGame(0);
         DRADERO.Audio.Mixer.SetFloat("MasterVolume", -12f);
+        // The coin ahead is picked up, then leaving the start tile says Start_Left.
+        GameHost.Press(0.5f, KeyCode.Space);
         GameHost.Press(0.5f, KeyCode.S);
         GameHost.Press(0.5f, KeyCode.W);
         WalkToSavePoint(true);
@@ -41,11 +43,21 @@ public class SaveLoadTests
         GameHost.Press(1f, KeyCode.Escape);
         GameHost.Press(1f, KeyCode.S);
         GameHost.Press(1f, KeyCode.Return);
-        GameHost.Press(0f, KeyCode.Return);
-        Assert.True(DRADERO.KQGame.IsLoading);
-        Assert.False(DRADERO.KQGame.KQOK);
-        Until(() => !DRADERO.KQGame.IsLoading);
-        Engine.Run(0.5f);
+        var log = new List<string>();
+        UnityEngine.Debug.Sink = log.Add;
+        try
+        {
+            GameHost.Press(0f, KeyCode.Return);
+            Assert.True(DRADERO.KQGame.IsLoading);
+            Assert.False(DRADERO.KQGame.KQOK);
+            Until(() => !DRADERO.KQGame.IsLoading);
+            Engine.Run(0.5f);
+        }
+        finally
+        {
+            UnityEngine.Debug.Sink = Console.WriteLine;
+        }
+        Assert.DoesNotContain(log, line => line.Contains("Prefab not found"));
         Assert.False(GameHost.Framework("CBF_ForegroundGui/PauseMenu").activeSelf);
 
         PlayerEntity player = DRADERO.KQGame.Player;
@@ -61,10 +73,20 @@ public class SaveLoadTests
         Assert.False(crate.IsWalkable);
         Assert.Equal(new Vector3(3, 0, 0), GameObject.Find("OpenCrate(Clone)").transform.position);
         Assert.True(exploration.Find("Tiles/Tile_2_1").GetComponent<ChangeObject>().IsEnded);
+        Assert.True(exploration.Find("Tiles/Tile_1_1").GetComponent<LocalizedSpeak>().IsEnded);
+        Assert.Null(exploration.Find("Coin"));
         Assert.Equal("Cutscene", DRADERO.Audio.GetAudioSource("BackgroundMusic").clip.name);
         Assert.True(DRADERO.Audio.GetAudioSource("BackgroundMusic").isPlaying);
         DRADERO.Audio.Mixer.GetFloat("MasterVolume", out float volume);
         Assert.Equal(-12f, volume);
+
+        // Once the controls' wait is over, back on (1, 1), turned to the chest on (0, 1): with the coin gone, it opens.
+        Engine.Run(0.5f);
+        GameHost.Press(0.5f, KeyCode.S);
+        GameHost.Press(0.5f, KeyCode.A);
+        GameHost.Press(0.5f, KeyCode.A);
+        Engine.Press(KeyCode.Space);
+        Assert.Equal(new[] { "Rug_Leaves", "Chest_Opens" }, ExplorationTests.Heard(player, 3f));
     }
 
     [Fact]
