@@ -155,6 +155,13 @@ public sealed class KQGameManager : MonoBehaviour
             popupBehaviour.ShowOverwriteDialog(true);
             return;
         }
+        // A confirmed overwrite empties the slot at once, so that neither Continue nor a death
+        // before the first save brings the old game back.
+        if ((bool)parameters[1])
+        {
+            File.Delete(SlotPath(slot) + ".cmf");
+            File.Delete(SlotPath(slot) + ".csf");
+        }
         CurrentSaveStateIndex = slot;
         SceneManager.LoadScene(firstLevel);
     }
@@ -217,6 +224,11 @@ public sealed class KQGameManager : MonoBehaviour
         return "Slot" + slot;
     }
 
+    private static string SlotPath(int slot)
+    {
+        return Path.Combine(Application.persistentDataPath, SlotFile(slot));
+    }
+
     /// <summary>
     /// Null for an empty slot, or for one saved with an older layout.
     /// </summary>
@@ -235,7 +247,7 @@ public sealed class KQGameManager : MonoBehaviour
         for (int slot = 0; slot < SAVE_SLOTS; slot++)
         {
             if (SlotMeta(slot) == null) continue;
-            DateTime time = File.GetLastWriteTimeUtc(Path.Combine(Application.persistentDataPath, SlotFile(slot) + ".csf"));
+            DateTime time = File.GetLastWriteTimeUtc(SlotPath(slot) + ".csf");
             if (time > lastTime)
             {
                 last = slot;
@@ -261,6 +273,12 @@ public sealed class KQGameManager : MonoBehaviour
     public bool IsGraphicDisabled { get; private set; }
     public bool IsLoading { get; private set; }
     public int CurrentSaveStateIndex { get; private set; } = -1;
+
+    /// <summary>
+    /// True when the current slot holds a save, the one Continue loads; false too after a new game
+    /// that has not saved yet.
+    /// </summary>
+    public bool IsCurrentSaveExisting { get { return SlotMeta(CurrentSaveStateIndex) != null; } }
 
     /// <summary>
     /// True while a level is being explored, out of the pause menu: the only time the game may be saved.

@@ -52,9 +52,8 @@ public class MainMenuBehaviour : MonoBehaviour
         if (name == "MainMenu")
         {
             gameObject.SetActive(true);
-            // The Continue item only shows when a current save exists. A negative index means no
-            // save.
-            mainCL.SetItemActive(0, KQGame.CurrentSaveStateIndex >= 0);
+            // The Continue item only shows when the current slot holds a save.
+            mainCL.SetItemActive(0, KQGame.IsCurrentSaveExisting);
             mainCL.MoveIn(false);
             firstVoice = StartCoroutine(MainMenuFirstVoice());
         }
@@ -72,7 +71,7 @@ public class MainMenuBehaviour : MonoBehaviour
 	{
 		// Without a save, Continue is hidden and the list starts at New game, so the list index is
 		// shifted to keep the case numbers fixed. For example, list item 0 becomes case 1.
-		if (KQGame.CurrentSaveStateIndex < 0) index += 1;
+		if (!KQGame.IsCurrentSaveExisting) index += 1;
 		
 		switch (index)
 		{
@@ -222,7 +221,7 @@ public class MainMenuBehaviour : MonoBehaviour
 		
 		// Same shift as in MainMenuSelect, so the spoken label matches the visible item when
 		// Continue is hidden.
-		if (KQGame.CurrentSaveStateIndex < 0) index += 1;
+		if (!KQGame.IsCurrentSaveExisting) index += 1;
 		
 		switch (index)
 		{
@@ -322,7 +321,7 @@ public class MainMenuBehaviour : MonoBehaviour
         yield return null;
 		// Read before the wait, so the closing announcement matches the save state when the menu
 		// opened.
-		var hasSave = KQGame.CurrentSaveStateIndex >= 0;
+		var hasSave = KQGame.IsCurrentSaveExisting;
 		Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE, "EFLSMainMenu");
         // Assumes the intro clip is now on the "UISource" source. For a 3 s clip the first item is
         // voiced about 4 s after the wait ends.

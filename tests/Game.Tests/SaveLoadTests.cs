@@ -130,6 +130,42 @@ public class SaveLoadTests
     }
 
     [Fact]
+    public void QuittingANewGameBeforeAnySaveOffersNewGameNotContinue()
+    {
+        NewGame(0);
+        // Pause menu: Quit to main menu (the last item), then confirm.
+        GameHost.Press(1f, KeyCode.Escape);
+        GameHost.Press(1f, KeyCode.W);
+        GameHost.Press(1f, KeyCode.Return);
+        var voiced = GameHost.Listen("Gui.VoiceMenu");
+        GameHost.Press(6f, KeyCode.Return);
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        Assert.False(GameHost.Framework("CBF_ForegroundGui/MainMenu/MainList/Items/continue").activeSelf);
+        Assert.Equal("NewGame", voiced.Last().args[0]);
+        GameHost.Press(1f, KeyCode.Return);
+        Assert.True(GameHost.Framework("CBF_ForegroundGui/MainMenu/NewGameList").activeSelf);
+    }
+
+    [Fact]
+    public void AConfirmedOverwriteEmptiesTheSlotSoADeathBeforeSavingRestartsTheLevel()
+    {
+        NewGame(0);
+        WalkToSavePoint(true);
+        SceneManager.LoadScene("MainMenu");
+        Engine.Step();
+        DRADERO.Events.Fire("Gui.NewGame", DRADEROEventPriority.Normal, 0, false);
+        Engine.Run(0.5f);
+        GameHost.Press(1f, KeyCode.Return);
+
+        DRADERO.KQGame.Player.Die(false);
+        GameHost.RunUntil(() => DRADERO.KQGame.IsGameOver, 4f, "game over");
+        GameHost.Press(0f, KeyCode.Space);
+        Until(() => !DRADERO.KQGame.IsGameOver && !DRADERO.KQGame.IsLoading);
+        Assert.Equal(new Vector3(1, 0, 1), DRADERO.KQGame.Player.transform.position);
+        Assert.True(GameObject.Find("Exploration/Crate").GetComponent<LargeObject>().IsWalkable);
+    }
+
+    [Fact]
     public void LoadingAnEmptySlotShowsTheEmptySlotDialog()
     {
         GameHost.Boot();
