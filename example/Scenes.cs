@@ -846,10 +846,10 @@ public static class Scenes
             .Set("newSwingValue", 0.5f).Set("newHue", 0.2f).Set("newSaturation", 2f).Set("lerpTime", 2f);
     }
 
-    /// <summary>Stepping on the tile (0, 1), left of the start, ends the level with the credits.</summary>
+    /// <summary>Stepping on the corner tile (0, 0), behind the chest, ends the level with the credits.</summary>
     private static void BuildCreditsTile(Transform tiles)
     {
-        tiles.Find("Tile_0_1").gameObject.AddComponent<StartCredits>()
+        tiles.Find("Tile_0_0").gameObject.AddComponent<StartCredits>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
     }
 

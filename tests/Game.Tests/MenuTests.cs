@@ -147,8 +147,9 @@ public class MenuTests
         Assert.Equal("Credits", Voice());
 
         PlayerEntity player = GameHost.Level();
-        DRADERO.KQGame.GetTile(0, 1).OnEntityEnters(player);
-        Engine.Run(0.5f);
+        Engine.Run(0.8f);
+        GameHost.Press(0.5f, KeyCode.S);
+        GameHost.Press(0.5f, KeyCode.Q);
         credits = Gui("Credits");
         Assert.True(credits.activeSelf);
         Assert.True(DRADERO.KQGame.IsCredits);
