@@ -403,8 +403,8 @@ public static class Scenes
     }
 
     /// <summary>
-    /// A room of w x d tiles from (0, 0), walled all round by walls on tiles of their own, with the player on (px, pz)
-    /// facing +z; returns the exploration root.
+    /// A room of w x d tiles from (0, 0), walled all round by walls on tiles of their own (heard when bumped), with the
+    /// player on (px, pz) facing +z; returns the exploration root.
     /// </summary>
     private static Transform Room(int w, int d, int px, int pz)
     {
@@ -416,7 +416,10 @@ public static class Scenes
             for (int z = -1; z <= d; z++)
             {
                 Obj("Tile_" + x + "_" + z, tiles, typeof(Tile)).At(x, 0, z);
-                if (x < 0 || z < 0 || x == w || z == d) Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z);
+                if (x < 0 || z < 0 || x == w || z == d)
+                {
+                    Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z).GetComponent<Wall>().Set("hitSound", Clip("Audio/Sfx/WallHit"));
+                }
             }
         }
         BuildPlayer(room).At(px, 0, pz);
