@@ -280,6 +280,11 @@ public static class Scenes
         camera.AddComponent<LightOnMove>().Set("player", entity).Set("stationarySize", 0.3f).Set("movingSize", 0.5f)
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
+        player.AddComponent<MobilePlayerController>()
+            .Set("upStartAngle", -45f).Set("upEndAngle", 45f).Set("downStartAngle", 135f).Set("downEndAngle", -135f)
+            .Set("leftStartAngle", -135f).Set("leftEndAngle", -45f).Set("rightStartAngle", 45f).Set("rightEndAngle", 135f)
+            .Set("movementDeadZone", 0.5f).Set("attackDeadZone", 0.5f).Set("compassTapRange", 0.3f).Set("interactionTapRange", 0.3f)
+            .Set("parryTapRange", 0.3f).Set("concentrationTimeRange", 0.5f).Set("parryTimeRange", 0.5f);
         BuildCameraEffects(camera);
         return player;
     }
@@ -645,7 +650,7 @@ public static class Scenes
     // ---- Level00: what the player walks on, bumps into, picks up and hears ----
 
     /// <summary>
-    /// The player's pace and sounds (and its touch controls), footsteps on every tile, the wall's
+    /// The player's pace and sounds, footsteps on every tile, the wall's
     /// hit sound, a chest (0, 1) that blocks and opens once the coin is gone, a rug (2, 1) with its
     /// own steps, a coin (1, 2) to pick up, a stone (0, 2) that can't be and a villager (2, 2).
     /// </summary>
@@ -655,11 +660,6 @@ public static class Scenes
         player.GetComponent<PlayerEntity>().Set("maxSpeechInQueue", 3)
             .Set("inspirationSound", Clip("Audio/Sfx/Inspiration")).Set("expirationSound", Clip("Audio/Sfx/Expiration"))
             .Set("concentrationCoolDown", 1f).Set("compassCoolDown", 1f);
-        player.gameObject.AddComponent<MobilePlayerController>()
-            .Set("upStartAngle", -45f).Set("upEndAngle", 45f).Set("downStartAngle", 135f).Set("downEndAngle", -135f)
-            .Set("leftStartAngle", -135f).Set("leftEndAngle", -45f).Set("rightStartAngle", 45f).Set("rightEndAngle", 135f)
-            .Set("movementDeadZone", 0.5f).Set("attackDeadZone", 0.5f).Set("compassTapRange", 0.3f).Set("interactionTapRange", 0.3f)
-            .Set("parryTapRange", 0.3f).Set("concentrationTimeRange", 0.5f).Set("parryTimeRange", 0.5f);
         foreach (Tile tile in exploration.Find("Tiles").GetComponentsInChildren<Tile>())
         {
             tile.Set("rotoWalkSounds", Steps("Audio/Sfx/Footstep"));
