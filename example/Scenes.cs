@@ -735,7 +735,7 @@ public static class Scenes
 
     /// <summary>
     /// The combat area the combat manager looks up, the player's fighting values and spells, and the
-    /// foe "Brute" on (1, 2), ahead of the player, whose StartCombat event starts a fight when the
+    /// foe "Brute" on (1, 2), ahead of the player, whose StartCombat event starts the tutorial fight when the
     /// player interacts with it.
     /// </summary>
     private static void BuildCombat(Transform exploration)
@@ -767,7 +767,7 @@ public static class Scenes
         NPCEntity entity = Fighter(brute.AddComponent<NPCEntity>(), 3, 1f).Set("unbalancedTime", 2f).Set("minAttackPauseTime", 1f)
             .Set("maxAttackPauseTime", 2f).Set("parryChance", 0.3f).Set("parryIncrement", 0.1f).Set("unbalanceIncrement", 0.1f)
             .Set("countermoveTime", 0.4f).Set("moveTime", 0.5f).Set("combatMoveSound", CombatClip("Move"));
-        brute.AddComponent<StartCombat>().Set("enemy", entity).Set("isPlayerOnly", true)
+        brute.AddComponent<StartCombat>().Set("enemy", entity).Set("isPlayerOnly", true).Set("isTutorialFight", true)
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityInteracts);
     }
 

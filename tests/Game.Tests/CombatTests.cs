@@ -8,10 +8,11 @@ public class CombatTests
 {
     private static KQCombatManager Combat => DRADERO.KQCombat;
 
-    /// <summary>Boots the level, interacts with the Brute ahead (with seeded chance) and waits until both sides can act.</summary>
+    /// <summary>Boots the level, interacts with the Brute ahead (with seeded chance, skipping the tutorial) and waits until both sides can act.</summary>
     private static NPCEntity Fight(Action beforehand = null)
     {
         GameHost.Level("Level01");
+        DRADERO.KQTest.Set("forceSkipTutorial", true);
         beforehand?.Invoke();
         Engine.Run(1f);
         Random.InitState(1);
@@ -45,6 +46,7 @@ public class CombatTests
     public void InteractingWithTheBruteStartsAFightInTheCombatArea()
     {
         PlayerEntity explorer = GameHost.Level("Level01");
+        DRADERO.KQTest.Set("forceSkipTutorial", true);
         var fired = GameHost.Listen("Logic.PreparingCombat", "Logic.CombatStarted");
         Engine.Run(1f);
         Random.InitState(1);
@@ -219,8 +221,7 @@ public class CombatTests
         var fired = new System.Collections.Generic.List<(string name, object[] args)>();
         NPCEntity brute = Fight(() =>
         {
-            DRADERO.KQTest.Set("forceSkipTutorial", true);
-            GameObject.Find("Exploration/Brute").GetComponent<StartCombat>().Set("isTutorialFight", true).Set("enemySurvivesAfter", true);
+            GameObject.Find("Exploration/Brute").GetComponent<StartCombat>().Set("enemySurvivesAfter", true);
             fired = GameHost.Listen("Logic.DialogPoppedIn", "Logic.CombatEnded");
         });
         PlayerEntity player = Combat.CombatPlayer;
@@ -238,7 +239,6 @@ public class CombatTests
     public void TheTutorialFightUnlocksTheMovesStepByStepBetweenItsDialogues()
     {
         GameHost.Level("Level01");
-        GameObject.Find("Exploration/Brute").GetComponent<StartCombat>().Set("isTutorialFight", true);
         var dialogues = GameHost.Listen("Logic.DialogStarted");
         Engine.Run(1f);
         Random.InitState(1);
