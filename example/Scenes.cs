@@ -359,8 +359,8 @@ public static class Scenes
 
     /// <summary>
     /// East of the player's start, on (2, 1), the Storyteller: talking to it starts a skippable dialogue and,
-    /// a second after it, the cutscene of its tale. West, on (0, 1), its Apprentice hums a clip in turn, says
-    /// a line at random and gives the tutorial.
+    /// a second after it, the cutscene of its tale, after which the demo ends. West, on (0, 1), its Apprentice hums a
+    /// clip in turn, says a line at random and gives the tutorial.
     /// </summary>
     private static void BuildStoryteller(Transform exploration)
     {
@@ -368,7 +368,8 @@ public static class Scenes
         NPCEntity storyteller = StoryNpc("Storyteller", exploration);
         storyteller.gameObject.At(2, 0, 1);
         var tale = storyteller.gameObject.AddComponent<StartCinematics>().Set("cutsceneName", "Tale").Set("delay", 1f)
-            .Set("isReusable", true).Set("vignette1Time", 2f).Set("vignette2Time", 4f).Set("vignette3Time", 6f).Set("endCutSceneTime", 8f);
+            .Set("isReusable", true).Set("vignette1Time", 2f).Set("vignette2Time", 4f).Set("vignette3Time", 6f).Set("endCutSceneTime", 8f)
+            .Set("sceneToLoadAfter", "EndDemo");
         storyteller.gameObject.AddComponent<StartDialogue>().Set("eventDialogueId", "Storyteller").Set("isSkippable", true)
             .Set("expectedPlayerDirection", StartDialogue.DialogueDirection.East).Set("callbackModes", interacts)
             .Set("isReusable", true).Set("successChainedEvents", new KQEvent[] { tale });

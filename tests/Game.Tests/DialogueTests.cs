@@ -85,7 +85,7 @@ public class DialogueTests
     }
 
     [Fact]
-    public void TheStorytellersTaleIsACutsceneOfThreePanelsAndNarrationAfterWhichExplorationResumes()
+    public void TheStorytellersTaleIsACutsceneOfThreePanelsAndNarrationAfterWhichTheDemoEnds()
     {
         PlayerEntity player = Facing(90f);
         var fired = GameHost.Listen("Logic.CutsceneStarted", "Logic.CutsceneEnded");
@@ -110,7 +110,7 @@ public class DialogueTests
         GameHost.RunUntil(() => fired.Count == 2, 5f, "the cutscene's end");
         Assert.Equal(new object[] { "Tale" }, fired[1].args);
         GameHost.RunUntil(() => !player.IsFrozen, 1f, "the player's controls");
-        Assert.NotNull(GameObject.Find("Exploration"));
+        Assert.Equal("EndDemo", SceneManager.GetActiveScene().name);
         Assert.Equal(0f, Volume("MasterVolume"));
     }
 
