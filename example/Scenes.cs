@@ -280,6 +280,11 @@ public static class Scenes
         camera.AddComponent<LightOnMove>().Set("player", entity).Set("stationarySize", 0.3f).Set("movingSize", 0.5f)
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
         player.AddComponent<PCPlayerController>();
+        player.AddComponent<MobilePlayerController>()
+            .Set("upStartAngle", -45f).Set("upEndAngle", 45f).Set("downStartAngle", 135f).Set("downEndAngle", -135f)
+            .Set("leftStartAngle", -135f).Set("leftEndAngle", -45f).Set("rightStartAngle", 45f).Set("rightEndAngle", 135f)
+            .Set("movementDeadZone", 0.5f).Set("attackDeadZone", 0.5f).Set("compassTapRange", 0.3f).Set("interactionTapRange", 0.3f)
+            .Set("parryTapRange", 0.3f).Set("concentrationTimeRange", 0.5f).Set("parryTimeRange", 0.5f);
         BuildCameraEffects(camera);
         return player;
     }
@@ -361,8 +366,8 @@ public static class Scenes
 
     /// <summary>
     /// East of the player's start, on (2, 1), the Storyteller: talking to it starts a skippable dialogue and,
-    /// a second after it, the cutscene of its tale. West, on (0, 1), its Apprentice hums a clip in turn, says
-    /// a line at random and gives the tutorial.
+    /// a second after it, the cutscene of its tale, after which the demo ends. West, on (0, 1), its Apprentice hums a
+    /// clip in turn, says a line at random and gives the tutorial.
     /// </summary>
     private static void BuildStoryteller(Transform exploration)
     {
@@ -370,7 +375,8 @@ public static class Scenes
         NPCEntity storyteller = StoryNpc("Storyteller", exploration);
         storyteller.gameObject.At(2, 0, 1);
         var tale = storyteller.gameObject.AddComponent<StartCinematics>().Set("cutsceneName", "Tale").Set("delay", 1f)
-            .Set("isReusable", true).Set("vignette1Time", 2f).Set("vignette2Time", 4f).Set("vignette3Time", 6f).Set("endCutSceneTime", 8f);
+            .Set("isReusable", true).Set("vignette1Time", 2f).Set("vignette2Time", 4f).Set("vignette3Time", 6f).Set("endCutSceneTime", 8f)
+            .Set("sceneToLoadAfter", "EndDemo");
         storyteller.gameObject.AddComponent<StartDialogue>().Set("eventDialogueId", "Storyteller").Set("isSkippable", true)
             .Set("expectedPlayerDirection", StartDialogue.DialogueDirection.East).Set("callbackModes", interacts)
             .Set("isReusable", true).Set("successChainedEvents", new KQEvent[] { tale });
@@ -413,8 +419,8 @@ public static class Scenes
     }
 
     /// <summary>
-    /// A room of w x d tiles from (0, 0), walled all round by walls on tiles of their own, with the player on (px, pz)
-    /// facing +z; returns the exploration root.
+    /// A room of w x d tiles from (0, 0), walled all round by walls on tiles of their own (heard when bumped), with the
+    /// player on (px, pz) facing +z; returns the exploration root.
     /// </summary>
     private static Transform Room(int w, int d, int px, int pz)
     {
@@ -426,7 +432,10 @@ public static class Scenes
             for (int z = -1; z <= d; z++)
             {
                 Obj("Tile_" + x + "_" + z, tiles, typeof(Tile)).At(x, 0, z);
-                if (x < 0 || z < 0 || x == w || z == d) Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z);
+                if (x < 0 || z < 0 || x == w || z == d)
+                {
+                    Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z).GetComponent<Wall>().Set("hitSound", Clip("Audio/Sfx/WallHit"));
+                }
             }
         }
         BuildPlayer(room).At(px, 0, pz);
@@ -686,7 +695,7 @@ public static class Scenes
     // ---- Level00: what the player walks on, bumps into, picks up and hears ----
 
     /// <summary>
-    /// The player's pace and sounds (and its touch controls), footsteps on every tile, the wall's
+    /// The player's pace and sounds, footsteps on every tile, the wall's
     /// hit sound, a chest (0, 1) that blocks and opens once the coin is gone, a rug (2, 1) with its
     /// own steps, a coin (1, 2) to pick up, a stone (0, 2) that can't be and a villager (2, 2).
     /// </summary>
@@ -696,11 +705,6 @@ public static class Scenes
         player.GetComponent<PlayerEntity>().Set("maxSpeechInQueue", 3)
             .Set("inspirationSound", Clip("Audio/Sfx/Inspiration")).Set("expirationSound", Clip("Audio/Sfx/Expiration"))
             .Set("concentrationCoolDown", 1f).Set("compassCoolDown", 1f);
-        player.gameObject.AddComponent<MobilePlayerController>()
-            .Set("upStartAngle", -45f).Set("upEndAngle", 45f).Set("downStartAngle", 135f).Set("downEndAngle", -135f)
-            .Set("leftStartAngle", -135f).Set("leftEndAngle", -45f).Set("rightStartAngle", 45f).Set("rightEndAngle", 135f)
-            .Set("movementDeadZone", 0.5f).Set("attackDeadZone", 0.5f).Set("compassTapRange", 0.3f).Set("interactionTapRange", 0.3f)
-            .Set("parryTapRange", 0.3f).Set("concentrationTimeRange", 0.5f).Set("parryTimeRange", 0.5f);
         foreach (Tile tile in exploration.Find("Tiles").GetComponentsInChildren<Tile>())
         {
             tile.Set("rotoWalkSounds", Steps("Audio/Sfx/Footstep"));
@@ -785,7 +789,7 @@ public static class Scenes
 
     /// <summary>
     /// The combat area the combat manager looks up, the player's fighting values and spells, and the
-    /// foe "Brute" on (1, 2), ahead of the player, whose StartCombat event starts a fight when the
+    /// foe "Brute" on (1, 2), ahead of the player, whose StartCombat event starts the tutorial fight when the
     /// player interacts with it.
     /// </summary>
     private static void BuildCombat(Transform exploration)
@@ -817,7 +821,7 @@ public static class Scenes
         NPCEntity entity = Fighter(brute.AddComponent<NPCEntity>(), 3, 1f).Set("unbalancedTime", 2f).Set("minAttackPauseTime", 1f)
             .Set("maxAttackPauseTime", 2f).Set("parryChance", 0.3f).Set("parryIncrement", 0.1f).Set("unbalanceIncrement", 0.1f)
             .Set("countermoveTime", 0.4f).Set("moveTime", 0.5f).Set("combatMoveSound", CombatClip("Move"));
-        brute.AddComponent<StartCombat>().Set("enemy", entity).Set("isPlayerOnly", true)
+        brute.AddComponent<StartCombat>().Set("enemy", entity).Set("isPlayerOnly", true).Set("isTutorialFight", true)
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityInteracts);
         StateIds(player.gameObject, 6, 1);
         StateIds(brute, 6, 2, 3);
@@ -903,10 +907,10 @@ public static class Scenes
         GameObject.Find(KQGameManager.EXPLORATION_CONTAINER + "/Tiles/Tile_2_1").GetComponent<SetPsychedelicCameraEffect>().StateId = new Id128(5, 0, 0, 25);
     }
 
-    /// <summary>Stepping on the tile (0, 1), left of the start, ends the level with the credits.</summary>
+    /// <summary>Stepping on the corner tile (0, 0), behind the chest, ends the level with the credits.</summary>
     private static void BuildCreditsTile(Transform tiles)
     {
-        tiles.Find("Tile_0_1").gameObject.AddComponent<StartCredits>()
+        tiles.Find("Tile_0_0").gameObject.AddComponent<StartCredits>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
         StateIds(tiles.Find("Tile_0_1").gameObject, 5, 26);
     }
