@@ -912,7 +912,7 @@ public static class Scenes
     {
         tiles.Find("Tile_0_0").gameObject.AddComponent<StartCredits>()
             .Set("callbackModes", KQEvent.KQEventCallbackModes.OnEntityEnters).Set("isPlayerOnly", true);
-        StateIds(tiles.Find("Tile_0_1").gameObject, 5, 26);
+        StateIds(tiles.Find("Tile_0_0").gameObject, 5, 26);
     }
 
     /// <summary>"EndDemo": the end-of-demo screen, fading to white until a key quits.</summary>

@@ -115,7 +115,7 @@ public class DialogueTests
     }
 
     [Fact]
-    public void ADialogueThatTheTaleCutsShortStillEndsSoThePlayerIsFreeAfterTheTale()
+    public void ADialogueThatTheTaleCutsShortStillEndsSoThePlayerIsFreeAndTheVolumesBackAfterTheTale()
     {
         PlayerEntity player = Facing(90f);
         var fired = GameHost.Listen("Gui.DialogueDismissed", "Logic.CutsceneEnded");
@@ -125,10 +125,10 @@ public class DialogueTests
         GameHost.RunUntil(() => fired.Count == 3, 15f, "the end of the Tale");
         Assert.Equal(new[] { "Gui.DialogueDismissed", "Gui.DialogueDismissed", "Logic.CutsceneEnded" }, fired.Select(f => f.name));
 
+        GameHost.RunUntil(() => !player.IsFrozen, 1f, "the player's controls");
+        Assert.Equal(EntityState.Idle, player.CurrentState);
         Engine.Run(1f);
         foreach (string volume in new[] { "3DVolume", "2DMusicVolume", "2DSfxVolume" }) Assert.Equal(0f, Volume(volume));
-        GameHost.Press(0f, KeyCode.D);
-        Assert.Equal(EntityState.Moving, player.CurrentState);
     }
 
     [Fact]
