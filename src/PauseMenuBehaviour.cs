@@ -272,6 +272,8 @@ public class PauseMenuBehaviour : MonoBehaviour
 					// Fired before the scene change, while the selection feedback can still play.
 					Events.Fire("Gui.MenuSelect", DRADEROEventPriority.Normal, null, null, null);
 					popupBehaviour.ShowQuitToMainMenuDialog(false);
+					// The pause ends with the level, before the main menu loads.
+					Events.Fire("Logic.GamePause", DRADEROEventPriority.Immediate, false);
 					
 					UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
 				}

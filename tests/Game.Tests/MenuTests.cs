@@ -126,6 +126,50 @@ public class MenuTests
     }
 
     [Fact]
+    public void QuittingToTheMainMenuEndsThePause()
+    {
+        MainMenu();
+        Engine.Run(3f);
+        GameHost.Press(1.5f, KeyCode.Return);
+        GameHost.Press(1f, KeyCode.Return);
+        GameHost.Press(0.5f, KeyCode.Escape);
+        GameHost.Press(0.5f, KeyCode.W);
+        GameHost.Press(0.5f, KeyCode.Return);
+        GameHost.Press(0.5f, KeyCode.Return);
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        Engine.Run(2f);
+
+        // Load game (counted back from the list's end, with or without Continue), then the empty Slot 1. A Back soon
+        // after the popup, while the list still moves, is no one's; the next one and every key after are the main menu's.
+        for (int i = 0; i < 6; i++) GameHost.Press(0.5f, KeyCode.UpArrow);
+        Assert.Equal("LoadGame", Voice());
+        GameHost.Press(1.5f, KeyCode.Return);
+        GameHost.Press(0.1f, KeyCode.Return);
+        Assert.True(Gui("Popups/emptySlotDialog").activeSelf);
+        GameHost.Press(1f, KeyCode.Backspace);
+        Assert.True(Gui("Popups/emptySlotDialog").activeSelf);
+        GameHost.Press(0.5f, KeyCode.Backspace);
+        Shows("LoadGameList");
+        GameHost.Press(0.5f, KeyCode.UpArrow);
+        Assert.Equal("Back", Voice());
+        GameHost.Press(0.5f, KeyCode.Return);
+        Shows("MainList");
+        GameHost.Press(0.5f, KeyCode.DownArrow);
+        Assert.Equal("Keybindings", Voice());
+        GameHost.Press(0.5f, KeyCode.UpArrow);
+        GameHost.Press(0.5f, KeyCode.UpArrow);
+        GameHost.Press(1.5f, KeyCode.Return);
+        GameHost.Press(1f, KeyCode.Return);
+        Assert.Equal(Scenes.LEVEL, SceneManager.GetActiveScene().name);
+
+        // Concentrating in the next game brings the 3D sounds back on release.
+        for (int i = 0; i < 20; i++) GameHost.Press(0f, KeyCode.LeftShift);
+        Engine.Run(0.5f);
+        DRADERO.Audio.Mixer.GetFloat("3DVolume", out float volume);
+        Assert.Equal(0f, volume);
+    }
+
+    [Fact]
     public void CreditsRollFromTheMenuAndFromTheLevelThenReturnToTheMenu()
     {
         MainMenu();
