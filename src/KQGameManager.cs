@@ -196,7 +196,9 @@ public sealed class KQGameManager : MonoBehaviour
     private void LoadState(GameStateMeta gsm)
     {
         IsLoading = true;
-        DRADERO.Events.Fire("Logic.FastLoading");
+        // Delivered at once: events still queued are dropped when the saved scene loads in this
+        // same frame.
+        DRADERO.Events.Fire("Logic.FastLoading", DRADEROEventPriority.IMMEDIATE);
         // LoadState stops every behaviour's coroutines, so the wait and the pause menu's fade-out
         // start after it.
         DRADERO.GameState.LoadState(gsm);

@@ -224,15 +224,17 @@ public class MenuTests
     [Fact]
     public void FastLoadingVoicesAndShowsTheNoticeUntilTheSceneLoads()
     {
-        GameHost.Level();
-        DRADERO.Events.Fire("Logic.FastLoading", DRADEROEventPriority.Normal);
-        Engine.Step();
-        Assert.Equal("Loading", Voice());
-        Assert.True(Gui("FastLoading").activeSelf);
-        Assert.Equal("Loading...", Gui("FastLoading/LoadingText").GetComponent<Text>().text);
-        SceneManager.LoadScene(Scenes.LEVEL);
-        Engine.Step();
-        Engine.Step();
+        SaveLoadTests.NewGame(0);
+        SaveLoadTests.WalkToSavePoint(true);
+        GameHost.Press(1f, KeyCode.Escape);
+        GameHost.Press(1f, KeyCode.S);
+        GameHost.Press(1f, KeyCode.Return);
+        // Seen as the notice comes up: the state may load and hide it again within the same frame.
+        string seen = null;
+        DRADERO.Events.Register("Logic.FastLoading", args => seen = Voice() + " " + Gui("FastLoading").activeSelf);
+        GameHost.Press(0f, KeyCode.Return);
+        Assert.Equal("Loading True", seen);
+        SaveLoadTests.Until(() => !DRADERO.KQGame.IsLoading);
         Assert.False(Gui("FastLoading").activeSelf);
     }
 

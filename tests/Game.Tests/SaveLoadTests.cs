@@ -199,7 +199,7 @@ public class SaveLoadTests
     }
 
     /// <summary>Boots (on a new save folder), opens the main menu and starts a new game in the slot.</summary>
-    private static PlayerEntity NewGame(int slot)
+    internal static PlayerEntity NewGame(int slot)
     {
         GameHost.Boot();
         SceneManager.LoadScene("MainMenu");
@@ -217,7 +217,7 @@ public class SaveLoadTests
     }
 
     /// <summary>From (1, 1), turns right and steps onto the save point (2, 1); waits for the saver's thread.</summary>
-    private static void WalkToSavePoint(bool turn)
+    internal static void WalkToSavePoint(bool turn)
     {
         if (turn) GameHost.Press(0.5f, KeyCode.D);
         GameHost.Press(1f, KeyCode.W);
@@ -230,7 +230,7 @@ public class SaveLoadTests
     }
 
     /// <summary>Steps frames until the condition holds, giving the save system's worker thread real time.</summary>
-    private static void Until(Func<bool> condition)
+    internal static void Until(Func<bool> condition)
     {
         var watch = Stopwatch.StartNew();
         while (!condition() && watch.ElapsedMilliseconds < 5000)
