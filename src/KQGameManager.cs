@@ -159,8 +159,8 @@ public sealed class KQGameManager : MonoBehaviour
         // before the first save brings the old game back.
         if ((bool)parameters[1])
         {
-            File.Delete(SlotPath(slot) + ".cmf");
-            File.Delete(SlotPath(slot) + ".csf");
+            File.Delete(SlotPath(slot) + CBFConsts.GAME_STATE_META_EXT);
+            File.Delete(SlotPath(slot) + CBFConsts.GAME_STATE_DATA_EXT);
         }
         CurrentSaveStateIndex = slot;
         SceneManager.LoadScene(firstLevel);
@@ -249,7 +249,7 @@ public sealed class KQGameManager : MonoBehaviour
         for (int slot = 0; slot < SAVE_SLOTS; slot++)
         {
             if (SlotMeta(slot) == null) continue;
-            DateTime time = File.GetLastWriteTimeUtc(SlotPath(slot) + ".csf");
+            DateTime time = File.GetLastWriteTimeUtc(SlotPath(slot) + CBFConsts.GAME_STATE_DATA_EXT);
             if (time > lastTime)
             {
                 last = slot;
