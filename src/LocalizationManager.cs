@@ -140,6 +140,15 @@ public sealed class LocalizationManager : MonoBehaviour
     {
         AudioClip[] clipsRes = Resources.LoadAll<AudioClip>("Audio/Speech/Localized/" + speechLanguage);
 
+        // Falls back to English as the text does, and records it as the current speech language.
+        if (clipsRes.Length == 0)
+        {
+            Debug.LogWarning("Unable to load localized speech for language \"" + SpeechLanguage + "\", defaulting to English.");
+
+            clipsRes = Resources.LoadAll<AudioClip>("Audio/Speech/Localized/" + SystemLanguage.English);
+            speechLanguage = SystemLanguage.English;
+        }
+
         speechClips.Clear();
         for (int i = 0; i < clipsRes.Length; i++)
             speechClips.Add(clipsRes[i].name, clipsRes[i]);

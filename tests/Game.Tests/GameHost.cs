@@ -12,14 +12,14 @@ public static class GameHost
 {
     /// <summary>
     /// Loads the first scene (the framework root and the splash) with a new save folder, or with the
-    /// given one, as a restart of the program finds it.
+    /// given one, as a restart of the program finds it, on a machine of the given language.
     /// </summary>
-    public static void Boot(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, string dataPath = null)
+    public static void Boot(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, string dataPath = null, SystemLanguage language = SystemLanguage.English)
     {
         Engine.Reset();
         Engine.FrameStep = 1f / 60f;
         Application.platform = platform;
-        Application.systemLanguage = SystemLanguage.English;
+        Application.systemLanguage = language;
         Application.persistentDataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
         Scenes.Register();
         SceneManager.LoadScene(0);

@@ -267,6 +267,17 @@ public class MenuTests
     }
 
     [Fact]
+    public void AMachineLanguageWithNoSpeechSpeaksTheMenuInEnglish()
+    {
+        GameHost.Boot(language: SystemLanguage.French);
+        SceneManager.LoadScene("MainMenu");
+        Engine.Step();
+        Engine.Run(0.6f);
+        Assert.Same(Resources.Load<AudioClip>("Audio/Speech/Localized/English/EFLSMainMenu"), DRADERO.Audio.GetLocalizedSource("UISource").Source.clip);
+        Assert.Equal(1f, Gui("MainMenu").GetComponent<CanvasGroup>().alpha);
+    }
+
+    [Fact]
     public void TheEndOfTheDemoFadesToWhiteAndAnyKeyQuits()
     {
         GameHost.Boot();
