@@ -129,9 +129,14 @@ public sealed class KQGameManager : MonoBehaviour
         IsCredits = credits;
     }
 
+    /// <summary>
+    /// The pause stops the world's scaled time; each end of a pause (Resume, a load from the pause
+    /// menu, Quit to main menu) fires this with false and sets it going again.
+    /// </summary>
     private void OnGamePause(object[] parameters)
     {
         isPaused = (bool)parameters[0];
+        Time.timeScale = isPaused ? 0f : 1f;
     }
 
     private void OnGameOver(object[] parameters)

@@ -49,14 +49,16 @@ public class PCPlayerController : MonoBehaviour {
 
         } else if (player.IsInCombat) {
             // Only one action fires per frame; the else-if order gives priority to up, left,
-            // right, parry, then the spells on 1, 2 and 3.
+            // right, parry, then the spells on 1, 2 and 3. The spells stay locked with the attacks
+            // and the parry, which the tutorial's lessons unlock together only after the last one.
+            bool canCast = player.CanAttackForward && player.CanParry;
             if (Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow)) player.   StartAttack(DRADERO.KQCombat.EnemySlots, 1);
             else if (Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) player.StartAttack(DRADERO.KQCombat.EnemySlots, 0);
             else if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) player.StartAttack(DRADERO.KQCombat.EnemySlots, 2);
             else if (Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.DownArrow)) player.StartParry();
-            else if (Input.GetKeyDown(KeyCode.Alpha1) && player.SpellList.Count > 0) player.StartCast(0, DRADERO.KQCombat.EnemySlots);
-            else if (Input.GetKeyDown(KeyCode.Alpha2) && player.SpellList.Count > 1) player.StartCast(1, DRADERO.KQCombat.EnemySlots);
-            else if (Input.GetKeyDown(KeyCode.Alpha3) && player.SpellList.Count > 2) player.StartCast(2, DRADERO.KQCombat.EnemySlots);
+            else if (canCast && Input.GetKeyDown(KeyCode.Alpha1) && player.SpellList.Count > 0) player.StartCast(0, DRADERO.KQCombat.EnemySlots);
+            else if (canCast && Input.GetKeyDown(KeyCode.Alpha2) && player.SpellList.Count > 1) player.StartCast(1, DRADERO.KQCombat.EnemySlots);
+            else if (canCast && Input.GetKeyDown(KeyCode.Alpha3) && player.SpellList.Count > 2) player.StartCast(2, DRADERO.KQCombat.EnemySlots);
             else if (!Input.GetKey(KeyCode.S) && !Input.GetKey(KeyCode.DownArrow)) player.StopParry();
 
         } else if (Input.GetKey(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow) || Input.GetAxis("Vertical") > .5f) {

@@ -84,16 +84,16 @@ public class PauseMenuBehaviour : MonoBehaviour
 	/// <summary>
 	/// Waits `after` seconds, then eases toward `alpha`. The object stays active only if the target
 	/// is not 0. The second loop runs to `after + time`, so the step ratio can go past 1 when
-	/// `after` is above 0.
+	/// `after` is above 0. It counts unscaled time, which runs on while the pause stops scaled time.
 	/// </summary>
 	private IEnumerator FaderAndDeactivater(float alpha, float after, float time)
 	{
-		for (var delta = 0.0f; delta < after; delta += Time.deltaTime)
+		for (var delta = 0.0f; delta < after; delta += Time.unscaledDeltaTime)
 		{
 			yield return new WaitForEndOfFrame();
 		}
 		
-		for (var delta = 0.0f; delta < (after + time); delta += Time.deltaTime)
+		for (var delta = 0.0f; delta < (after + time); delta += Time.unscaledDeltaTime)
 		{
 			// Lerp starts from the current alpha each frame, so the fade eases out. With time 0.3
 			// the ratio reaches 1 by 0.3 s and alpha lands on the target.

@@ -8,11 +8,11 @@ public class CombatTests
 {
     private static KQCombatManager Combat => DRADERO.KQCombat;
 
-    /// <summary>Boots the level, interacts with the Brute ahead (with seeded chance, skipping the tutorial) and waits until both sides can act.</summary>
-    private static NPCEntity Fight(Action beforehand = null)
+    /// <summary>Boots the level, interacts with the Brute ahead (with seeded chance, skipping the tutorial unless asked for) and waits until both sides can act.</summary>
+    private static NPCEntity Fight(Action beforehand = null, bool tutorial = false)
     {
         GameHost.Level("Level01");
-        DRADERO.KQTest.Set("forceSkipTutorial", true);
+        DRADERO.KQTest.Set("forceSkipTutorial", !tutorial);
         beforehand?.Invoke();
         Engine.Run(1f);
         Random.InitState(1);
@@ -182,6 +182,47 @@ public class CombatTests
         Assert.False(brute.IsAlive);
     }
 
+    [Fact]
+    public void APauseHoldsTheFightUntilResumeAndEveryPauseShowsItsMenu()
+    {
+        Fight();
+        PlayerEntity player = Combat.CombatPlayer;
+        var menu = GameHost.Framework("CBF_ForegroundGui/PauseMenu").GetComponent<CanvasGroup>();
+        for (int health = 3; health > 1; health--)
+        {
+            GameHost.Press(0.5f, KeyCode.Escape);
+            Assert.Equal(1f, menu.alpha);
+            Engine.Run(8f);
+            Assert.Equal(health, player.HealthPoints);
+            GameHost.Press(0f, KeyCode.Return);
+            GameHost.RunUntil(() => player.HealthPoints < health, 8f, "a blow after the resume");
+        }
+    }
+
+    [Fact]
+    public void TheSpellsStayLockedThroughTheTutorialsLessons()
+    {
+        NPCEntity brute = Fight(tutorial: true);
+        PlayerEntity player = Combat.CombatPlayer;
+        void CastAll()
+        {
+            foreach (KeyCode key in new[] { KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3 })
+            {
+                GameHost.RunUntil(() => player.IsReadyForCombatAction, 4f, "the player");
+                GameHost.Press(0.1f, key);
+            }
+            Assert.True(player.SpellInstances.All(spell => !spell));
+            Assert.Equal(3, brute.HealthPoints);
+        }
+
+        CastAll();
+        GameHost.RunUntil(() => player.CanParry, 20f, "the parry lesson");
+        CastAll();
+        Hold(KeyCode.S, () => !player.CanParry, 10f);
+        GameHost.RunUntil(() => player.CanAttackForward, 10f, "the attack lesson");
+        CastAll();
+    }
+
     private static void AssertGlow(Color32 expected, Entity entity)
     {
         Color actual = entity.OuterGlow.GetComponent<SpriteRenderer>().color, wanted = expected;
@@ -238,14 +279,9 @@ public class CombatTests
     [Fact]
     public void TheTutorialFightUnlocksTheMovesStepByStepBetweenItsDialogues()
     {
-        GameHost.Level("Level01");
-        var dialogues = GameHost.Listen("Logic.DialogStarted");
-        Engine.Run(1f);
-        Random.InitState(1);
-        GameHost.Press(0f, KeyCode.Space);
-        GameHost.RunUntil(() => Combat.IsFighting, 3f, "the fight");
+        var dialogues = new System.Collections.Generic.List<(string name, object[] args)>();
+        NPCEntity brute = Fight(() => dialogues = GameHost.Listen("Logic.DialogStarted"), true);
         PlayerEntity player = Combat.CombatPlayer;
-        NPCEntity brute = Combat.EnemySlots[1];
         Assert.False(player.CanParry || player.CanAttackForward || player.CanCounterAttack);
         Assert.Equal(0, brute.DamagePoints);
 
@@ -276,5 +312,8 @@ public class CombatTests
         GameHost.RunUntil(() => player.CanParry, 10f, "the end of the tutorial");
         Assert.Equal(Enumerable.Range(0, 10).Select(i => "TutorialCombat_" + i + "_PC"), dialogues.Select(d => (string)d.args[0]));
         Assert.Equal(1, brute.DamagePoints);
+        GameHost.RunUntil(() => player.IsReadyForCombatAction, 4f, "the player");
+        GameHost.Press(0f, KeyCode.Alpha1);
+        Assert.True(player.SpellInstances[0]);
     }
 }
