@@ -15,7 +15,7 @@ public static class Program
     public static int Main(string[] args)
     {
         Engine.FrameStep = 1f / 60f;
-        Engine.Report = line => Console.WriteLine(Time.time.ToString("0.00", CultureInfo.InvariantCulture) + " " + line);
+        Engine.Report = line => Console.WriteLine(Time.unscaledTime.ToString("0.00", CultureInfo.InvariantCulture) + " " + line);
         Scenes.Register();
         SceneManager.LoadScene(0);
         Engine.Step();
