@@ -275,7 +275,8 @@ public static class Scenes
         Glow(player.transform);
         GameObject camera = Obj("Camera", player.transform, typeof(Camera), typeof(AudioListener)).At(0, 10, 0);
         camera.tag = "MainCamera";
-        var entity = player.AddComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f);
+        var entity = player.AddComponent<PlayerEntity>().Set("walkSpeed", 4f).Set("rotationSpeed", 360f).Set("maxSpeechInQueue", 3)
+            .Set("inspirationSound", Clip("Audio/Sfx/Inspiration")).Set("expirationSound", Clip("Audio/Sfx/Expiration"));
         camera.AddComponent<UnityStandardAssets.ImageEffects.LightCone>();
         camera.AddComponent<LightOnMove>().Set("player", entity).Set("stationarySize", 0.3f).Set("movingSize", 0.5f)
             .Set("lightUpTime", 0.3f).Set("lightDownTime", 0.3f);
@@ -303,7 +304,7 @@ public static class Scenes
     /// <summary>
     /// The level's saved objects: a key on (1, 0) that the player picks up, a walkable crate on (3, 0),
     /// and on tile (2, 1) events that make the crate unwalkable, swap it for an open crate made at
-    /// run time (with the key), change the music, and half a second later save (each time).
+    /// run time (with the key, on any visit until it has opened), change the music, and half a second later save (each time).
     /// </summary>
     private static void BuildSaveContent(Transform exploration)
     {
@@ -317,8 +318,12 @@ public static class Scenes
 
         GameObject tile = exploration.Find("Tiles/Tile_2_1").gameObject;
         SaveEvent<ChangeWalkability>(tile, 4).Set("obstacle", crate.gameObject).Set("setWalkable", false);
-        SaveEvent<ChangeObject>(tile, 5).Set("requiredInventoryObject", "Key").Set("targetObject", crate.gameObject)
-            .Set("newObject", Resources.Load<GameObject>(OPEN_CRATE));
+        var opens = SaveEvent<ChangeObject>(tile, 5).Set("requiredInventoryObject", "Key").Set("targetObject", crate.gameObject)
+            .Set("newObject", Resources.Load<GameObject>(OPEN_CRATE)).Set("isReusable", true).Set("autoNotifyEnd", false);
+        // The swap reports its own outcome; once the crate has opened, a chained event switches it off.
+        var opened = tile.AddComponent<ChangeBehaviourState>().SetArray("objectsState", new object[] { opens, false });
+        opened.StateId = new Id128(5, 0, 0, 27);
+        opens.Set("successChainedEvents", new KQEvent[] { opened });
         SaveEvent<ChangeBackgroundMusic>(tile, 6).Set("clip", Clip("Audio/Music/Cutscene")).Set("audioClipId", "BackgroundMusic");
         SaveEvent<SaveGameState>(tile, 7).Set("isReusable", true).Set("delay", 0.5f);
     }
@@ -419,8 +424,8 @@ public static class Scenes
     }
 
     /// <summary>
-    /// A room of w x d tiles from (0, 0), walled all round by walls on tiles of their own (heard when bumped), with the
-    /// player on (px, pz) facing +z; returns the exploration root.
+    /// A room of w x d tiles from (0, 0) with footsteps on every tile, walled all round by walls on tiles of their own (heard
+    /// when bumped), with the player on (px, pz) facing +z; returns the exploration root.
     /// </summary>
     private static Transform Room(int w, int d, int px, int pz)
     {
@@ -431,7 +436,7 @@ public static class Scenes
         {
             for (int z = -1; z <= d; z++)
             {
-                Obj("Tile_" + x + "_" + z, tiles, typeof(Tile)).At(x, 0, z);
+                Obj("Tile_" + x + "_" + z, tiles, typeof(Tile)).At(x, 0, z).GetComponent<Tile>().Set("rotoWalkSounds", Steps("Audio/Sfx/Footstep"));
                 if (x < 0 || z < 0 || x == w || z == d)
                 {
                     Obj("Wall_" + x + "_" + z, borders, typeof(Wall)).At(x, 0, z).GetComponent<Wall>().Set("hitSound", Clip("Audio/Sfx/WallHit"));
@@ -450,6 +455,12 @@ public static class Scenes
     private static T Event<T>(GameObject on, KQEvent.KQEventCallbackModes modes) where T : KQEvent
     {
         return on.AddComponent<T>().Set("callbackModes", modes);
+    }
+
+    /// <summary>A reusable event that makes whoever triggers it play the clip.</summary>
+    private static Speak Sound(GameObject on, KQEvent.KQEventCallbackModes modes, AudioClip clip)
+    {
+        return Event<Speak>(on, modes).Set("isReusable", true).Set("speechClips", new[] { clip });
     }
 
     private static LargeObject Large(string name, Transform room, int x, int z, params Type[] components)
@@ -532,6 +543,7 @@ public static class Scenes
             .Set("anglesPerSecond", 180f).Set("rotationPivot", new Vector3(-0.5f, 0f, 0.5f));
 
         GameObject wall = Obj("Wall", room, typeof(Wall)).At(2, 0, 0);
+        wall.GetComponent<Wall>().Set("hitSound", Clip("Audio/Sfx/WallHit"));
         Event<ChangeWalkability>(wall, INTERACTS).Set("obstacle", wall).Set("setWalkable", true);
         StateIds(room.Find("Player").gameObject, 9, 1);
         StateIds(gate.gameObject, 9, 2, 3);
@@ -601,7 +613,8 @@ public static class Scenes
     /// <summary>
     /// "HazardsRoom", 4x4, the player on (1, 0). Entering the tile ahead lights a one-second fuse that blows up
     /// whoever stays within 1.5 (the barrel then gives way to a crater); the bubble on the tile to the left bursts
-    /// and kills; entering (2, 0) starts the flute tune, played by touching the stone on (3, 0) then the one on (2, 1).
+    /// and kills; entering (2, 0) starts the flute tune, played by touching the stone on (3, 0) then the one on (2, 1): each
+    /// stone hums its note, and a chime follows the right order, a miss a wrong one.
     /// </summary>
     private static void BuildHazardsRoom()
     {
@@ -614,14 +627,20 @@ public static class Scenes
         GameObject bubble = TileAt(room, 0, 0);
         bubble.AddComponent<AudioSource>().playOnAwake = false;
         Event<BubbleExplosion>(bubble, ENTERS).Set("bubbleExplosion", Clip("Audio/Sfx/Level/Bubble"));
-        Event<FluteMinigame>(TileAt(room, 2, 0), ENTERS).Set("objectsIndexCombination", new[] { 1, 0 })
-            .Set("interactableObjects", new[] { Large("StoneA", room, 2, 1), Large("StoneB", room, 3, 0) });
+        LargeObject[] stones = { Large("StoneA", room, 2, 1), Large("StoneB", room, 3, 0) };
+        Sound(stones[0].gameObject, INTERACTS, Clip("Audio/Sfx/Hum_1"));
+        Sound(stones[1].gameObject, INTERACTS, Clip("Audio/Sfx/Hum_2"));
+        // The outcome, chained only, follows the last stone's note.
+        Speak right = Sound(TileAt(room, 2, 0), 0, CombatClip("SpellReady")).Set("delay", 0.5f);
+        Speak wrong = Sound(TileAt(room, 2, 0), 0, CombatClip("Miss")).Set("delay", 0.5f);
+        Event<FluteMinigame>(TileAt(room, 2, 0), ENTERS).Set("objectsIndexCombination", new[] { 1, 0 }).Set("interactableObjects", stones)
+            .Set("successChainedEvents", new KQEvent[] { right }).Set("failureChainedEvents", new KQEvent[] { wrong });
         StateIds(room.Find("Player").gameObject, 12, 1);
         StateIds(fuse, 12, 2);
         StateIds(bubble, 12, 3);
-        StateIds(TileAt(room, 2, 0), 12, 4);
-        StateIds(room.Find("StoneA").gameObject, 12, 5);
-        StateIds(room.Find("StoneB").gameObject, 12, 6);
+        StateIds(TileAt(room, 2, 0), 12, 7, 8, 4);
+        StateIds(room.Find("StoneA").gameObject, 12, 5, 9);
+        StateIds(room.Find("StoneB").gameObject, 12, 6, 10);
     }
 
     /// <summary>
@@ -695,20 +714,13 @@ public static class Scenes
     // ---- Level00: what the player walks on, bumps into, picks up and hears ----
 
     /// <summary>
-    /// The player's pace and sounds, footsteps on every tile, the wall's
-    /// hit sound, a chest (0, 1) that blocks and opens once the coin is gone, a rug (2, 1) with its
-    /// own steps, a coin (1, 2) to pick up, a stone (0, 2) that can't be and a villager (2, 2).
+    /// The player's cool-downs, the wall's hit sound, a chest (0, 1) that blocks and opens once the coin is gone,
+    /// a rug (2, 1) with its own steps, a coin (1, 2) to pick up, a stone (0, 2) that can't be and a villager (2, 2).
     /// </summary>
     private static void BuildExplorationProps(Transform exploration)
     {
         Transform player = exploration.Find("Player");
-        player.GetComponent<PlayerEntity>().Set("maxSpeechInQueue", 3)
-            .Set("inspirationSound", Clip("Audio/Sfx/Inspiration")).Set("expirationSound", Clip("Audio/Sfx/Expiration"))
-            .Set("concentrationCoolDown", 1f).Set("compassCoolDown", 1f);
-        foreach (Tile tile in exploration.Find("Tiles").GetComponentsInChildren<Tile>())
-        {
-            tile.Set("rotoWalkSounds", Steps("Audio/Sfx/Footstep"));
-        }
+        player.GetComponent<PlayerEntity>().Set("concentrationCoolDown", 1f).Set("compassCoolDown", 1f);
         exploration.Find("Wall").GetComponent<Wall>().Set("hitSound", Clip("Audio/Sfx/WallHit"));
 
         NPCEntity villager = Obj("Villager", exploration, typeof(AudioSource)).At(2, 0, 2).AddComponent<NPCEntity>()
@@ -852,7 +864,8 @@ public static class Scenes
     /// The level's acoustics: a wooden partition with a doorway at z = 0 splits the room into a west
     /// and an east room, each with its probe; the floor and the wall carry audio materials. Walls and
     /// probes rise to 12.5 m, over the camera 10 m above the player, which holds the listener filter.
-    /// A fan humming in the east room has a hotspot whose source goes through the propagation filters.
+    /// A fan humming in the east room has a hotspot, its trigger all the level, whose source goes through the
+    /// propagation filters.
     /// </summary>
     private static void BuildAcoustics(Transform exploration)
     {
@@ -877,6 +890,13 @@ public static class Scenes
         src.loop = true;
         hotSpot.AddComponent<HotSpotBehaviour>().Set("src", src).Set("spatialSrc", hotSpot.GetComponent<SpatialAudioSource>())
             .Set("particles", hotSpot.GetComponent<ParticleSystem>());
+        // Its trigger holds both rooms up past the camera, so the fan loops on after a concentration; the
+        // Ignore Raycast layer keeps it out of the probing rays.
+        var heard = hotSpot.AddComponent<BoxCollider>();
+        heard.isTrigger = true;
+        heard.center = new Vector3(-1.5f, 6f, 0f);
+        heard.size = new Vector3(4f, 13f, 3f);
+        hotSpot.layer = 2;
         StateIds(hotSpot, 5, 24);
     }
 
