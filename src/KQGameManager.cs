@@ -44,7 +44,7 @@ public sealed class KQGameManager : MonoBehaviour
         DRADERO.Events.Register("Gui.LoadGame", OnLoadGame);
         DRADERO.Events.Register("Logic.SaveGame", OnSaveGame);
         DRADERO.Events.Register("Logic.EndGameOver", OnEndGameOver);
-        CurrentSaveStateIndex = LastSavedSlot();
+        CurrentSaveStateIndex = Mathf.Max(LastSavedSlot(), 0);
     }
 
     private void Start()

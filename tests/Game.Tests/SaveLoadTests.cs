@@ -166,6 +166,21 @@ public class SaveLoadTests
     }
 
     [Fact]
+    public void ALevelStartedByNameWithNoSaveSavesToTheFirstSlot()
+    {
+        GameHost.Level();
+        Engine.Run(1f);
+        WalkToSavePoint(true);
+
+        GameHost.Boot(dataPath: Application.persistentDataPath);
+        SceneManager.LoadScene("MainMenu");
+        Engine.Step();
+        DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Normal, 0);
+        Until(() => SceneManager.GetActiveScene().name == Scenes.LEVEL && !DRADERO.KQGame.IsLoading);
+        Assert.Equal(new Vector3(2, 0, 1), DRADERO.KQGame.Player.transform.position);
+    }
+
+    [Fact]
     public void LoadingAnEmptySlotShowsTheEmptySlotDialog()
     {
         GameHost.Boot();
@@ -236,7 +251,7 @@ public class SaveLoadTests
         File.WriteAllText(Path.Combine(folder, "Slot1.cmf"), "not a save");
         File.WriteAllText(Path.Combine(folder, "Slot1.csf"), "not a save");
         GameHost.Boot(dataPath: folder);
-        Assert.Equal(-1, DRADERO.KQGame.CurrentSaveStateIndex);
+        Assert.Equal(0, DRADERO.KQGame.CurrentSaveStateIndex);
         DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 1);
         Assert.True(GameHost.Framework("CBF_ForegroundGui/Popups/emptySlotDialog").activeSelf);
 
