@@ -17,6 +17,8 @@ public static class GameHost
     public static void Boot(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, string dataPath = null, SystemLanguage language = SystemLanguage.English)
     {
         Engine.Reset();
+        // The same chances every run: hotspots, for one, start their loops at a random offset.
+        UnityEngine.Random.InitState(0);
         Engine.FrameStep = 1f / 60f;
         Application.platform = platform;
         Application.systemLanguage = language;
