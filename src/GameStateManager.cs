@@ -24,6 +24,35 @@ public sealed class GameStateManager : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Admits only the types that the game's save files hold, so that a save file can't have the
+    /// formatter build any other.
+    /// </summary>
+    private sealed class SavedTypesBinder : SerializationBinder
+    {
+        private static readonly HashSet<System.Type> SAVED_TYPES = new HashSet<System.Type>
+        {
+            typeof(GameStateMeta), typeof(KeyValuePair<string, object>),
+            typeof(Dictionary<Id128, GOState>), typeof(KeyValuePair<Id128, GOState>), EqualityComparer<Id128>.Default.GetType(),
+            typeof(Id128), typeof(GOState), typeof(EntityWalkType),
+            typeof(List<string>), typeof(Dictionary<string, bool>), typeof(KeyValuePair<string, bool>),
+            // The comparer a string-keyed dictionary is written with.
+            System.Type.GetType("System.Collections.Generic.GenericEqualityComparer`1[[System.String]]"),
+            typeof(Vector2), typeof(Vector3), typeof(Vector4), typeof(Quaternion), typeof(Color), typeof(Color32),
+            typeof(LargeObject).GetNestedType("LargeObjectState", System.Reflection.BindingFlags.NonPublic),
+            typeof(WaypointBehaviour).GetNestedType("WaypointBehaviourState", System.Reflection.BindingFlags.NonPublic)
+        };
+
+        public override System.Type BindToType(string assemblyName, string typeName)
+        {
+            System.Type type = System.Type.GetType(typeName + ", " + assemblyName);
+            if (type == null || !SAVED_TYPES.Contains(type))
+                throw new SerializationException("A save file can't hold the type " + typeName + ".");
+
+            return type;
+        }
+    }
+
     public const string DELETED_SMB_STATE = "DELETED_SMB";
 
     public static readonly BinaryFormatter BINARY_FORMATTER;
@@ -40,6 +69,7 @@ public sealed class GameStateManager : MonoBehaviour
         surrogateSelector.AddSurrogate(typeof(Color), new StreamingContext(StreamingContextStates.All), new ColorSerializer());
         surrogateSelector.AddSurrogate(typeof(Color32), new StreamingContext(StreamingContextStates.All), new Color32Serializer());
         BINARY_FORMATTER.SurrogateSelector = surrogateSelector;
+        BINARY_FORMATTER.Binder = new SavedTypesBinder();
     }
 
     private readonly Dictionary<Id128, StatefulMonoBehaviour> statefulBehaviours = new Dictionary<Id128, StatefulMonoBehaviour>(256);
@@ -93,6 +123,9 @@ public sealed class GameStateManager : MonoBehaviour
 
     public Coroutine LoadState(GameStateMeta gsm, bool unloadUnusedAssets = false)
     {
+        if (isLoadingState || isSavingState)
+            return null;
+
         var loopingBehaviours = DRADERO.Resources.GetAllComponentsOfType<MonoBehaviour>();
         for (int i = loopingBehaviours.Length - 1; i >= 0; i--)
             loopingBehaviours[i].StopAllCoroutines();
@@ -229,8 +262,11 @@ public sealed class GameStateManager : MonoBehaviour
 
         isLoadingState = true;
         ThreadPool.QueueUserWorkItem(StateLoader, gsm.FileName);
-        while (loadedState == null)
+        while (loadedState == null && isLoadingState)
             yield return null;
+
+        if (!isLoadingState)
+            yield break;
 
         yield return SceneManager.LoadSceneAsync(gsm.SceneIndex);
 
@@ -294,8 +330,16 @@ public sealed class GameStateManager : MonoBehaviour
     private void StateLoader(object saveInfo)
     {
         string fileName = (string)saveInfo;
-        using (FileStream file = new FileStream(statePath + '/' + fileName + ".csf", FileMode.Open, FileAccess.Read))
-            loadedState = (Dictionary<Id128, GOState>)BINARY_FORMATTER.Deserialize(file);
+        try
+        {
+            using (FileStream file = new FileStream(statePath + '/' + fileName + ".csf", FileMode.Open, FileAccess.Read))
+                loadedState = (Dictionary<Id128, GOState>)BINARY_FORMATTER.Deserialize(file);
+        }
+        catch (System.Exception e)
+        {
+            Debug.LogError("Failed to load state: " + e.Message);
+            isLoadingState = false;
+        }
     }
 
     private void StateSaver(object saveInfo)

@@ -250,12 +250,58 @@ public class SaveLoadTests
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "Slot1.cmf"), "not a save");
         File.WriteAllText(Path.Combine(folder, "Slot1.csf"), "not a save");
+        // A file of the same format that holds something else: nothing of it is built.
+        using (FileStream file = File.Create(Path.Combine(folder, "Slot2.cmf")))
+            GameStateManager.BINARY_FORMATTER.Serialize(file, new Stranger());
+        File.WriteAllText(Path.Combine(folder, "Slot2.csf"), "not a save");
+        Stranger.built = false;
         GameHost.Boot(dataPath: folder);
         Assert.Equal(0, DRADERO.KQGame.CurrentSaveStateIndex);
         DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 1);
         Assert.True(GameHost.Framework("CBF_ForegroundGui/Popups/emptySlotDialog").activeSelf);
+        DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 2);
+        Assert.False(Stranger.built);
 
         Assert.False(new GameStateMeta("x", "x", 2, null).SaveToFile(Path.Combine(folder, "missing", "x.cmf")));
+    }
+
+    /// <summary>Serialisable, but no part of a save; notes when a formatter builds one.</summary>
+    [Serializable]
+    private class Stranger
+    {
+        public static bool built;
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void OnBuilt(System.Runtime.Serialization.StreamingContext context) { built = true; }
+    }
+
+    [Fact]
+    public void AStateFileLeftEmptyByAFailedWriteFailsItsLoadAndTheNextLoadRuns()
+    {
+        PlayerEntity player = NewGame(0);
+        WalkToSavePoint(true);
+        byte[] state = File.ReadAllBytes(SlotFile(0, ".csf"));
+        File.WriteAllText(SlotFile(0, ".csf"), "");
+        DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 0);
+        Until(() => !DRADERO.KQGame.IsLoading);
+        Assert.Same(player, DRADERO.KQGame.Player);
+
+        File.WriteAllBytes(SlotFile(0, ".csf"), state);
+        DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 0);
+        Until(() => !DRADERO.KQGame.IsLoading);
+        Assert.NotSame(player, DRADERO.KQGame.Player);
+    }
+
+    [Fact]
+    public void ALoadAskedForAgainWhileOneRunsLoadsOnce()
+    {
+        PlayerEntity player = NewGame(0);
+        WalkToSavePoint(true);
+        DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 0);
+        DRADERO.Events.Fire("Gui.LoadGame", DRADEROEventPriority.Immediate, 0);
+        Until(() => !DRADERO.KQGame.IsLoading);
+        Assert.NotSame(player, DRADERO.KQGame.Player);
+        Assert.Equal(new Vector3(2, 0, 1), DRADERO.KQGame.Player.transform.position);
     }
 
     [Fact]
