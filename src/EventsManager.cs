@@ -47,7 +47,7 @@ public sealed class EventsManager : MonoBehaviour
             {
                 System.Delegate del = invocationList[i];
 
-                if (del.Target != null && !del.Target.Equals(null))
+                if (del.Target == null || !del.Target.Equals(null))
                 {
                     newEvent += (DRADEROEvent)del;
                 }
@@ -75,7 +75,7 @@ public sealed class EventsManager : MonoBehaviour
                 {
                     var del = (DRADEROEvent)invocationList[i];
 
-                    if (del.Target != null && !del.Target.Equals(null))
+                    if (del.Target == null || !del.Target.Equals(null))
                     {
                         del(evtTuple.parameters);
                     }
@@ -149,7 +149,8 @@ public sealed class EventsManager : MonoBehaviour
         {
             if (topPriority)
             {
-                var invList = eventsDict[eventName].GetInvocationList();
+                var oldEvt = (DRADEROEvent)System.Delegate.Remove(eventsDict[eventName], evt);
+                var invList = oldEvt != null ? oldEvt.GetInvocationList() : EMPTY_INVOCATION_LIST;
                 DRADEROEvent newEvt = null;
                 eventsDict[eventName] = null;
                 newEvt += evt;

@@ -29,7 +29,7 @@ public sealed class ResourcesManager : MonoBehaviour {
         List<T> components = new List<T>(32);
         rootAssets.AddRange(SceneManager.GetActiveScene().GetRootGameObjects());
 
-        if (Application.isPlaying) {
+        if (Application.isPlaying && gameObject.scene != SceneManager.GetActiveScene()) {
             rootAssets.AddRange(gameObject.scene.GetRootGameObjects());
         }
 

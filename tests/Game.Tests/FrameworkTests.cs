@@ -65,10 +65,31 @@ public class FrameworkTests
         Engine.Step();
         DRADERO.Events.Fire("Gone");
         Engine.Step();
+        DRADERO.Events.Register("Gone", kept.Hear, true);
+        DRADERO.Events.Fire("Gone");
         DRADERO.Events.Fire("Probe", DRADEROEventPriority.Normal);
         Engine.Step();
-        Assert.Equal(2, kept.heard);
+        Assert.Equal(3, kept.heard);
         Assert.Equal(0, gone.heard);
+    }
+
+    [Fact]
+    public void ATopPriorityHandlerRunsFirstAndOnceAndKeepsItsPlaceThroughASceneLoad()
+    {
+        GameHost.Boot();
+        var seen = new List<string>();
+        EventsManager.DRADEROEvent first = args => seen.Add("first");
+        DRADERO.Events.Register("A", args => seen.Add("second"));
+        DRADERO.Events.Register("A", first);
+        DRADERO.Events.Register("A", first, true);
+        DRADERO.Events.Fire("A", DRADEROEventPriority.IMMEDIATE);
+        Assert.Equal(new[] { "first", "second" }, seen);
+
+        seen.Clear();
+        SceneManager.LoadScene("MainMenu");
+        Engine.Step();
+        DRADERO.Events.Fire("A", DRADEROEventPriority.IMMEDIATE);
+        Assert.Equal(new[] { "first", "second" }, seen);
     }
 
     [Fact]
@@ -97,6 +118,15 @@ public class FrameworkTests
         pool.ResizePool(spark, 1);
         Engine.Step();
         Assert.Equal(3, pool.GetAllComponentsOfType<Probe>().Length);
+    }
+
+    [Fact]
+    public void APoolThatBelongsToTheLevelFindsEachComponentOnce()
+    {
+        GameHost.Level();
+        ResourcesManager pool = new GameObject("LevelPool").AddComponent<ResourcesManager>();
+        new GameObject("Spark", typeof(Probe));
+        Assert.Single(pool.GetAllComponentsOfType<Probe>());
     }
 
     [Fact]
