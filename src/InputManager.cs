@@ -42,6 +42,11 @@ public sealed class InputManager : MonoBehaviour
         StandaloneInputModule = FindObjectOfType<StandaloneInputModule>();
         mainCamera = Camera.main;
     }
+
+    private void OnDestroy()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+    }
     
 
     private void Update()
