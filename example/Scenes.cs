@@ -633,12 +633,15 @@ public static class Scenes
         // The outcome, chained only, follows the last stone's note.
         Speak right = Sound(TileAt(room, 2, 0), 0, CombatClip("SpellReady")).Set("delay", 0.5f);
         Speak wrong = Sound(TileAt(room, 2, 0), 0, CombatClip("Miss")).Set("delay", 0.5f);
+        // A hint chained before the miss is switched off in the scene, so it stays silent.
+        Speak hint = Sound(TileAt(room, 2, 0), 0, Clip("Audio/Sfx/Hum_2"));
+        hint.enabled = false;
         Event<FluteMinigame>(TileAt(room, 2, 0), ENTERS).Set("objectsIndexCombination", new[] { 1, 0 }).Set("interactableObjects", stones)
-            .Set("successChainedEvents", new KQEvent[] { right }).Set("failureChainedEvents", new KQEvent[] { wrong });
+            .Set("successChainedEvents", new KQEvent[] { right }).Set("failureChainedEvents", new KQEvent[] { hint, wrong });
         StateIds(room.Find("Player").gameObject, 12, 1);
         StateIds(fuse, 12, 2);
         StateIds(bubble, 12, 3);
-        StateIds(TileAt(room, 2, 0), 12, 7, 8, 4);
+        StateIds(TileAt(room, 2, 0), 12, 7, 8, 11, 4);
         StateIds(room.Find("StoneA").gameObject, 12, 5, 9);
         StateIds(room.Find("StoneB").gameObject, 12, 6, 10);
     }

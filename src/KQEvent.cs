@@ -443,8 +443,9 @@ public abstract class KQEvent : StatefulMonoBehaviour {
                 var canExecute = ev.enabled && !ev.IsExecuting && (!ev.IsEnded || ev.isReusable) && isSuccessful && Time.time - ev.endTime > ev.coolDown;
 
                 // && binds tighter than ||. For a player-only event the entity must be the player;
-                // otherwise the set must be empty or contain the entity.
-                var allowedTriggerer = ev.isPlayerOnly && ps.entity.IsPlayer || !ev.isPlayerOnly && (ev.triggerers.Count == 0 || ev.triggerers.Contains(ps.entity));
+                // otherwise the set must be empty or contain the entity. An event whose Start never
+                // ran (disabled or on an inactive object) has no set yet and is skipped.
+                var allowedTriggerer = ev.triggerers != null && (ev.isPlayerOnly && ps.entity.IsPlayer || !ev.isPlayerOnly && (ev.triggerers.Count == 0 || ev.triggerers.Contains(ps.entity)));
                 if (canExecute && allowedTriggerer) {
                     // The chained event runs its own MainHandler, so it also waits for its own
                     // prerequisites and delay.
@@ -456,7 +457,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
             foreach (var ev in failureChainedEvents) {
                 var canExecute = ev.enabled && !ev.IsExecuting && (!ev.IsEnded || ev.isReusable) && !isSuccessful && Time.time - ev.endTime > ev.coolDown;
 
-                var allowedTriggerer = ev.isPlayerOnly && ps.entity.IsPlayer || !ev.isPlayerOnly && (ev.triggerers.Count == 0 || ev.triggerers.Contains(ps.entity));
+                var allowedTriggerer = ev.triggerers != null && (ev.isPlayerOnly && ps.entity.IsPlayer || !ev.isPlayerOnly && (ev.triggerers.Count == 0 || ev.triggerers.Contains(ps.entity)));
                 if (canExecute && allowedTriggerer) {
                     eventCoroutine = KQGame.StartKQEvent(ev.MainHandler(ps.entity, ps.target, ps.eventTile, ps.stompedTile, ps.wall, ps.largeObject, ps.smallObject, ps.tileDistance));
                 }

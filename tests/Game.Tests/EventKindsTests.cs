@@ -390,7 +390,7 @@ public class EventKindsTests
     [Fact]
     public void FluteMinigameFailsOnTheWrongOrderAndSucceedsOnTheRightOne()
     {
-        Room("HazardsRoom");
+        PlayerEntity player = Room("HazardsRoom");
         GameHost.Press(0.4f, KeyCode.E);
         var flute = In("Tiles/Tile_2_0").GetComponent<FluteMinigame>();
         Assert.True(flute.IsExecuting);
@@ -399,6 +399,9 @@ public class EventKindsTests
         GameHost.Press(0.1f, KeyCode.Space);
         Assert.True(flute.IsEnded);
         Assert.False(flute.IsSuccessful);
+        // The hint chained first is switched off; the miss after it still follows.
+        Engine.Run(0.6f);
+        Assert.Equal("Miss", player.VoiceAudioSrc.clip.name);
 
         GameHost.Press(0.1f, KeyCode.Space);
         GameHost.Press(0.4f, KeyCode.A);
