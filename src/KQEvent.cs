@@ -576,7 +576,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
                 stompedTile == stompedTiles[0, 1] ||
                 stompedTile == stompedTiles[1, 0] ||
                 stompedTile == stompedTiles[1, 2] ||
-                stompedTile == stompedTiles[2, 0] ? 1 :
+                stompedTile == stompedTiles[2, 1] ? 1 :
                 stompedTile == stompedTiles[1, 1] ? 0 : 2;
 
             eventCoroutine = KQGame.StartKQEvent(MainHandler(entity, target, eventTile, stompedTile, eventTile.Wall, eventTile.LargeObject, eventTile.SmallObject, stompedDistance));
@@ -595,7 +595,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
                 stompedTile == stompedTiles[0, 1] ||
                 stompedTile == stompedTiles[1, 0] ||
                 stompedTile == stompedTiles[1, 2] ||
-                stompedTile == stompedTiles[2, 0] ? 1 :
+                stompedTile == stompedTiles[2, 1] ? 1 :
                 stompedTile == stompedTiles[1, 1] ? 0 : 2;
 
             eventCoroutine = KQGame.StartKQEvent(MainHandler(entity, eventTile.Entity, eventTile, stompedTile, wall, eventTile.LargeObject, eventTile.SmallObject, stompedDistance));
@@ -614,7 +614,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
                 stompedTile == stompedTiles[0, 1] ||
                 stompedTile == stompedTiles[1, 0] ||
                 stompedTile == stompedTiles[1, 2] ||
-                stompedTile == stompedTiles[2, 0] ? 1 :
+                stompedTile == stompedTiles[2, 1] ? 1 :
                 stompedTile == stompedTiles[1, 1] ? 0 : 2;
 
             eventCoroutine = KQGame.StartKQEvent(MainHandler(entity, tile.Entity, tile, stompedTile, tile.Wall, tile.LargeObject, tile.SmallObject, stompedDistance));
