@@ -554,7 +554,8 @@ public static class Scenes
     /// <summary>
     /// "ChecksRoom", 3x3, the player on (1, 1). Entering the tile ahead checks that the lamp is lit (and, again, that
     /// it is out) and waits for the player to face east there. To the left a chest that opens with the key lying
-    /// behind the player; the tile to the right leads to Level00.
+    /// behind the player, on a tile that waits for the player to face west (-90) there; the tile to the right leads
+    /// to Level00.
     /// </summary>
     private static void BuildChecksRoom()
     {
@@ -570,6 +571,7 @@ public static class Scenes
         Event<ChangeObject>(chest.gameObject, INTERACTS).Set("autoNotifyEnd", false).Set("isReusable", true)
             .Set("requiredInventoryObject", "Key").Set("removeObjectAfterUse", true).Set("targetObject", chest.gameObject).Set("newObject", openChest);
         Obj("Key", room).At(1, 0, 0).AddComponent<SmallObject>().Set("collectMode", CollectMode.CollectableByPlayer).Set("removeOnPickup", true);
+        Event<CheckRotation>(TileAt(room, 1, 0), ENTERS).Set("target", room.Find("Player").GetComponent<PlayerEntity>()).Set("expectedRotation", -90f);
 
         Event<ChangeScene>(TileAt(room, 2, 1), ENTERS).Set("sceneToLoad", LEVEL);
         StateIds(room.Find("Player").gameObject, 10, 1);
@@ -578,6 +580,7 @@ public static class Scenes
         StateIds(openChest, 10, 7);
         StateIds(room.Find("Key").gameObject, 10, 8);
         StateIds(TileAt(room, 2, 1), 10, 9);
+        StateIds(TileAt(room, 1, 0), 10, 10);
     }
 
     /// <summary>

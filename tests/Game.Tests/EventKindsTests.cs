@@ -240,6 +240,13 @@ public class EventKindsTests
         Assert.True(check.IsExecuting);
         GameHost.Press(0.5f, KeyCode.D);
         Assert.True(check.IsEnded && check.IsSuccessful);
+
+        // Behind the start, west is given as -90 and the yaw reads 270.
+        Room("ChecksRoom");
+        GameHost.Press(0.5f, KeyCode.S);
+        check = In("Tiles/Tile_1_0").GetComponent<CheckRotation>();
+        GameHost.Press(0.5f, KeyCode.A);
+        Assert.True(check.IsEnded && check.IsSuccessful);
     }
 
     [Fact]
