@@ -129,11 +129,13 @@ public class LightOnMove : MonoBehaviour
 
     public void ChangeSpotSize(float time, float delay, float finalSize)
     {
-        // A zero duration applies the size at once; Update's branch also skips when time is zero.
+        // A zero duration applies the size at once and ends any running transition, so Update
+        // leaves the size alone and a wait for the transition ends.
         if (time == 0)
         {
             SpotLight.ConeSize = finalSize;
             this.time = 0;
+            lerpValue = 1;
         } else
         {
 
@@ -153,6 +155,8 @@ public class LightOnMove : MonoBehaviour
         if (time == 0)
         {
             SpotLight.ConeSize = finalSize;
+            this.time = 0;
+            lerpValue = 1;
         }
         else
         {
@@ -164,8 +168,8 @@ public class LightOnMove : MonoBehaviour
             this.time = time;
         }
 
-        // Waits until Update has driven lerpValue to 1; with a zero time lerpValue is not reset,
-        // so this depends on its old value.
+        // Waits until Update has driven lerpValue to 1; with a zero time it is 1 already, so the
+        // wait ends at once.
         while (lerpValue < 1)
         {
             yield return null;

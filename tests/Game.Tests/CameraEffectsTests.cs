@@ -84,9 +84,18 @@ public class CameraEffectsTests
         Assert.Equal(0.8f, Value<LightCone>(player, "_ConeSize"));
         Assert.True(done);
 
+        player.StartCoroutine(player.LightOnMove.WaitForChangeSpotSize(0f, 0f, 0.1f));
+        Engine.Run(0.2f);
+        Assert.Equal(0.1f, Value<LightCone>(player, "_ConeSize"));
+
+        // An instant change during a wait ends the wait too.
+        done = false;
+        player.StartCoroutine(Change());
+        Engine.Run(0.3f);
         player.LightOnMove.ChangeSpotSize(0f, 0f, 0f);
         Engine.Run(0.2f);
         Assert.Equal(0f, Value<LightCone>(player, "_ConeSize"));
+        Assert.True(done);
     }
 
     [Fact]
