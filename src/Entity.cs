@@ -415,9 +415,9 @@ public abstract class Entity : StatefulMonoBehaviour
 
     // Use a stop speech to clean the audio queue.
     public void StopTalking() {
-        // IsTalking is left unchanged here, so a stopped speaker can leave it true and later Say
-        // calls will not start a new coroutine until clearPrevVoices is used.
+        // IsTalking is cleared with the speaker, so the next Say starts a new one.
         if(speechCoroutine != null) {
+            IsTalking = false;
             VoiceAudioSrc.Stop();
             StopCoroutine(speechCoroutine);
         }

@@ -106,8 +106,8 @@ public class StartDialogue : KQEvent
         // The caller entity is always frozen, even when it isn't the player.
         entity.CurrentState = EntityState.Dialogue;
 
-        // The target is frozen only if it's the player; other targets keep moving.
-        if ((target) && target.IsPlayer)
+        // Any target present is frozen too, so the conversation partner stays put.
+        if (target)
         {
             // Stop the target from moving as well
             target.IsFrozen = true;
@@ -203,7 +203,7 @@ public class StartDialogue : KQEvent
         DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", prevMusicVolume);
         DRADERO.Audio.Mixer.SetFloat("2DSfxVolume", prevSfxVolume);
         
-        // Both sides return to Idle, even a target that was never frozen above.
+        // Both sides return to Idle.
         entity.IsFrozen = false;
         entity.CurrentState = EntityState.Idle;
 

@@ -44,6 +44,9 @@ public class DialogueTests
         GameHost.Press(0.1f, KeyCode.Space);
         Assert.Equal(EntityState.Dialogue, player.CurrentState);
         Assert.True(player.IsFrozen);
+        NPCEntity storyteller = GameHost.Find<NPCEntity>("Exploration/Storyteller");
+        Assert.Equal(EntityState.Dialogue, storyteller.CurrentState);
+        Assert.True(storyteller.IsFrozen);
         Assert.True(DRADERO.Audio.GetAudioSource("dialogueStarted").isPlaying);
 
         GameHost.RunUntil(() => Subtitles.text == LINE_1, 2f, "the first line");
@@ -59,9 +62,24 @@ public class DialogueTests
         Assert.Null(DRADERO.Audio.GetLocalizedSource("DialogueSource"));
         Assert.Equal(0f, Volume("3DVolume"));
         Assert.Equal(0f, Volume("2DMusicVolume"));
-        Assert.Equal(EntityState.Idle, GameHost.Find<NPCEntity>("Exploration/Storyteller").CurrentState);
+        Assert.Equal(EntityState.Idle, storyteller.CurrentState);
+        Assert.False(storyteller.IsFrozen);
         GameHost.Press(0f, KeyCode.D);
         Assert.Equal(EntityState.Moving, player.CurrentState);
+    }
+
+    [Fact]
+    public void ADialogueCutsWhatThePlayerIsSayingAndItsNextLineIsHeard()
+    {
+        PlayerEntity player = Facing(-90f);
+        player.Say(Resources.Load<AudioClip>("Audio/Sfx/Hum_1"));
+        GameHost.Press(0.1f, KeyCode.Space);
+        Assert.False(player.VoiceAudioSrc.isPlaying);
+
+        player.Say(Resources.Load<AudioClip>("Audio/Sfx/Hum_2"));
+        Engine.Step();
+        Assert.Equal("Hum_2", player.VoiceAudioSrc.clip.name);
+        Assert.True(player.VoiceAudioSrc.isPlaying);
     }
 
     [Fact]
