@@ -243,7 +243,7 @@ public abstract class Entity : StatefulMonoBehaviour
         AvatarSprite = avatarQuad != null ? avatarQuad.GetComponent<SpriteRenderer>() : null;
         FeetAudioSrc = feet != null ? feet.GetComponent<AudioSource>() : null;
         FrontHandsAudioSrc = frontHands != null ? frontHands.GetComponent<AudioSource>() : null;
-        HotSpot = GetComponentInChildren<HotSpotBehaviour>();
+        HotSpot = GetComponentInChildren<HotSpotBehaviour>(true);
         OuterGlow = glow != null ?  entityTrs.Find("OuterGlow").GetComponent<CombatEntityGlowBehaviour>() : null;
         // One slot per spell in SpellList; a non-null slot means that spell is still active and
         // cannot be cast again.

@@ -72,7 +72,7 @@ public class LargeObject : StatefulMonoBehaviour
     private void Awake()
     {
         AudioSrc = GetComponent<AudioSource>();
-        HotSpot = GetComponentInChildren<HotSpotBehaviour>();
+        HotSpot = GetComponentInChildren<HotSpotBehaviour>(true);
 
         // Inspector arrays may be null; swapping in shared empty arrays lets the sound pickers
         // read Length without null checks.
