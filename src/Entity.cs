@@ -243,7 +243,7 @@ public abstract class Entity : StatefulMonoBehaviour
         AvatarSprite = avatarQuad != null ? avatarQuad.GetComponent<SpriteRenderer>() : null;
         FeetAudioSrc = feet != null ? feet.GetComponent<AudioSource>() : null;
         FrontHandsAudioSrc = frontHands != null ? frontHands.GetComponent<AudioSource>() : null;
-        HotSpot = GetComponentInChildren<HotSpotBehaviour>();
+        HotSpot = GetComponentInChildren<HotSpotBehaviour>(true);
         OuterGlow = glow != null ?  entityTrs.Find("OuterGlow").GetComponent<CombatEntityGlowBehaviour>() : null;
         // One slot per spell in SpellList; a non-null slot means that spell is still active and
         // cannot be cast again.
@@ -415,9 +415,9 @@ public abstract class Entity : StatefulMonoBehaviour
 
     // Use a stop speech to clean the audio queue.
     public void StopTalking() {
-        // IsTalking is left unchanged here, so a stopped speaker can leave it true and later Say
-        // calls will not start a new coroutine until clearPrevVoices is used.
+        // IsTalking is cleared with the speaker, so the next Say starts a new one.
         if(speechCoroutine != null) {
+            IsTalking = false;
             VoiceAudioSrc.Stop();
             StopCoroutine(speechCoroutine);
         }

@@ -240,6 +240,13 @@ public class EventKindsTests
         Assert.True(check.IsExecuting);
         GameHost.Press(0.5f, KeyCode.D);
         Assert.True(check.IsEnded && check.IsSuccessful);
+
+        // Behind the start, west is given as -90 and the yaw reads 270.
+        Room("ChecksRoom");
+        GameHost.Press(0.5f, KeyCode.S);
+        check = In("Tiles/Tile_1_0").GetComponent<CheckRotation>();
+        GameHost.Press(0.5f, KeyCode.A);
+        Assert.True(check.IsEnded && check.IsSuccessful);
     }
 
     [Fact]
@@ -390,7 +397,7 @@ public class EventKindsTests
     [Fact]
     public void FluteMinigameFailsOnTheWrongOrderAndSucceedsOnTheRightOne()
     {
-        Room("HazardsRoom");
+        PlayerEntity player = Room("HazardsRoom");
         GameHost.Press(0.4f, KeyCode.E);
         var flute = In("Tiles/Tile_2_0").GetComponent<FluteMinigame>();
         Assert.True(flute.IsExecuting);
@@ -399,6 +406,9 @@ public class EventKindsTests
         GameHost.Press(0.1f, KeyCode.Space);
         Assert.True(flute.IsEnded);
         Assert.False(flute.IsSuccessful);
+        // The hint chained first is switched off; the miss after it still follows.
+        Engine.Run(0.6f);
+        Assert.Equal("Miss", player.VoiceAudioSrc.clip.name);
 
         GameHost.Press(0.1f, KeyCode.Space);
         GameHost.Press(0.4f, KeyCode.A);
