@@ -553,8 +553,8 @@ public static class Scenes
 
     /// <summary>
     /// "ChecksRoom", 3x3, the player on (1, 1). Entering the tile ahead checks that the lamp is lit (and, again, that
-    /// it is out) and waits for the player to face east there. To the left a chest that opens with the key lying
-    /// behind the player; the tile to the right leads to Level00.
+    /// it is out) and waits for the player to face east there. To the left, on a stand turned to the east, a chest that
+    /// opens with the key lying behind the player; the tile to the right leads to Level00.
     /// </summary>
     private static void BuildChecksRoom()
     {
@@ -565,7 +565,9 @@ public static class Scenes
         Event<CheckObjectState>(ahead, ENTERS).Set("checkedObject", lamp);
         Event<CheckRotation>(ahead, ENTERS).Set("target", room.Find("Player").GetComponent<PlayerEntity>()).Set("expectedRotation", 90f);
 
-        LargeObject chest = Large("Chest", room, 0, 1);
+        GameObject stand = Obj("Stand", room).At(0, 0, 1);
+        stand.transform.rotation = Quaternion.Euler(0, 90, 0);
+        LargeObject chest = Large("Chest", stand.transform, 0, 0);
         GameObject openChest = Obj("OpenChest", room, typeof(LargeObject)).Inactive();
         Event<ChangeObject>(chest.gameObject, INTERACTS).Set("autoNotifyEnd", false).Set("isReusable", true)
             .Set("requiredInventoryObject", "Key").Set("removeObjectAfterUse", true).Set("targetObject", chest.gameObject).Set("newObject", openChest);

@@ -30,12 +30,12 @@ public class ChangeObject :  KQEvent
 		if (entity.Inventory.TryGetValue (requiredInventoryObject, out valutation) && valutation) {
 			if (removeObjectAfterUse)
 				entity.Inventory.Remove (requiredInventoryObject);
-			Vector3 localPos = targetObject.transform.localPosition;
-			Quaternion localRot = targetObject.transform.localRotation;
+			Vector3 position = targetObject.transform.position;
+			Quaternion rotation = targetObject.transform.rotation;
 			Transform localParent = targetObject.transform.parent;
-			// The local position and rotation are passed as world values to Instantiate with a
-			// parent. They only match when the parent has an identity transform.
-			GameObject go = Instantiate (newObject, localPos, localRot, localParent);
+			// Instantiate with a parent takes the world pose, so the new object takes the target's
+			// place under the same parent.
+			GameObject go = Instantiate (newObject, position, rotation, localParent);
 			go.SetActive (true);
 			if (fadeBetweenObjects) {
 				SpriteRenderer sr0 = targetObject.GetComponentInChildren<SpriteRenderer> ();

@@ -246,12 +246,12 @@ public class EventKindsTests
     public void ChangeObjectOpensTheChestOnlyWithTheKey()
     {
         PlayerEntity player = Room("ChecksRoom");
-        var change = In("Chest").GetComponent<ChangeObject>();
+        var change = In("Stand/Chest").GetComponent<ChangeObject>();
         GameHost.Press(0.4f, KeyCode.A);
         GameHost.Press(0.2f, KeyCode.Space);
         Assert.True(change.IsEnded);
         Assert.False(change.IsSuccessful);
-        Assert.True(In("Chest").activeSelf);
+        Assert.True(In("Stand/Chest").activeSelf);
 
         GameHost.Press(0.4f, KeyCode.D);
         GameHost.Press(0.4f, KeyCode.S);
@@ -260,9 +260,11 @@ public class EventKindsTests
         GameHost.Press(0.4f, KeyCode.A);
         GameHost.Press(0.2f, KeyCode.Space);
         Assert.True(change.IsSuccessful);
-        Assert.False(In("Chest").activeSelf);
-        Assert.True(In("OpenChest(Clone)").activeSelf);
-        AssertNear(new Vector3(0, 0, 1), In("OpenChest(Clone)").transform.position);
+        Assert.False(In("Stand/Chest").activeSelf);
+        Transform open = In("Stand/OpenChest(Clone)").transform;
+        Assert.True(open.gameObject.activeSelf);
+        AssertNear(new Vector3(0, 0, 1), open.position);
+        Assert.Equal(90f, open.eulerAngles.y, 1);
         Assert.False(player.Inventory.ContainsKey("Key"));
     }
 
