@@ -17,7 +17,7 @@ public class PathFollower : KQEvent
 	protected override IEnumerator KQEventHandler(KQEventsParams args)
 	{
 		// Get entity to move
-		Entity entity = follower ?? args.entity;
+		Entity entity = follower ? follower : args.entity;
 
 		// Store current state
 		bool whilePathFollowing = true;
