@@ -121,7 +121,7 @@ public sealed class SimpleAnimator : MonoBehaviour {
         // anything.
         isStarted = false;
         if (restartOnAnimationsOver) {
-            Play();
+            Play(true);
         }
     }
 
