@@ -126,6 +126,11 @@ public class CombatEntityGlowBehaviour : MonoBehaviour {
                 yield return null;
             }
 
+            // A pulse cut off while rising goes straight to the final fade.
+            if (pulseRunStun <= 0) {
+                break;
+            }
+
             for (float t = 0; t < 1f; t += Time.deltaTime) {
                 outerGlow.color = Color32.Lerp(unbalancedColor, pulsingColor, t);
                 pulseRunStun -= Time.deltaTime;
