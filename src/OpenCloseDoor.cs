@@ -31,13 +31,15 @@ public class OpenCloseDoor : KQEvent
 		// Rotate 90 degrees in an exact amount of seconds
 		float duration = 90.0f / Mathf.Abs(anglesPerSecond);
 		float time = 0.0f;
-		while (time <= duration)
+		while (time < duration)
 		{
 			// Rotation happens around a fixed world point on the Y axis; a negative
-			// anglesPerSecond swings the door the other way in the same time.
-			obstacle.transform.RotateAround(rotationPivot, Vector3.up, Time.deltaTime * anglesPerSecond);
+			// anglesPerSecond swings the door the other way in the same time. The last step is
+			// cut short so the door stops at exactly 90 degrees.
+			float step = Mathf.Clamp(Time.deltaTime, 0f, duration - time);
+			obstacle.transform.RotateAround(rotationPivot, Vector3.up, step * anglesPerSecond);
 			yield return null;
-			time += Time.deltaTime;
+			time += step;
 		}
 	}
 }
