@@ -247,9 +247,10 @@ public class NPCEntity : Entity
 
             yield return null;
             // Incremented after the yield, so the first frame places the NPC exactly at the start
-            // position and the loop can exit before the final Lerp reaches the end position.
+            // position; the loop can exit before the final Lerp, so the end position is set after it.
             delay += Time.deltaTime / delaySlot;
         }
+        transform.position = endPos;
         FeetAudioSrc.loop = false;
         FeetAudioSrc.Stop();
         // An unbalance that happened during the move is kept instead of being overwritten with
