@@ -27,6 +27,7 @@ public sealed class KQCombatManager : MonoBehaviour
 	private Sprite defaultArena;
 
 	private GameObject bullroarerRoom;
+	private GameObject alternativeRoom;
 
 	private Coroutine combatCoroutine;
 	private Coroutine tutorialCoroutine;
@@ -142,6 +143,11 @@ public sealed class KQCombatManager : MonoBehaviour
 		this.enemySurvivesAfter = enemySurvivesAfter;
 
 		arenaContainer.sprite = alternativeArena ? alternativeArena : defaultArena;
+
+		// An earlier fight's alternative room is switched off, so only this fight's room is active.
+		if (alternativeRoom)
+			alternativeRoom.SetActive(false);
+		alternativeRoom = alternativeBullroarerRoom;
 
 		if (alternativeBullroarerRoom)
 		{
