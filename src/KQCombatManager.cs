@@ -363,7 +363,7 @@ public sealed class KQCombatManager : MonoBehaviour
 
 					if (targetIndex < 0 || targetIndex >= EnemySlots.Length || EnemySlots[targetIndex])
 					{
-						targetIndex = (int)(Random.value * EnemySlots.Length);
+						targetIndex = Random.Range(0, EnemySlots.Length);
 
 						while (EnemySlots[targetIndex])
 							targetIndex = (targetIndex + 1) % EnemySlots.Length;
