@@ -575,6 +575,10 @@ public sealed class KQCombatManager : MonoBehaviour
 			yield return null;
 		}
 
+		player.CanAttackForward = false;
+		player.CanAttackLeft = false;
+		player.CanAttackRight = false;
+
 		timer = 0f;
 
 		while (timer < 1f)
@@ -589,10 +593,6 @@ public sealed class KQCombatManager : MonoBehaviour
 		yield return tutorialCoroutine;
 
 		// Step 5
-		player.CanAttackForward = false;
-		player.CanAttackLeft = false;
-		player.CanAttackRight = false;
-
 		// One step moves the foe from slot 1 to slot 0; the slot array is only updated after the
 		// move finishes.
 		predon.StartMove(1, enemyPositions[0], player.transform);

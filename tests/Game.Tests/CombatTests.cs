@@ -223,6 +223,22 @@ public class CombatTests
         CastAll();
     }
 
+    [Fact]
+    public void AttacksKeptUpAfterTheAttackLessonsHitLeaveTheBruteAliveForTheNextLesson()
+    {
+        NPCEntity brute = Fight(tutorial: true);
+        PlayerEntity player = Combat.CombatPlayer;
+        GameHost.RunUntil(() => player.CanParry, 20f, "the parry lesson");
+        Hold(KeyCode.S, () => !player.CanParry, 10f);
+        GameHost.RunUntil(() => player.CanAttackForward, 10f, "the attack lesson");
+        GameHost.RunUntil(() =>
+        {
+            if (player.IsReadyForCombatAction) Engine.Press(KeyCode.W);
+            return Combat.EnemySlots[0] == brute;
+        }, 15f, "the Brute's move in the next lesson");
+        Assert.True(brute.IsAlive);
+    }
+
     private static void AssertGlow(Color32 expected, Entity entity)
     {
         Color actual = entity.OuterGlow.GetComponent<SpriteRenderer>().color, wanted = expected;
