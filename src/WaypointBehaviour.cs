@@ -3,8 +3,8 @@ using UnityEngine;
 using UnityEngine.Serialization;
 
 /// <summary>
-/// Hotspot between two rooms: tracks which room's hotspots are active, raises a barrier until the
-/// room is done, and saves which side the player took.
+/// Hotspot between two rooms: tracks which room's hotspots are active, raises a barrier behind the
+/// player once the room left behind is done, and saves which side the player took.
 /// </summary>
 [RequireComponent(typeof(ParticleSystem))]
 public sealed class WaypointBehaviour : HotSpotBehaviour
