@@ -27,6 +27,7 @@ public sealed class KQCombatManager : MonoBehaviour
 	private Sprite defaultArena;
 
 	private GameObject bullroarerRoom;
+	private GameObject alternativeRoom;
 
 	private Coroutine combatCoroutine;
 	private Coroutine tutorialCoroutine;
@@ -142,6 +143,11 @@ public sealed class KQCombatManager : MonoBehaviour
 		this.enemySurvivesAfter = enemySurvivesAfter;
 
 		arenaContainer.sprite = alternativeArena ? alternativeArena : defaultArena;
+
+		// An earlier fight's alternative room is switched off, so only this fight's room is active.
+		if (alternativeRoom)
+			alternativeRoom.SetActive(false);
+		alternativeRoom = alternativeBullroarerRoom;
 
 		if (alternativeBullroarerRoom)
 		{
@@ -357,7 +363,7 @@ public sealed class KQCombatManager : MonoBehaviour
 
 					if (targetIndex < 0 || targetIndex >= EnemySlots.Length || EnemySlots[targetIndex])
 					{
-						targetIndex = (int)(Random.value * EnemySlots.Length);
+						targetIndex = Random.Range(0, EnemySlots.Length);
 
 						while (EnemySlots[targetIndex])
 							targetIndex = (targetIndex + 1) % EnemySlots.Length;
@@ -569,6 +575,10 @@ public sealed class KQCombatManager : MonoBehaviour
 			yield return null;
 		}
 
+		player.CanAttackForward = false;
+		player.CanAttackLeft = false;
+		player.CanAttackRight = false;
+
 		timer = 0f;
 
 		while (timer < 1f)
@@ -583,10 +593,6 @@ public sealed class KQCombatManager : MonoBehaviour
 		yield return tutorialCoroutine;
 
 		// Step 5
-		player.CanAttackForward = false;
-		player.CanAttackLeft = false;
-		player.CanAttackRight = false;
-
 		// One step moves the foe from slot 1 to slot 0; the slot array is only updated after the
 		// move finishes.
 		predon.StartMove(1, enemyPositions[0], player.transform);
