@@ -182,7 +182,8 @@ public static class Scenes
     {
         GameObject menu = Ui("MainMenu", gui, typeof(CanvasGroup));
         CircularList main = List("MainList", menu.transform, "continue", "newGame", "loadGame", "keyBindings", "howToPlayMenu", "graphics", "credits", "quit");
-        CircularList newGame = List("NewGameList", menu.transform, "slot1", "slot2", "slot3", "back");
+        // The new game list starts on Slot 2 in the scene; the menu opens it on Slot 1.
+        CircularList newGame = List("NewGameList", menu.transform, "slot1", "slot2", "slot3", "back").Set("startingIndex", 1);
         CircularList loadGame = List("LoadGameList", menu.transform, "slot1", "slot2", "slot3", "back");
         newGame.gameObject.SetActive(false);
         loadGame.gameObject.SetActive(false);

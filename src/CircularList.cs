@@ -188,7 +188,8 @@ public sealed class CircularList : MonoBehaviour
             rotLerpValue = 1.0f;
             inOutLerpVal = 1.0f;
             disableOnEnd = false;
-            selectedSlot = startingIndex;
+            // Wrapped as SetListPosition wraps it, so a starting index of n or more stays in the list.
+            selectedSlot = items.Count > 0 ? startingIndex % items.Count : startingIndex;
 
             itemsPivot.localPosition = originalPos;
             itemsPivot.localRotation = originalRot;
@@ -299,9 +300,10 @@ public sealed class CircularList : MonoBehaviour
 
         Vector3 itemsPivotPos = itemsPivot.position;
         Vector3 rotAxis = -itemsPivot.right;
-        // Moving backwards, or staying on the same index, goes the long way round. With 4 items,
-        // moving from 3 to 1 takes 2 steps, and staying on 2 takes a full turn of 4 steps.
-        int iterations = (index > selectedSlot) ? (index - selectedSlot) : (items.Count - index + selectedSlot);
+        // Each step turns the pivot the way the items were laid out, which brings the previous item
+        // to the front, so it goes the long way round. With 4 items, moving from 3 to 1 takes 6
+        // steps, from 0 to 1 takes 3, and staying on 2 takes a full turn of 4 steps.
+        int iterations = items.Count - index + selectedSlot;
         float angle = 360.0f / items.Count;
         for (int i = 0; i < iterations; ++i)
         {
@@ -435,9 +437,10 @@ public sealed class CircularList : MonoBehaviour
                 currentItem.RotateAround(pivotPos, rotAxis, angle * i);
             }
 
-            // Clears the X rotation so the items just arranged line up with slot 0; the Y and Z
-            // rotations are kept.
+            // Clears the X rotation so the items just arranged line up with slot 0, which is then
+            // the selected one; the Y and Z rotations are kept.
             itemsPivot.localRotation = Quaternion.Euler(0.0f, originalRot.y, originalRot.z);
+            selectedSlot = 0;
             CalculateScale();
             CalculateAlpha();
             CalculateLookAt();
@@ -456,7 +459,7 @@ public sealed class CircularList : MonoBehaviour
             float thresholdAngle = 180.0f - (180.0f * fadingFactor);
             for (int iItem = 0, nItems = canvasGroups.Count; iItem < nItems; ++iItem)
             {
-                displacement = (itemsPivot.position - items[iItem].position).normalized;
+                displacement = (itemsPivot.position - canvasGroups[iItem].transform.position).normalized;
                 // The angle is measured between the list's forward and the direction from the item
                 // to the pivot.
                 canvasGroups[iItem].alpha = Mathf.InverseLerp(thresholdAngle, 0.0f, Vector3.Angle(forward, displacement));
@@ -522,11 +525,16 @@ public sealed class CircularList : MonoBehaviour
     private void CalculateEnterExit()
     {
         // Overrides the angle-based alpha for the whole slide-in or slide-out; every item gets the
-        // same alpha.
+        // same alpha. Once a slide-in ends, the angle-based alpha is back.
         float alpha = Mathf.Lerp(startAlpha, endAlpha, inOutLerpVal);
         for (int iItem = 0, nItems = canvasGroups.Count; iItem < nItems; ++iItem)
         {
             canvasGroups[iItem].alpha = alpha;
+        }
+
+        if (inOutLerpVal >= 1.0f && endAlpha > 0.0f)
+        {
+            CalculateAlpha();
         }
     }
 }

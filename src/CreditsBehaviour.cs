@@ -8,6 +8,7 @@ using UnityEngine;
 public class CreditsBehaviour : MonoBehaviour {
     private Animator creditsAnimator;
     private CanvasGroup canvasGroup;
+    private Coroutine creditsRoutine;
 
     [SerializeField]
     private float fadeInTime = .5f;
@@ -39,7 +40,7 @@ public class CreditsBehaviour : MonoBehaviour {
         float dismissTime = parameters.Length > 1 ? (float)parameters[1] : dismissionDelay;
         // The coroutine runs on DRADERO.Gui, not on this object, so it keeps running until the code
         // that deactivates this object.
-        DRADERO.Gui.StartCoroutine(WaitAndFade(1, fadeTime, dismissTime));
+        creditsRoutine = DRADERO.Gui.StartCoroutine(WaitAndFade(1, fadeTime, dismissTime));
     }
 
     /// <summary>
@@ -47,21 +48,25 @@ public class CreditsBehaviour : MonoBehaviour {
     /// </summary>
     private void OnCreditsSkipped(params object[] parameters) {
         if (gameObject.activeSelf) {
-            // Skipping only matters while the credits are visible. This runs a second WaitAndFade
-            // alongside any one already running.
-            DRADERO.Gui.StartCoroutine(WaitAndFade(0, fadeOutTime, 0));
+            // Skipping only matters while the credits are visible. The running WaitAndFade stops, so
+            // only this one ends the credits.
+            DRADERO.Gui.StopCoroutine(creditsRoutine);
+            creditsRoutine = DRADERO.Gui.StartCoroutine(WaitAndFade(0, fadeOutTime, 0));
         }
     }
 
     /// <summary>
-    /// The alpha argument is only the fade target. Alpha is forced to 1 after the fade, so a target
-    /// of 0 still ends fully opaque before the fixed fade-out.
+    /// The alpha argument is the fade target. A target of 0 is a skip: it neither rolls the credits
+    /// in again nor waits for the roll, and the fixed fade-out starts from the alpha reached.
     /// </summary>
     private IEnumerator WaitAndFade(float alpha, float time, float dismissionDelay) {
-        // The credits start to roll in here. So the animator must set the trigger.
-        creditsAnimator.SetTrigger("rollIn");
-        // Also, the credits screen's voice event must be played.
-        DRADERO.Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE, "CreditsScreen");
+        bool isRollIn = alpha > 0;
+        if (isRollIn) {
+            // The credits start to roll in here. So the animator must set the trigger.
+            creditsAnimator.SetTrigger("rollIn");
+            // Also, the credits screen's voice event must be played.
+            DRADERO.Events.Fire("Gui.VoiceMenu", DRADEROEventPriority.IMMEDIATE, "CreditsScreen");
+        }
 
         // Performs very quick fade in.
         if (time != 0) {
@@ -73,16 +78,16 @@ public class CreditsBehaviour : MonoBehaviour {
                 yield return null;
             }
         }
-        // This snaps to full opacity, because the loop exits with the last lerp step slightly
-        // below the target.
-        canvasGroup.alpha = 1;
-        // Waits for 2 seconds.
-        for (float db = 0f; db < 2f; db += Time.unscaledDeltaTime) {
+        // This snaps to the target, because the loop exits with the last lerp step slightly
+        // short of it.
+        canvasGroup.alpha = alpha;
+        // A roll-in waits for 2 seconds.
+        for (float db = 0f; isRollIn && db < 2f; db += Time.unscaledDeltaTime) {
             yield return null;
         }
 
-        // Waits for the animation in the animator to be over.
-        while (creditsAnimator.GetCurrentAnimatorStateInfo(0).normalizedTime < 1 || creditsAnimator.IsInTransition(0)) {
+        // Then it waits for the animation in the animator to be over.
+        while (isRollIn && (creditsAnimator.GetCurrentAnimatorStateInfo(0).normalizedTime < 1 || creditsAnimator.IsInTransition(0))) {
             yield return null;
         }
 
@@ -90,7 +95,7 @@ public class CreditsBehaviour : MonoBehaviour {
 
         // Performs fade out.
         for (float db = 0f; db < 1; db += Time.unscaledDeltaTime * 0.5f) {
-            canvasGroup.alpha = Mathf.Lerp(1, 0, db);
+            canvasGroup.alpha = Mathf.Lerp(alpha, 0, db);
             yield return null;
         }
 

@@ -53,19 +53,23 @@ public sealed class LocalizedText : MonoBehaviour {
 
     private void Awake() {
         locMan = DRADERO.Localization;
+        TextComponent = GetComponent<Text>();
     }
 
+    /// <summary>
+    /// Like OnEnable, rebuilds the text from its tokens, so placeholders filled before Start or
+    /// before a disable keep their values.
+    /// </summary>
     private void Start() {
-        TextComponent = GetComponent<Text>();
-        if (!string.IsNullOrEmpty(textId)) {
-            InitText();
-        }
         isInitialized = true;
+        if (!string.IsNullOrEmpty(textId)) {
+            ReloadText();
+        }
     }
 
     private void OnEnable() {
         if (isInitialized && !string.IsNullOrEmpty(textId)) {
-            InitText();
+            ReloadText();
         }
     }
 

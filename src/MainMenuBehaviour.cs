@@ -352,8 +352,12 @@ public class MainMenuBehaviour : MonoBehaviour
 		var direction = (int)parameters[0];
 		
 		// Any input cancels the pending first-item announcement, so it never speaks over the
-		// player's own navigation.
-		if (firstVoice != null) StopCoroutine(firstVoice);
+		// player's own navigation. The fade-in it may still be running ends at once.
+		if (firstVoice != null)
+		{
+			StopCoroutine(firstVoice);
+			menuCanvasGroup.alpha = 1.0f;
+		}
 		
 		// Input is ignored while any list is animating. This keeps a key press from landing on a
 		// list that is halfway in or out.

@@ -34,6 +34,8 @@ public class MenuTests
         Engine.Run(0.5f);
         Assert.Equal(1f, group.alpha);
         Assert.False(Gui("MainMenu/MainList/Items/continue").activeSelf);
+        // Slid in, the list fades its items by their angle from the front again.
+        Assert.Equal(0f, Gui("MainMenu/MainList/Items/keyBindings").GetComponent<CanvasGroup>().alpha);
         Engine.Run(1.5f);
         Assert.Equal("NewGame", Voice());
 
@@ -203,6 +205,25 @@ public class MenuTests
     }
 
     [Fact]
+    public void SkippedCreditsFadeOutOnceAndStayHidden()
+    {
+        MainMenu();
+        Engine.Run(3f);
+        for (int i = 0; i < 5; i++) GameHost.Press(0.5f, KeyCode.S);
+        var fired = GameHost.Listen("Gui.CreditsOver", "Gui.CreditsDismissed");
+        GameHost.Press(1.5f, KeyCode.Return);
+        GameObject credits = Gui("Credits");
+        // Half a second after the fade-in, the skip comes as its event.
+        DRADERO.Events.Fire("Logic.CreditsSkipped", DRADEROEventPriority.Normal);
+        Engine.Run(1f);
+        Assert.Equal(0f, credits.GetComponent<CanvasGroup>().alpha);
+        GameHost.RunUntil(() => !credits.activeSelf, 2f, "the skipped credits' end");
+        Engine.Run(3f);
+        Assert.Equal(new[] { "Gui.CreditsOver", "Gui.CreditsDismissed" }, fired.Select(f => f.name));
+        Shows("MainList");
+    }
+
+    [Fact]
     public void GameOverShowsTheBackgroundThenTheImageUntilItEnds()
     {
         GameHost.Level();
@@ -249,6 +270,14 @@ public class MenuTests
         text.SetTextById("loadingSlot", 2);
         Assert.Equal("Loading slot 2...", text.TextComponent.text);
         Assert.Equal(TextAnchor.UpperLeft, text.TextComponent.alignment);
+        // Hidden and shown again, as behind a popup, the text keeps its value; so does a fresh copy given one before its Start.
+        Gui("MainMenu/MainList").SetActive(false);
+        Gui("MainMenu/MainList").SetActive(true);
+        Assert.Equal("Loading slot 2...", text.TextComponent.text);
+        var copy = UnityEngine.Object.Instantiate(text.gameObject).GetComponent<LocalizedText>();
+        copy.SetTextById("loadingSlot", 3);
+        Engine.Step();
+        Assert.Equal("Loading slot 3...", copy.TextComponent.text);
         Text newGame = Gui("MainMenu/MainList/Items/newGame").GetComponent<Text>();
         Assert.Equal("New game", newGame.text);
 
@@ -296,7 +325,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void KeysWaitForTheMovingListAndSilenceThePendingFirstItem()
+    public void KeysWaitForTheMovingListAndSilenceThePendingFirstItemButEndTheFadeIn()
     {
         MainMenu();
         Engine.Run(0.2f);
@@ -305,5 +334,24 @@ public class MenuTests
         GameHost.Press(3f, KeyCode.S);
         Assert.Equal(1, Gui("MainMenu/MainList").GetComponent<CircularList>().SelectedSlot);
         Assert.Equal("LoadGame", Voice());
+        Assert.Equal(1f, Gui("MainMenu").GetComponent<CanvasGroup>().alpha);
+    }
+
+    [Fact]
+    public void TheListsShowTheirSelectedItemInFront()
+    {
+        MainMenu();
+        Engine.Run(3f);
+        GameHost.Press(0.5f, KeyCode.S);
+        // Back in the main menu, as after a game, the list is on its first item again.
+        SceneManager.LoadScene("MainMenu");
+        Engine.Step();
+        Engine.Run(3f);
+        Assert.Equal(0, Gui("MainMenu/MainList").GetComponent<CircularList>().SelectedSlot);
+        Assert.Equal(1f, Gui("MainMenu/MainList/Items/newGame").transform.localScale.x, 3);
+        // The new game list, on Slot 2 in its scene, opens on Slot 1.
+        GameHost.Press(1.5f, KeyCode.Return);
+        Assert.Equal(0, Gui("MainMenu/NewGameList").GetComponent<CircularList>().SelectedSlot);
+        Assert.Equal(1f, Gui("MainMenu/NewGameList/Items/slot1").transform.localScale.x, 3);
     }
 }
