@@ -59,8 +59,8 @@ public sealed class GuiManager : MonoBehaviour
 
 
     /// <summary>
-    /// Progress runs 0..1 over `time` seconds; the last frame lands at or below 1, so the exact
-    /// destination may never be set. A time of 0 makes the step infinite and ends after one frame.
+    /// Progress runs 0..1 over `time` seconds, and the destination is set when it passes 1. A time
+    /// of 0 makes the step infinite and ends after one frame.
     /// </summary>
     public IEnumerator PositionLerper(RectTransform rt, float time, Vector3 destination, bool isTimeScaleIndependent = false)
     {
@@ -76,6 +76,7 @@ public sealed class GuiManager : MonoBehaviour
             // Progress advances after the yield, so the first frame always shows the start value.
             secs += (isTimeScaleIndependent ? Time.unscaledDeltaTime : Time.deltaTime) / time;
         }
+        rt.anchoredPosition3D = finalPos;
     }
 
 
@@ -99,6 +100,7 @@ public sealed class GuiManager : MonoBehaviour
 
             secs += (isTimeScaleIndependent ? Time.unscaledDeltaTime : Time.deltaTime) / time;
         }
+        canvasGroup.alpha = finalAlpha;
     }
 
     /// <summary>
@@ -127,6 +129,7 @@ public sealed class GuiManager : MonoBehaviour
                 // Uses scaled time, so with Time.timeScale at 0 the fade never finishes.
                 secs += Time.deltaTime / fadeTime;
             }
+            fadingCanvas.alpha = endAlpha;
             // The plane is hidden again only when the fade ends at near-zero alpha (0.001 or
             // below).
             fadingCanvas.gameObject.SetActive(endAlpha > 0.001f);

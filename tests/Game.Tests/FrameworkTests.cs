@@ -238,8 +238,8 @@ public class FrameworkTests
         Assert.InRange(rt.anchoredPosition3D.x, 40f, 60f);
         Assert.InRange(menu.alpha, 0.4f, 0.6f);
         Engine.Run(0.3f);
-        Assert.InRange(rt.anchoredPosition3D.x, 95f, 100f);
-        Assert.InRange(menu.alpha, 0f, 0.05f);
+        Assert.Equal(new Vector3(100f, 0f, 0f), rt.anchoredPosition3D);
+        Assert.Equal(0f, menu.alpha);
 
         GameObject plane = GameHost.Framework("Cinematics");
         Assert.Same(plane.GetComponent<CanvasGroup>(), gui.FadingPlane);
@@ -247,7 +247,7 @@ public class FrameworkTests
         Engine.Step();
         Assert.True(plane.activeSelf);
         Engine.Run(0.6f);
-        Assert.Equal(1f, gui.FadingPlane.alpha, 1);
+        Assert.Equal(1f, gui.FadingPlane.alpha);
         gui.StartCoroutine(gui.ScreenFader(0.5f, 0f));
         Engine.Run(0.6f);
         Assert.False(plane.activeSelf);
