@@ -11,6 +11,7 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
 {
     private List<Companion> companionList= new List<Companion>();
     private Coroutine positionerCoroutine;
+    private bool shownBeforePause;
 
     [SerializeField]
     private float companionFadeOutTime = 0.5f;
@@ -42,12 +43,27 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
         // Hidden until an event shows it; the events stay registered while it is inactive.
         gameObject.SetActive(false);
     }
+
+    private void OnEnable()
+    {
+        // A positioner that a hide or pause cut short starts again from the current scales.
+        if (positionerCoroutine != null) ArrangeCompanion();
+    }
+
+    private void OnDisable()
+    {
+        // Portraits whose shrink a hide or pause cut short are already out of the list.
+        foreach (Companion c in GetComponentsInChildren<Companion>(true))
+            if (!companionList.Contains(c)) Destroy(c.gameObject);
+    }
     
     private void OnGamePause(object[] parameters)
     {
-        // The first parameter must be a bool; the panel hides while the game is paused.
+        // The first parameter must be a bool; the panel hides while the game is paused, and shows
+        // again after it only if it was shown before.
         bool isPaused = (bool)parameters[0];
-        gameObject.SetActive(!isPaused);
+        if (isPaused) shownBeforePause = gameObject.activeSelf;
+        gameObject.SetActive(!isPaused && shownBeforePause);
     }
     
     private void OnShowCompanionManager(object[] parameters)

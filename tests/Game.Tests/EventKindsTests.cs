@@ -39,16 +39,16 @@ public class EventKindsTests
     {
         Room("DemoLevel");
         GameObject panel = GameHost.Framework("CBF_ForegroundGui/CompanionsManager");
-        GameHost.Press(1.5f, KeyCode.W);
+        // Paused while the new portraits shrink into their places, which they take once it ends.
+        GameHost.Press(0.4f, KeyCode.W);
+        GameHost.Press(0.2f, KeyCode.Escape);
+        Assert.False(panel.activeSelf);
+        GameHost.Press(1.5f, KeyCode.Escape);
+        Assert.True(panel.activeSelf);
         var portraits = panel.GetComponentsInChildren<Companion>();
         Assert.Equal(new[] { "Wolf", "Owl" }, portraits.Select(c => c.companionSpriteName));
         Assert.Equal("Owl", portraits[1].GetComponentInChildren<Image>().sprite.name);
         Assert.Equal(Vector3.one, portraits[1].transform.localScale);
-
-        GameHost.Press(0.2f, KeyCode.Escape);
-        Assert.False(panel.activeSelf);
-        GameHost.Press(1f, KeyCode.Escape);
-        Assert.True(panel.activeSelf);
 
         GameHost.Press(1.5f, KeyCode.S);
         Assert.Equal(new[] { "Owl" }, panel.GetComponentsInChildren<Companion>().Select(c => c.companionSpriteName));
