@@ -16,9 +16,14 @@ public sealed class GuiManager : MonoBehaviour
 
     private void Awake()
     {
-        // Each scene load rebuilds the root table; the handler is never removed in the code shown
-        // here.
+        // Each scene load rebuilds the root table.
         SceneManager.sceneLoaded += OnSceneLoaded;
+    }
+
+
+    private void OnDestroy()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
     }
 
 

@@ -42,6 +42,12 @@ public sealed class LocalizationManager : MonoBehaviour
     }
 
 
+    private void OnDestroy()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+    }
+
+
     private void OnSceneLoaded(Scene scene, LoadSceneMode loadSceneMode)
     {
         InitLocalizedText();
