@@ -11,7 +11,7 @@ public class GameOverBehaviour : MonoBehaviour {
     [SerializeField]
     private float fadeInTime = .5f;
     [SerializeField]
-    [Tooltip("Time the image will wait before fading in.")]
+    [Tooltip("Time the image takes to fade in, after the background.")]
     private float imageFadeInTime = 1;
     
     /// <summary>
@@ -47,7 +47,7 @@ public class GameOverBehaviour : MonoBehaviour {
     }
 
     /// <summary>
-    /// The alpha argument is unused. Both phases use bgTime, and imageTime is ignored.
+    /// The alpha argument is unused.
     /// </summary>
     private IEnumerator Fader(float alpha, float bgTime, float imageTime) {
         Color initialColor = new Color(0, 0, 0, 0);
@@ -56,12 +56,14 @@ public class GameOverBehaviour : MonoBehaviour {
             bgImg.color = Color.Lerp(initialColor, Color.black, db);
             yield return null;
         }
+        bgImg.color = Color.black;
 
         // Performs image fade in.
-        for (float db = 0; db < 1; db += Time.unscaledDeltaTime / bgTime) {
+        for (float db = 0; db < 1; db += Time.unscaledDeltaTime / imageTime) {
             gameOverImg.color = Color.Lerp(initialColor, Color.white, db);
             yield return null;
         }
+        gameOverImg.color = Color.white;
     }
 
 }

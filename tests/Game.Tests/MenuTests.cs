@@ -215,7 +215,7 @@ public class MenuTests
         Engine.Run(0.6f);
         Assert.Equal(1f, background.color.a, 1);
         Assert.InRange(image.color.a, 0.1f, 0.9f);
-        Engine.Run(0.5f);
+        Engine.Run(0.7f);
         Assert.Equal(1f, image.color.a, 1);
 
         GameHost.Press(0.1f, KeyCode.Space);
