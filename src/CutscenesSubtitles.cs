@@ -126,12 +126,13 @@ public class CutscenesSubtitles : MonoBehaviour {
             AudioSource speech = Speech;
             elapsedTime = speech ? speech.time : elapsedTime + Time.deltaTime;
         }
-        AreSubsShown = false;
         // One more frame passes before the dismissal event, so the cleared text is rendered first.
         yield return wEOF;
         // A dialogue is dismissed once its speech has ended.
         while (Speech)
             yield return wEOF;
+        // Shown until the dismissal, so a new start in the frames before it stops this routine.
+        AreSubsShown = false;
         DRADERO.Events.Fire(isDialogue ? "Gui.DialogueDismissed" : "Gui.CutsceneDismissed", DRADEROEventPriority.BEFOREDIALOGS, currentEventId);
         if (cutDialogueId != null)
             DRADERO.Events.Fire("Gui.DialogueDismissed", DRADEROEventPriority.BEFOREDIALOGS, cutDialogueId);
