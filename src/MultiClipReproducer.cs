@@ -91,21 +91,27 @@ public class MultiClipReproducer : MonoBehaviour
     public void Play()
     {
         enabled = true;
+        if (IsPaused)
+        {
+            // Resumes a clip paused midway, whose countdown is frozen until then.
+            src.UnPause();
+        }
         IsPaused = false;
     }
 
     public void PlayAtIndex(int index)
     {
         Stop();
-        // Stop sets the index to 0 first; this index then gets advanced by one on the next
-        // sequential step.
-        PlayedClipIndex = index % clips.Length;
+        // The next sequential step advances the index by one, so it is set one before the
+        // requested clip.
+        PlayedClipIndex = index % clips.Length - 1;
         Play();
     }
 
     public void Stop()
     {
-        PlayedClipIndex = 0;
+        // As in Start, -1 makes the next sequential step land on index 0.
+        PlayedClipIndex = -1;
         totalPlayedClips = 0;
         enabled = false;
         src.Stop();

@@ -313,6 +313,31 @@ public class EventKindsTests
     }
 
     [Fact]
+    public void MultiClipReproducerResumesAPausedClipAndPlaysTheClipItIsAskedFor()
+    {
+        GameHost.Boot();
+        SceneManager.LoadScene("NpcsRoom");
+        Engine.Step();
+        AudioSource idler = In("Idler/Voice").GetComponent<AudioSource>();
+        var reproducer = idler.GetComponent<MultiClipReproducer>();
+        Engine.Run(0.1f);
+        reproducer.Pause();
+        Engine.Run(0.5f);
+        Assert.False(idler.isPlaying);
+        reproducer.Play();
+        Engine.Step();
+        Assert.True(idler.isPlaying);
+        Assert.Equal("Murmur", idler.clip.name);
+
+        Engine.Run(2f);
+        Assert.False(reproducer.enabled);
+        reproducer.PlayAtIndex(1);
+        Engine.Step();
+        Assert.Equal("Hum", idler.clip.name);
+        Assert.True(idler.isPlaying);
+    }
+
+    [Fact]
     public void PathFollowerWalksTheFollowerWhenThePlayerStepsOnTheTile()
     {
         Room("NpcsRoom");
