@@ -156,7 +156,7 @@ namespace Gartelin.BullRoarer.Runtime
 		                 (float) (
 		                     4.6151 - (6.8346 * Math.Pow(273.16 / temperature, 1.261f))
 		                 )
-		             ) * pressure;
+		             ) / pressure;
 
 		    var T01 = temperature / 293.15f;
 
