@@ -591,13 +591,13 @@ namespace Gartelin.BullRoarer.Runtime
                         // A reverse cast finds the far face of the barrier, so the distance
                         // between the two hits approximates the wall's thickness. If the reverse
                         // cast hits nothing or an unregistered collider, the first material is
-                        // reused.
-                        findSxBarrier = Physics.Linecast(sourcePos, listenerOrigin - offset, out var hitSxInvert, mask);
-                        if (findSxBarrier == false || AudioMaterial.Instances.TryGetValue(hitSxInvert.collider, out var materialSxInvert) == false)
+                        // reused; if it hits nothing, the barrier is taken to reach the source.
+                        bool findSxInvert = Physics.Linecast(sourcePos, listenerOrigin - offset, out var hitSxInvert, mask);
+                        if (findSxInvert == false || AudioMaterial.Instances.TryGetValue(hitSxInvert.collider, out var materialSxInvert) == false)
                         {
                             materialSxInvert = materialSx;
                         }
-                        float distance = Vector3.Distance(hitSx.point, hitSxInvert.point);
+                        float distance = Vector3.Distance(hitSx.point, findSxInvert ? hitSxInvert.point : sourcePos);
                         float materialDensity = (materialSx.SolidMaterialProperties.Density + materialSxInvert.SolidMaterialProperties.Density) * 0.5f;
                         float materialAbsCoefficient = (materialSx.SolidMaterialProperties.AvgFreqAbsCoefficient + materialSxInvert.SolidMaterialProperties.AvgFreqAbsCoefficient) * 0.5f;
                         float dbAttenuation = FormulasHelper.BarrierDBAttenuation(materialDensity / materialAbsCoefficient, distance);
@@ -612,12 +612,12 @@ namespace Gartelin.BullRoarer.Runtime
                 {
                     if (AudioMaterial.Instances.TryGetValue(hitDx.collider, out var materialDx))
                     {
-                        findDxBarrier = Physics.Linecast(sourcePos, listenerOrigin + offset, out var hitDxInvert, mask);
-                        if (findDxBarrier == false || AudioMaterial.Instances.TryGetValue(hitDxInvert.collider, out var materialDxInvert) == false)
+                        bool findDxInvert = Physics.Linecast(sourcePos, listenerOrigin + offset, out var hitDxInvert, mask);
+                        if (findDxInvert == false || AudioMaterial.Instances.TryGetValue(hitDxInvert.collider, out var materialDxInvert) == false)
                         {
                             materialDxInvert = materialDx;
                         }
-                        float distance = Vector3.Distance(hitDx.point, hitDxInvert.point);
+                        float distance = Vector3.Distance(hitDx.point, findDxInvert ? hitDxInvert.point : sourcePos);
                         float materialDensity = (materialDx.SolidMaterialProperties.Density + materialDxInvert.SolidMaterialProperties.Density) * 0.5f;
                         float materialAbsCoefficient = (materialDx.SolidMaterialProperties.AvgFreqAbsCoefficient + materialDxInvert.SolidMaterialProperties.AvgFreqAbsCoefficient) * 0.5f;
                         float dbAttenuation = FormulasHelper.BarrierDBAttenuation(materialDensity / materialAbsCoefficient, distance);
@@ -967,9 +967,9 @@ namespace Gartelin.BullRoarer.Runtime
             switch (src.rolloffMode)
             {
                 case AudioRolloffMode.Logarithmic:
-                    // Logarithmic rolloff is approximated as 2/distance, clamped to 1, beyond
+                    // Logarithmic rolloff is minDistance/distance, clamped to 1, beyond
                     // minDistance.
-                    return distance <= src.minDistance ? 1f : Mathf.Clamp01(2f / distance);
+                    return distance <= src.minDistance ? 1f : Mathf.Clamp01(src.minDistance / distance);
                 case AudioRolloffMode.Linear:
                     return Mathf.InverseLerp(src.maxDistance, src.minDistance, distance);
                 case AudioRolloffMode.Custom:
