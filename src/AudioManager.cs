@@ -58,6 +58,11 @@ public sealed class AudioManager : MonoBehaviour
         UnityEngine.SceneManagement.SceneManager.sceneUnloaded += OnSceneUnloaded;
     }
 
+    private void OnDestroy()
+    {
+        UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= OnSceneUnloaded;
+    }
+
     private void OnSceneUnloaded(UnityEngine.SceneManagement.Scene scene)
     {
         // Stopping works over a copy of the keys so the dictionary can change during the loop.

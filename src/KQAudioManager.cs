@@ -54,6 +54,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     private AudioClip previousAudioClip;
 
     private Coroutine mixerVolChangeCoroutine;
+    private Coroutine creditsFadeCoroutine;
     
     private float actualConcFactor;
     private float[] initialVolumes;
@@ -336,7 +337,7 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     private void OnCreditsOver(object[] parameters)
     {
         // Fade out the master volume
-        StartCoroutine(MixerValueChanger("MasterVolume", -79.0f, 1.0f));
+        creditsFadeCoroutine = StartCoroutine(MixerValueChanger("MasterVolume", -79.0f, 1.0f));
     }
 
     private void OnCreditsDismissed(object[] parameters)
@@ -648,6 +649,10 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     private void ResetVolumes()
     {
         AudioMixer auMixer = DRADERO.Audio.Mixer;
+
+        // A credits fade still running would drive the master volume down again.
+        if (creditsFadeCoroutine != null)
+            StopCoroutine(creditsFadeCoroutine);
 
         auMixer.SetFloat("MasterVolume", initialVolumes[0]);
         auMixer.SetFloat("2DVolume", initialVolumes[1]);

@@ -107,6 +107,7 @@ public sealed class LocalizedAudio : MonoBehaviour {
             if (hasToRestart) {
                 Source.Play();
             }
+            wasPlayingBeforeNull = false;
         } else {
             // Remembers playback across a missing clip so the next successful reload can resume
             // it.
