@@ -98,6 +98,20 @@ public class AudioTests
     }
 
     [Fact]
+    public void AListenerOnTheIgnoreRaycastLayerSeesTheFanAgainOnceTheLineToItClears()
+    {
+        AudioSource fan = Fan();
+        // Off the casts, the listener's own collider no longer stands on the line to the source.
+        GameObject.Find("Player/Camera").layer = 2;
+        Engine.Run(1f);
+        var filter = fan.GetComponent<BullRoarerSourceFilter>();
+        Assert.False(filter.IsListenerLoS);
+        Teleport(1, 0);
+        Engine.Run(1f);
+        Assert.True(filter.IsListenerLoS);
+    }
+
+    [Fact]
     public void TheFansReverbComesFromTheProbesAroundItAndThePresetOutsideThem()
     {
         AudioSource fan = Fan();
