@@ -34,6 +34,11 @@ public sealed class EventsManager : MonoBehaviour
         SceneManager.sceneLoaded += OnSceneLoaded;
     }
 
+    private void OnDestroy()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+    }
+
     private void OnSceneLoaded(Scene scene, LoadSceneMode loadedSceneMode)
     {
         Dictionary<string, DRADEROEvent> dictCopy = new Dictionary<string, DRADEROEvent>(eventsDict.Count);

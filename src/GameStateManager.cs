@@ -87,6 +87,12 @@ public sealed class GameStateManager : MonoBehaviour
 
         SceneManager.sceneLoaded += OnSceneLoaded;
     }
+
+    private void OnDestroy()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+    }
+
     private void OnSceneLoaded(Scene scene, LoadSceneMode loadSceneMode)
     {
         StatefulMonoBehaviour[] smbsInScene = DRADERO.Resources.GetAllComponentsOfType<StatefulMonoBehaviour>();

@@ -69,9 +69,8 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
         var fi = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
         if (fi)
         {
-            // Falls back to a child source when src is unassigned; the ?? operator bypasses
-            // Unity's destroyed-object null check.
-            src = src ?? GetComponentInChildren<AudioSource>();
+            // Falls back to a child source when src is unassigned or destroyed.
+            src = src ? src : GetComponentInChildren<AudioSource>();
             src.outputAudioMixerGroup = DRADERO.Audio.SfxGroup3D;
             isHotSpotTriggered = true;
             SetStatus(true);

@@ -78,6 +78,11 @@ public sealed class KQCombatManager : MonoBehaviour
 		SceneManager.sceneLoaded += OnSceneLoaded;
 	}
 
+	private void OnDestroy()
+	{
+		SceneManager.sceneLoaded -= OnSceneLoaded;
+	}
+
 	private void OnSceneLoaded(Scene scene, LoadSceneMode loadSceneMode)
 	{
 		// Coroutines started here are stopped before the new scene is set up, so a fight or

@@ -47,6 +47,11 @@ public sealed class KQGameManager : MonoBehaviour
         CurrentSaveStateIndex = Mathf.Max(LastSavedSlot(), 0);
     }
 
+    private void OnDestroy()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+    }
+
     private void Start()
     {
         // Registered after the GUI's own handler, which reads the value before it flips.

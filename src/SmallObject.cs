@@ -60,7 +60,7 @@ public class SmallObject : StatefulMonoBehaviour
     private void Awake()
     {
         AudioSrc = GetComponent<AudioSource>();
-        HotSpot = GetComponentInChildren<HotSpotBehaviour>();
+        HotSpot = GetComponentInChildren<HotSpotBehaviour>(true);
         // A null inspector array becomes empty, so the sense pick can read Length safely.
         senseSoundIds = senseSoundIds ?? new string[0];
     }

@@ -61,7 +61,7 @@ public class Wall : MonoBehaviour {
     public event Action<Wall, int, Entity> onEntitySameAxesVisible = onEntitySameAxesVisibleNullHandler;
 
     private void Awake() {
-        HotSpot = GetComponentInChildren<HotSpotBehaviour>();
+        HotSpot = GetComponentInChildren<HotSpotBehaviour>(true);
         // Missing serialized arrays become empty so random picks can check Length without a null
         // check.
         scratchSounds = scratchSounds ?? EMPTY_SCRATCH_SOUNDS;
