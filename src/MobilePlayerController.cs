@@ -126,7 +126,7 @@ public class MobilePlayerController : MonoBehaviour {
 
             // A short lift records its start time; a later tap with a different start time is the
             // second tap of a double tap and toggles pause. The record is cleared once
-            // interactionTapRange seconds pass with no second tap.
+            // interactionTimeRange seconds pass with no second tap.
             if (firstTouchTime > 0 || (!scndTouchIsDown && !scndTouchIsUp && frstTouchIsUp && im.GetTouchDistance(0) < interactionTapRange)) {
                 if (firstTouchTime == 0) {
                     firstTouchTime = frstTouchTime;
@@ -134,7 +134,7 @@ public class MobilePlayerController : MonoBehaviour {
                     if (frstTouchTime - firstTouchTime > Mathf.Epsilon) {
                         DRADERO.Events.Fire("Logic.GamePause", DRADEROEventPriority.Normal, !gamMan.IsPaused);
                         firstTouchTime = 0;
-                    } else if (frstTouchTime - firstTouchTime <= Mathf.Epsilon && Time.time - firstTouchTime > interactionTapRange) {
+                    } else if (frstTouchTime - firstTouchTime <= Mathf.Epsilon && Time.time - firstTouchTime > interactionTimeRange) {
                         firstTouchTime = 0;
                     }
                 }
@@ -192,7 +192,7 @@ public class MobilePlayerController : MonoBehaviour {
                 if (frstTouchTime - firstTouchTime > Mathf.Epsilon) {
                     DRADERO.Events.Fire("Logic.GamePause", DRADEROEventPriority.Normal, !gamMan.IsPaused);
                     firstTouchTime = 0;
-                } else if (frstTouchTime - firstTouchTime <= Mathf.Epsilon && Time.time - firstTouchTime > interactionTapRange) {
+                } else if (frstTouchTime - firstTouchTime <= Mathf.Epsilon && Time.time - firstTouchTime > interactionTimeRange) {
                     if (player.CurrentState == EntityState.Dialogue) {
                         DRADERO.Events.Fire("Logic.DialogSkipped", DRADEROEventPriority.High);
                     } else {
