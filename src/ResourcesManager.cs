@@ -139,10 +139,10 @@ public sealed class ResourcesManager : MonoBehaviour {
         } else {
             // Any MonoBehaviour on the object hosts the delay coroutine, so the delayed return
             // stops if that object is disabled or destroyed first.
-            MonoBehaviour IEnumerator = go.GetComponent<MonoBehaviour>();
+            MonoBehaviour behaviour = go.GetComponent<MonoBehaviour>();
 
-            if (IEnumerator != null) {
-                IEnumerator.StartCoroutine(LateDeleter(go, objStack, time));
+            if (behaviour != null) {
+                behaviour.StartCoroutine(LateDeleter(go, objStack, time));
             } else {
                 objStack.Push(go);
                 go.SetActive(false);
@@ -257,8 +257,8 @@ public sealed class ResourcesManager : MonoBehaviour {
 
         // Each original gets howMany new inactive instances, so the total created is howMany times
         // the number of originals.
-        for (int gameObj = 0; gameObj < originals.Length; gameObj++) {
-            go = originals[gameObj];
+        for (int originalIndex = 0; originalIndex < originals.Length; originalIndex++) {
+            go = originals[originalIndex];
             //Check if the essential key is already present or not
             if (!poolDict.TryGetValue(go.name, out objStack)) {
                 objStack = new Stack<GameObject>();
