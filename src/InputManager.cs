@@ -78,7 +78,7 @@ public sealed class InputManager : MonoBehaviour
     /// The default mask leaves out layer 2. With no main camera an empty hit (null collider) is
     /// returned.
     /// </summary>
-    public RaycastHit GetTouchHit(int fingerId, float raycastDistance = Mathf.Infinity, int layerMask = ~(1 << 2))
+    public RaycastHit GetTouchHit(int fingerId, float raycastDistance = Mathf.Infinity, int layerMask = Physics.DefaultRaycastLayers)
     {
         RaycastHit hitInfo = new RaycastHit();
         Touch t = currTouches[fingerId];
