@@ -171,12 +171,12 @@ public sealed class InputManager : MonoBehaviour
     public bool IsTouchUp(int fingerId)
     {
         int currFrame = Time.frameCount;
-        bool b = currFrame <= currFrames[fingerId] + 1 && currTouches[fingerId].phase == TouchPhase.Ended;
+        bool isUp = currFrame <= currFrames[fingerId] + 1 && currTouches[fingerId].phase == TouchPhase.Ended;
 
         if (currFrame == currFrames[fingerId])
             currFrames[fingerId]--;
 
-        return b;
+        return isUp;
     }
 
     
