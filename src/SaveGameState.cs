@@ -17,7 +17,7 @@ public class SaveGameState : KQEvent
 			IsEnded = true;
 			// The payload carries a readable time and date stamp plus seconds since startup as
 			// time played.
-			Events.Fire("Logic.SaveGame", default(DRADEROEventPriority), new KeyValuePair<string, object>[] {
+			Events.Fire("Logic.SaveGame", DRADEROEventPriority.LOW, new KeyValuePair<string, object>[] {
 										  new KeyValuePair<string, object>("timestamp", System.DateTime.Now.ToShortTimeString() + " | " + System.DateTime.Now.ToShortDateString()),
 										  new KeyValuePair<string, object>("timePlayed", Time.time) });
 			Debug.Log("Game State Saved!");
