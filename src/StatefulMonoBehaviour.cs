@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// The save system matches each object to its stored data through StateId. PrefabPath is presumably
+/// The save system matches each object to its stored data through StateId. PrefabPath is
 /// used when the object has to be recreated.
 /// </summary>
 public abstract class StatefulMonoBehaviour : MonoBehaviour {
