@@ -113,7 +113,7 @@ public sealed class GameStateManager : MonoBehaviour
 
     public GameStateMeta[] LoadStateMetas()
     {
-        string[] filePaths = Directory.GetFiles(statePath, "*.cmf");
+        string[] filePaths = Directory.GetFiles(statePath, "*" + CBFConsts.GAME_STATE_META_EXT);
         GameStateMeta[] saveInfos = new GameStateMeta[filePaths.Length];
 
         for (int i = 0; i < saveInfos.Length; i++)
@@ -124,7 +124,7 @@ public sealed class GameStateManager : MonoBehaviour
 
     public GameStateMeta LoadStateMeta(string fileName)
     {
-        return GameStateMeta.LoadFromFile(statePath + '/' + fileName + ".cmf");
+        return GameStateMeta.LoadFromFile(statePath + '/' + fileName + CBFConsts.GAME_STATE_META_EXT);
     }
 
     public Coroutine LoadState(GameStateMeta gsm, bool unloadUnusedAssets = false)
@@ -202,7 +202,7 @@ public sealed class GameStateManager : MonoBehaviour
     {
         try
         {
-            using (FileStream file = File.OpenRead(statePath + '/' + fileName + ".csf"))
+            using (FileStream file = File.OpenRead(statePath + '/' + fileName + CBFConsts.GAME_STATE_DATA_EXT))
             {
                 var loadedSmbsDict = (Dictionary<Id128, GOState>)BINARY_FORMATTER.Deserialize(file);
 
@@ -238,7 +238,7 @@ public sealed class GameStateManager : MonoBehaviour
 
         try
         {
-            using (FileStream file = new FileStream(statePath + '/' + fileName + ".csf", FileMode.Create, FileAccess.Write))
+            using (FileStream file = new FileStream(statePath + '/' + fileName + CBFConsts.GAME_STATE_DATA_EXT, FileMode.Create, FileAccess.Write))
             {
                 var smbDict = new Dictionary<Id128, GOState>();
                 smbDict.Add(smb.StateId, new GOState(smb.PrefabPath, smb.OnSaveState()));
@@ -257,7 +257,7 @@ public sealed class GameStateManager : MonoBehaviour
 
     public bool IsGameStateExisting(string fileName)
     {
-        return File.Exists(statePath + '/' + fileName + ".csf");
+        return File.Exists(statePath + '/' + fileName + CBFConsts.GAME_STATE_DATA_EXT);
     }
 
 
@@ -338,7 +338,7 @@ public sealed class GameStateManager : MonoBehaviour
         string fileName = (string)saveInfo;
         try
         {
-            using (FileStream file = new FileStream(statePath + '/' + fileName + ".csf", FileMode.Open, FileAccess.Read))
+            using (FileStream file = new FileStream(statePath + '/' + fileName + CBFConsts.GAME_STATE_DATA_EXT, FileMode.Open, FileAccess.Read))
                 loadedState = (Dictionary<Id128, GOState>)BINARY_FORMATTER.Deserialize(file);
         }
         catch (System.Exception e)
@@ -354,12 +354,12 @@ public sealed class GameStateManager : MonoBehaviour
         GameStateMeta meta = (GameStateMeta)((object[])saveInfo)[1];
         MemoryStream ms = (MemoryStream)((object[])saveInfo)[2];
 
-        bool hasMetaSucceeded = meta.SaveToFile(statePath + '/' + fileName + ".cmf");
+        bool hasMetaSucceeded = meta.SaveToFile(statePath + '/' + fileName + CBFConsts.GAME_STATE_META_EXT);
         if (hasMetaSucceeded)
         {
             try
             {
-                using (FileStream file = new FileStream(statePath + '/' + fileName + ".csf", FileMode.Create, FileAccess.Write))
+                using (FileStream file = new FileStream(statePath + '/' + fileName + CBFConsts.GAME_STATE_DATA_EXT, FileMode.Create, FileAccess.Write))
                 {
                     ms.WriteTo(file);
                     ms.Dispose();
