@@ -371,7 +371,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
         IsSuccessful = false;
 
         //Wait until all required events have finished
-        bool previouslyAndedWithIsSuccsefl = true;
+        bool isEventChainSuccessful = true;
         // Polls once per fixed update until every required event has ended. With no required
         // events the loop exits at once and the chain result stays true.
         var canStart = false;
@@ -392,7 +392,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
                     }
                     // The chain result is true only if every prerequisite ended successfully. For
                     // example, three prerequisites with one failure give false.
-                    previouslyAndedWithIsSuccsefl &= requiredEvent.IsSuccessful;
+                    isEventChainSuccessful &= requiredEvent.IsSuccessful;
                 }
 
             } else {
@@ -407,7 +407,7 @@ public abstract class KQEvent : StatefulMonoBehaviour {
 
         //Execute the main handler, which is the event logic
         if (this) {
-            currentParams = new KQEventsParams(entity, target, eventTile, stompedTile, wall, largeObject, smallObject, tileDistance, previouslyAndedWithIsSuccsefl);
+            currentParams = new KQEventsParams(entity, target, eventTile, stompedTile, wall, largeObject, smallObject, tileDistance, isEventChainSuccessful);
             // Runs the subclass coroutine to completion as a nested coroutine before the end can
             // be notified.
             yield return KQEventHandler(currentParams);
