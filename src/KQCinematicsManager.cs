@@ -14,27 +14,27 @@ public sealed class KQCinematicsManager : MonoBehaviour
     [SerializeField]
     private float originalBackgroundDelay = 2f;
 
-    public IEnumerator CutSceneStarter(string cinematicsName, float altBGTime, float t1, float t2, float t3, float endCutSceneTime, Sprite alternativeBackground, bool alternativeBackgroundAtEnd, float originalMasterVolume)
+    public IEnumerator CutSceneStarter(string cinematicsName, float altBGTime, float vignette1Time, float vignette2Time, float vignette3Time, float endCutSceneTime, Sprite alternativeBackground, bool alternativeBackgroundAtEnd, float originalMasterVolume)
     {
         var localVolume = 0f;
         var musicVolume = 0f;
         var timeCounter = 0f;
         // Width over height, e.g. 1920x1080 gives about 1.78; only a screen wider than the
         // fitter's ratio resizes the layout below.
-        float num4 = (float)Screen.width / Screen.height;
-        AspectRatioFitter component = null;
+        float screenAspect = (float)Screen.width / Screen.height;
+        AspectRatioFitter aspectFitter = null;
         var firstVignette = DRADERO.Gui["Cinematics"].GetComponent<Image>("FirstVignette");
         var secondVignette = DRADERO.Gui["Cinematics"].GetComponent<Image>("SecondVignette");
         var thirdVignette = DRADERO.Gui["Cinematics"].GetComponent<Image>("ThirdVignette");
         cutsceneContainer = DRADERO.Gui["Cinematics"].GetComponent<CanvasGroup>("Cinematics");
         backgroundImage = DRADERO.Gui["Cinematics"].GetComponent<Image>("CutscenesBackground");
         originalBackground = !originalBackground ? backgroundImage.sprite : originalBackground;
-        component = cutsceneContainer.GetComponentInChildren<AspectRatioFitter>();
-        if (num4 > component.aspectRatio)
+        aspectFitter = cutsceneContainer.GetComponentInChildren<AspectRatioFitter>();
+        if (screenAspect > aspectFitter.aspectRatio)
         {
             cutsceneContainer.GetComponent<CanvasScaler>().referenceResolution = new Vector2(Screen.width, Screen.height);
-            component.GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Screen.width);
-            component.aspectRatio = Mathf.Max(component.aspectRatio, num4);
+            aspectFitter.GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Screen.width);
+            aspectFitter.aspectRatio = Mathf.Max(aspectFitter.aspectRatio, screenAspect);
         }
         DRADERO.KQGame.SetCinematicsActive();
         Debug.Log("Start Cinematic " + cinematicsName);
@@ -51,14 +51,14 @@ public sealed class KQCinematicsManager : MonoBehaviour
         DRADERO.Audio.Pause("BackgroundMusic");
         // The screen fades in over one second, but the master volume reaches its target after a
         // quarter second because the lerp factor is multiplied by 4 and clamped at 1.
-        for (var num10 = 0f; num10 < 1f; num10 += Time.deltaTime)
+        for (var fade = 0f; fade < 1f; fade += Time.deltaTime)
         {
-            localVolume = Mathf.Lerp(-80f, originalMasterVolume, num10 * 4f);
-            cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num10);
+            localVolume = Mathf.Lerp(-80f, originalMasterVolume, fade * 4f);
+            cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, fade);
             DRADERO.Audio.Mixer.SetFloat("MasterVolume", localVolume);
-            // timeCounter runs from the start of this fade, so t1, t2, t3, altBGTime and
-            // endCutSceneTime are all measured from the first frame of the cutscene, not from when
-            // narration starts.
+            // timeCounter runs from the start of this fade, so the three vignette times, altBGTime
+            // and endCutSceneTime are all measured from the first frame of the cutscene, not from
+            // when narration starts.
             timeCounter += Time.deltaTime;
             yield return null;
         }
@@ -66,7 +66,7 @@ public sealed class KQCinematicsManager : MonoBehaviour
         cutsceneContainer.alpha = 1f;
         // This pause is not added to timeCounter, so it shifts every later cue 0.7 seconds past
         // its nominal time.
-        for (var num11 = 0f; num11 < 0.7f; num11 += Time.deltaTime)
+        for (var wait = 0f; wait < 0.7f; wait += Time.deltaTime)
         {
             yield return null;
         }
@@ -81,9 +81,9 @@ public sealed class KQCinematicsManager : MonoBehaviour
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
-            for (var num13 = 0f; num13 <= 1f; num13 += Time.deltaTime)
+            for (var fade = 0f; fade <= 1f; fade += Time.deltaTime)
             {
-                cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, num13);
+                cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, fade);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
@@ -91,7 +91,7 @@ public sealed class KQCinematicsManager : MonoBehaviour
             backgroundImage.sprite = originalBackground;
             // This delay also leaves timeCounter unchanged, so the later cues slip by
             // originalBackgroundDelay as well.
-            for (var num14 = 0f; num14 <= originalBackgroundDelay; num14 += Time.deltaTime)
+            for (var wait = 0f; wait <= originalBackgroundDelay; wait += Time.deltaTime)
             {
                 yield return null;
             }
@@ -99,11 +99,11 @@ public sealed class KQCinematicsManager : MonoBehaviour
             // The current mixer value is read as the fade target before the fade overwrites it,
             // and it is restored once the fade ends.
             DRADERO.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
-            for (var num15 = 0f; num15 < 1f; num15 += Time.deltaTime)
+            for (var fade = 0f; fade < 1f; fade += Time.deltaTime)
             {
-                localVolume = Mathf.Lerp(-80f, musicVolume, num15);
+                localVolume = Mathf.Lerp(-80f, musicVolume, fade);
                 DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
-                cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num15);
+                cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, fade);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
@@ -114,18 +114,18 @@ public sealed class KQCinematicsManager : MonoBehaviour
         {
             DRADERO.Audio.Play2D(DRADERO.KQAudio.CutsceneMusic, true, 0f, "CutsceneMusic", null);
             DRADERO.Audio.Mixer.GetFloat("2DMusicVolume", out musicVolume);
-            for (var num16 = 0f; num16 < 1f; num16 += Time.deltaTime)
+            for (var fade = 0f; fade < 1f; fade += Time.deltaTime)
             {
-                localVolume = Mathf.Lerp(-80f, musicVolume, num16);
+                localVolume = Mathf.Lerp(-80f, musicVolume, fade);
                 DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", localVolume);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
             DRADERO.Audio.Mixer.SetFloat("2DMusicVolume", musicVolume);
         }
-        // Each wait only ever moves forward; if an earlier fade already passed t1, the panel shows
-        // at once, so t1, t2 and t3 should rise in order.
-        while (timeCounter < t1)
+        // Each wait only ever moves forward; if an earlier fade already passed vignette1Time, the
+        // panel shows at once, so vignette1Time, vignette2Time and vignette3Time should rise in order.
+        while (timeCounter < vignette1Time)
         {
             timeCounter += Time.deltaTime;
             yield return null;
@@ -133,45 +133,45 @@ public sealed class KQCinematicsManager : MonoBehaviour
         // A panel whose sprite did not load is skipped, and no fade time is spent on it.
         if (firstVignette.sprite)
         {
-            var white = new Color(firstVignette.color.r, firstVignette.color.g, firstVignette.color.b, 0f);
-            var color2 = new Color(white.r, white.g, white.b, 1f);
+            var transparent = new Color(firstVignette.color.r, firstVignette.color.g, firstVignette.color.b, 0f);
+            var opaque = new Color(transparent.r, transparent.g, transparent.b, 1f);
             // The step is divided by vignetteFadeInTime, so with the default 2 the panel takes two
             // seconds to become fully opaque.
-            for (var localColor = 0f; localColor < 1f; localColor += Time.deltaTime / vignetteFadeInTime)
+            for (var fade = 0f; fade < 1f; fade += Time.deltaTime / vignetteFadeInTime)
             {
-                firstVignette.color = Color.Lerp(white, color2, localColor);
+                firstVignette.color = Color.Lerp(transparent, opaque, fade);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
         }
-        while (timeCounter < t2)
+        while (timeCounter < vignette2Time)
         {
             timeCounter += Time.deltaTime;
             yield return null;
         }
         if (secondVignette.sprite)
         {
-            var color4 = new Color(secondVignette.color.r, secondVignette.color.g, secondVignette.color.b, 0f);
-            var color5 = new Color(color4.r, color4.g, color4.b, 1f);
-            for (var num2 = 0f; num2 < 1f; num2 += Time.deltaTime / vignetteFadeInTime)
+            var transparent = new Color(secondVignette.color.r, secondVignette.color.g, secondVignette.color.b, 0f);
+            var opaque = new Color(transparent.r, transparent.g, transparent.b, 1f);
+            for (var fade = 0f; fade < 1f; fade += Time.deltaTime / vignetteFadeInTime)
             {
-                secondVignette.color = Color.Lerp(color4, color5, num2);
+                secondVignette.color = Color.Lerp(transparent, opaque, fade);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
         }
-        while (timeCounter < t3)
+        while (timeCounter < vignette3Time)
         {
             timeCounter += Time.deltaTime;
             yield return null;
         }
         if (thirdVignette.sprite)
         {
-            var color6 = new Color(thirdVignette.color.r, thirdVignette.color.g, thirdVignette.color.b, 0f);
-            var color7 = new Color(color6.r, color6.g, color6.b, 1f);
-            for (var num3 = 0f; num3 < 1f; num3 += Time.deltaTime / vignetteFadeInTime)
+            var transparent = new Color(thirdVignette.color.r, thirdVignette.color.g, thirdVignette.color.b, 0f);
+            var opaque = new Color(transparent.r, transparent.g, transparent.b, 1f);
+            for (var fade = 0f; fade < 1f; fade += Time.deltaTime / vignetteFadeInTime)
             {
-                thirdVignette.color = Color.Lerp(color6, color7, num3);
+                thirdVignette.color = Color.Lerp(transparent, opaque, fade);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
@@ -180,8 +180,8 @@ public sealed class KQCinematicsManager : MonoBehaviour
         // assumes they share the same tint.
         if (alternativeBackground && alternativeBackgroundAtEnd)
         {
-            var color8 = thirdVignette.color;
-            var color9 = new Color(color8.r, color8.g, color8.b, 0f);
+            var vignetteColor = thirdVignette.color;
+            var transparent = new Color(vignetteColor.r, vignetteColor.g, vignetteColor.b, 0f);
             while (timeCounter < altBGTime - 0.5f)
             {
                 timeCounter += Time.deltaTime;
@@ -192,16 +192,16 @@ public sealed class KQCinematicsManager : MonoBehaviour
             for (var fadeOut = 0f; fadeOut <= 1f; fadeOut += Time.deltaTime * 2f)
             {
                 cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, fadeOut);
-                firstVignette.color = Color.Lerp(color8, color9, fadeOut);
-                secondVignette.color = Color.Lerp(color8, color9, fadeOut);
-                thirdVignette.color = Color.Lerp(color8, color9, fadeOut);
+                firstVignette.color = Color.Lerp(vignetteColor, transparent, fadeOut);
+                secondVignette.color = Color.Lerp(vignetteColor, transparent, fadeOut);
+                thirdVignette.color = Color.Lerp(vignetteColor, transparent, fadeOut);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
             backgroundImage.sprite = alternativeBackground;
-            for (var num5 = 0f; num5 <= 1f; num5 += Time.deltaTime * 2f)
+            for (var fadeIn = 0f; fadeIn <= 1f; fadeIn += Time.deltaTime * 2f)
             {
-                cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, num5);
+                cutsceneContainer.alpha = Mathf.Lerp(0f, 1f, fadeIn);
                 timeCounter += Time.deltaTime;
                 yield return null;
             }
@@ -212,13 +212,13 @@ public sealed class KQCinematicsManager : MonoBehaviour
             yield return null;
         }
         // Multiplying by 0.5 stretches the final fade of volume and screen to two seconds.
-        for (var num6 = 0f; num6 < 1f; num6 += Time.deltaTime * 0.5f)
+        for (var fade = 0f; fade < 1f; fade += Time.deltaTime * 0.5f)
         {
             // The master volume is left near -80 here, and nothing below restores it to
             // originalMasterVolume.
-            localVolume = Mathf.Lerp(originalMasterVolume, -80f, num6);
+            localVolume = Mathf.Lerp(originalMasterVolume, -80f, fade);
             DRADERO.Audio.Mixer.SetFloat("MasterVolume", localVolume);
-            cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, num6);
+            cutsceneContainer.alpha = Mathf.Lerp(1f, 0f, fade);
             timeCounter += Time.deltaTime;
             yield return null;
         }
