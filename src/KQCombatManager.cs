@@ -140,8 +140,8 @@ public sealed class KQCombatManager : MonoBehaviour
 
 	public Coroutine StartCombat(NPCEntity explorationEnemy, bool enemySurvivesAfter, Sprite alternativeArena, GameObject alternativeBullroarerRoom, bool isTutorialFight)
 	{
-		float longestAttackPauseMin = 0;
-		float longestAttackPauseMax = 0;
+		float breathDelay = 0;
+		float combatDelay = 0;
 
 		Enemies.Clear();
 
@@ -250,23 +250,23 @@ public sealed class KQCombatManager : MonoBehaviour
 		for (int i = 0; i < Enemies.Count; i++)
 		{
 			// (i + 1) * Length is positive exactly when the foe has breath clips, so each foe adds
-			// its first clip length + 0.5, or 0.5 without clips. The running total is the same for
-			// every foe.
-			longestAttackPauseMax += ((i + 1) * Enemies[i].CombatBreathSounds.Length) > 0 ? (Enemies[i].CombatBreathSounds[0].length + 0.5f) : 0.5f;
+			// its first clip length + 0.5, or 0.5 without clips. The total combat delay is the same
+			// for every foe.
+			combatDelay += ((i + 1) * Enemies[i].CombatBreathSounds.Length) > 0 ? (Enemies[i].CombatBreathSounds[0].length + 0.5f) : 0.5f;
 		}
 
 		for (int i = 0; i < Enemies.Count; i++)
 		{
 			// i * Length is zero for the first foe, so it always adds just 0.5, and each later foe
-			// starts from a larger running minimum. For example, three foes with 1-second clips
-			// get minimums of 0.5, 2.0 and 3.5 against a maximum of 4.5.
-			longestAttackPauseMin += (i * Enemies[i].CombatBreathSounds.Length) > 0 ? (Enemies[i].CombatBreathSounds[0].length + 0.5f) : 0.5f;
+			// breathes after a longer delay. For example, three foes with 1-second clips get breath
+			// delays of 0.5, 2.0 and 3.5 against a combat delay of 4.5.
+			breathDelay += (i * Enemies[i].CombatBreathSounds.Length) > 0 ? (Enemies[i].CombatBreathSounds[0].length + 0.5f) : 0.5f;
 
-			Enemies[i].StartCombat(longestAttackPauseMax, longestAttackPauseMin);
+			Enemies[i].StartCombat(combatDelay, breathDelay);
 		}
 
-		// The player gets the same maximum and no minimum offset.
-		CombatPlayer.StartCombat(longestAttackPauseMax, 0f);
+		// The player gets the same combat delay and no breath delay.
+		CombatPlayer.StartCombat(combatDelay, 0f);
 
 		// The tutorial runs only when it is requested, not yet completed in the inventory, and not
 		// skipped by the test flag. Otherwise the normal loop runs.
