@@ -169,8 +169,6 @@ public sealed class KQCombatManager : MonoBehaviour
 		float effectiveAttackPauseMin = 0f;
 		float effectiveAttackPauseMax = 0f;
 
-		string sceneName = SceneManager.GetActiveScene().name;
-
 		ExplorationEnemy = explorationEnemy;
 
 		DRADERO.KQGame.SetCombatActive();
@@ -242,7 +240,6 @@ public sealed class KQCombatManager : MonoBehaviour
 			Enemies[i].LookAt(CombatPlayer.transform);
 		}
 
-		int saveIndex = DRADERO.KQGame.CurrentSaveStateIndex;
 		DRADERO.Events.Fire("Logic.CombatStarted");
 
 		CombatPlayer.LightOnMove.ChangeSpotSize(0.5f, 0f, 1f);
@@ -474,7 +471,6 @@ public sealed class KQCombatManager : MonoBehaviour
 		float defaultEffectiveParryChance = predon.EffectiveParryChance;
 		float defaultEffectiveUnbalanceChance = predon.EffectiveUnbalanceChance;
 		int defaultDamagePoints = predon.DamagePoints;
-		int numberOfBlocks = 0;
 		int numberOfFeints = 0;
 
 		player.CanAttackLeft = false;
