@@ -126,11 +126,10 @@ public sealed class PlayerEntity : Entity {
 
 	protected override void Awake(){
 		base.Awake ();
-		Transform root1 = this.transform;
-		Transform root2 = transform;
-		Camera = root1.Find("Camera").GetComponent<Camera>();
-		LeftHandAudioSrc = root2.Find("LeftHand").GetComponent<AudioSource>();
-		RightHandAudioSrc = root2.Find("RightHand").GetComponent<AudioSource>();
+		Transform trs = transform;
+		Camera = trs.Find("Camera").GetComponent<Camera>();
+		LeftHandAudioSrc = trs.Find("LeftHand").GetComponent<AudioSource>();
+		RightHandAudioSrc = trs.Find("RightHand").GetComponent<AudioSource>();
 		LightOnMove = Camera.GetComponent<LightOnMove>();
 		CanConcentrate = true;
 		CanUseCompass = true;
@@ -141,10 +140,10 @@ public sealed class PlayerEntity : Entity {
 		base.OnLoadState (oldState);
 		// The last element of the saved state array is the outer glow flag appended by
 		// OnSaveState, so the two methods must stay in step.
-		object[] stateA = (object[]) oldState;
+		object[] state = (object[]) oldState;
 		SwingingColor outerGlow = Camera.GetComponent<SwingingColor>();
 		if (outerGlow) {
-			outerGlow.enabled = (bool)stateA [stateA.Length - 1];
+			outerGlow.enabled = (bool)state [state.Length - 1];
 		}
 	}
 
@@ -187,15 +186,15 @@ public sealed class PlayerEntity : Entity {
 	
 	public void UseCompass() {
 		if (IsIdle && CanUseCompass && lastCompass + compassCoolDown < Time.time) {
-			Vector3 a = Quaternion.identity * Vector3.forward;
-			Vector3 b = this.transform.rotation * Vector3.forward;
+			Vector3 north = Quaternion.identity * Vector3.forward;
+			Vector3 facing = this.transform.rotation * Vector3.forward;
 			
-			float signedAngleA = Mathf.Atan2(a.x, a.z) * Mathf.Rad2Deg;
-			float signedAngleB = Mathf.Atan2(b.x, b.z) * Mathf.Rad2Deg;
+			float northAngle = Mathf.Atan2(north.x, north.z) * Mathf.Rad2Deg;
+			float facingAngle = Mathf.Atan2(facing.x, facing.z) * Mathf.Rad2Deg;
 			
 			// The heading is measured against world forward; the result is in degrees from -180 to
 			// 180, positive to the east.
-			float angle = Mathf.DeltaAngle(signedAngleA, signedAngleB);
+			float angle = Mathf.DeltaAngle(northAngle, facingAngle);
 			
 			Audio.StopLocalized("CompassSource");
 			
@@ -249,13 +248,13 @@ public sealed class PlayerEntity : Entity {
 		NPCEntity npc = target as NPCEntity;
 		if (CanCounterAttack && npc) {
 			float time = Time.time;
-			float lastAttackDelay = target.AttackStartTime + target.LastAttackDelay;
+			float chargeStartTime = target.AttackStartTime + target.LastAttackDelay;
 			// The counter window covers the final CountermoveTime seconds before the NPC attack
 			// lands. For example, if the delay ends at 10, AttackTime is 2 and CountermoveTime is
 			// 0.5, the window runs from 11.5 to 12.
-			float parryStart = lastAttackDelay + target.AttackTime - npc.CountermoveTime;
+			float countermoveStart = chargeStartTime + target.AttackTime - npc.CountermoveTime;
 			bool unbalanceCondition = target.CurrentState == EntityState.CombatPreparingAttack && 
-				(time > parryStart && time < lastAttackDelay + target.AttackTime);
+				(time > countermoveStart && time < chargeStartTime + target.AttackTime);
 			if (unbalanceCondition) {
 				FrontHandsAudioSrc.clip = counterMoveSound;
 				FrontHandsAudioSrc.pitch = 1;
@@ -293,27 +292,27 @@ public sealed class PlayerEntity : Entity {
 		Transform t = this.transform;
 		// Adding 1 turns a direction component from -1..1 into an index 0..2 in the 3x3 neighbour
 		// grid, so these index the tiles to the left and right of the target tile.
-		int neighbourX1 = Mathf.RoundToInt ((-t.right).x) + 1;
-		int neighbourZ1 = Mathf.RoundToInt ((-t.right).z) + 1;
-		int neighbourX2 = Mathf.RoundToInt (t.right.x) + 1;
-		int neighbourZ2 = Mathf.RoundToInt (t.right.z) + 1;
+		int leftNeighbourX = Mathf.RoundToInt ((-t.right).x) + 1;
+		int leftNeighbourZ = Mathf.RoundToInt ((-t.right).z) + 1;
+		int rightNeighbourX = Mathf.RoundToInt (t.right.x) + 1;
+		int rightNeighbourZ = Mathf.RoundToInt (t.right.z) + 1;
 		int x = Mathf.RoundToInt (direction.x);
 		int z = Mathf.RoundToInt (direction.z);
 		Tile targetGridItem = teleport ? DRADERO.KQGame.GetTile (x, z) : NearTiles [1 + x, 1 + z];
 		if (!teleport && targetGridItem.IsWalkable) {
-			Tile n = targetGridItem.NearTiles[neighbourX1, neighbourZ1];
+			Tile neighbour = targetGridItem.NearTiles[leftNeighbourX, leftNeighbourZ];
 			// Large objects take priority over walls for the hand brushing sound, but only when
 			// they block movement and have scratch sounds.
-			if (n.LargeObject && n.LargeObject.enabled && !n.LargeObject.IsWalkable && n.LargeObject.ScratchSounds.Length > 0) {
-					n.LargeObject.PlayPlayerScratchSound (LeftHandAudioSrc, this);
-			} else if (n.Wall && n.Wall.enabled) {
-				n.Wall.PlayPlayerScratchSound (LeftHandAudioSrc, this);
+			if (neighbour.LargeObject && neighbour.LargeObject.enabled && !neighbour.LargeObject.IsWalkable && neighbour.LargeObject.ScratchSounds.Length > 0) {
+					neighbour.LargeObject.PlayPlayerScratchSound (LeftHandAudioSrc, this);
+			} else if (neighbour.Wall && neighbour.Wall.enabled) {
+				neighbour.Wall.PlayPlayerScratchSound (LeftHandAudioSrc, this);
 			}
-			n = targetGridItem.NearTiles [neighbourX2, neighbourZ2];
-			if (n.LargeObject && n.LargeObject.enabled && !n.LargeObject.IsWalkable && n.LargeObject.ScratchSounds.Length > 0) {
-				n.LargeObject.PlayPlayerScratchSound (RightHandAudioSrc, this);
-			} else if (n.Wall && n.Wall.enabled) {
-				n.Wall.PlayPlayerScratchSound (RightHandAudioSrc, this);
+			neighbour = targetGridItem.NearTiles [rightNeighbourX, rightNeighbourZ];
+			if (neighbour.LargeObject && neighbour.LargeObject.enabled && !neighbour.LargeObject.IsWalkable && neighbour.LargeObject.ScratchSounds.Length > 0) {
+				neighbour.LargeObject.PlayPlayerScratchSound (RightHandAudioSrc, this);
+			} else if (neighbour.Wall && neighbour.Wall.enabled) {
+				neighbour.Wall.PlayPlayerScratchSound (RightHandAudioSrc, this);
 			}
 		}
 		// The scratch sounds are chosen from the neighbours of the destination before the base
