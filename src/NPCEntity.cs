@@ -186,13 +186,13 @@ public class NPCEntity : Entity
 
     protected override ParryResult TryParry(Entity target)
     {
-        float random = UnityEngine.Random.value;
-        float random2 = UnityEngine.Random.value;
+        float parryRoll = UnityEngine.Random.value;
+        float unbalanceRoll = UnityEngine.Random.value;
         // An unbalanced entity never parries; the second roll decides, only after a successful
         // parry roll, whether the parry turns into Unbalanced.
-        if (CurrentState != EntityState.CombatUnbalanced && random < EffectiveParryChance)
+        if (CurrentState != EntityState.CombatUnbalanced && parryRoll < EffectiveParryChance)
         {
-            if (random2 < EffectiveUnbalanceChance)
+            if (unbalanceRoll < EffectiveUnbalanceChance)
             {
                 return ParryResult.Unbalanced;
             }
@@ -230,7 +230,7 @@ public class NPCEntity : Entity
     {
         Vector3 initialPos = transform.position;
         // Total duration scales with distance; two slots at a moveTime of 0.4 take 0.8 seconds.
-        float delaySlot = this.moveTime * slotsToCross;
+        float moveDuration = this.moveTime * slotsToCross;
         CurrentState = EntityState.CombatMoving;
         Debug.Log(Time.time + ": " + name + " is moving to " + endPos + "\n");
         FeetAudioSrc.clip = combatMoveSound;
@@ -239,16 +239,16 @@ public class NPCEntity : Entity
         // 0.4 plays at pitch 2.
         FeetAudioSrc.pitch = combatMoveSound.length / moveTime;
         FeetAudioSrc.Play();
-        float delay = 0;
-        while (delay < 1)
+        float progress = 0;
+        while (progress < 1)
         {
-            transform.position = Vector3.Lerp(initialPos, endPos, delay);
+            transform.position = Vector3.Lerp(initialPos, endPos, progress);
             LookAt(lookAtTarget);
 
             yield return null;
             // Incremented after the yield, so the first frame places the NPC exactly at the start
             // position; the loop can exit before the final Lerp, so the end position is set after it.
-            delay += Time.deltaTime / delaySlot;
+            progress += Time.deltaTime / moveDuration;
         }
         transform.position = endPos;
         FeetAudioSrc.loop = false;
