@@ -29,11 +29,11 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
 
         // The parent's own AudioSource is routed to the bypass group, so only src goes through the
         // swapped mixer groups.
-        var ws = transform.parent.GetComponent<AudioSource>();
+        var parentSource = transform.parent.GetComponent<AudioSource>();
         spatialSrc.IsInternauralDelayEnabled = false ;
-        if (ws)
+        if (parentSource)
         {
-            ws.outputAudioMixerGroup = bypassMixerGroup;
+            parentSource.outputAudioMixerGroup = bypassMixerGroup;
         }
 
         // maxDistance is never below the source's audible range, so concentration always reaches a
@@ -50,14 +50,14 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
         if (time > 1f)
         {
             time = 0f;
-            var d = Vector3.Distance(playerTrs.position, src.transform.position);
+            var distance = Vector3.Distance(playerTrs.position, src.transform.position);
             // Inside minDistance the hotspot switches off once concentration ends; beyond it, a
             // still-triggered hotspot switches back on.
-            if ((d < minDistance) && (!isConcentrationEnabled) && particles.isPlaying)
+            if ((distance < minDistance) && (!isConcentrationEnabled) && particles.isPlaying)
             {
                 SetStatus(false);
             }
-            else if ((d > minDistance) && isHotSpotTriggered && (!particles.isPlaying))
+            else if ((distance > minDistance) && isHotSpotTriggered && (!particles.isPlaying))
             {
                 SetStatus(true);
             }
@@ -66,8 +66,8 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
 
     protected virtual void OnTriggerEnter(Collider trigger)
     {
-        var fi = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
-        if (fi)
+        var listenerFilter = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
+        if (listenerFilter)
         {
             // Falls back to a child source when src is unassigned or destroyed.
             src = src ? src : GetComponentInChildren<AudioSource>();
@@ -79,8 +79,8 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
 
     protected virtual void OnTriggerExit(Collider trigger)
     {
-        var fi = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
-        if (fi)
+        var listenerFilter = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
+        if (listenerFilter)
         {
             src.outputAudioMixerGroup = DRADERO.Audio.Concentration;
             isHotSpotTriggered = false;

@@ -87,14 +87,14 @@ public sealed class WaypointBehaviour : HotSpotBehaviour
 
     protected override void OnTriggerEnter(Collider trigger)
     {
-        var fi = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
+        var listenerFilter = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
         // An active barrier blocks all trigger handling.
         if (invisibleBarrier && invisibleBarrier.gameObject.activeInHierarchy)
         {
             return;
         }
 
-        if (fi)
+        if (listenerFilter)
         {
             // Only overlapping the waypoint collider itself counts as crossing; the wider trigger
             // just makes the hotspot audible.
@@ -141,8 +141,8 @@ public sealed class WaypointBehaviour : HotSpotBehaviour
 
     protected override void OnTriggerExit(Collider trigger)
     {
-        var fi = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
-        if (fi)
+        var listenerFilter = trigger.GetComponentInParent<Gartelin.BullRoarer.Runtime.BullRoarerListenerFilter>();
+        if (listenerFilter)
         {
             // The first exit after a crossing only clears the crossing flag; the next exit turns
             // the sound off.
