@@ -113,18 +113,18 @@ public class LargeObject : StatefulMonoBehaviour
     public void PlayRotateSound(Entity e)
     {
         //PLAY ROTATION SOUND
-        AudioClip rotation = RandomizeRotoWalkSound(e);
-        if (rotation != null)
+        AudioClip rotateSound = RandomizeRotoWalkSound(e);
+        if (rotateSound != null)
         {
             // Rotation speed is scaled by 0.01112 before use. For a 1 s clip at RotationSpeed 90,
             // that gives 1.0008, so pitch is about 1.0.
-            var duration = Mathf.Max(.9f, rotation.length * (e.RotationSpeed * 0.01112f));
-            e.FeetAudioSrc.clip = rotation;
-            e.FeetAudioSrc.pitch = duration;
+            var pitch = Mathf.Max(.9f, rotateSound.length * (e.RotationSpeed * 0.01112f));
+            e.FeetAudioSrc.clip = rotateSound;
+            e.FeetAudioSrc.pitch = pitch;
             e.FeetAudioSrc.Play();
             // At that pitch the clip lasts length / pitch in real time, so that playing time is
             // what gets passed on.
-            e.DelayAudioClip(e.FeetAudioSrc, rotation, rotation.length / duration);
+            e.DelayAudioClip(e.FeetAudioSrc, rotateSound, rotateSound.length / pitch);
         }
     }
 

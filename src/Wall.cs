@@ -191,16 +191,16 @@ public class Wall : MonoBehaviour {
     public bool IsInteractable {
         get {
             KQEvent[] kqes = GetComponents<KQEvent>();
-            bool tmp = false;
+            bool isInteractable = false;
             // The wall is interactable if any active event component is still usable (reusable or
             // not ended) and has callback modes set.
             foreach (KQEvent kqe in kqes) {
-                tmp |=
+                isInteractable |=
                     kqe.isActiveAndEnabled &&
                     (kqe.IsReusable || !kqe.IsEnded) &&
                     kqe.CallbackModes != 0;
             }
-            return tmp;
+            return isInteractable;
         }
     }
 
