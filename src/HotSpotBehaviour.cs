@@ -180,8 +180,7 @@ public class HotSpotBehaviour : StatefulMonoBehaviour
     /// </summary>
     public override object OnSaveState()
     {
-        bool[] hotSpotState = { enabled, gameObject.activeSelf, isHotSpotTriggered};
-        return hotSpotState;
+        return new bool[] { enabled, gameObject.activeSelf, isHotSpotTriggered};
     }
 
     public override void OnLoadState(object oldState)

@@ -188,7 +188,6 @@ public class LargeObject : StatefulMonoBehaviour
     public void RefreshOwnerships()
     {
         Transform trs = transform;
-        var pos = trs.position;
         var boxCollider = GetComponent<BoxCollider>();
         // Without a BoxCollider the footprint comes from localScale. The x and z sizes are swapped
         // when the rounded yaw modulo 180 is 45 or more, so a 90° turn makes an object that is 1
@@ -271,8 +270,7 @@ public class LargeObject : StatefulMonoBehaviour
     {
         var trs = transform;
         // Child 0 must exist, both here and when loading, or GetChild throws.
-        var state = new LargeObjectState(trs.rotation, trs.GetChild(0).rotation, trs.position, IsWalkable, gameObject.activeSelf);
-        return state;
+        return new LargeObjectState(trs.rotation, trs.GetChild(0).rotation, trs.position, IsWalkable, gameObject.activeSelf);
     }
 
     public override void OnLoadState(object oldState)

@@ -118,8 +118,7 @@ public class SmallObject : StatefulMonoBehaviour
 
     public override void OnLoadState(object oldState)
     {
-        bool activity = (bool)oldState;
-        gameObject.SetActive(activity);
+        gameObject.SetActive((bool)oldState);
     }
     #endregion
 }

@@ -271,13 +271,11 @@ public sealed class WaypointBehaviour : HotSpotBehaviour
     {
         // A default Id128 stands for no waypoint crossed. isRoom2 records whether the front room
         // is the playing one.
-        var state = new WaypointBehaviourState(
+        return new WaypointBehaviourState(
             lastWaypointCrossed ? lastWaypointCrossed.StateId : new Id128(),
             enabled, gameObject.activeSelf, isCompleted,
             hasBeenCrossed, isWaypointTriggered, roomThatPlays == hotSpotsInFrontOfWaypoint,
             invisibleBarrier ? invisibleBarrier.gameObject.activeSelf : false);
-            
-        return state;
     }
 
     public override void OnLoadState(object oldState)
