@@ -145,13 +145,13 @@ public sealed class CircularList : MonoBehaviour
         // Tints only items that have a Graphic on their root; children are left as they are.
         set
         {
-            Color newMaterial = value ? interactableColor : notInteractableColor;
+            Color overlayColor = value ? interactableColor : notInteractableColor;
             for (int iItem = 0, nItems = items.Count; iItem < nItems; ++iItem)
             {
                 UnityEngine.UI.Graphic picture = items[iItem].GetComponent<UnityEngine.UI.Graphic>();
                 if (picture)
                 {
-                    picture.color = newMaterial;
+                    picture.color = overlayColor;
                 }
             }
 
@@ -330,7 +330,7 @@ public sealed class CircularList : MonoBehaviour
     {
         // The template is placed at the pivot's position; ArrangeItems then moves it out onto the
         // circle.
-        GameObject newItem = (GameObject)Instantiate(itemTemplate, itemsPivot.position, Quaternion.identity, itemsPivot);
+        GameObject newItem = Instantiate(itemTemplate, itemsPivot.position, Quaternion.identity, itemsPivot);
         newItem.transform.SetSiblingIndex(index);
         // The name comes from the count before re-arranging, so names can repeat after a removal.
         newItem.name = "Item" + (items.Count + 1);
@@ -401,7 +401,7 @@ public sealed class CircularList : MonoBehaviour
         Vector3 originalRot = itemsPivot.localRotation.eulerAngles;
         Vector3 pivotPos = itemsPivot.position;
         Vector3 rotAxis = -itemsPivot.right;
-        float itemSections = containerRectTrans.rect.height * 0.5f;
+        float radius = containerRectTrans.rect.height * 0.5f;
 
         rotLerpValue = 1.0f;
         items.Clear();
@@ -433,7 +433,7 @@ public sealed class CircularList : MonoBehaviour
                 RectTransform currentItem = items[i];
                 // Each item starts in front of the pivot at the given radius, then is swung around
                 // the pivot by i steps.
-                currentItem.localPosition = Vector3.forward * -itemSections;
+                currentItem.localPosition = Vector3.forward * -radius;
                 currentItem.RotateAround(pivotPos, rotAxis, angle * i);
             }
 
