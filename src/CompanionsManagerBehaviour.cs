@@ -107,12 +107,12 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
 
     }
 
-    private void RemoveCompanions(string[] compantionNames)
+    private void RemoveCompanions(string[] companionNames)
     {
         // Uses the count before removal, so the panel stays visible while the last portraits
         // shrink away.
         gameObject.SetActive(companionList.Count > 0);
-        for (int i = 0; i < compantionNames.Length; i++)
+        for (int i = 0; i < companionNames.Length; i++)
         {
 
             // Removes only one companion per name, searching from the newest; duplicate names need
@@ -121,7 +121,7 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
             {
                 Companion companion = companionList[j];
 
-                if (companion.companionSpriteName == compantionNames[i])
+                if (companion.companionSpriteName == companionNames[i])
                 {
                     // The coroutine gets the companion itself, so taking it out of the list
                     // straight away does not stop its shrink animation.
