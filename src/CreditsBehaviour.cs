@@ -73,8 +73,8 @@ public class CreditsBehaviour : MonoBehaviour {
             float initialAlpha = canvasGroup.alpha;
             // The step is unscaled delta divided by time, so the fade takes about `time` seconds
             // even while timeScale is 0. For example, time 0.5 at 60 fps gives about 30 frames.
-            for (float db = 0f; db < 1f; db += Time.unscaledDeltaTime / time) {
-                canvasGroup.alpha = Mathf.Lerp(initialAlpha, alpha, db);
+            for (float progress = 0f; progress < 1f; progress += Time.unscaledDeltaTime / time) {
+                canvasGroup.alpha = Mathf.Lerp(initialAlpha, alpha, progress);
                 yield return null;
             }
         }
@@ -82,7 +82,7 @@ public class CreditsBehaviour : MonoBehaviour {
         // short of it.
         canvasGroup.alpha = alpha;
         // A roll-in waits for 2 seconds.
-        for (float db = 0f; isRollIn && db < 2f; db += Time.unscaledDeltaTime) {
+        for (float elapsed = 0f; isRollIn && elapsed < 2f; elapsed += Time.unscaledDeltaTime) {
             yield return null;
         }
 
@@ -94,13 +94,13 @@ public class CreditsBehaviour : MonoBehaviour {
         DRADERO.Events.Fire("Gui.CreditsOver", DRADEROEventPriority.IMMEDIATE);
 
         // Performs fade out.
-        for (float db = 0f; db < 1; db += Time.unscaledDeltaTime * 0.5f) {
-            canvasGroup.alpha = Mathf.Lerp(alpha, 0, db);
+        for (float progress = 0f; progress < 1; progress += Time.unscaledDeltaTime * 0.5f) {
+            canvasGroup.alpha = Mathf.Lerp(alpha, 0, progress);
             yield return null;
         }
 
         // Waits for fading-out of credits to be over.
-        for (float db = 0f; db < dismissionDelay; db += Time.unscaledDeltaTime) {
+        for (float elapsed = 0f; elapsed < dismissionDelay; elapsed += Time.unscaledDeltaTime) {
             yield return null;
         }
 

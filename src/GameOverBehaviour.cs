@@ -52,15 +52,15 @@ public class GameOverBehaviour : MonoBehaviour {
     private IEnumerator Fader(float alpha, float bgTime, float imageTime) {
         Color initialColor = new Color(0, 0, 0, 0);
         // Performs background fade in.
-        for (float db = 0; db < 1; db += Time.unscaledDeltaTime / bgTime) {
-            bgImg.color = Color.Lerp(initialColor, Color.black, db);
+        for (float progress = 0; progress < 1; progress += Time.unscaledDeltaTime / bgTime) {
+            bgImg.color = Color.Lerp(initialColor, Color.black, progress);
             yield return null;
         }
         bgImg.color = Color.black;
 
         // Performs image fade in.
-        for (float db = 0; db < 1; db += Time.unscaledDeltaTime / imageTime) {
-            gameOverImg.color = Color.Lerp(initialColor, Color.white, db);
+        for (float progress = 0; progress < 1; progress += Time.unscaledDeltaTime / imageTime) {
+            gameOverImg.color = Color.Lerp(initialColor, Color.white, progress);
             yield return null;
         }
         gameOverImg.color = Color.white;
