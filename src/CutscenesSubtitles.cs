@@ -95,7 +95,7 @@ public class CutscenesSubtitles : MonoBehaviour {
 
         WaitForEndOfFrame wEOF = new WaitForEndOfFrame();
         elapsedTime = 0f;
-        bool subOcurring = false;
+        bool subOccurring = false;
         currentSubIndex = 0;
         // The index walks forward as each subtitle ends. It can also step back if time falls below
         // the previous end, and this does not happen with a growing elapsedTime. An empty array
@@ -103,21 +103,21 @@ public class CutscenesSubtitles : MonoBehaviour {
         while (currentSubIndex < subs.Length) {
             // The bounds are strict. A subtitle appears only once elapsedTime is strictly between
             // its start and end, and deltaTime accumulates from the first frame.
-            if (!subOcurring && elapsedTime > subs[currentSubIndex].StartTime && elapsedTime < subs[currentSubIndex].EndTime) {
+            if (!subOccurring && elapsedTime > subs[currentSubIndex].StartTime && elapsedTime < subs[currentSubIndex].EndTime) {
                 // Blast off.
-                subOcurring = true;
+                subOccurring = true;
                 subText.text = subs[currentSubIndex].Text;
             }
             else if (elapsedTime >= subs[currentSubIndex].EndTime) {
                 // Tame text.
                 subText.text = string.Empty;
-                subOcurring = false;
+                subOccurring = false;
                 currentSubIndex++;
             }
             else if (currentSubIndex >= 1 && elapsedTime < subs[currentSubIndex - 1].EndTime) {
                 // Tame text.
                 subText.text = string.Empty;
-                subOcurring = false;
+                subOccurring = false;
                 currentSubIndex--;
             }
             // Wait for the end of the frame to resume the routine (i.e. assume we are on Update context).
