@@ -70,16 +70,16 @@ public sealed class GuiManager : MonoBehaviour
     public IEnumerator PositionLerper(RectTransform rt, float time, Vector3 destination, bool isTimeScaleIndependent = false)
     {
         Vector3 initPos = rt.anchoredPosition3D, finalPos = destination;
-        float secs = 0;
+        float progress = 0;
 
-        while (secs <= 1)
+        while (progress <= 1)
         {
-            rt.anchoredPosition3D = Vector3.Lerp(initPos, finalPos, secs);
+            rt.anchoredPosition3D = Vector3.Lerp(initPos, finalPos, progress);
 
             yield return null;
 
             // Progress advances after the yield, so the first frame always shows the start value.
-            secs += (isTimeScaleIndependent ? Time.unscaledDeltaTime : Time.deltaTime) / time;
+            progress += (isTimeScaleIndependent ? Time.unscaledDeltaTime : Time.deltaTime) / time;
         }
         rt.anchoredPosition3D = finalPos;
     }
@@ -95,15 +95,15 @@ public sealed class GuiManager : MonoBehaviour
 
     public IEnumerator GroupAlphaLerper(CanvasGroup canvasGroup, float time, float startAlpha, float finalAlpha, bool isTimeScaleIndependent = false)
     {
-        float secs = 0;
+        float progress = 0;
 
-        while (secs <= 1)
+        while (progress <= 1)
         {
-            canvasGroup.alpha = Mathf.Lerp(startAlpha, finalAlpha, secs);
+            canvasGroup.alpha = Mathf.Lerp(startAlpha, finalAlpha, progress);
 
             yield return null;
 
-            secs += (isTimeScaleIndependent ? Time.unscaledDeltaTime : Time.deltaTime) / time;
+            progress += (isTimeScaleIndependent ? Time.unscaledDeltaTime : Time.deltaTime) / time;
         }
         canvasGroup.alpha = finalAlpha;
     }
@@ -122,17 +122,17 @@ public sealed class GuiManager : MonoBehaviour
         {
             // The plane is activated before fading so a fade-in from zero is visible.
             fadingCanvas.gameObject.SetActive(true);
-            float secs = 0;
+            float progress = 0;
 
-            while (secs <= 1)
+            while (progress <= 1)
             {
-                fadingCanvas.alpha = Mathf.Lerp(startAlpha, endAlpha, secs);
-                Debug.Log(secs);
+                fadingCanvas.alpha = Mathf.Lerp(startAlpha, endAlpha, progress);
+                Debug.Log(progress);
                 Debug.Log(Time.unscaledDeltaTime);
                 yield return null;
 
                 // Uses scaled time, so with Time.timeScale at 0 the fade never finishes.
-                secs += Time.deltaTime / fadeTime;
+                progress += Time.deltaTime / fadeTime;
             }
             fadingCanvas.alpha = endAlpha;
             // The plane is hidden again only when the fade ends at near-zero alpha (0.001 or
