@@ -91,10 +91,10 @@ public sealed class LocalizationManager : MonoBehaviour
 
     public string GetText(string id)
     {
-        JNode j;
-        text.TryGetValue(id, out j);
+        JNode node;
+        text.TryGetValue(id, out node);
         // An unknown id returns whatever the JNode cast gives for an unset node.
-        return (string)j;
+        return (string)node;
     }
 
 
