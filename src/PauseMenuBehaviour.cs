@@ -88,16 +88,16 @@ public class PauseMenuBehaviour : MonoBehaviour
 	/// </summary>
 	private IEnumerator FaderAndDeactivater(float alpha, float after, float time)
 	{
-		for (var delta = 0.0f; delta < after; delta += Time.unscaledDeltaTime)
+		for (var elapsed = 0.0f; elapsed < after; elapsed += Time.unscaledDeltaTime)
 		{
 			yield return new WaitForEndOfFrame();
 		}
 		
-		for (var delta = 0.0f; delta < (after + time); delta += Time.unscaledDeltaTime)
+		for (var elapsed = 0.0f; elapsed < (after + time); elapsed += Time.unscaledDeltaTime)
 		{
 			// Lerp starts from the current alpha each frame, so the fade eases out. With time 0.3
 			// the ratio reaches 1 by 0.3 s and alpha lands on the target.
-			canvasGroup.alpha = Mathf.Lerp(canvasGroup.alpha, alpha, delta / time);
+			canvasGroup.alpha = Mathf.Lerp(canvasGroup.alpha, alpha, elapsed / time);
 			
 			yield return new WaitForEndOfFrame();
 		}
