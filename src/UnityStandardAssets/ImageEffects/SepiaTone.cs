@@ -101,12 +101,12 @@ namespace UnityStandardAssets.ImageEffects {
         /// <summary>
         /// Sets the value at once with no fade, and a running fade can overwrite it.
         /// </summary>
-        private void OnCombatStarted(object[] parameteres) {
+        private void OnCombatStarted(object[] parameters) {
             isInCombat = true;
             effectAmount = 0.0f;
         }
 
-        private void OnCombatEnded(object[] parameteres) {
+        private void OnCombatEnded(object[] parameters) {
             isInCombat = false;
             effectAmount = originalAmount;
         }
@@ -114,8 +114,8 @@ namespace UnityStandardAssets.ImageEffects {
         private IEnumerator AmountChanger(float start, float end) {
             // Uses unscaled time so the fade still runs while the game is paused with timeScale 0.
             // It lasts about one second, and the last line snaps to the exact end value.
-            for (float dt = 0.0f; dt < 1.0f; dt += Time.unscaledDeltaTime) {
-                effectAmount = Mathf.Lerp(start, end, dt);
+            for (float elapsed = 0.0f; elapsed < 1.0f; elapsed += Time.unscaledDeltaTime) {
+                effectAmount = Mathf.Lerp(start, end, elapsed);
                 yield return null;
             }
             effectAmount = end;
