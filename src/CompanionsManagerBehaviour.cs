@@ -163,10 +163,10 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
         var currScale = c.transform.localScale;
         while (t < FadeOutTime)
         {
-            var tCos = t / FadeOutTime;
+            var tSmooth = t / FadeOutTime;
             // Smoothstep (3t² - 2t³) eases the start and end of the shrink.
-            tCos = tCos * tCos * (3.0f - 2.0f * tCos);
-            c.transform.localScale = Vector3.Lerp(currScale, Vector3.zero, tCos);
+            tSmooth = tSmooth * tSmooth * (3.0f - 2.0f * tSmooth);
+            c.transform.localScale = Vector3.Lerp(currScale, Vector3.zero, tSmooth);
             yield return wait;
             t += Time.deltaTime;
         }
@@ -198,12 +198,12 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
         
         while (t < FadeOutTime)
         {
-            var tCos = t / FadeOutTime;
-            tCos = tCos * tCos * (3.0f - 2.0f * tCos);
+            var tSmooth = t / FadeOutTime;
+            tSmooth = tSmooth * tSmooth * (3.0f - 2.0f * tSmooth);
             count = 0;
             foreach (Companion c in companionList)
             {
-                c.transform.localScale = Vector3.Lerp(currScale[count], Vector3.zero, tCos);
+                c.transform.localScale = Vector3.Lerp(currScale[count], Vector3.zero, tSmooth);
                 ++count;
             }
             
@@ -225,11 +225,11 @@ public class CompanionsManagerBehaviour : StatefulMonoBehaviour
         
         while (t < fadeInTime)
         {
-            var tCos = t / fadeInTime;
-            tCos = tCos * tCos * (3.0f - 2.0f * tCos);
+            var tSmooth = t / fadeInTime;
+            tSmooth = tSmooth * tSmooth * (3.0f - 2.0f * tSmooth);
             foreach (Companion c in companionList)
             {
-                c.transform.localScale = Vector3.Lerp(Vector3.zero, targetScale, tCos);
+                c.transform.localScale = Vector3.Lerp(Vector3.zero, targetScale, tSmooth);
             }
             
             yield return wait;
