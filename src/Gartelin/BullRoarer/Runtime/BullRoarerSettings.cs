@@ -63,7 +63,7 @@ namespace Gartelin.BullRoarer.Runtime
 	    /// <summary>
 	    /// Read live on every call, unlike AudioBufferSize.
 	    /// </summary>
-	    public int AusioSampleRate { get { return AudioSettings.outputSampleRate; } }
+	    public int AudioSampleRate { get { return AudioSettings.outputSampleRate; } }
 
 		[SerializeField]
         private RealtimeListenerProbingResolution realtimeListenerProbeResolution;

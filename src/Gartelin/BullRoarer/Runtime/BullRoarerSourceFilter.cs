@@ -164,7 +164,7 @@ namespace Gartelin.BullRoarer.Runtime
             midGainDx = 1f;
             highGainDx = 1f;
 
-            sampRate = BullRoarerSettings.Instance.AusioSampleRate;
+            sampRate = BullRoarerSettings.Instance.AudioSampleRate;
             
             // This is the coefficient of a one-pole state-variable filter, 2*sin(pi*f/fs). At
             // 48000 Hz, 250 Hz gives about 0.0327.

@@ -33,7 +33,7 @@ namespace Gartelin.BullRoarer.Runtime
         {
             earlyReflectionsSamples = new float[BullRoarerSettings.Instance.AudioBufferSize];
             // The rate is read here, since the audio thread must not ask the engine for it.
-            sampleRate = BullRoarerSettings.Instance.AusioSampleRate;
+            sampleRate = BullRoarerSettings.Instance.AudioSampleRate;
             history = new float[(int) Math.Ceiling(MAX_REFLECTION_DELAY * MAX_DENSITY * sampleRate) + 2];
         }
 

@@ -36,7 +36,7 @@ namespace Gartelin.BullRoarer.Runtime
         private void Awake()
         {
             history = new float[HISTORY_FRAMES * 2];
-            sampleRate = BullRoarerSettings.Instance.AusioSampleRate;
+            sampleRate = BullRoarerSettings.Instance.AudioSampleRate;
         }
 
         private void Update()
