@@ -544,10 +544,10 @@ namespace Gartelin.BullRoarer.Runtime
         private void UpdateOcclusion()
         {
             Vector3 sourcePos = sourceTrs.position;
-            LayerMask sourceProbeLayerMask = 0;
-            LayerMask listenerProbeLayerMask = 0;
+            LayerMask sourceProbeLayer = 0;
+            LayerMask listenerProbeLayer = 0;
             LayerMask mask = BullRoarerSettings.Instance.ProbingMask;
-            float lightningFactor = BullRoarerSettings.Instance.FilterSmoothness;
+            float smoothness = BullRoarerSettings.Instance.FilterSmoothness;
             float highGainSx = 1f;
             float midGainSx = 1f;
             float lowGainSx = 1f;
@@ -557,8 +557,8 @@ namespace Gartelin.BullRoarer.Runtime
             
             // The probes of both the source and the listener move to layer 2 for these linecasts
             // so their volumes don't count as barriers. They are restored at the end.
-            sourceProbeLayerMask = currentProbe ? currentProbe.gameObject.layer : 0;
-            listenerProbeLayerMask = listener.CurrentProbe ? listener.CurrentProbe.gameObject.layer : 0;
+            sourceProbeLayer = currentProbe ? currentProbe.gameObject.layer : 0;
+            listenerProbeLayer = listener.CurrentProbe ? listener.CurrentProbe.gameObject.layer : 0;
             
             if(currentProbe)
                 currentProbe.gameObject.layer = 2;
@@ -570,10 +570,10 @@ namespace Gartelin.BullRoarer.Runtime
 
             // A clear line from the source to the listener means no occlusion is computed. The
             // gains stay at 1, and the listener is in line of sight.
-            bool sourceInListenerProbe = Physics.Linecast(sourcePos, listenerTrs.position, mask) == false;
-            isListenerLoS = sourceInListenerProbe;
+            bool isLineClear = Physics.Linecast(sourcePos, listenerTrs.position, mask) == false;
+            isListenerLoS = isLineClear;
 
-            if (sourceInListenerProbe == false)
+            if (isLineClear == false)
             {
                 // One line is cast from each ear, half of EarsDistance along the listener's right
                 // axis. This gives separate left (Sx) and right (Dx) attenuation.
@@ -635,22 +635,22 @@ namespace Gartelin.BullRoarer.Runtime
 
             // This is exponential smoothing. With FilterSmoothness at 3, each update moves a gain
             // a quarter of the way toward its clamped target.
-            float denom = 1f / (1f + lightningFactor);
+            float denom = 1f / (1f + smoothness);
             
-            this.highGainSx = (this.highGainSx * lightningFactor + Mathf.Clamp01(highGainSx)) * denom;
-            this.highGainDx = (this.highGainDx * lightningFactor + Mathf.Clamp01(highGainDx)) * denom;
+            this.highGainSx = (this.highGainSx * smoothness + Mathf.Clamp01(highGainSx)) * denom;
+            this.highGainDx = (this.highGainDx * smoothness + Mathf.Clamp01(highGainDx)) * denom;
             
-            this.midGainSx  = (this.midGainSx  * lightningFactor + Mathf.Clamp01(midGainSx))  * denom;
-            this.midGainDx  = (this.midGainDx  * lightningFactor + Mathf.Clamp01(midGainDx))  * denom;
+            this.midGainSx  = (this.midGainSx  * smoothness + Mathf.Clamp01(midGainSx))  * denom;
+            this.midGainDx  = (this.midGainDx  * smoothness + Mathf.Clamp01(midGainDx))  * denom;
             
-            this.lowGainSx  = (this.lowGainSx  * lightningFactor + Mathf.Clamp01(lowGainSx))  * denom;
-            this.lowGainDx  = (this.lowGainDx  * lightningFactor + Mathf.Clamp01(lowGainDx))  * denom;
+            this.lowGainSx  = (this.lowGainSx  * smoothness + Mathf.Clamp01(lowGainSx))  * denom;
+            this.lowGainDx  = (this.lowGainDx  * smoothness + Mathf.Clamp01(lowGainDx))  * denom;
 
             if(currentProbe)
-                currentProbe.gameObject.layer = (int)sourceProbeLayerMask;
+                currentProbe.gameObject.layer = sourceProbeLayer;
             
             if(listener.CurrentProbe)
-                listener.CurrentProbe.gameObject.layer = (int)listenerProbeLayerMask;
+                listener.CurrentProbe.gameObject.layer = listenerProbeLayer;
         }
         
         private void UpdateLocalParameters(float maxDist)
