@@ -453,7 +453,7 @@ namespace Gartelin.BullRoarer.Runtime
         
         private void UpdateLocalProbe()
         {
-            RaycastHit hit = default;
+            RaycastHit noHit = default;
             // The sweep is spread over several Update calls, raycastsPerFrame rays at a time. The
             // results are used only once raycastIndex reaches raycastsCount.
             int end = raycastIndex + raycastsPerFrame;
@@ -491,7 +491,7 @@ namespace Gartelin.BullRoarer.Runtime
                     {
                         for (; j <= rayBouncesCount; j++)
                         {
-                            localHits[raycastIndex, j] = hit;
+                            localHits[raycastIndex, j] = noHit;
                         }
                         break;
                     }
@@ -662,11 +662,11 @@ namespace Gartelin.BullRoarer.Runtime
             float sumLowFreqAbsorption = 0f;
             float sumHighFreqAbsorption = 0f;
             float sumMaxDistances = 0f;
-            float result = 0f;
+            float firstHitDistance = 0f;
             float avgDist = 0f;
-            float sum = 0f;
+            float rayDistance = 0f;
             float jitter = 0f;
-            float totDistance = 0f;
+            float maxFirstHitDistance = 0f;
 
             Vector3 dir;
             RaycastHit firstHit;
@@ -718,20 +718,20 @@ namespace Gartelin.BullRoarer.Runtime
                     }
                 }
 
-                result = firstHit.distance;
-                sum = result > 0f ? result : maxDist;
+                firstHitDistance = firstHit.distance;
+                rayDistance = firstHitDistance > 0f ? firstHitDistance : maxDist;
                 // This is a running mean of the first-hit distances, with a miss counted as
                 // maxDist. Jitter sums each ray's deviation from the mean so far.
-                avgDist = (avgDist * i + sum) / (i + 1);
+                avgDist = (avgDist * i + rayDistance) / (i + 1);
                 
-                jitter += Math.Abs(sum - avgDist);
+                jitter += Math.Abs(rayDistance - avgDist);
 
-                totDistance = Math.Max(totDistance, firstHit.distance);
+                maxFirstHitDistance = Math.Max(maxFirstHitDistance, firstHit.distance);
             }
             
             // Jitter is normalised by half of the longest first hit. It is zero when no ray hit
             // anything.
-            localJitter = (totDistance > 0f) ? (jitter / len) / (totDistance * 0.5f) : 0f;
+            localJitter = (maxFirstHitDistance > 0f) ? (jitter / len) / (maxFirstHitDistance * 0.5f) : 0f;
             localAverageDistance = sumMaxDistances / len;
             localClosureIndex = (float)bounces / len;
             localLowFreqAbsorption = matCount > 0 ? sumLowFreqAbsorption / matCount : 0f;
