@@ -184,13 +184,13 @@ public sealed class KQAudioManager : StatefulMonoBehaviour
     {
         // parameters[0] must be a string. A non-string throws InvalidCastException.
         string title = (string)parameters[0];
-        float maxTime = 0.3f;
+        float delay = 0.3f;
 
         // The second parameter is optional. When it is absent, 0.3 is passed as the third
         // Play2D-style argument.
         if (parameters.Length == 2)
-            maxTime = (float)parameters[1];
-        DRADERO.Audio.PlayLocalized2D(title, false, maxTime, "UISource", null);
+            delay = (float)parameters[1];
+        DRADERO.Audio.PlayLocalized2D(title, false, delay, "UISource", null);
     }
 
     private void OnMenuSelect(object[] parameters)
