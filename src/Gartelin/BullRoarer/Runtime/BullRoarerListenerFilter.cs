@@ -97,7 +97,7 @@ namespace Gartelin.BullRoarer.Runtime {
 
             int maxRaycastIndex = raycastIndex + raycastsPerFrame;
             LayerMask raycastMask = BullRoarerSettings.Instance.ProbingMask, probeOldLayer = 0, thisOldLayer;
-            float roomMaxDistance = 171.5f, roomMaxDistanceSq;
+            float roomMaxDistance = Probe.MAX_PROBING_DISTANCE, roomMaxDistanceSq;
             AudioMaterial audioMaterial;
 
             thisOldLayer = gameObject.layer;

@@ -22,7 +22,7 @@ namespace Gartelin.BullRoarer.Runtime {
         /// The reach of the sweep: half of 343 m, the same radius the listener and the sources
         /// use outside any probe.
         /// </summary>
-        private const float MAX_PROBING_DISTANCE = 171.5f;
+        internal const float MAX_PROBING_DISTANCE = 171.5f;
 
         /// <summary>
         /// A ray that escapes the room leaves through an opening, which reflects nothing and
