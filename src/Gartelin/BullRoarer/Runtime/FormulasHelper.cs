@@ -100,8 +100,7 @@ namespace Gartelin.BullRoarer.Runtime
 			// at 293.15 K this is about 343. A pressure of 0 makes a/b equal 0/0, which gives NaN.
 			var b = (pressure * mediumMolarMass) / (8314.472f * temperature);
 	        
-			var res = (float)Math.Sqrt(a / b);
-	        return res;
+	        return (float)Math.Sqrt(a / b);
 	    }
 
 		/// <summary>
