@@ -119,9 +119,9 @@ namespace Gartelin.BullRoarer.Runtime {
             // Work is resumed from the saved indices, so one full sweep is spread over several
             // frames, with at most raycastsPerFrame rays cast per call.
             while (raycastRotIndex < raycastPreset.Length && raycastIndex < maxRaycastIndex && raycastIndex < RaycastsCount) {
-                Vector2 rrot = raycastPreset[raycastRotIndex];
+                Vector2 presetRow = raycastPreset[raycastRotIndex];
                 while (raycastDRotY < 360 && raycastIndex < maxRaycastIndex && raycastIndex < RaycastsCount) {
-                    raycastDirection = Quaternion.Euler(rrot.x, raycastDRotY, 0) * thisTransform.forward;
+                    raycastDirection = Quaternion.Euler(presetRow.x, raycastDRotY, 0) * thisTransform.forward;
                     nextRaycast = raycastsOrigin;
                     for (int j = 0; j <= rayBouncesCount; j++) {
                         bool hit = Physics.Raycast(nextRaycast, raycastDirection, out ray, roomMaxDistance, raycastMask);
@@ -147,7 +147,7 @@ namespace Gartelin.BullRoarer.Runtime {
                             nextRaycast = ray.point;
                         }
                     }
-                    raycastDRotY += rrot.y;
+                    raycastDRotY += presetRow.y;
                     raycastIndex++;
                 }
                 if (raycastDRotY >= 360) {
@@ -171,10 +171,10 @@ namespace Gartelin.BullRoarer.Runtime {
                 int reflectionCount = 0;
                 int audioMatCount = 0;
                 float rsIndex = 0, rabsLF = 0, rabsHF = 0,
-                      maxRaycastLenght = 0, avgRaycastLenght = 0,
-                      avgRaycastDeltaSum = 0, jitterSum = 0;
+                      maxRaycastLength = 0, sumRaycastLength = 0,
+                      avgFirstHitDistance = 0, jitterSum = 0;
                 RaycastHit raycast;
-                SolidMaterialProperties sp;
+                SolidMaterialProperties solidMaterialProperties;
                 for (int j = 0; j < raycastCount; j++) {
                     raycast = localHits[j, 0];
                     raycastDirection = (raycast.point - raycastsOrigin).normalized;
@@ -183,18 +183,18 @@ namespace Gartelin.BullRoarer.Runtime {
                     for (int i = 0; i <= rayBouncesCount; i++) {
                         ray = localHits[j, i];
                         if (!ray.collider) {
-                            avgRaycastLenght += roomMaxDistance;
+                            sumRaycastLength += roomMaxDistance;
                             break;
                         }
                         if (Probe.Instances.ContainsKey(ray.collider)) {
-                            avgRaycastLenght += ray.distance;
+                            sumRaycastLength += ray.distance;
                             break;
                         }
                         if (AudioMaterial.Instances.TryGetValue(ray.collider, out audioMaterial)) {
-                            sp = audioMaterial.SolidMaterialProperties;
-                            rsIndex += sp.ResonanceIndex;
-                            rabsLF += sp.LowFreqAbsCoefficient;
-                            rabsHF += sp.HighFreqAbsCoefficient;
+                            solidMaterialProperties = audioMaterial.SolidMaterialProperties;
+                            rsIndex += solidMaterialProperties.ResonanceIndex;
+                            rabsLF += solidMaterialProperties.LowFreqAbsCoefficient;
+                            rabsHF += solidMaterialProperties.HighFreqAbsCoefficient;
                             audioMatCount++;
                         }
 
@@ -203,30 +203,30 @@ namespace Gartelin.BullRoarer.Runtime {
                         // enclosed and adds its last hit distance. A ray that misses adds the full
                         // radius instead.
                         if (Vector3.Dot(raycastDirection, nextReflection) < 0) {
-                            avgRaycastLenght += ray.distance;
+                            sumRaycastLength += ray.distance;
                             reflectionCount++;
                             break;
                         }
                     }
 
-                    maxRaycastLenght = Math.Max(maxRaycastLenght, raycast.distance);
+                    maxRaycastLength = Math.Max(maxRaycastLength, raycast.distance);
                     // A first hit with zero distance counts as a miss and is replaced by the
-                    // radius. maxRaycastLenght is taken before this replacement, so it reflects
+                    // radius. maxRaycastLength is taken before this replacement, so it reflects
                     // real hits only.
                     raycast.distance = raycast.distance > 0 ? raycast.distance : roomMaxDistance;
                     // This keeps a running mean of first-hit distances. For example, 2 and then 4
                     // gives (2*1+4)/2 = 3. Each ray's deviation is measured against the mean so
                     // far, not the final mean.
-                    avgRaycastDeltaSum = (avgRaycastDeltaSum * j + raycast.distance) / (j + 1);
-                    jitterSum += Math.Abs(raycast.distance - avgRaycastDeltaSum);
+                    avgFirstHitDistance = (avgFirstHitDistance * j + raycast.distance) / (j + 1);
+                    jitterSum += Math.Abs(raycast.distance - avgFirstHitDistance);
                 }
 
 
                 // The mean deviation is divided by half the longest first hit. For example, a mean
                 // deviation of 1 with a longest hit of 4 gives 0.5. With no first hits at all the
                 // result is 0.
-                localJitter = maxRaycastLenght > 0 ? jitterSum / raycastCount / (maxRaycastLenght * 0.5f) : 0;
-                localAverageDistance = avgRaycastLenght / raycastCount;
+                localJitter = maxRaycastLength > 0 ? jitterSum / raycastCount / (maxRaycastLength * 0.5f) : 0;
+                localAverageDistance = sumRaycastLength / raycastCount;
                 localClosureIndex = (float) reflectionCount / raycastCount;
 
 
