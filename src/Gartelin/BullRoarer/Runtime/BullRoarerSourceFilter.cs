@@ -917,7 +917,7 @@ namespace Gartelin.BullRoarer.Runtime
                 float maxLength = finalSpeedOfSound * 0.1f;
                 int len = listener.RaycastsCount;
                 int raysCount = 0;
-                float lfGain, reflectionsPan, reflectionsAmplitude, distanceA;
+                float reflectionsDensity, reflectionsPan, reflectionsAmplitude, distanceA;
 
                 for (int j = 0; j < len; j++)
                 {
@@ -943,14 +943,14 @@ namespace Gartelin.BullRoarer.Runtime
                     sumMaxDistances /= raysCount;
                     reflectionsPan = Vector3.Dot(Vector3.ProjectOnPlane(listenerLeftDir.normalized, listenerTrs.up), listenerLeft) * 0.5f + 0.5f;
                     reflectionsAmplitude = GetAmplitudeFromDistance(sumMaxDistances) * (1f - finalAbsorption);
-                    lfGain = 3f * finalClosureIndex;
+                    reflectionsDensity = 3f * finalClosureIndex;
                 }
                 else
                 {
                     sumMaxDistances = 0f;
                     reflectionsPan = 0.5f;
                     reflectionsAmplitude = 0f;
-                    lfGain = 0f;
+                    reflectionsDensity = 0f;
                 }
                 
                 lateFilter.EarlyReflectionsAmplitude = reflectionsAmplitude;
@@ -958,7 +958,7 @@ namespace Gartelin.BullRoarer.Runtime
                 lateFilter.EarlyReflectionsDelay = sumMaxDistances / finalSpeedOfSound;
                 // Density is zero when nothing reflects, at least 1 otherwise, and rises with
                 // closure up to 3.
-                lateFilter.EarlyReflectionsDensity = lfGain == 0 ? 0 : lfGain <= 1f ? 1 : (int)Math.Round(lfGain);
+                lateFilter.EarlyReflectionsDensity = reflectionsDensity == 0 ? 0 : reflectionsDensity <= 1f ? 1 : (int)Math.Round(reflectionsDensity);
             }
         }
 
