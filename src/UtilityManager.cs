@@ -9,7 +9,7 @@ using System.Collections.Generic;
 /// Utility Manager to create coroutines. 
 /// </summary>
 public sealed class UtilityManager : MonoBehaviour {
-    public float IndepentendDeltaTime {
+    public float IndependentDeltaTime {
         get;
         private set;
     }
