@@ -528,14 +528,14 @@ public abstract class Entity : StatefulMonoBehaviour
         currentLongAction = StartCoroutine(Delayer(combatDelay, breathDelay));
     }
 
-    public void StartAttack(Entity[] enemySlots, int selectectSlot, float delay = 0.0f) {
+    public void StartAttack(Entity[] enemySlots, int selectedSlot, float delay = 0.0f) {
         // Slot permissions check.
-        if((selectectSlot == 0 && !CanAttackLeft) || (selectectSlot == 1 && !CanAttackForward) || (selectectSlot == 2 && !CanAttackRight)) {
+        if((selectedSlot == 0 && !CanAttackLeft) || (selectedSlot == 1 && !CanAttackForward) || (selectedSlot == 2 && !CanAttackRight)) {
             return;
         }
 
         if(IsReadyForCombatAction) {
-            currentLongAction = StartCoroutine(Attacker(enemySlots, selectectSlot, delay));
+            currentLongAction = StartCoroutine(Attacker(enemySlots, selectedSlot, delay));
         }
     }
 

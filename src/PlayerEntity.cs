@@ -275,7 +275,7 @@ public sealed class PlayerEntity : Entity {
 		this.HealthPoints -= damage;
 		if (HealthPoints > 0) {
 			Say (damagedSound, true);
-			float healthRatio = (float)HealthPoints / (float)MaxHealthPoints;
+			float healthRatio = (float)HealthPoints / MaxHealthPoints;
 			// The breath clip is picked by health ratio and by how many clips there are: with 3
 			// clips the thresholds are 0.8 and 0.3. Any other count gives a null clip.
 			AudioClip clip = combatBreathSounds.Length == 1 ? healthRatio > 0 ? combatBreathSounds[0] : null :
